@@ -1,0 +1,6 @@
+namespace TorvoTec.Core.Modelo;
+
+public sealed class ConfiguracionCamara
+{
+    public string? IdentificadorCamara { get; set; }
+}

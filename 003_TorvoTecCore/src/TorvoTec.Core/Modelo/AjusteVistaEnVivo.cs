@@ -1,0 +1,8 @@
+namespace TorvoTec.Core.Modelo;
+
+public enum AjusteVistaEnVivo
+{
+    LlenarPantallaConRecorte,
+    AjustarDentro,
+    Estirar
+}

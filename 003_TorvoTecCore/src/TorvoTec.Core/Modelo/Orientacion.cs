@@ -1,0 +1,7 @@
+namespace TorvoTec.Core.Modelo;
+
+public enum Orientacion
+{
+    Vertical,
+    Horizontal
+}

@@ -1,0 +1,8 @@
+namespace TorvoTec.Core.Modelo;
+
+public enum TamanoAnimacion
+{
+    Pequeno,
+    Mediano,
+    Grande
+}

@@ -1,0 +1,12 @@
+namespace TorvoTec.Core.Modelo;
+
+public enum TamanoPapel
+{
+    DosPorSeis,
+    CuatroPorSeis,
+    CincoPorSiete,
+    SeisPorOcho,
+    CuatroYMedioPorOcho,
+    Cuadrado,
+    ThreeAndHalfByFive
+}

@@ -1,0 +1,8 @@
+namespace TorvoTec.Core.Modelo;
+
+public enum TemaDeLaInterfaz
+{
+    Sistema,
+    Claro,
+    Oscuro
+}

@@ -1,0 +1,7 @@
+namespace TorvoTec.Core.Modelo;
+
+public enum UnidadDeMedida
+{
+    Pulgadas,
+    Centimetros
+}

@@ -1,0 +1,9 @@
+namespace TorvoTec.Core.Modelo;
+
+/// <summary>How an image is fitted into its frame.</summary>
+public enum AjusteDeImagen
+{
+    Rellenar,
+    Estirar,
+    Ajustar,
+}

@@ -1,0 +1,3 @@
+namespace TorvoTec.Cuenta.AiPhoto;
+
+public sealed record AiPrice(int Coins, int FreeTrials = 0, int FreeTrialsRemaining = 0);

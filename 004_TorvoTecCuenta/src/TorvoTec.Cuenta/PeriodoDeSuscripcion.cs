@@ -1,0 +1,9 @@
+namespace TorvoTec.Cuenta;
+
+public enum PeriodoDeSuscripcion
+{
+    Desconocido,
+    Mensual,
+    Anual,
+    Vitalicia,
+}

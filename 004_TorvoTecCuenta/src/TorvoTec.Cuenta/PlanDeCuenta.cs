@@ -1,0 +1,7 @@
+namespace TorvoTec.Cuenta;
+
+public enum PlanDeCuenta
+{
+    Gratis,
+    Pro,
+}

@@ -1,0 +1,6 @@
+namespace TorvoTec.Cuenta.Subscriptions;
+
+internal static class WindowsSubscriptionProductIds
+{
+    public const string TorvoTecWindows = "torvotec_windows";
+}

@@ -1,0 +1,5 @@
+namespace TorvoTec.App;
+
+public partial class App : System.Windows.Application
+{
+}

@@ -1,0 +1,414 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using TorvoTec.App.Cabina;
+using TorvoTec.App.Controles;
+using TorvoTec.App.Vistas;
+using TorvoTec.Camera;
+using TorvoTec.Core.Modelo;
+using TorvoTec.Storage;
+using Evento = TorvoTec.Core.Modelo.Evento;
+
+namespace TorvoTec.App;
+
+public partial class App : Application
+{
+    private sealed partial class at
+    {
+        internal async Task<string?> ProbarPlantillasDelInvitadoAsync()
+        {
+            PruebaDePlantillas page = new PruebaDePlantillas();
+            page.page = aqo();
+            page.page.SelectExperience(ModoCaptura.FotoIa);
+            await xr();
+            if (!(page.page.PlantillasDeFotoIa.Content is StackPanel panel))
+            {
+                return "no está la sección de plantilla";
+            }
+            List<string> caption = panel.Children.OfType<Grid>()
+                .SelectMany(g => g.Children.OfType<StackPanel>())
+                .SelectMany(s => s.Children.OfType<TextBlock>())
+                .Select(t => t.Text)
+                .ToList();
+            string item = FormatosDePapel.Etiqueta(FormatosDePapel.De(new RepositorioDePlantillas(CarpetaDeDatosEnUso).DeArranque(evento.PlantillaActiva)));
+            if (!caption.Contains(Idiomas.Textos.T("Cap_Plantilla_LaDeFoto", item)))
+            {
+                return "no dice que usa la de Foto: " + string.Join(" | ", caption);
+            }
+            CheckBox? checkBox = panel.Children.OfType<Grid>()
+                .SelectMany(g => g.Children.OfType<CheckBox>())
+                .FirstOrDefault();
+            if (checkBox == null)
+            {
+                return "no está el interruptor";
+            }
+            checkBox.IsChecked = true;
+            checkBox.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            await xr();
+            if (page.WrapDelSelector()?.Children.Count != 2)
+            {
+                return $"con el interruptor encendido hay {page.WrapDelSelector()?.Children.Count} tarjetas (la propia y «Añadir»)";
+            }
+            if (!(page.page.PlantillasDeFotoIa.Content as StackPanel)!.Children.OfType<DockPanel>()
+                    .SelectMany(d => d.Children.OfType<TextBlock>())
+                    .Any(t => t.Text == Idiomas.Textos.T("Cap_PapelCoincide")))
+            {
+                return "no sale el aviso del papel";
+            }
+            if (aqp()?.Captura.AiPhoto.GuestTemplates.Enabled != true)
+            {
+                return "el interruptor no llegó a evento.json";
+            }
+            RepositorioDePlantillas repo = new RepositorioDePlantillas(CarpetaDeDatosEnUso);
+            evento.PlantillaActiva = repo.DeArranque(evento.PlantillaActiva).Id;
+            window.Configuracion.Guardar();
+            page.mine = repo.Duplicar(Portrait, "Prueba del invitado");
+            UIElementCollection children3 = page.WrapDelSelector()!.Children;
+            xq((Button)children3[children3.Count - 1]);
+            await xr();
+            if (!(window.CapaDeAyuda.Content is SelectorDePlantilla selectorDePlantilla))
+            {
+                return "«Añadir plantillas» no abrió la lista";
+            }
+            await Task.Delay(600);
+            aqm("2c-plantillas-para-el-invitado");
+            selectorDePlantilla.MarkForGuestForTest(page.mine.Id);
+            selectorDePlantilla.DoneForTest();
+            await xr();
+            page.page.PlantillasDeFotoIa.BringIntoView();
+            await xr();
+            aqm("2b-foto-ia-plantillas");
+            if (page.WrapDelSelector()?.Children.Count != 3)
+            {
+                return $"tras marcar una hay {page.WrapDelSelector()?.Children.Count} tarjetas";
+            }
+            if (aqp()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Contains(page.mine.Id) != true)
+            {
+                return "la marcada no llegó a evento.json";
+            }
+            List<Button> cards = page.WrapDelSelector()!.Children.OfType<Grid>().Select((Grid g) => g.Children.OfType<Button>().First()).ToList();
+            UIElementCollection children4 = page.WrapDelSelector()!.Children;
+            Button third = (Button)children4[children4.Count - 1];
+            foreach (var (boton, nombre) in cards.Select(c => (c, AutomationProperties.GetName(c))).Append((third, "Añadir plantillas")))
+            {
+                foreach (var (x, x2) in new (double, double)[] { (0.12, 0.08), (0.88, 0.92), (0.5, 0.5), (0.1, 0.6) })
+                {
+                    if (!aqz(boton, x, x2))
+                    {
+                        return $"el toque en ({x:0.##},{x2:0.##}) de «{nombre}» no cae en la tarjeta";
+                    }
+                }
+            }
+            xq(cards[0]);
+            await xr();
+            if (!(window.CapaDeAyuda.Content is SelectorDePlantilla selectorDePlantilla2))
+            {
+                return "tocar una plantilla no abrió la lista para cambiarlas";
+            }
+            xq(selectorDePlantilla2.BotonCancelar);
+            await xr();
+            Button? button = page.WrapDelSelector()!.Children.OfType<Grid>()
+                .SelectMany(g => g.Children.OfType<Button>())
+                .FirstOrDefault(page.EsBotonQuitar);
+            if (button == null)
+            {
+                return "la marcada no tiene «×»";
+            }
+            xq(button);
+            await xr();
+            bool result = page.WrapDelSelector()?.Children.Count == 2 && aqp()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Count == 0;
+            evento.Captura.AiPhoto.GuestTemplates.Enabled = false;
+            window.Configuracion.Guardar();
+            page.page.SelectExperience(ModoCaptura.FotoIa);
+            return result ? null : "la «×» no la quitó";
+        }
+    }
+
+    private sealed class PruebaDePlantillas
+    {
+        public PaginaCaptura page;
+
+        public Plantilla mine;
+
+        public PruebaDePlantillas()
+        {
+        }
+
+        internal WrapPanel? WrapDelSelector()
+        {
+            if (!(page.PlantillasDeFotoIa.Content is StackPanel stackPanel))
+            {
+                return null;
+            }
+            return stackPanel.Children.OfType<WrapPanel>().FirstOrDefault();
+        }
+
+        internal bool EsBotonQuitar(Button b)
+        {
+            return AutomationProperties.GetName(b) == Idiomas.Textos.T("Cap_InvitadoPlantillas_Quitar", mine.Nombre);
+        }
+    }
+
+    private sealed partial class az
+    {
+        public Stopwatch reloj;
+        public List<string> avisos;
+        public Evento evento;
+        public int bien;
+        public List<string> fallos;
+        public VentanaCabina ventana;
+        public string salida;
+        public RepositorioDeEventos repositorio;
+        public IFuenteDeCamara camara;
+        public Func<Task> tumbarCamara;
+        public Func<bool> esperaDeCamara;
+        public Func<bool> comprobarCamara;
+
+        public az()
+        {
+        }
+
+        internal void Anotar(string texto)
+        {
+            Console.WriteLine($"FALLOS [{reloj.Elapsed:mm\\:ss}] {texto}");
+        }
+
+        internal void RecogerAviso(TipoDeAviso tipo, string texto, string? titulo)
+        {
+            lock (avisos)
+            {
+                avisos.Add($"{tipo}: {((titulo == null) ? "" : (titulo + " · "))}{texto}");
+            }
+        }
+
+        internal string[] AvisosRecogidos()
+        {
+            lock (avisos)
+            {
+                return avisos.ToArray();
+            }
+        }
+
+        internal void RecogerLineaDeRegistro(string linea)
+        {
+            if (linea.Contains("[cabina] ") && !linea.Contains("Inicio preparado") && !linea.Contains("] Sesión "))
+            {
+                lock (avisos)
+                {
+                    avisos.Add("Cabina: " + linea.Substring(linea.IndexOf("[cabina] ", StringComparison.Ordinal) + 9));
+                }
+            }
+        }
+
+        internal void LimpiarAvisos()
+        {
+            lock (avisos)
+            {
+                avisos.Clear();
+            }
+        }
+
+        internal int ContarArchivos(string sub)
+        {
+            string path = Path.Combine(evento.CarpetaDeDatos, sub);
+            if (!Directory.Exists(path))
+            {
+                return 0;
+            }
+            return Directory.EnumerateFiles(path, "*.*", SearchOption.AllDirectories).Count();
+        }
+
+        internal async Task EjecutarPasoAsync(string nombre, Func<Task<string?>> paso)
+        {
+            LimpiarAvisos();
+            try
+            {
+                string? text = await paso();
+                foreach (string current in AvisosRecogidos())
+                {
+                    Anotar("      aviso al operador: " + current);
+                }
+                if (text == null)
+                {
+                    bien++;
+                    Anotar("OK    " + nombre);
+                }
+                else
+                {
+                    fallos.Add(nombre + ": " + text);
+                    Anotar("FALLO " + nombre + ": " + text);
+                }
+            }
+            catch (Exception ex)
+            {
+                fallos.Add($"{nombre}: excepción {ex.GetType().Name}: {ex.Message}");
+                Anotar($"FALLO {nombre}: excepción {ex.GetType().Name}: {ex.Message}");
+            }
+        }
+
+        internal async Task<(bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5)> EjecutarSesionAsync(string nombre, ModoCaptura modo = ModoCaptura.Cartel, Func<Task>? durante = null)
+        {
+            int num = ContarArchivos("Originals");
+            int num2 = ContarArchivos("Prints");
+            int num3 = ContarArchivos("GIF") + ContarArchivos("Videos");
+            int clips = num3;
+            int copias = num2;
+            int originales = num;
+            Stopwatch tiempo = Stopwatch.StartNew();
+            Task tarea = ventana.EjecutarSesionDeMuestraAsync(modo);
+            if (durante != null)
+            {
+                await durante();
+            }
+            Task whenAny = await Task.WhenAny(tarea, Task.Delay(TimeSpan.FromSeconds(120.0)));
+            bool termino = whenAny == tarea;
+            await Task.Delay(1500);
+            App.Guardar(ventana, Path.Combine(salida, "f-" + nombre + ".png"));
+            ventana.VolverAlInicioDeMuestra();
+            await Task.Delay(1500);
+            (bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5) result = (Item1: termino, Item2: ContarArchivos("Originals") - originales, Item3: ContarArchivos("Prints") - copias, Item4: ContarArchivos("GIF") + ContarArchivos("Videos") - clips, Item5: tiempo.Elapsed);
+            Anotar($"      {nombre}: {(termino ? "terminó" : "NO terminó")} en {result.Item5.TotalSeconds:0} s; originales +{result.Item2}, copias +{result.Item3}, clips +{result.Item4}");
+            return result;
+        }
+
+        internal void GuardarEvento()
+        {
+            repositorio.Guardar(evento);
+        }
+
+        internal bool CamaraConectada()
+        {
+            return App.CameraConnected(camara);
+        }
+
+        internal async Task<string?> InicioSinProAsync()
+        {
+            App.EsProDeMuestra = false;
+            evento.Captura.Gif.Habilitado = evento.Captura.Boomerang.Habilitado = evento.Captura.Video.Habilitado = true;
+            GuardarEvento();
+            ventana.CargarEvento(evento, new RepositorioDePlantillas(App.CarpetaDeDatosEnUso).DeArranque(evento.PlantillaActiva), exhibir: false);
+            await Task.Delay(2500);
+            string? salida = RegistroEnDisco.UltimasLineas().LastOrDefault((string l) => l.Contains("Inicio preparado"));
+            Anotar("      " + salida);
+            App.Guardar(ventana, Path.Combine(this.salida, "f-01-inicio-sin-pro.png"));
+            return ((salida != null && salida.Contains("plan gratuito")) && salida.TrimEnd('.').EndsWith("modos Foto")) ? null : "el inicio ofrece modos Pro sin plan";
+        }
+
+        internal async Task<string?> GifSinProAsync()
+        {
+            var (termino, _, _, value3, _) = await EjecutarSesionAsync("02-gif-sin-pro", ModoCaptura.Gif);
+            if (!termino)
+            {
+                return "la sesión se quedó colgada";
+            }
+            if (value3 > 0)
+            {
+                return "grabó un clip sin plan Pro";
+            }
+            return null;
+        }
+
+        internal async Task<string?> CromaSinFondoAsync()
+        {
+            evento.Efectos.PantallaVerde.Habilitado = true;
+            evento.Efectos.PantallaVerde.Fondos = new List<string>(1)
+        {
+            Path.Combine(Path.GetTempPath(), "TorvoTec", "fondo-que-no-existe.png")
+        };
+            GuardarEvento();
+            var (termino, value, intento, _, _) = await EjecutarSesionAsync("03-croma-sin-fondo");
+            evento.Efectos.PantallaVerde.Habilitado = false;
+            GuardarEvento();
+            if (!termino)
+            {
+                return "la sesión se quedó colgada";
+            }
+            if (value <= 0 || intento <= 0)
+            {
+                return "no salió la foto";
+            }
+            return null;
+        }
+
+        internal async Task<string?> FiltroDesconocidoAsync()
+        {
+            evento.Efectos.Filtros.Habilitado = true;
+            evento.Efectos.Filtros.FiltroPorDefecto = "Filtro que no existe";
+            GuardarEvento();
+            var (termino, value, intento, _, _) = await EjecutarSesionAsync("04-filtro-desconocido");
+            evento.Efectos.Filtros.Habilitado = false;
+            GuardarEvento();
+            if (!termino)
+            {
+                return "la sesión se quedó colgada";
+            }
+            if (value <= 0 || intento <= 0)
+            {
+                return "no salió la foto";
+            }
+            return null;
+        }
+
+        internal async Task<string?> CamaraMuereAsync()
+        {
+            if (!(camara is ServicioDeCamara))
+            {
+                Anotar("      SALTADO: con la cámara simulada no hay proceso que tumbar");
+                return null;
+            }
+            string nombre = "05-camara-muere";
+            ModoCaptura modo = ModoCaptura.Cartel;
+            Func<Task> func = tumbarCamara;
+            if (func == null)
+            {
+                func = (tumbarCamara = async delegate
+                {
+                    await Task.Delay(1500);
+                    foreach (Process item in Process.GetProcessesByName("TorvoTec.CameraHost"))
+                    {
+                        try
+                        {
+                            item.Kill();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    Anotar("      proceso de cámara tumbado en la cuenta atrás");
+                });
+            }
+            if (!(await EjecutarSesionAsync(nombre, modo, func)).Item1)
+            {
+                return "la sesión se quedó colgada (120 s)";
+            }
+            esperaDeCamara = esperaDeCamara ?? (() => CameraConnected(camara));
+            if (!(await xy(esperaDeCamara, 60)))
+            {
+                return "la cámara no volvió en 60 s";
+            }
+            return null;
+        }
+
+        internal async Task<string?> SesionTrasCaidaAsync()
+        {
+            await Task.Delay(3000);
+            var (termino, value, intento, _, _) = await EjecutarSesionAsync("06-sesion-tras-caida");
+            if (!termino)
+            {
+                return "la sesión se quedó colgada";
+            }
+            if (value <= 0 || intento <= 0)
+            {
+                return "no salió la foto";
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using TorvoTec.Printing;
+
+namespace TorvoTec.App.Cabina;
+
+/// <summary>
+/// El punto por el que va un trabajo de impresión y su incidencia, si la hay.
+/// </summary>
+public sealed record ProgresoDeImpresion(TipoDeProgreso Tipo, bool EsWcm, EtapaDelTrabajo Etapa = default, string? Incidencia = null);

@@ -1,0 +1,49 @@
+namespace TorvoTec.RedLocal;
+
+public enum OrdenRemota
+{
+    EmpezarSesion,
+    EmpezarFoto,
+    EmpezarGif,
+    EmpezarBoomerang,
+    EmpezarVideo,
+    CancelarSesion,
+    VolverAlInicio,
+}
+
+public enum EstadoDelPaso
+{
+    Correcto,
+    Aviso,
+    Fallo,
+}
+
+public enum EtapaDeCabina
+{
+    Inactiva,
+    Inicio,
+    ElegirPlantilla,
+    Captura,
+    Edicion,
+    Configuracion,
+    Impresion,
+    Ocupada,
+}
+
+public sealed record EstadoDeCabinaRemoto(
+    bool Activo,
+    bool Ocupado,
+    int NumeroDeFotos,
+    int SegundosDeCuenta,
+    EtapaDeCabina Etapa);
+
+public sealed record ResultadoDeOrdenRemota(
+    bool Aceptada,
+    string Texto,
+    EstadoDelPaso Estado);
+
+public interface IControlRemotoDeCabina
+{
+    Task<EstadoDeCabinaRemoto> EstadoAsync();
+    Task<ResultadoDeOrdenRemota> EjecutarAsync(OrdenRemota orden);
+}
