@@ -77,9 +77,7 @@ public sealed record MetricasDelOperador
             Sesiones = todas.Count,
             Fotos = todas.Sum(s => s.NumeroDeFotos),
             HojasImpresas = todas.Sum(s => s.HojasImpresas),
-            Clips = todas.Count(s => s.Modo is ModoCaptura.Clip4K
-                                          or ModoCaptura.ClipGopro1080
-                                          or ModoCaptura.ClipGopro4K),
+            Clips = todas.Count(s => s.Modo is ModoCaptura.Video),
             HorasActivas = filas.Sum(f => f.HorasActivas),
 
             ModoMasUsado = todas.Count == 0

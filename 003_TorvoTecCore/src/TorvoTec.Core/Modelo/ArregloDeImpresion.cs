@@ -19,5 +19,7 @@ public enum ArregloDeImpresion
     /// papel oficial, cuando el diseño es multifoto — no es un control del
     /// facilitador.
     /// </summary>
-    PapelDelWcmAlDelDiseno
+    PapelDelWcmAlDelDiseno,
+    /// <summary>El papel del diseño pasa a ser el que se le pide al WCM: lo elige el facilitador.</summary>
+    ElegirPapelDelWcm
 }

@@ -14,7 +14,7 @@ public static class RepartoDeImpresion
         var principal = impresion.Principal;
         var secundaria = impresion.Secundaria;
 
-        if (impresion.UsoDeLaSecundaria == UsoDeLaSecundaria.Nunca || !secundaria.Configurada)
+        if (impresion.UsoDeLaSecundaria == UsoDeLaSecundaria.NoUsar || !secundaria.Configurada)
             return new[] { principal };
 
         if (!principal.Configurada)
@@ -30,7 +30,7 @@ public static class RepartoDeImpresion
     }
 
     public static bool UsaLaSecundaria(ConfiguracionImpresion impresion) =>
-        impresion.UsoDeLaSecundaria != UsoDeLaSecundaria.Nunca && impresion.Secundaria.Configurada;
+        impresion.UsoDeLaSecundaria != UsoDeLaSecundaria.NoUsar && impresion.Secundaria.Configurada;
 
     public static bool HayImpresora(ConfiguracionImpresion impresion) =>
         impresion.Principal.Configurada || UsaLaSecundaria(impresion);

@@ -1,5 +1,6 @@
 using TorvoTec.Core.Idiomas;
 using System;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace TorvoTec.Core.Modelo;
@@ -24,4 +25,22 @@ public sealed record FichaDelEvento(
         evento.CategoriaPersonalizada = Categoria == CategoriaDeEvento.Otro && !string.IsNullOrWhiteSpace(CategoriaPersonalizada)
             ? CategoriaPersonalizada.Trim() : null;
     }
+}
+
+/// <summary>Cómo se guarda en JSON todo lo del núcleo: los enumerados por su nombre, para que no se
+/// corrompa lo guardado si se reordenan.</summary>
+public static class JsonTorvoTec
+{
+    public static JsonSerializerOptions Opciones { get; } = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    public static string Serializar<T>(T valor) => JsonSerializer.Serialize(valor, Opciones);
+
+    public static T? Deserializar<T>(string json) => JsonSerializer.Deserialize<T>(json, Opciones);
+
+    /// <summary>Una copia completa, pasando por JSON.</summary>
+    public static T Clonar<T>(T valor) => Deserializar<T>(Serializar(valor))!;
 }

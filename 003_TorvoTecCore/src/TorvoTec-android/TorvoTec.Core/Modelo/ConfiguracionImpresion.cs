@@ -10,7 +10,7 @@ public sealed class ConfiguracionImpresion
 
     public bool MostrarBotonImprimir { get; set; } = true;
 
-    public UsoDeLaSecundaria UsoDeLaSecundaria { get; set; } = UsoDeLaSecundaria.Ninguno;
+    public UsoDeLaSecundaria UsoDeLaSecundaria { get; set; } = UsoDeLaSecundaria.NoUsar;
 
     public bool RotarParaEncajar { get; set; } = true;
 

@@ -14,7 +14,7 @@ public sealed class Impresora
 
     public int PosicionVertical { get; set; }
 
-    public TipoDeImpresora Tipo { get; set; } = TipoDeImpresora.Driver;
+    public TipoDeImpresora Tipo { get; set; } = TipoDeImpresora.Windows;
 
     public AjustesDnpWcm DnpWcm { get; set; } = new AjustesDnpWcm();
 

@@ -54,9 +54,9 @@ public sealed class ModoCaricatura
 
     public string? TituloDelPie => Recortar(TextoDeLaCopia, LargoDelTexto);
 
-    public bool SeImprime => Entrega is EntregaCaricatura.Original or EntregaCaricatura.Ambas;
+    public bool SeImprime => Entrega is EntregaCaricatura.Impresa or EntregaCaricatura.Ambas;
 
-    public bool SeDescarga => Entrega is EntregaCaricatura.Descarga or EntregaCaricatura.Ambas;
+    public bool SeDescarga => Entrega is EntregaCaricatura.Digital or EntregaCaricatura.Ambas;
 
     public bool FlashDeCamara { get; set; }
 }

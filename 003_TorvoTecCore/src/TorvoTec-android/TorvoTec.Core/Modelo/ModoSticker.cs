@@ -4,7 +4,7 @@ public sealed class ModoSticker
 {
     public bool Habilitado { get; set; }
 
-    public EstiloSticker Estilo { get; set; } = EstiloSticker.Pegatinas;
+    public EstiloSticker Estilo { get; set; } = EstiloSticker.Retrato;
 
     public string? Tematica { get; set; }
 

@@ -6,7 +6,7 @@ public sealed class ModoVideo
 {
     public bool Habilitado { get; set; }
 
-    public TipoGrabacion Tipo { get; set; } = TipoGrabacion.VariosUnidos;
+    public TipoGrabacion Tipo { get; set; } = TipoGrabacion.Video;
 
     public int Calidad { get; set; } = 100;
 

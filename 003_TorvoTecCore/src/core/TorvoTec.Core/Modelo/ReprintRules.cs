@@ -5,12 +5,12 @@ public static class ReprintRules
 {
     /// <summary>Modes whose output goes to the photo printer.</summary>
     public static bool ByPhotoPrinter(ModoCaptura mode)
-        => mode is ModoCaptura.Fotos or ModoCaptura.Caricatura or ModoCaptura.AiPhoto;
+        => mode is ModoCaptura.Foto or ModoCaptura.Caricatura or ModoCaptura.AiPhoto;
 
     /// <summary>A photo session that left a sticker sheet counts as stickers, one with a caricature sheet as a
     /// caricature; any other mode stays as saved.</summary>
     public static ModoCaptura ActualMode(ModoCaptura saved, bool hasStickerSheet, bool hasCaricatureSheet)
-        => saved == ModoCaptura.Fotos ? (hasStickerSheet ? ModoCaptura.Sticker : hasCaricatureSheet ? ModoCaptura.Caricatura : saved) : saved;
+        => saved == ModoCaptura.Foto ? (hasStickerSheet ? ModoCaptura.Sticker : hasCaricatureSheet ? ModoCaptura.Caricatura : saved) : saved;
 
     /// <summary>Modes whose output goes to the sticker printer.</summary>
     public static bool ByStickerPrinter(ModoCaptura mode)
