@@ -205,7 +205,7 @@ public static class ClaveDeColor
     {
         using var pintura = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true };
 
-        if (encaje == AjusteDeImagen.AjustarAlRecuadro)
+        if (encaje == AjusteDeImagen.Estirar)
         {
             lienzo.DrawBitmap(imagen, new SKRect(0, 0, ancho, alto), pintura);
             return;

@@ -150,7 +150,7 @@ public static class Retoque
             }
 
             ClaveDeColor.DibujarEncajado(lienzo, sello, foto.Width, foto.Height,
-                AjusteDeImagen.Encajar);
+                AjusteDeImagen.Ajustar);
         }
     }
 }
