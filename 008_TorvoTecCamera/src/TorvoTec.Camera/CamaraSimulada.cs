@@ -43,8 +43,8 @@ public sealed class CamaraSimulada : IFuenteDeCamara, IAsyncDisposable
             Id = "SIMULADA",
             Camaras =
             [
-                new CamaraConectada("SIMULADA", "Cámara simulada", TieneVistaEnVivo: false),
-                new CamaraConectada("WEBCAM", "Webcam integrada", TieneVistaEnVivo: true)
+                new CamaraConectada("SIMULADA", "Cámara simulada", EsWebcam: false),
+                new CamaraConectada("WEBCAM", "Webcam integrada", EsWebcam: true)
             ],
             Modo = "M",
             TieneVistaEnVivo = true,

@@ -38,7 +38,8 @@ public sealed class ServicioDeCamara : IFuenteDeCamara, IAsyncDisposable
     private volatile bool _lectorVivo;
     private volatile string? _camaraPedida;
     private volatile bool _vistaEnVivoPedida;
-    private const string NombreDelProceso = "TorvoTec.CameraHost.exe";
+    // El ejecutable que deja la compilación del proceso de cámara: con .exe solo en Windows.
+    private static readonly string NombreDelProceso = OperatingSystem.IsWindows() ? "TorvoTec.CameraHost.exe" : "TorvoTec.CameraHost";
 
     private static readonly int[] SegundosAntesDeRearrancar = { 1, 2, 5, 10, 30 };
 
@@ -469,8 +470,8 @@ public sealed class ServicioDeCamara : IFuenteDeCamara, IAsyncDisposable
         if (!File.Exists(ejecutable)) return false;
 
         // Sin runtimeconfig el ejecutable va solo; con él, hace falta la .dll al lado.
-        var config = Path.ChangeExtension(ejecutable, ".runtimeconfig.json");
-        return !File.Exists(config) || File.Exists(Path.ChangeExtension(ejecutable, ".dll"));
+        var sinExe = ejecutable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? ejecutable[..^4] : ejecutable;
+        return !File.Exists(sinExe + ".runtimeconfig.json") || File.Exists(sinExe + ".dll");
     }
 
     private static string RutaDelProceso()
@@ -489,7 +490,7 @@ public sealed class ServicioDeCamara : IFuenteDeCamara, IAsyncDisposable
         // En desarrollo: se sube por las carpetas buscando el proyecto del proceso de cámara.
         for (var carpeta = new DirectoryInfo(aqui); carpeta is not null; carpeta = carpeta.Parent)
         {
-            foreach (var relativa in new[] { "TorvoTec.CameraHost", Path.Combine("src", "TorvoTec.CameraHost") })
+            foreach (var relativa in new[] { "TorvoTec.CameraHost", Path.Combine("src", "TorvoTec.CameraHost"), "002_Sources" })
             {
                 var proyecto = Path.Combine(carpeta.FullName, relativa);
                 if (!Directory.Exists(proyecto)) continue;
