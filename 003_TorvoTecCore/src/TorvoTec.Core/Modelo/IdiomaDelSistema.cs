@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 
 namespace TorvoTec.Core.Modelo;
 
@@ -24,6 +25,28 @@ public static class IdiomaDelSistema
         if (cultura.TwoLetterISOLanguageName == "zh") return EsTradicional(cultura) ? "zh-Hant" : "zh-Hans";
         string codigo = cultura.TwoLetterISOLanguageName;
         return Array.Exists(Codigos, c => c == codigo) ? codigo : "es";
+    }
+
+    /// <summary>
+    /// El idioma que se eligió al instalar (la clave «Language» de las preferencias que deja
+    /// el instalador), llevado a uno de los que trae la app. Null si no hay ninguno.
+    /// </summary>
+    public static string? DelInstalador(string rutaDePreferencias)
+    {
+        try
+        {
+            if (!File.Exists(rutaDePreferencias)) return null;
+            using var documento = JsonDocument.Parse(File.ReadAllText(rutaDePreferencias));
+            return documento.RootElement.ValueKind == JsonValueKind.Object
+                   && documento.RootElement.TryGetProperty("Language", out var valor)
+                   && valor.GetString() is { Length: > 0 } idioma
+                ? Elegir(idioma)
+                : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     // "zh-HK", "zh-TW", "zh-MO", "zh-Hant" y "zh-CHT": tradicional. Se mira el

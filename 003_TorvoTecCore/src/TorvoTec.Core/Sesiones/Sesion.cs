@@ -16,7 +16,7 @@ public sealed class Sesion
 
     public string? IdPlantilla { get; set; }
 
-    public FormatoDePapel Papel { get; set; }
+    public FormatoDePapel? Papel { get; set; }
 
     public List<string> Originales { get; set; } = new();
 
