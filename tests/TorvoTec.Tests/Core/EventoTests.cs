@@ -1,3 +1,4 @@
+using TorvoTec.Core.Idiomas;
 using TorvoTec.Core.Modelo;
 
 namespace TorvoTec.Tests.Core;
@@ -19,7 +20,7 @@ public class EventoTests
     }
 
     [Fact]
-    public void UnEventoSinFechaSeOrdenaPorElDiaEnQueSeCreo()
+    public void UnEventoSinFechaSeOrdenaPorSuCreacionYSuMiniaturaSeMira()
     {
         var evento = Evento();
         evento.FechaDeCreacion = new DateTimeOffset(new DateTime(2026, 3, 4, 12, 0, 0, DateTimeKind.Local));
@@ -27,6 +28,21 @@ public class EventoTests
         Assert.Equal(new DateOnly(2026, 3, 4), ReglasDelEvento.FechaEfectiva(evento));
         Assert.Null(ReglasDelEvento.Validar("Boda de Ana", new DateOnly(2026, 3, 4), null));
         Assert.Null(ReglasDelEvento.ValidarMiniatura(".PNG", 1024));
+        Assert.Equal(TextosDelNucleo.T("Nuc_Evento_Val_MiniaturaPeso"), ReglasDelEvento.ValidarMiniatura(".jpg", 11 << 20));
+        Assert.Equal(TextosDelNucleo.T("Nuc_Evento_Val_MiniaturaTipo"), ReglasDelEvento.ValidarMiniatura(".gif", 1));
+    }
+
+    [Theory]
+    [InlineData(" ", true, 0, "Nuc_Evento_Val_Nombre", 0)]
+    [InlineData("La boda de Ana y Luis en la finca del olivo, junio de dos mil 26", true, 0, "Nuc_Evento_Val_NombreLargo", 60)]
+    [InlineData("?!:|", true, 0, "Nuc_Evento_Val_NombreSinLetras", 0)]
+    [InlineData("Boda", false, 0, "Nuc_Evento_Val_Fecha", 0)]
+    [InlineData("Boda", true, 301, "Nuc_Evento_Val_DescripcionLarga", 300)]
+    public void UnaFichaMalRellenaDiceQueFalla(string nombre, bool conFecha, int descripcion, string clave, int limite)
+    {
+        var error = ReglasDelEvento.Validar(nombre, conFecha ? new DateOnly(2026, 1, 1) : null, new string('x', descripcion));
+
+        Assert.Equal(TextosDelNucleo.T(clave, limite), error);
     }
 
     [Fact]
@@ -39,6 +55,7 @@ public class EventoTests
 
         new FichaDelEvento("Boda", new DateOnly(2026, 7, 1), null, CategoriaDeEvento.Boda, "x", "Graduación").AplicarA(evento);
         Assert.Null(evento.CategoriaPersonalizada);
+        Assert.Equal("Boda", ReglasDelEvento.NombreMostrado(evento));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using TorvoTec.Core.Idiomas;
 using TorvoTec.Core.Modelo;
 using TorvoTec.Core.Sesiones;
 
@@ -130,12 +131,22 @@ public class ImpresionTests
         Assert.True(boton.AcceptsTap);
     }
 
-    [Fact]
-    public void DentroDelTopeSeImprime()
+    [Theory]
+    [InlineData(true, 2, 1, 8, null)]
+    [InlineData(false, 5, 5, 50, null)]
+    [InlineData(true, 2, 2, 0, "Nuc_Imp_TopeSesion")]
+    [InlineData(true, 1, 0, 10, "Nuc_Imp_TopeEvento")]
+    public void ElTopeDeCopiasPorSesionYPorEvento(bool limitar, int pedidas, int deLaSesion, int delEvento, string? clave)
     {
-        var impresion = new ConfiguracionImpresion { LimitarImpresiones = true, MaximoPorSesion = 3, MaximoPorEvento = 10 };
+        var impresion = new ConfiguracionImpresion { LimitarImpresiones = limitar, MaximoPorSesion = 3, MaximoPorEvento = 10 };
 
-        Assert.Null(CalculoDeCopias.MotivoParaNoImprimir(impresion, 2, 1, 8));
-        Assert.Null(CalculoDeCopias.MotivoParaNoImprimir(new ConfiguracionImpresion { MaximoPorSesion = 1 }, 5, 5, 5));
+        var motivo = CalculoDeCopias.MotivoParaNoImprimir(impresion, pedidas, deLaSesion, delEvento);
+
+        Assert.Equal(clave switch
+        {
+            null => null,
+            "Nuc_Imp_TopeSesion" => TextosDelNucleo.T(clave, deLaSesion, 3),
+            _ => TextosDelNucleo.T(clave, 10),
+        }, motivo);
     }
 }

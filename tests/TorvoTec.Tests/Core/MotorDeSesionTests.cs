@@ -1,3 +1,4 @@
+using TorvoTec.Core.Idiomas;
 using TorvoTec.Core.Modelo;
 using TorvoTec.Core.Sesiones;
 
@@ -11,6 +12,7 @@ public class MotorDeSesionTests
         public List<int> Capturas { get; } = [];
         public List<string> Procesadas { get; } = [];
         public int Impresiones;
+        public bool ImpresoraRota;
         public int FallosPendientes;
         public Action<int>? AlCapturar;
 
@@ -28,7 +30,11 @@ public class MotorDeSesionTests
             return Task.CompletedTask;
         }
 
-        public Task ImprimirAsync(CancellationToken ct) { Impresiones++; return Task.CompletedTask; }
+        public Task ImprimirAsync(CancellationToken ct)
+        {
+            Impresiones++;
+            return ImpresoraRota ? Task.FromException(new IOException("sin papel")) : Task.CompletedTask;
+        }
     }
 
     /// <summary>Un reloj que no espera: apunta cada espera y deja intervenir en ella.</summary>
@@ -120,10 +126,25 @@ public class MotorDeSesionTests
         {
             AlFallarLaFoto = (_, fallos) => Task.FromResult(reintentar && fallos == 1),
         };
+        var avisos = new List<string>();
+        motor.Aviso += avisos.Add;
 
         Assert.Equal(termina, await motor.EjecutarAsync(1, false, CancellationToken.None));
+        Assert.Equal(TextosDelNucleo.T("Nuc_Sesion_NoFoto", 1), avisos[0]);
         Assert.Equal(capturas, acciones.Capturas.Count);
         Assert.Equal(termina ? EstadoSesion.Compartiendo : EstadoSesion.Cancelada, motor.Estado);
+    }
+
+    [Fact]
+    public async Task SiLaImpresoraFallaSeAvisaYLaSesionTermina()
+    {
+        var motor = new MotorDeSesion(Captura(), new Acciones { ImpresoraRota = true }, new Reloj());
+        var avisos = new List<string>();
+        motor.Aviso += avisos.Add;
+
+        Assert.True(await motor.EjecutarAsync(1, false, CancellationToken.None));
+        Assert.Equal(TextosDelNucleo.T("Nuc_Sesion_NoImprime", "sin papel"), Assert.Single(avisos));
+        Assert.Contains("sin papel", avisos[0]);
     }
 
     [Theory]

@@ -13,6 +13,24 @@ public class PlantillasTests
     }
 
     [Fact]
+    public void LasDoceDeFabricaTienenNombreFotosDentroYUnPapelConocido()
+    {
+        var todas = PlantillasPredeterminadas.Todas;
+
+        Assert.Equal(12, todas.Select(p => p.Id).Distinct().Count());
+        Assert.All(todas, p =>
+        {
+            Assert.True(PlantillasPredeterminadas.Es(p.Id));
+            Assert.DoesNotContain("[", p.Nombre);
+            Assert.InRange(p.NumeroDeFotos, 1, 4);
+            Assert.All(p.Capas, c => Assert.True(c.X >= 0 && c.Y >= 0 && c.X + c.Ancho <= p.AnchoPx && c.Y + c.Alto <= p.AltoPx, p.Id));
+            Assert.Contains(FormatosDePapel.De(p), FormatosDePapel.Todos);
+        });
+        Assert.Equal(3, PlantillasPredeterminadas.Buscar("predeterminada-03")?.NumeroDeFotos);
+        Assert.Null(PlantillasPredeterminadas.Buscar("mia"));
+    }
+
+    [Fact]
     public void ElInvitadoEligeEntreCuatroPlantillasUsablesConLaDelEventoDelante()
     {
         var biblioteca = new[] { ConFotos("evento", 1), ConFotos("a", 2), ConFotos("vacia", 0), ConFotos("c", 3), ConFotos("d", 1), ConFotos("e", 1) }

@@ -1,9 +1,30 @@
+using TorvoTec.Core.Ayuda;
+using TorvoTec.Core.Idiomas;
 using TorvoTec.Core.Modelo;
 
 namespace TorvoTec.Tests.Core;
 
 public class TextosTests
 {
+    [Fact]
+    public void UnTextoDelNucleoSaleConSusValores()
+    {
+        Assert.Equal("El nombre puede tener como mucho 60 caracteres.", TextosDelNucleo.T("Nuc_Evento_Val_NombreLargo", 60));
+        Assert.Equal("[Nuc_NoExiste]", TextosDelNucleo.T("Nuc_NoExiste"));
+    }
+
+    [Fact]
+    public void LaAyudaBuscaSinAcentosNiMayusculas()
+    {
+        Assert.Equal(15, PreguntasFrecuentes.Todas.Count);
+        Assert.DoesNotContain(PreguntasFrecuentes.Todas, p => (p.Pregunta + p.Respuesta + p.Categoria).Contains('['));
+
+        Assert.Equal(PreguntasFrecuentes.PrimerosPasos, Assert.Single(PreguntasFrecuentes.Buscar("PIN fabrica")).Categoria);
+        var deImpresion = PreguntasFrecuentes.Buscar("impresora", PreguntasFrecuentes.Impresion);
+        Assert.All(deImpresion, p => Assert.Equal(PreguntasFrecuentes.Impresion, p.Categoria));
+        Assert.InRange(deImpresion.Count, 1, PreguntasFrecuentes.Buscar("impresora").Count - 1);
+    }
+
     [Theory]
     [InlineData("pt-BR", "pt")]
     [InlineData("de", "de")]
