@@ -55,7 +55,7 @@ public sealed class ServicioDeImpresion
     /// </summary>
     public static MedidaDePapel? PapelDelDriver(Impresora impresora)
     {
-        if (impresora.Tipo != TipoDeImpresora.Sistema || !Existe(impresora.Nombre))
+        if (impresora.Tipo != TipoDeImpresora.Windows || !Existe(impresora.Nombre))
         {
             return null;
         }

@@ -18,14 +18,3 @@ public enum EstadoDeImpresora
     SinConexion,
 }
 
-/// <summary>
-/// Las etapas de un trabajo de impresión.
-/// </summary>
-public enum EtapaDelTrabajo
-{
-    Subiendo,
-    Recibido,
-    Enviado,
-    Imprimiendo,
-    Listo,
-}

@@ -10,6 +10,12 @@ public enum EtapaDelTrabajo
     /// <summary>El trabajo todavía no aparece en la cola de la impresora.</summary>
     Subiendo,
 
+    /// <summary>La impresora tiene el fichero del trabajo.</summary>
+    Recibido,
+
+    /// <summary>El trabajo ha pasado de la cola a la impresora.</summary>
+    Enviado,
+
     /// <summary>El trabajo está en la cola y se está imprimiendo.</summary>
     Imprimiendo,
 
@@ -18,6 +24,9 @@ public enum EtapaDelTrabajo
 
     /// <summary>El contador de la impresora ha avanzado tantas copias como tiene el trabajo.</summary>
     Listo,
+
+    /// <summary>La impresora se ha quedado sin papel con el trabajo a medias.</summary>
+    PapelAcabado,
 }
 
 /// <summary>Una observación del trabajo en una impresora de la familia WCM: la etapa ya interpretada y, si la hay, la
