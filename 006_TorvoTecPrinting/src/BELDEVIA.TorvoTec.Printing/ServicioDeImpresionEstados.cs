@@ -16,5 +16,8 @@ public enum EstadoDeImpresora
     /// No está instalada o Windows la da sin poder imprimir.
     /// </summary>
     SinConexion,
+
+    /// <summary>No se sabe: la consulta no contestó a tiempo o todavía se busca.</summary>
+    Desconocido,
 }
 

@@ -50,6 +50,11 @@ public static class PrinterQuery
         }
     }
 
+    /// <summary>La consulta con la reserva por defecto (nulo): la impresora va en <paramref name="logContext"/> y lo que se
+    /// pregunta en <paramref name="deadlineMessage"/>.</summary>
+    public static Task<T> RunAsync<T>(Func<T> query, string? logContext = null, string deadlineMessage = "")
+        => RunAsync(query, default!, logContext, deadlineMessage);
+
     /// <inheritdoc cref="RunAsync{T}"/>
     public static T Run<T>(Func<T> query, T fallback, string? printer, string what, TimeSpan? limit = null)
         => RunAsync(query, fallback, printer, what, limit).GetAwaiter().GetResult();

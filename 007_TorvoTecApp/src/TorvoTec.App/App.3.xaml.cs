@@ -416,7 +416,7 @@ public partial class App : System.Windows.Application
         await App.yf(() =>
         {
             lock (impresion.progreso) ultimo = impresion.progreso.LastOrDefault();
-            return ultimo is { Tipo: TipoDeProgreso.Fallo } or { Incidencia.Length: > 0 } or { Etapa: EtapaDelTrabajo.Impresa };
+            return ultimo is { Tipo: TipoDeProgreso.Fallo } or { Incidencia.Length: > 0 } or { Etapa: EtapaDelTrabajo.Listo };
         }, 150);
         string[] etapas;
         lock (impresion.progreso) etapas = impresion.progreso.Select(p => p.Tipo == TipoDeProgreso.Etapa ? p.Etapa.ToString() : p.Tipo.ToString()).ToArray();
@@ -424,7 +424,7 @@ public partial class App : System.Windows.Application
         if (ultimo is null) return "la impresión no empezó";
         if (ultimo.Incidencia is { Length: > 0 } incidencia) return "la impresora avisa: " + incidencia;
         if (ultimo.Tipo == TipoDeProgreso.Fallo) return "el envío falló (ver registro.log, «impresion»)";
-        return ultimo.Etapa == EtapaDelTrabajo.Impresa ? null : $"se quedó en «{ultimo.Etapa}» tras 150 s";
+        return ultimo.Etapa == EtapaDelTrabajo.Listo ? null : $"se quedó en «{ultimo.Etapa}» tras 150 s";
     }
     }
     private sealed partial class bk { public System.Diagnostics.Stopwatch reloj; public TorvoTec.App.Cabina.VentanaCabina ventana; public string salida;

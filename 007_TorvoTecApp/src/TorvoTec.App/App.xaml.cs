@@ -122,7 +122,7 @@ public partial class App : Application
             if (cual != "bloqueo" && !fabrica) PrepararDisenoDeMuestra(evento.Pantallas);
             evento.Efectos.Filtros.Habilitado = cual == "pagina:efectos";
             evento.Efectos.Filtros.FiltroPorDefecto = "Blanco y Negro";
-            if (cual == "pagina:impresion:dnp") evento.Impresion.Principal.Tipo = TipoDeImpresora.Dnp;
+            if (cual == "pagina:impresion:dnp") evento.Impresion.Principal.Tipo = TipoDeImpresora.DnpWcm;
             if (cual == "pagina:compartir:activo")
             {
                 evento.Compartir.GaleriaWifi = evento.Compartir.MandoMovil = evento.Compartir.QrLocal = true;
@@ -470,7 +470,7 @@ public partial class App : Application
         {
             Principal = new Impresora
             {
-                Tipo = TipoDeImpresora.Dnp, DnpWcm = new AjustesDnpWcm
+                Tipo = TipoDeImpresora.DnpWcm, DnpWcm = new AjustesDnpWcm
                 {
                     Nombre = "WCM simulado", Servidor = partes[0],
                     Puerto = partes.Length > 1 && int.TryParse(partes[1], out var p) ? p : 22,

@@ -143,8 +143,8 @@ public sealed class FichaDeEvento : ObjetoObservable
 
     public string EstadoImpresoraPrincipalTexto => EstadoImpresoraPrincipal switch
     {
-        EstadoDeImpresora.Ok => Textos.T("Edi_Estado_Conectada").Trim('(', ')'),
-        EstadoDeImpresora.SinComprobar => Textos.T("Edi_Estado_Desconectada").Trim('(', ')'),
+        EstadoDeImpresora.Conectada => Textos.T("Edi_Estado_Conectada").Trim('(', ')'),
+        EstadoDeImpresora.SinConexion => Textos.T("Edi_Estado_Desconectada").Trim('(', ')'),
         _ => string.Empty,
     };
 
@@ -163,8 +163,8 @@ public sealed class FichaDeEvento : ObjetoObservable
 
     public string EstadoImpresoraSecundariaTexto => EstadoImpresoraSecundaria switch
     {
-        EstadoDeImpresora.Ok => Textos.T("Edi_Estado_Conectada").Trim('(', ')'),
-        EstadoDeImpresora.SinComprobar => Textos.T("Edi_Estado_Desconectada").Trim('(', ')'),
+        EstadoDeImpresora.Conectada => Textos.T("Edi_Estado_Conectada").Trim('(', ')'),
+        EstadoDeImpresora.SinConexion => Textos.T("Edi_Estado_Desconectada").Trim('(', ')'),
         _ => string.Empty,
     };
 
@@ -177,7 +177,7 @@ public sealed class FichaDeEvento : ObjetoObservable
     {
         if (leida is null && !_leyendoImpresoras) RefrescarEstadoDeImpresora();
         return leida ?? SinPreguntar(impresora)
-            ?? new LecturaDeImpresora(EstadoDeImpresora.Comprobando, Textos.T("Imp_Dnp_Comprobando"));
+            ?? new LecturaDeImpresora(EstadoDeImpresora.Configurada, Textos.T("Imp_Dnp_Comprobando"));
     }
 
     private static LecturaDeImpresora? SinPreguntar(Impresora impresora)
@@ -190,7 +190,7 @@ public sealed class FichaDeEvento : ObjetoObservable
         }
         return !string.IsNullOrWhiteSpace(impresora.Nombre)
             ? null
-            : new LecturaDeImpresora(EstadoDeImpresora.NoExiste, TextosDelNucleo.T("NImp_Estado_SinConfigurar"));
+            : new LecturaDeImpresora(EstadoDeImpresora.SinConfigurar, TextosDelNucleo.T("NImp_Estado_SinConfigurar"));
     }
 
     private static async Task<LecturaDeImpresora> LeerAsync(Impresora impresora) =>
@@ -199,11 +199,11 @@ public sealed class FichaDeEvento : ObjetoObservable
                 ServicioDeImpresion.EstadoActual(impresora),
                 ServicioDeImpresion.Estado(impresora.Nombre)),
             null, impresora.Nombre, "estado para el panel")
-            ?? new LecturaDeImpresora(EstadoDeImpresora.SinComprobar, Textos.T("Imp_DriverNoResponde"));
+            ?? new LecturaDeImpresora(EstadoDeImpresora.SinConexion, Textos.T("Imp_DriverNoResponde"));
 
     private static string TextoDeImpresora(Impresora impresora, EstadoDeImpresora estado)
     {
-        if (estado == EstadoDeImpresora.NoExiste) return Textos.T("Cab_SinConfigurar");
+        if (estado == EstadoDeImpresora.SinConfigurar) return Textos.T("Cab_SinConfigurar");
         return impresora.Tipo == TipoDeImpresora.DnpWcm
             ? $"DNP WCM Plus ({impresora.DnpWcm.Modelo})"
             : impresora.Nombre ?? Textos.T("Cab_SinConfigurar");
@@ -233,11 +233,11 @@ public sealed class FichaDeEvento : ObjetoObservable
     {
         if (impresora.Tipo != TipoDeImpresora.DnpWcm || !impresora.DnpWcm.Configurada) return null;
         var respondio = await new EnviadorDnpWcm().RespondeAsync(impresora.DnpWcm);
-        return respondio ? EstadoDeImpresora.Ok : EstadoDeImpresora.SinComprobar;
+        return respondio ? EstadoDeImpresora.Conectada : EstadoDeImpresora.SinConexion;
     }
 
     private static EstadoDeImpresora ConLaDnpComprobada(EstadoDeImpresora estado, EstadoDeImpresora? comprobada) =>
-        estado == EstadoDeImpresora.Comprobando && comprobada is { } respondio ? respondio : estado;
+        estado == EstadoDeImpresora.Configurada && comprobada is { } respondio ? respondio : estado;
 
     public async void RefrescarEstadoDeImpresora()
     {

@@ -398,7 +398,7 @@ public partial class App : System.Windows.Application
 		{
 			var configuracion = new ConfiguracionImpresion
 			{
-				Principal = new Impresora { Configurada = true, Tipo = TipoDeImpresora.Hiti, Nombre = "Impresora prueba TorvoTec", AnchoIntegra = 2112, AltoIntegra = 1248 }
+				Principal = new Impresora { Configurada = true, Tipo = TipoDeImpresora.Windows, Nombre = "Impresora prueba TorvoTec", AnchoIntegra = 2112, AltoIntegra = 1248 }
 			};
 			ventana.ImprimirUltimaFotoDeMuestra(configuracion);
 			// El comprobador de estado tarda unos segundos en llegar al host y saber que no hay impresora
@@ -450,7 +450,7 @@ public partial class App : System.Windows.Application
 			ImpresionDirecta.Progreso += anotarProgreso;
 			var plantillas = new RepositorioDePlantillas(CarpetaDeDatosEnUso);
 			foreach (var (id, formato) in new[] { ("predeterminada-01", "tira 2x6"), ("predeterminada-04", "4x6") })
-				await comprobacionAsync($"Impresión real ({(evento.Impresion.Principal.Tipo == TipoDeImpresora.WcmPlus ? "WCM Plus" : "Windows")}), automática al acabar: {formato}", async () =>
+				await comprobacionAsync($"Impresión real ({(evento.Impresion.Principal.Tipo == TipoDeImpresora.DnpWcm ? "WCM Plus" : "Windows")}), automática al acabar: {formato}", async () =>
 				{
 					var plantilla = plantillas.Todas().FirstOrDefault(p => p.Id == id)
 						?? plantillas.LeerPlantilla($"Recursos/Plantillas/{id}.zip");

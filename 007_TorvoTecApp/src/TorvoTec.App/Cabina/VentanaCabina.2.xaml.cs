@@ -52,10 +52,10 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
     {
         var estado = await PrinterQuery.RunAsync(() => ServicioDeImpresion.EstadoActual(impresora),
             EstadoDeImpresora.Desconocido, impresora.Nombre, "estado para el panel del operador");
-        if (estado != EstadoDeImpresora.Lista)
+        if (estado != EstadoDeImpresora.Configurada)
         {
             return estado;
         }
-        return await Task.Run(() => new EnviadorDnpWcm().RespondeAsync(impresora.DnpWcm)) ? EstadoDeImpresora.Operativa : EstadoDeImpresora.Desconocido;
+        return await Task.Run(() => new EnviadorDnpWcm().RespondeAsync(impresora.DnpWcm)) ? EstadoDeImpresora.Conectada : EstadoDeImpresora.Desconocido;
     }
 }

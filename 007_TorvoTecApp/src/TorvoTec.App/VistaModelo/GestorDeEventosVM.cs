@@ -49,7 +49,7 @@ public sealed class GestorDeEventosVM : ObjetoObservable
         : estado.Conectada
             ? EstadoDeImpresora.Conectada
             : estado.BusquedaAgotada
-                ? EstadoDeImpresora.Desconectada
+                ? EstadoDeImpresora.SinConexion
                 : EstadoDeImpresora.Desconocido;
 
     /// <summary>Fabricante y modelo cuando una cámara responde; si no, lo que se busca o falta.</summary>
@@ -62,7 +62,7 @@ public sealed class GestorDeEventosVM : ObjetoObservable
     public string CamaraEstadoTexto => EstadoCamara switch
     {
         EstadoDeImpresora.Conectada => Textos.T("Edi_Estado_Conectada").Trim('(', ')'),
-        EstadoDeImpresora.Desconectada => Textos.T("Edi_Estado_Desconectada").Trim('(', ')'),
+        EstadoDeImpresora.SinConexion => Textos.T("Edi_Estado_Desconectada").Trim('(', ')'),
         _ => string.Empty,
     };
 

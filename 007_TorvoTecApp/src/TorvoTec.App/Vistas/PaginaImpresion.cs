@@ -519,7 +519,7 @@ public partial class PaginaImpresion : UserControl
         ErrorDnp.Visibility = Visibility.Collapsed;
         BotonCancelarDnp.Visibility = nueva ? Visibility.Collapsed : Visibility.Visible;
 
-        PintarRedDnp(EnviadorDnpWcm.DetectarIpDelWcm(buscar: true));
+        PintarRedDnp(EnviadorDnpWcm.DetectarIpDelWcm(anotar: true));
     }
 
     /// <summary>
@@ -626,7 +626,7 @@ public partial class PaginaImpresion : UserControl
             return;
         }
 
-        string? ip = EnviadorDnpWcm.DetectarIpDelWcm(buscar: true);
+        string? ip = EnviadorDnpWcm.DetectarIpDelWcm(anotar: true);
         PintarRedDnp(ip);
         if (ip is null)
         {
@@ -762,7 +762,7 @@ public partial class PaginaImpresion : UserControl
         // Si no ha respondido, puede que su IP haya cambiado.
         if (!correcto)
         {
-            string? ipNueva = EnviadorDnpWcm.DetectarIpDelWcm(buscar: false);
+            string? ipNueva = EnviadorDnpWcm.DetectarIpDelWcm(anotar: false);
             if (ipNueva is not null && ipNueva != dnp.Servidor)
             {
                 // Es la misma máquina: se copian todos sus datos, huella incluida, con la dirección nueva.
@@ -1028,7 +1028,7 @@ public partial class PaginaImpresion : UserControl
         {
             var boton = new Button
             {
-                Content = Textos.T(aviso.Arreglo == ArregloDeImpresion.ActivarVariasPorHoja ? "Imp_Arreglo_ActivarTiraDoble" : "Imp_Arreglo_PapelDelDiseno"),
+                Content = Textos.T(aviso.Arreglo == ArregloDeImpresion.ActivarTiraDoble ? "Imp_Arreglo_ActivarTiraDoble" : "Imp_Arreglo_PapelDelDiseno"),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0, 4, 0, 0)
             };
@@ -1045,12 +1045,12 @@ public partial class PaginaImpresion : UserControl
     {
         switch (arreglo)
         {
-            case ArregloDeImpresion.ActivarVariasPorHoja:
+            case ArregloDeImpresion.ActivarTiraDoble:
                 Actual.SeveralPerSheet = true;
                 PedirGuardado(true);
                 break;
 
-            case ArregloDeImpresion.ElegirPapelDelDiseno:
+            case ArregloDeImpresion.ElegirPapelDelWcm:
                 // El papel del diseño pasa a ser el principal del WCM y se marca entre los cargados.
                 string formato = CompatibilidadDeImpresion.Diseno(plantilla).Nombre;
                 if (Actual.Tipo != TipoDeImpresora.DnpWcm || !EnviadorDnpWcm.Formatos.Contains(formato)) return;

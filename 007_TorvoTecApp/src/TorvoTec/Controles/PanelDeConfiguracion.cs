@@ -124,7 +124,7 @@ public partial class PanelDeConfiguracion
     private string? IpDeLaImpresoraDelEvento()
     {
         var lista = new[] { _evento!.Impresion.Principal, _evento.Impresion.Secundaria };
-        var dnp = lista.FirstOrDefault(i => i.Tipo == TipoDeImpresora.Dnp && i.DnpWcm.Configurada);
+        var dnp = lista.FirstOrDefault(i => i.Tipo == TipoDeImpresora.DnpWcm && i.DnpWcm.Configurada);
         return dnp?.DnpWcm.Servidor;
     }
 

@@ -47,11 +47,11 @@ public partial class TarjetaDeImpresora : System.Windows.Controls.UserControl
                         Impresora? segunda = null, EstadoDeImpresora estadoSegunda = default)
     {
         _ultimo = (impresora, estado, segunda, estadoSegunda);
-        var ocupada = estado != EstadoDeImpresora.NoCreada;
+        var ocupada = estado != EstadoDeImpresora.SinConfigurar;
         // Una posición sin impresora no tiene nombre que poner: dice lo de siempre.
         Nombre.Text = ocupada ? NombreDe(impresora) : Idiomas.Textos.T("Ui_Impresora");
         Pintar(Punto, Estado, estado);
-        Icono.Kind = estado == EstadoDeImpresora.Desconectada
+        Icono.Kind = estado == EstadoDeImpresora.SinConexion
             ? MaterialIconKind.PrinterOffOutline
             : MaterialIconKind.PrinterOutline;
         ToolTip = $"{Nombre.Text}: {Estado.Text}";
@@ -78,8 +78,8 @@ public partial class TarjetaDeImpresora : System.Windows.Controls.UserControl
         var (recurso, etiqueta) = estado switch
         {
             EstadoDeImpresora.Conectada => ("PincelExito", Idiomas.Textos.T("Edi_Estado_Conectada").Trim('(', ')')),
-            EstadoDeImpresora.Desconectada => ("PincelError", Idiomas.Textos.T("Edi_Estado_Desconectada").Trim('(', ')')),
-            EstadoDeImpresora.Tardando => ("PincelAviso", Idiomas.Textos.T("Hud_Camara_Buscando_Detalle")),
+            EstadoDeImpresora.SinConexion => ("PincelError", Idiomas.Textos.T("Edi_Estado_Desconectada").Trim('(', ')')),
+            EstadoDeImpresora.Desconocido => ("PincelAviso", Idiomas.Textos.T("Hud_Camara_Buscando_Detalle")),
             _ => ("PincelTextoTenue", Idiomas.Textos.T("Cab_SinConfigurar")),
         };
         punto.SetResourceReference(Shape.FillProperty, recurso);

@@ -1659,12 +1659,12 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             $"Plan: diseño {plan.Diseno.Nombre}, papel {plan.Papel?.Nombre ?? "desconocido"}, " +
             $"{(plan.UsaHoja ? $"{plan.Tiras} tira(s) montadas" : "una por hoja")}.");
 
-        foreach (var aviso in plan.Avisos.Where(a => a.Gravedad != GravedadDelAviso.Ninguna))
+        foreach (var aviso in plan.Avisos.Where(a => a.Gravedad != GravedadDelAviso.Informacion))
             RegistroEnDisco.Anotar("impresora", $"Aviso de papel ({aviso.Gravedad}): {aviso.Clave}");
 
         if (!plan.NoSeImprime)
         {
-            if (plan.Avisos.FirstOrDefault(a => a.Gravedad == GravedadDelAviso.Restringida) is { } bloqueo)
+            if (plan.Avisos.FirstOrDefault(a => a.Gravedad == GravedadDelAviso.Error) is { } bloqueo)
                 Avisar(Core.Idiomas.TextosDelNucleo.T(bloqueo.Clave,
                     FormatosDePapel.EnLaUnidad(bloqueo.Valores)));
         }
