@@ -15,7 +15,7 @@ public sealed class OpcionesDeCuenta
     /// <summary>
     /// Dónde guarda este lado su estado.
     /// </summary>
-    public required string CarpetaDeDatos { get; init; }
+    public string? CarpetaDeDatos { get; init; }
 
     /// <summary>Manejador HTTP por el que se alcanza el servidor. En producción, el predeterminado.</summary>
     public HttpMessageHandler? ManejadorHttp { get; init; }

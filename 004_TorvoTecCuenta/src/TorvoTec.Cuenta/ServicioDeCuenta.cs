@@ -181,7 +181,7 @@ public sealed class ServicioDeCuenta : IDisposable
     public static string? DistributorCodeProblem(string? codigoDeDistribuidor)
     {
         (DistributorCodeInput lector, _) = CodigoDeDistribuidor.Validate(codigoDeDistribuidor);
-        return lector is DistributorCodeInput.Incomplete or DistributorCodeInput.Wrong
+        return lector is DistributorCodeInput.Invalid
             ? TextosDelNucleo.T("Cta_Err_CodigoDeDistribuidor")
             : null;
     }
@@ -664,7 +664,7 @@ public sealed class ServicioDeCuenta : IDisposable
                 PlanDeCuenta.Pro,
                 entitlements.ExpiresAtUtc,
                 entitlements.LastVerifiedAtUtc,
-                MotivoDeFallo: null);
+                MotivoSiNoEsPro: null);
         }
         string motivo = motivoDeFallo ?? (entitlements.TrustState switch
         {
@@ -676,7 +676,7 @@ public sealed class ServicioDeCuenta : IDisposable
             _ => EstaIniciada ? TextosDelNucleo.T("Cta_Sub_Gratuito") : MotivoSinSesion
         });
         return new AccesoDelPlan(
-            IlimitadoFinalizado: false,
+            EsPro: false,
             PlanDeCuenta.Gratis,
             entitlements.ExpiresAtUtc,
             entitlements.LastVerifiedAtUtc,

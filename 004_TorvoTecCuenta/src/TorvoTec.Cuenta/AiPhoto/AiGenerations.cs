@@ -31,8 +31,8 @@ public static class AiGenerations
 
     private static string Quality(CalidadSticker quality) => quality switch
     {
-        CalidadSticker.Low => "low",
-        CalidadSticker.High => "high",
+        CalidadSticker.Baja => "low",
+        CalidadSticker.Alta => "high",
         _ => "medium"
     };
 }

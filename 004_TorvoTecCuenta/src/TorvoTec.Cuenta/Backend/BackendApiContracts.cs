@@ -7,13 +7,16 @@ namespace TorvoTec.Cuenta.Backend;
 /// </summary>
 internal sealed record BackendApiRequest(
     string Route,
-    HttpMethod Method,
+    HttpMethod? Method = null,
     object? Body = null,
     bool RequiresAuthentication = false,
     string? BearerToken = null,
     IReadOnlyDictionary<string, string>? Headers = null,
     Func<HttpContent>? MultipartContentFactory = null,
-    bool RetryOnServerError = true);
+    bool RetryOnServerError = true,
+    // The other names the services call it with.
+    bool? Authenticated = null, bool? includeAuthorization = null, bool? requiresAuth = null, string? accessToken = null,
+    bool allowOffline = false, Func<HttpContent>? ContentFactory = null, bool BusinessLockRetriesAfterAcceptance = true);
 
 /// <summary>
 /// Typed backend response.

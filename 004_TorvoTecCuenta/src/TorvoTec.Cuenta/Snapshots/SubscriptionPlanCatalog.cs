@@ -1,4 +1,3 @@
-using TorvoTec.Core.Watermark;
 
 namespace TorvoTec.Cuenta.Subscriptions;
 

@@ -52,8 +52,8 @@ internal sealed class AccountUserContext
 
     public void UpdateSubscription(
         string? planId,
-        DateTimeOffset? expiresAtUtc,
-        DateTimeOffset? verifiedAtUtc,
+        DateTimeOffset? expiresAtUtc = default,
+        DateTimeOffset? verifiedAtUtc = default,
         DateTimeOffset? serverUtc = default,
         DateTimeOffset? revalidateAfterUtc = default)
     {

@@ -12,4 +12,5 @@ internal sealed record WatermarkPolicy(
     double AngleDegrees = -24,
     double RelativeFontSize = 0.075,
     double TileWidthRatio = 0.48,
-    double TileHeightRatio = 0.22);
+    double TileHeightRatio = 0.22,
+    double TargetWatermarkRatio = 0, double VerticalOffset = 0, double MinimumBrightness = 0, double ShadowStrength = 0);

@@ -84,20 +84,20 @@ internal sealed class WindowsSubscriptionAccessService
             if (!response.IsSuccess)
             {
                 this.ApplyCachedOrFree(cached);
-                return Result<WindowsSubscriptionAccessSnapshot>.Failure(response.Error ?? new ErrorInfo(ErrorCode.NetworkUnavailable, "No fue posible verificar la suscripcion."));
+                return Result<WindowsSubscriptionAccessSnapshot>.Failure(response.Error ?? WindowsSubscriptionAccessErrors.RevalidationRequired);
             }
 
             if (response.Payload.ValueKind == JsonValueKind.Undefined)
             {
                 this.ApplyCachedOrFree(cached);
-                return Result<WindowsSubscriptionAccessSnapshot>.Failure(new ErrorInfo(ErrorCode.NetworkUnavailable, "Respuesta de suscripcion invalida."));
+                return Result<WindowsSubscriptionAccessSnapshot>.Failure(WindowsSubscriptionAccessErrors.InvalidResponse);
             }
 
             var snapshot = this.Parse(response.Payload, response.ServerDateUtc);
             if (snapshot is null)
             {
                 this.ApplyCachedOrFree(cached);
-                return Result<WindowsSubscriptionAccessSnapshot>.Failure(new ErrorInfo(ErrorCode.NetworkUnavailable, "Respuesta de suscripcion invalida."));
+                return Result<WindowsSubscriptionAccessSnapshot>.Failure(WindowsSubscriptionAccessErrors.InvalidResponse);
             }
 
             await this.accessCache.SaveAsync(this.currentUserContext.UserId!, snapshot, cancellationToken).ConfigureAwait(false);

@@ -1,0 +1,75 @@
+// Stand-in for Windows' user data protection (DPAPI, package System.Security.Cryptography.ProtectedData)
+// on systems other than Windows. Same API as the calls of TorvoTec.Cuenta: Protect/Unprotect with
+// DataProtectionScope.CurrentUser. The data is encrypted for real (AES-GCM) with a 256-bit key kept in a
+// file that only the user can read; the entropy is authenticated with it, so data written with another
+// entropy, another key or changed on disk does not unprotect (CryptographicException, as with DPAPI).
+namespace System.Security.Cryptography;
+
+public enum DataProtectionScope
+{
+    CurrentUser = 0,
+}
+
+public static class ProtectedData
+{
+    private const byte Version = 1;
+    private const int NonceSize = 12;
+    private const int TagSize = 16;
+    private static readonly Lazy<byte[]> UserKey = new(LoadOrCreateKey);
+
+    /// <summary>Where the user's key lives: TORVOTEC_PROTECTEDDATA_KEY, or ~/.config/TorvoTec/protected-data.key.</summary>
+    public static string KeyPath =>
+        Environment.GetEnvironmentVariable("TORVOTEC_PROTECTEDDATA_KEY") is { Length: > 0 } ruta
+            ? ruta
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.Create), "TorvoTec", "protected-data.key");
+
+    public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
+    {
+        ArgumentNullException.ThrowIfNull(userData);
+        byte[] result = new byte[1 + NonceSize + TagSize + userData.Length];
+        result[0] = Version;
+        Span<byte> nonce = result.AsSpan(1, NonceSize);
+        RandomNumberGenerator.Fill(nonce);
+        using var aes = new AesGcm(UserKey.Value, TagSize);
+        aes.Encrypt(nonce, userData, result.AsSpan(1 + NonceSize + TagSize), result.AsSpan(1 + NonceSize, TagSize),
+            optionalEntropy);
+        return result;
+    }
+
+    public static byte[] Unprotect(byte[] encryptedData, byte[]? optionalEntropy, DataProtectionScope scope)
+    {
+        ArgumentNullException.ThrowIfNull(encryptedData);
+        if (encryptedData.Length < 1 + NonceSize + TagSize || encryptedData[0] != Version)
+            throw new CryptographicException("The data is not protected data of this user.");
+        byte[] result = new byte[encryptedData.Length - 1 - NonceSize - TagSize];
+        using var aes = new AesGcm(UserKey.Value, TagSize);
+        aes.Decrypt(encryptedData.AsSpan(1, NonceSize), encryptedData.AsSpan(1 + NonceSize + TagSize),
+            encryptedData.AsSpan(1 + NonceSize, TagSize), result, optionalEntropy);
+        return result;
+    }
+
+    private static byte[] LoadOrCreateKey()
+    {
+        string path = KeyPath;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        try
+        {
+            byte[] key = RandomNumberGenerator.GetBytes(32);
+            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows())
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var stream = new FileStream(path, options))
+                stream.Write(key);
+            return key;
+        }
+        catch (IOException) when (File.Exists(path))
+        {
+            // Ya existe: la clave de este usuario.
+        }
+        byte[] existing = File.ReadAllBytes(path);
+        return existing.Length == 32
+            ? existing
+            : throw new CryptographicException("The key file of the protected data is not valid: " + path);
+    }
+}
