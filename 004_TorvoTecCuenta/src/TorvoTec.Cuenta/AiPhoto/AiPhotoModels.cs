@@ -34,6 +34,7 @@ public enum AiFailure
     NotAllowed,
     Unreachable,
     DownloadFailed,
+    EngineFailure,
 }
 
 /// <summary>Preconditions checked before any spend or generation: balance, price and pending work.</summary>
