@@ -17,12 +17,10 @@ public static class ProtectedData
     private const int TagSize = 16;
     private static readonly Lazy<byte[]> UserKey = new(LoadOrCreateKey);
 
-    /// <summary>Where the user's key lives: TORVOTEC_PROTECTEDDATA_KEY, or ~/.config/TorvoTec/protected-data.key.</summary>
-    public static string KeyPath =>
-        Environment.GetEnvironmentVariable("TORVOTEC_PROTECTEDDATA_KEY") is { Length: > 0 } ruta
-            ? ruta
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
-                Environment.SpecialFolderOption.Create), "TorvoTec", "protected-data.key");
+    /// <summary>Where the user's key lives (on Linux, ~/.config/TorvoTec/protected-data.key).</summary>
+    private static string KeyPath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "TorvoTec", "protected-data.key");
 
     public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
@@ -65,7 +63,7 @@ public static class ProtectedData
         }
         catch (IOException) when (File.Exists(path))
         {
-            // Ya existe: la clave de este usuario.
+            // It exists already: the user's key.
         }
         byte[] existing = File.ReadAllBytes(path);
         return existing.Length == 32
