@@ -50,24 +50,28 @@ public static class ProtectedData
     private static byte[] LoadOrCreateKey()
     {
         string path = KeyPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        try
+        if (!File.Exists(path))
         {
-            byte[] key = RandomNumberGenerator.GetBytes(32);
+            // Written whole beside it, then moved into place: two processes starting at once keep one key.
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
             if (!OperatingSystem.IsWindows())
                 options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-            using (var stream = new FileStream(path, options))
-                stream.Write(key);
-            return key;
+            using (var stream = new FileStream(temporary, options))
+                stream.Write(RandomNumberGenerator.GetBytes(32));
+            try
+            {
+                File.Move(temporary, path, overwrite: false);
+            }
+            catch (IOException) when (File.Exists(path))
+            {
+                File.Delete(temporary);
+            }
         }
-        catch (IOException) when (File.Exists(path))
-        {
-            // It exists already: the user's key.
-        }
-        byte[] existing = File.ReadAllBytes(path);
-        return existing.Length == 32
-            ? existing
+        byte[] key = File.ReadAllBytes(path);
+        return key.Length == 32
+            ? key
             : throw new CryptographicException("The key file of the protected data is not valid: " + path);
     }
 }
