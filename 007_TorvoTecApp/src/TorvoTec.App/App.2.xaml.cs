@@ -66,7 +66,7 @@ public partial class App : System.Windows.Application
             int originalesAntes = ContarOriginales();
             evento.Captura.AiPhoto.TemplateId = Portrait.Id;
             if (!evento.Plantillas.Contains(Portrait.Id)) evento.Plantillas.Add(Portrait.Id);
-            if (await EjecutarSesion(ModoCaptura.FotoIa, "9-sesion-foto-ia") is { } fallo) return fallo;
+            if (await EjecutarSesion(ModoCaptura.AiPhoto, "9-sesion-foto-ia") is { } fallo) return fallo;
 
             int hechas = ContarOriginales() - originalesAntes;
             if (hechas != 1) return $"hizo {hechas} fotos y su plantilla propia tiene 1 hueco";
@@ -159,7 +159,7 @@ public partial class App : System.Windows.Application
                 window.CerrarMenu();
                 window.VolverAlInicioDeMuestra();
                 await Task.Delay(2000);
-                Task sesion = window.EjecutarSesionDeMuestraAsync(ModoCaptura.FotoIa);
+                Task sesion = window.EjecutarSesionDeMuestraAsync(ModoCaptura.AiPhoto);
                 for (int i = 0; i < 100 && !window.AsksForAiStyle; i++)
                     await Task.Delay(100);
                 if (!window.AsksForAiStyle) return "no salió la pantalla de estilos";
@@ -197,7 +197,7 @@ public partial class App : System.Windows.Application
             Pantallazo("5-solo-foto-ia");
 
             var modos = ModosDeLaVistaPrevia(pagina);
-            if (modos.Count != 1 || modos[0].Item1 != Textos.ModeName(ModoCaptura.FotoIa))
+            if (modos.Count != 1 || modos[0].Item1 != Textos.ModeName(ModoCaptura.AiPhoto))
                 return "la vista previa no se quedó sólo con Foto IA";
             if (modos[0].Item3 is not null) return "la última tiene «×»";
             if (BotonAnadir(pagina, ModoCaptura.Foto) is null) return "Foto no volvió a «Añadir»";
@@ -251,9 +251,9 @@ public partial class App : System.Windows.Application
                 .Select(i => i.Modo)
                 .ToList();
             IReadOnlyList<ModoCaptura> ofrecidos = evento.Captura.ModosDisponibles(ModosPro);
-            if (!ofrecidos.SequenceEqual(new[] { ModoCaptura.FotoIa }))
+            if (!ofrecidos.SequenceEqual(new[] { ModoCaptura.AiPhoto }))
                 return "la cabina ofrece " + string.Join(",", ofrecidos);
-            return iconos.Count == 0 || iconos.SequenceEqual(new[] { ModoCaptura.FotoIa })
+            return iconos.Count == 0 || iconos.SequenceEqual(new[] { ModoCaptura.AiPhoto })
                 ? null : "iconos del inicio: " + string.Join(",", iconos);
         }
 
@@ -272,7 +272,7 @@ public partial class App : System.Windows.Application
 
             Evento? leido = repository.Listar().FirstOrDefault(e => e.Id == antiguo.Id);
             if (leido is null) return "no se lee el evento antiguo";
-            if (!leido.ModosActivos.SequenceEqual(new[] { ModoCaptura.Foto, ModoCaptura.FotoIa }))
+            if (!leido.ModosActivos.SequenceEqual(new[] { ModoCaptura.Foto, ModoCaptura.AiPhoto }))
                 return "modos: " + string.Join(",", leido.ModosActivos);
             if (leido.Captura.AiPhoto.FirstPhotoSeconds != 7) return "Foto IA no heredó los tiempos de Foto";
             return leido.Efectos.AiEffect.Enabled ? "el interruptor antiguo sigue encendido" : null;

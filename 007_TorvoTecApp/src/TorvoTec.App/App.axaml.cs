@@ -26,7 +26,7 @@ public partial class App : Application
         {
             PruebaDePlantillas page = new PruebaDePlantillas();
             page.page = aqo();
-            page.page.SelectExperience(ModoCaptura.FotoIa);
+            page.page.SelectExperience(ModoCaptura.AiPhoto);
             await xr();
             if (!(page.page.PlantillasDeFotoIa.Content is StackPanel panel))
             {
@@ -126,7 +126,7 @@ public partial class App : Application
             bool result = page.WrapDelSelector()?.Children.Count == 2 && aqp()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Count == 0;
             evento.Captura.AiPhoto.GuestTemplates.Enabled = false;
             window.Configuracion.Guardar();
-            page.page.SelectExperience(ModoCaptura.FotoIa);
+            page.page.SelectExperience(ModoCaptura.AiPhoto);
             return result ? null : "la «×» no la quitó";
         }
     }
@@ -253,7 +253,7 @@ public partial class App : Application
             }
         }
 
-        internal async Task<(bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5)> EjecutarSesionAsync(string nombre, ModoCaptura modo = ModoCaptura.Cartel, Func<Task>? durante = null)
+        internal async Task<(bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5)> EjecutarSesionAsync(string nombre, ModoCaptura modo = ModoCaptura.Foto, Func<Task>? durante = null)
         {
             int num = ContarArchivos("Originals");
             int num2 = ContarArchivos("Prints");
@@ -364,7 +364,7 @@ public partial class App : Application
                 return null;
             }
             string nombre = "05-camara-muere";
-            ModoCaptura modo = ModoCaptura.Cartel;
+            ModoCaptura modo = ModoCaptura.Foto;
             Func<Task> func = tumbarCamara;
             if (func == null)
             {

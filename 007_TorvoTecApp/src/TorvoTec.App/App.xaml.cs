@@ -56,12 +56,12 @@ public partial class App : Application
             var hoy = DateOnly.FromDateTime(DateTime.Today);
             (string Nombre, int Dias, TimeOnly? Hora, CategoriaDeEvento? Categoria)[] plan =
             {
-                ("Boda Noelia & Aleix", 3, new TimeOnly(18, 30), CategoriaDeEvento.Bodas),
+                ("Boda Noelia & Aleix", 3, new TimeOnly(18, 30), CategoriaDeEvento.Boda),
                 ("Jornada Ventalia", 12, new TimeOnly(9, 0), CategoriaDeEvento.Empresa),
                 ("Cumple de Leo", 0, new TimeOnly(17, 0), CategoriaDeEvento.Cumpleanos),
                 ("prueba XXL", -20, null, null),
                 ("Bautizo de Martina", 40, new TimeOnly(12, 0), CategoriaDeEvento.Bautizo),
-                ("Boda Ignasi & Laia", -5, new TimeOnly(19, 0), CategoriaDeEvento.Bodas),
+                ("Boda Ignasi & Laia", -5, new TimeOnly(19, 0), CategoriaDeEvento.Boda),
             };
             foreach (var (Nombre, Dias, Hora, Categoria) in plan)
             {
@@ -305,8 +305,8 @@ public partial class App : Application
                     evento.Captura.Caricatura.TextoDeLaCopia = evento.Captura.Caricatura.PedirNombre ? "Ana & Gonzalo · 12/10/2026" : null;
                     evento.Captura.Caricatura.Habilitado = true; evento.Captura.Caricatura.SegundosCuentaAtras = 1;
                     evento.Captura.Caricatura.SegundosRevision = 1;
-                    evento.Captura.Caricatura.Calidad = CalidadSticker.Automatico;
-                    evento.Captura.Caricatura.Entrega = EntregaCaricatura.UnFormato;
+                    evento.Captura.Caricatura.Calidad = CalidadSticker.Media;
+                    evento.Captura.Caricatura.Entrega = EntregaCaricatura.Digital;
                     evento.Impresion.ImprimirAutomaticamente = false;
                     if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("TORVOTEC_LOGO_DE_MUESTRA")))
                         evento.Captura.LogoDelEvento = LogoDeMuestra();
@@ -346,7 +346,7 @@ public partial class App : Application
                     evento.Captura.Sticker.SegundosCuentaAtras = 1;
                     evento.Captura.Sticker.SegundosRevision = 1;
                     evento.Captura.Sticker.Caras = 6;
-                    evento.Captura.Sticker.Calidad = CalidadSticker.Automatico;
+                    evento.Captura.Sticker.Calidad = CalidadSticker.Media;
                     evento.Captura.Sticker.ImprimirAlMomento = !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("TORVOTEC_PIXCUT_SIMULADA"));
                     evento.Impresion.ImprimirAutomaticamente = false;
                     if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("TORVOTEC_LOGO_DE_MUESTRA")))

@@ -23,7 +23,7 @@ public partial class App : Application
 {
     /// <summary>La plantilla de una sola foto en papel de retrato 10x15.</summary>
     private static readonly Plantilla Portrait = PlantillasPredeterminadas.Todas
-        .First(p => p.NumeroDeFotos == 1 && p.TamanoPapel == TamanoPapel.Retrato10x15);
+        .First(p => p.NumeroDeFotos == 1 && p.TamanoPapel == TamanoPapel.CuatroPorSeis);
 
     /// <summary>La carpeta de datos que usa la aplicación ahora.</summary>
     public static string CarpetaDeDatosEnUso { get; private set; } = RutasDeDatos.EventosPorDefecto;
@@ -319,7 +319,7 @@ public partial class App : Application
         }
 
         RepositorioDePlantillas plantillas = new(carpeta);
-        Plantilla tira = plantillas.Crear("Boda Lucía & Martín - tira", TamanoPapel.Tira5x15);
+        Plantilla tira = plantillas.Crear("Boda Lucía & Martín - tira", TamanoPapel.DosPorSeis);
         tira.Capas.AddRange(
         [
             new CapaFoto { Id = "f1", Indice = 1, X = 0, Y = 0, Ancho = 600, Alto = 450 },

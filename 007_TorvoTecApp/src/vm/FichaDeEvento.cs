@@ -80,11 +80,11 @@ public sealed class FichaDeEvento : ObjetoObservable
 
     public string ColorDeCategoria => Evento.Categoria switch
     {
-        CategoriaDeEvento.Trabajo => "#FFF0734E",
-        CategoriaDeEvento.Evento => "#FFF2A93B",
-        CategoriaDeEvento.Reunion => "#FF4DA3FF",
-        CategoriaDeEvento.Cita => "#FF9B8AFB",
-        CategoriaDeEvento.Personal => "#FF3FBF7F",
+        CategoriaDeEvento.Empresa => "#FFF0734E",
+        CategoriaDeEvento.Infantil => "#FFF2A93B",
+        CategoriaDeEvento.Bautizo => "#FF4DA3FF",
+        CategoriaDeEvento.Boda => "#FF9B8AFB",
+        CategoriaDeEvento.Cumpleanos => "#FF3FBF7F",
         _ => "#FFB9B9BC",
     };
 
@@ -125,7 +125,7 @@ public sealed class FichaDeEvento : ObjetoObservable
     public bool TieneGif => Evento.ModosActivos.Contains(ModoCaptura.Gif);
     public bool TieneBoomerang => Evento.ModosActivos.Contains(ModoCaptura.Boomerang);
     public bool TieneVideo => Evento.ModosActivos.Contains(ModoCaptura.Video);
-    public bool HasStickers => Evento.ModosActivos.Contains(ModoCaptura.Stickers);
+    public bool HasStickers => Evento.ModosActivos.Contains(ModoCaptura.Sticker);
     public bool HasCaricature => Evento.ModosActivos.Contains(ModoCaptura.Caricatura);
     public string Modos => string.Join("  ", Evento.ModosActivos.Select(Textos.ModeName));
     public bool HayFiltros => Evento.Efectos.Filtros.Habilitado;

@@ -106,7 +106,7 @@ public partial class EditorDePlantillas : UserControl
             plantillas.Add(_borrador);
         if (plantillas.Count == 0)
         {
-            _borrador = _repositorio.NuevaSinGuardar($"{_evento.Nombre} - {Textos.T("Pla_Sufijo_Nueva")}", TamanoPapel.A6);
+            _borrador = _repositorio.NuevaSinGuardar($"{_evento.Nombre} - {Textos.T("Pla_Sufijo_Nueva")}", TamanoPapel.CuatroPorSeis);
             plantillas.Add(_borrador);
         }
         var elegida = plantillas.FirstOrDefault(p => p.Id == (seleccionar ?? _plantilla?.Id ?? _evento.PlantillaActiva));
@@ -1105,10 +1105,10 @@ public partial class EditorDePlantillas : UserControl
         var tirados = GuiasDeAlineacion.Bordes.Ninguno;
 
         // los tiradores del lado izquierdo y de arriba mueven también la posición de la caja
-        if (_tirador is 0 or 6 or 7) { x += dx; ancho -= dx; tirados |= GuiasDeAlineacion.Bordes.Izquierda; }
-        if (_tirador is 2 or 3 or 4) { ancho += dx; tirados |= GuiasDeAlineacion.Bordes.Derecha; }
-        if (_tirador is 0 or 1 or 2) { y += dy; alto -= dy; tirados |= GuiasDeAlineacion.Bordes.Arriba; }
-        if (_tirador is 4 or 5 or 6) { alto += dy; tirados |= GuiasDeAlineacion.Bordes.Abajo; }
+        if (_tirador is 0 or 6 or 7) { x += dx; ancho -= dx; tirados |= GuiasDeAlineacion.Bordes.Izquierdo; }
+        if (_tirador is 2 or 3 or 4) { ancho += dx; tirados |= GuiasDeAlineacion.Bordes.Derecho; }
+        if (_tirador is 0 or 1 or 2) { y += dy; alto -= dy; tirados |= GuiasDeAlineacion.Bordes.Superior; }
+        if (_tirador is 4 or 5 or 6) { alto += dy; tirados |= GuiasDeAlineacion.Bordes.Inferior; }
 
         var resultado = GuiasDeAlineacion.Redimensionar(new GuiasDeAlineacion.Caja(x, y, ancho, alto),
             tirados, _plantilla!.AnchoPx, _plantilla.AltoPx, OtrasCajas(), UmbralDeGuia, TamanoMinimo,
@@ -2185,7 +2185,7 @@ public partial class EditorDePlantillas : UserControl
     private void AbrirUnBorrador(string nombre)
     {
         QuitarElBorrador();
-        _borrador = _repositorio.NuevaSinGuardar(nombre, TamanoPapel.A6);
+        _borrador = _repositorio.NuevaSinGuardar(nombre, TamanoPapel.CuatroPorSeis);
         CargarBiblioteca(_borrador.Id);
     }
 

@@ -40,10 +40,10 @@ public partial class VentanaCabina
 	private static IReadOnlyList<Plantilla> EventTemplatesThatPrint(
 		Evento evento, RepositorioDePlantillas plantillas)
 	{
-		var idDeEvolucion = Core.Modelo.ExperienceTemplates.DefaultId(evento, ModoCaptura.EvolutionPhoto, plantillas.Buscar);
+		var idDeEvolucion = Core.Modelo.ExperienceTemplates.DefaultId(evento, ModoCaptura.AiPhoto, plantillas.Buscar);
 		var elegidas = new[] { idDeEvolucion != null ? plantillas.Buscar(idDeEvolucion) : null };
-		return elegidas.Concat(Core.Modelo.ExperienceTemplates.GuestChoices(evento, ModoCaptura.PortadaAIVideo, plantillas.Buscar))
-			.Concat(Core.Modelo.ExperienceTemplates.GuestChoices(evento, ModoCaptura.EvolutionPhoto, plantillas.Buscar))
+		return elegidas.Concat(Core.Modelo.ExperienceTemplates.GuestChoices(evento, ModoCaptura.Foto, plantillas.Buscar))
+			.Concat(Core.Modelo.ExperienceTemplates.GuestChoices(evento, ModoCaptura.AiPhoto, plantillas.Buscar))
 			.OfType<Plantilla>()
 			// La activa ya la da la otra consulta.
 			.Where(p => p.Id != evento.PlantillaActiva)

@@ -103,7 +103,7 @@ public partial class VentanaCabina
 
         // En video el detalle lo da la cámara (UltimoProblema); en foto, el último
         // aviso de la cámara. Ambos quedan en la bitácora.
-        var enVideo = _acciones?.Modo is ModoCaptura.GifAnimado or ModoCaptura.Live;
+        var enVideo = _acciones?.Modo is ModoCaptura.Boomerang or ModoCaptura.Video;
         var claveTitulo = enVideo ? "Cab_CamaraNoGraba" : "Cab_CamaraNoToma";
         var claveCuerpo = enVideo ? "Cab_NoSePudoGrabar" : "Cab_NoSePudoTomar";
         var detalle = enVideo ? _acciones?.UltimoProblema : _ultimoAvisoDeCamara;
@@ -167,7 +167,7 @@ public partial class VentanaCabina
             Inicio = _acciones.Inicio,
             Modo = _acciones.Modo,
             IdPlantilla = _acciones.Plantilla.Id,
-            Papel = _acciones.Modo is ModoCaptura.TiraDeFotos or ModoCaptura.TiraDeFotosConGif
+            Papel = _acciones.Modo is ModoCaptura.Foto
                 ? FormatosDePapel.De(_acciones.Plantilla) : null,
             Originales = Directory.EnumerateFiles(_carpetas.Originals, _acciones.NombreDeSesion + "_*.jpg").ToList(),
             RutaImpresion1x = resultado.Ruta1x,
@@ -236,7 +236,7 @@ public partial class VentanaCabina
         Dispatcher.BeginInvoke(new Action(AjustarElBordeDeCuenta), System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
-    internal void MostrarMuestraDeCompartir(string ruta1x, ModoCaptura modo = ModoCaptura.TiraDeFotos, string? enlaceDeMuestra = null)
+    internal void MostrarMuestraDeCompartir(string ruta1x, ModoCaptura modo = ModoCaptura.Foto, string? enlaceDeMuestra = null)
     {
         _modoDeLaMuestra = modo;
         _enlaceDeMuestra = enlaceDeMuestra;
@@ -348,7 +348,7 @@ public partial class VentanaCabina
     /// </summary>
     private bool CanCancelSession(EstadoSesion estado)
         => SessionCancelRules.CanCancel(estado,
-            _motor?.Modo is ModoCaptura.GifAnimado or ModoCaptura.Live,
+            _motor?.Modo is ModoCaptura.Boomerang or ModoCaptura.Video,
             _acciones?.UsesAi == true);
 
     private void ActualizarAspa(EstadoSesion estado)
@@ -362,9 +362,9 @@ public partial class VentanaCabina
         string recurso;
         if (_retomandoFoto)
             recurso = "IconoAspa";
-        else if (estado == EstadoSesion.Previsualizando && _motor is { Fotos.Count: > 0 })
+        else if (estado == EstadoSesion.CuentaAtras && _motor is { Fotos.Count: > 0 })
             recurso = "IconoDeshacer";
-        else if (estado == EstadoSesion.Finalizado)
+        else if (estado == EstadoSesion.Finalizada)
             recurso = "IconoRepetir";
         else
             recurso = "IconoAspa";
@@ -510,7 +510,7 @@ public partial class VentanaCabina
         // ReglasDelQr decide si el QR apunta al enlace de la red local.
         var enlaceLocal = EnlaceLocalDeLaSesion();
         _origenDelQr = ReglasDelQr.Elegir(enlaceLocal is not null);
-        var url = _origenDelQr == OrigenDelQr.RedLocal ? enlaceLocal : null;
+        var url = _origenDelQr == OrigenDelQr.Local ? enlaceLocal : null;
         _urlDelQr = url;
         PintorDePantalla.ModoMostrado = _acciones?.Modo ?? _modoDeLaMuestra;   // el título sigue al modo que se ve
         PintorDePantalla.PonerElTituloFinal(_evento.Pantallas.Compartir);
@@ -545,7 +545,7 @@ public partial class VentanaCabina
     /// </summary>
     private void PrepararLaAyudaDeRed()
     {
-        var localGana = _origenDelQr == OrigenDelQr.RedLocal && _evento is not null;
+        var localGana = _origenDelQr == OrigenDelQr.Local && _evento is not null;
         TextoQr.Text = Textos.T(localGana ? "Qrl_EscaneaLocal" : "Ui_Escanea_Para_Descargar_Tus_Fotos");
         PanelDeRedWifi.Visibility = localGana ? Visibility.Visible : Visibility.Collapsed;
         if (!localGana) return;

@@ -29,11 +29,11 @@ public partial class VentanaCabina
 	/// </summary>
 	private void AbrirListadoDePlantillas(
 		TorvoTec.Core.Modelo.Evento evento, bool desdeEventos,
-		ModoCaptura modo = ModoCaptura.PortadaAIVideo, Action alCerrar = null,
+		ModoCaptura modo = ModoCaptura.Foto, Action alCerrar = null,
 		bool forGuest = false)
 	{
 		var repositorio = new RepositorioDePlantillas(App.CarpetaDeDatosEnUso);
-		var evolucion = !forGuest && modo == ModoCaptura.EvolutionPhoto;
+		var evolucion = !forGuest && modo == ModoCaptura.AiPhoto;
 		var selector = new SelectorDePlantilla(
 			evento, repositorio, evolucionActiva: evolucion, forGuest ? modo : null);
 		selector.Cerrado += cambio =>

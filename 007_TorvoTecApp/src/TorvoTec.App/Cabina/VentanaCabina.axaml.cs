@@ -169,7 +169,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
     /// <returns> El estilo elegido y si el invitado ha renunciado a elegir. </returns>
     async Task<(AiStyleChoice? Estilo, bool Cancelado)> ElegirElEstiloDeIaAsync(ModoCaptura modo, AiEffect effect)
     {
-        if (modo != ModoCaptura.Ia)
+        if (modo != ModoCaptura.AiPhoto)
             return (null, false);
 
         IReadOnlyList<AiStyleChoice> opciones = effect.GuestChoices;
@@ -222,5 +222,3 @@ public sealed class DispatcherTimerLigero
     public void Parar() => _reloj.Stop();
 }
 
-/// <summary>Qué puede ser un aviso de progreso.</summary>
-public enum TipoDeProgreso { Empieza, Etapa, Fallo }

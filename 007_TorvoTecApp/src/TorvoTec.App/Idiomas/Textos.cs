@@ -71,7 +71,7 @@ public static class Textos
     public static string ModeName(ModoCaptura mode) => mode switch
     {
         ModoCaptura.Foto => T("Ui_Foto"),
-        ModoCaptura.FotoIa => T("Ui_FotoIa"),
+        ModoCaptura.AiPhoto => T("Ui_FotoIa"),
         ModoCaptura.Gif => "GIF",
         ModoCaptura.Boomerang => T("Ui_Boomerang"),
         ModoCaptura.Video => T("Ui_Video"),

@@ -14,7 +14,7 @@ public static class Tema
     private const string PaletaClara = "Temas/Colores.Claro.xaml";
     private const string PaletaOscura = "Temas/Colores.Oscuro.xaml";
 
-    private static TemaDeLaInterfaz _modo = TemaDeLaInterfaz.SiguirAWindows;
+    private static TemaDeLaInterfaz _modo = TemaDeLaInterfaz.Sistema;
     private static bool _vigilando;
 
     /// <summary>Si el tema actual es claro.</summary>
@@ -74,7 +74,7 @@ public static class Tema
         _vigilando = true;
         Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, e) =>
         {
-            if (e.Category != UserPreferenceCategory.General || _modo != TemaDeLaInterfaz.SiguirAWindows)
+            if (e.Category != UserPreferenceCategory.General || _modo != TemaDeLaInterfaz.Sistema)
                 return;
             Application.Current?.Dispatcher.InvokeAsync(() => PonerPaleta(ReglasDelTema.EsClaro(_modo, WindowsUsaClaro())));
         };

@@ -174,17 +174,17 @@ public sealed class GestorDeEventosVM : ObjetoObservable
             .ToList();
         if (Filtro != FiltroDeEventos.Todos)
             fichas = fichas.Where(f => ReglasDelEvento.Cumple(f.Evento, Filtro,
-                Filtro is FiltroDeEventos.Vacios or FiltroDeEventos.SinEnviar ? f.Sesiones : 0, hoy)).ToList();
+                Filtro is FiltroDeEventos.SinFotos or FiltroDeEventos.ConFotos ? f.Sesiones : 0, hoy)).ToList();
         IOrderedEnumerable<FichaDeEvento> ordenados = Orden switch
         {
             // Primero los que vienen, el más cercano arriba; los pasados detrás.
-            OrdenDeEventos.PorFecha => fichas
+            OrdenDeEventos.FechaDelEvento => fichas
                 .OrderBy(f => ReglasDelEvento.FechaEfectiva(f.Evento) < hoy)
                 .ThenBy(f => ReglasDelEvento.FechaEfectiva(f.Evento) < hoy
                     ? -ReglasDelEvento.FechaEfectiva(f.Evento).DayNumber
                     : ReglasDelEvento.FechaEfectiva(f.Evento).DayNumber)
                 .ThenBy(f => f.Evento.Hora ?? TimeOnly.MinValue),
-            OrdenDeEventos.PorNombre => fichas
+            OrdenDeEventos.Nombre => fichas
                 .OrderBy(f => f.Nombre, StringComparer.CurrentCultureIgnoreCase),
             _ => fichas.OrderByDescending(f => f.Evento.FechaDeModificacion),
         };

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using Material.Icons;
 using Microsoft.Win32;
 using TorvoTec.App.Idiomas;
-using TorvoTec.App.Tema;
+using TorvoTec.App.Temas;
 using TorvoTec.App.VistaModelo;
 using TorvoTec.Core.Idiomas;
 using TorvoTec.Core.Modelo;
@@ -163,7 +163,7 @@ public partial class EditorDeEvento : UserControl
         var categoriaElegida = Categorias.Children.OfType<RadioButton>()
             .FirstOrDefault(r => r.IsChecked == true)?.DataContext;
         var esPersonalizada = categoriaElegida is CategoriaDeEvento sel &&
-                              sel == CategoriaDeEvento.Personalizada;
+                              sel == CategoriaDeEvento.Otro;
         PanelCategoriaPersonalizada.Visibility = esPersonalizada
             ? Visibility.Visible
             : Visibility.Collapsed;

@@ -165,7 +165,7 @@ public partial class PanelDeAjustesGenerales : UserControl
 
         (TemaDeLaInterfaz Tema, string Texto)[] opciones =
         [
-            (TemaDeLaInterfaz.SeguirAlSistema, Textos.T("Vis_TemaComoWindows")),
+            (TemaDeLaInterfaz.Sistema, Textos.T("Vis_TemaComoWindows")),
             (TemaDeLaInterfaz.Claro, Textos.T("Vis_TemaClaro")),
             (TemaDeLaInterfaz.Oscuro, Textos.T("Vis_TemaOscuro")),
         ];

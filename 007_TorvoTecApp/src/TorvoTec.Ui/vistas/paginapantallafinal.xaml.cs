@@ -57,7 +57,7 @@ public partial class PaginaPantallaFinal : UserControl
         Add(MaterialIconKind.Printer, conBoton ? "PincelMarcaSobreOscuro" : "PincelTextoTenue",
             Textos.T(conBoton ? "Fin_Resumen_ConBoton" : "Fin_Resumen_SinBoton"));
         if (_impresion.ImprimirAutomaticamente)
-            Add(MaterialIconKind.PrinterDeviceNext, "PincelMarcaSobreOscuro", Textos.T("Fin_Resumen_Automatica"));
+            Add(MaterialIconKind.PrinterPosPlay, "PincelMarcaSobreOscuro", Textos.T("Fin_Resumen_Automatica"));
         if (_compartir is not null)
             Add(MaterialIconKind.QrcodeScan,
                 _compartir.QrLocal ? "PincelMarcaSobreOscuro" : "PincelTextoTenue",

@@ -33,7 +33,7 @@ public partial class AnfitrionDeAvisos : UserControl
             return;
         }
 
-        if (progreso.Tipo == TipoDeProgreso.Inicio)
+        if (progreso.Tipo == TipoDeProgreso.Empieza)
         {
             _impresion?.CerrarAhora();
             var aviso = new AlertaDeImpresion(progreso.EsWcm);

@@ -196,7 +196,7 @@ public partial class PanelDeConfiguracion
         Mostrar(indice >= 0 ? indice : _indice);
         if (clave == AiEffectKey &&
             Contenido.Content is PaginaCaptura captura)
-            captura.SelectExperience(ModoCaptura.AiEffect);
+            captura.SelectExperience(ModoCaptura.AiPhoto);
         PaginaAbierta?.Invoke();
     }
 

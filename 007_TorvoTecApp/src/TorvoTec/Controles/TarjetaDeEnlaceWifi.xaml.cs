@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using TorvoTec.Core.Impresoras;
+using TorvoTec.Printing;
 
 namespace TorvoTec.App.Controles;
 

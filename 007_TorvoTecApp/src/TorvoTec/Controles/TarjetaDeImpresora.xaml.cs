@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Shapes;
 using Material.Icons;
-using TorvoTec.Core.Impresoras;
+using TorvoTec.Core;
 using TorvoTec.Core.Modelo;
 using TorvoTec.Printing;
 

@@ -304,18 +304,18 @@ public partial class GaleriaDelEvento : UserControl
             RepartoDeImpresion.HayImpresora(_evento.Impresion),
             AyudanteDeStickers.Disponible);
 
-        BotonImprimir.IsEnabled = motivo == ReprintBlock.Ninguno && !_reprinting;
+        BotonImprimir.IsEnabled = motivo == ReprintBlock.None && !_reprinting;
 
         TextoMotivoNoReimprime.Text = motivo switch
         {
-            ReprintBlock.SoloClipsSinReprint => Textos.T("Vis_Reimprimir_Marca"),
-            ReprintBlock.NadaQueImprimir => Textos.T("Vis_Reimprimir_NadaQueImprimir"),
-            ReprintBlock.SinImpresora => Textos.T("Vis_Reimprimir_SinImpresora"),
-            ReprintBlock.SinPixCut => Textos.T("Vis_Reimprimir_SinPixcut"),
+            ReprintBlock.NothingMarked => Textos.T("Vis_Reimprimir_Marca"),
+            ReprintBlock.NothingPrintable => Textos.T("Vis_Reimprimir_NadaQueImprimir"),
+            ReprintBlock.NoPrinter => Textos.T("Vis_Reimprimir_SinImpresora"),
+            ReprintBlock.NoStickerPrinter => Textos.T("Vis_Reimprimir_SinPixcut"),
             _ => string.Empty,
         };
 
-        MotivoNoReimprime.Visibility = motivo != ReprintBlock.Ninguno && _fichas.Count > 0
+        MotivoNoReimprime.Visibility = motivo != ReprintBlock.None && _fichas.Count > 0
             ? Visibility.Visible
             : Visibility.Collapsed;
     }

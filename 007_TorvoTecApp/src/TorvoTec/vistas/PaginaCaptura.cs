@@ -153,7 +153,7 @@ public partial class PaginaCaptura : UserControl
         _experiences =
         [
             new Experience(ModoCaptura.Foto, ModoFoto, MaterialIconKind.Camera, TarjetaFoto, false, null),
-            new Experience(ModoCaptura.FotoIA, ModoFotoIa, MaterialIconKind.Creation, TarjetaFotoIa, true, "BETA"),
+            new Experience(ModoCaptura.AiPhoto, ModoFotoIa, MaterialIconKind.Creation, TarjetaFotoIa, true, "BETA"),
 
             new Experience(ModoCaptura.Gif, ModoGif, MaterialIconKind.FileGifBox, TarjetaGif, false, "PRO"),
             new Experience(ModoCaptura.Boomerang, ModoBoomerang, MaterialIconKind.AllInclusive, TarjetaBoomerang, false, "PRO"),
@@ -207,7 +207,7 @@ public partial class PaginaCaptura : UserControl
         TarjetaMarca.Visibility = _selected is ModoCaptura.Sticker or ModoCaptura.Caricatura   // El logo solo sella
             ? Visibility.Visible : Visibility.Collapsed;                                        // stickers y caricaturas.
 
-        if (_selected == ModoCaptura.FotoIA) ShowAiEffectPage();
+        if (_selected == ModoCaptura.AiPhoto) ShowAiEffectPage();
     }
 
     /// <summary>Pone el foco otra vez cuando la fila desde la que llegó se rehace: en el botón de la experiencia
@@ -592,7 +592,7 @@ public partial class PaginaCaptura : UserControl
     private void PaintTemplates()
     {
         PaintTemplates(ModoCaptura.Foto);
-        PaintTemplates(ModoCaptura.FotoIA);
+        PaintTemplates(ModoCaptura.AiPhoto);
     }
 
     /// <summary>Repinta la sección de marcos de una experiencia.</summary>
@@ -600,7 +600,7 @@ public partial class PaginaCaptura : UserControl
     private void PaintTemplates(ModoCaptura mode)
     {
         var seccion = TemplateSection(mode);
-        (mode == ModoCaptura.FotoIA ? PlantillasDeFotoIa : PlantillasDeFoto).Content = seccion;
+        (mode == ModoCaptura.AiPhoto ? PlantillasDeFotoIa : PlantillasDeFoto).Content = seccion;
     }
 
     /// <summary>Monta la sección de marcos de una experiencia: su marco propio, el interruptor de que el invitado elija y
@@ -670,7 +670,7 @@ public partial class PaginaCaptura : UserControl
         row.Children.Add(Preview(own, templates, 64));
 
         var format = FormatosDePapel.Etiqueta(FormatosDePapel.De(own));
-        var usesPhotoTemplate = mode == ModoCaptura.FotoIA && evento.Captura.AiPhoto.TemplateId == null;   // Foto IA
+        var usesPhotoTemplate = mode == ModoCaptura.AiPhoto && evento.Captura.AiPhoto.TemplateId == null;   // Foto IA
                                                                                                            // sin marco
                                                                                                            // propio.
         var info = new StackPanel
@@ -704,7 +704,7 @@ public partial class PaginaCaptura : UserControl
             Orientation = System.Windows.Controls.Orientation.Horizontal,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
         };
-        if (mode == ModoCaptura.FotoIA && !usesPhotoTemplate)
+        if (mode == ModoCaptura.AiPhoto && !usesPhotoTemplate)
         {
             var usePhoto = ActionButton(MaterialIconKind.Undo, Textos.T("Cap_Plantilla_UsarLaDeFoto"));
             usePhoto.Click += (_, _) =>
@@ -992,7 +992,7 @@ public partial class PaginaCaptura : UserControl
 
         StickerCuenta.Valor = captura.Sticker.SegundosCuentaAtras;
         StickerRevision.Valor = captura.Sticker.SegundosRevision;
-        ListaEstiloSticker.SelectedIndex = captura.Sticker.Estilo == EstiloSticker.Pegatina ? 1 : 0;
+        ListaEstiloSticker.SelectedIndex = captura.Sticker.Estilo == EstiloSticker.Marcador ? 1 : 0;
         ListaCarasSticker.SelectedIndex = captura.Sticker.CarasValidas == 6 ? 0 : 1;
         ListaTematicaSticker.SelectedIndex = captura.Sticker.Tematica == "navidad" ? 1 : 0;
         ListaCalidadSticker.SelectedIndex = (int)captura.Sticker.Calidad;
@@ -1217,17 +1217,17 @@ public partial class PaginaCaptura : UserControl
 
         _captura.Sticker.SegundosCuentaAtras = (int)Math.Round(StickerCuenta.Valor);
         _captura.Sticker.SegundosRevision = (int)Math.Round(StickerRevision.Valor);
-        _captura.Sticker.Estilo = ListaEstiloSticker.SelectedIndex == 1 ? EstiloSticker.Pegatina : EstiloSticker.Full;
+        _captura.Sticker.Estilo = ListaEstiloSticker.SelectedIndex == 1 ? EstiloSticker.Marcador : EstiloSticker.Retrato;
         _captura.Sticker.Caras = ListaCarasSticker.SelectedIndex == 0 ? 6 : 8;
         _captura.Sticker.Tematica = ListaTematicaSticker.SelectedIndex == 1 ? "navidad" : null;
-        _captura.Sticker.Calidad = ListaCalidadSticker.SelectedIndex switch { 0 => CalidadSticker.Economica, 2 => CalidadSticker.Alta, _ => CalidadSticker.MuyAlta };
+        _captura.Sticker.Calidad = ListaCalidadSticker.SelectedIndex switch { 0 => CalidadSticker.Baja, 2 => CalidadSticker.Alta, _ => CalidadSticker.Media };
         _captura.Sticker.ImprimirAlMomento = StickerImprimirAlMomento.IsChecked == true;
 
         _captura.Caricatura.SegundosCuentaAtras = (int)Math.Round(CaricaturaCuenta.Valor);
         _captura.Caricatura.SegundosRevision = (int)Math.Round(CaricaturaRevision.Valor);
         _captura.Caricatura.Entrega = (EntregaCaricatura)Math.Max(0, ListaEntregaCaricatura.SelectedIndex);
         _captura.Caricatura.Calidad = ListaCalidadCaricatura.SelectedIndex switch
-            { 0 => CalidadSticker.Economica, 2 => CalidadSticker.Alta, _ => CalidadSticker.MuyAlta };
+            { 0 => CalidadSticker.Baja, 2 => CalidadSticker.Alta, _ => CalidadSticker.Media };
         _captura.Caricatura.ImprimirAlMomento = CaricaturaImprimirAlMomento.IsChecked == true;
         // Recortados a su tope.
         _captura.Caricatura.TextoDeLaCopia = TorvoTec.Core.Modelo.ModoCaricatura.Recortar(CaricaturaTextoDeLaCopia.Text, 60);

@@ -175,7 +175,7 @@ public partial class PanelDeAnaliticas : UserControl
         var modos = new List<(MaterialIconKind Icono, string Nombre, int Cuantas)>
         {
             (MaterialIconKind.Image, Textos.T("Ui_Foto"), datos.PorModo.GetValueOrDefault(ModoCaptura.Foto)),
-            (MaterialIconKind.Robot, Textos.T("Ui_FotoIa"), datos.PorModo.GetValueOrDefault(ModoCaptura.FotoIa)),
+            (MaterialIconKind.Robot, Textos.T("Ui_FotoIa"), datos.PorModo.GetValueOrDefault(ModoCaptura.AiPhoto)),
             (MaterialIconKind.ContentSave, "GIF", datos.PorModo.GetValueOrDefault(ModoCaptura.Gif)),
             (MaterialIconKind.Loop, Textos.T("Ui_Boomerang"), datos.PorModo.GetValueOrDefault(ModoCaptura.Boomerang)),
             (MaterialIconKind.Video, Textos.T("Ui_Video"), datos.PorModo.GetValueOrDefault(ModoCaptura.Video)),

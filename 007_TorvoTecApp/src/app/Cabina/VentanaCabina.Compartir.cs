@@ -24,7 +24,7 @@ namespace TorvoTec.App.Cabina
         private void AjustarCopiaAlPanel()
         {
             var pantalla = _evento?.Pantallas.Compartir;
-            if (pantalla is null || pantalla.UbicacionIconos != UbicacionIconosCompartir.EnPanel)
+            if (pantalla is null || pantalla.UbicacionIconos != UbicacionIconosCompartir.PanelLateral)
             {
                 ZonaDeCopia.Margin = new Thickness(0.0, 48.0, 0.0, 48.0);
                 ZonaDeCopia.ClearValue(FrameworkElement.MaxWidthProperty);
@@ -594,9 +594,9 @@ namespace TorvoTec.App.Cabina
                 ModoCaptura.Gif => Material.Icons.MaterialIconKind.Infinity,
                 ModoCaptura.Boomerang => Material.Icons.MaterialIconKind.AllInclusive,
                 ModoCaptura.Video => Material.Icons.MaterialIconKind.VideoVintage,
-                ModoCaptura.Stickers => Material.Icons.MaterialIconKind.StickerEmoji,
-                ModoCaptura.AiCaricatura => Material.Icons.MaterialIconKind.Gif,
-                ModoCaptura.FotoIa => Material.Icons.MaterialIconKind.FaceManProfile,
+                ModoCaptura.Sticker => Material.Icons.MaterialIconKind.StickerEmoji,
+                ModoCaptura.Caricatura => Material.Icons.MaterialIconKind.FileGifBox,
+                ModoCaptura.AiPhoto => Material.Icons.MaterialIconKind.FaceManProfile,
                 _ => Material.Icons.MaterialIconKind.CameraOutline,
             };
             TituloDeEntrada.Text = Textos.T("Cab_Entrada_Titulo");
@@ -606,9 +606,9 @@ namespace TorvoTec.App.Cabina
                 ModoCaptura.Gif => "Cab_Entrada_Gif",
                 ModoCaptura.Boomerang => "Cab_Entrada_Boomerang",
                 ModoCaptura.Video => "Cab_Entrada_Video",
-                ModoCaptura.Stickers => "Cab_Entrada_Sticker",
-                ModoCaptura.AiCaricatura => "Cab_Entrada_Caricatura",
-                ModoCaptura.FotoIa => "Cab_Entrada_FotoIa",
+                ModoCaptura.Sticker => "Cab_Entrada_Sticker",
+                ModoCaptura.Caricatura => "Cab_Entrada_Caricatura",
+                ModoCaptura.AiPhoto => "Cab_Entrada_FotoIa",
                 _ => "Cab_Entrada_Foto",
             });
             EntradaDeSesion.Visibility = Visibility.Visible;

@@ -39,7 +39,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         }
 
         // Los modos que graban clip necesitan FFmpeg.
-        if (modo is not (ModoCaptura.Normal or ModoCaptura.Sticker or ModoCaptura.Caricatura or ModoCaptura.AiLive) && !Media.Ffmpeg.Disponible)
+        if (modo is not (ModoCaptura.Foto or ModoCaptura.Sticker or ModoCaptura.Caricatura or ModoCaptura.AiPhoto) && !Media.Ffmpeg.Disponible)
         {
             RegistroEnDisco.Anotar("cabina", $"Modo {modo} pedido sin FFmpeg: no se arranca la sesión.");
             Alertas.Error(Textos.T("Cab_SinFfmpegAlEmpezar"), Textos.T("Cab_NoSePudoGrabar"));
@@ -98,7 +98,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 
         // Si el evento ofrece varios estilos de IA, el invitado elige uno; si solo hay uno, se usa ese.
         TorvoTec.Core.Modelo.AiStyleChoice? styleAi = null;
-        var cuates = modo == ModoCaptura.AiLive
+        var cuates = modo == ModoCaptura.AiPhoto
             ? evento.Efectos.AiEffect.GuestChoices
             : Array.Empty<TorvoTec.Core.Modelo.AiStyleChoice>();
         if (cuates.Count > 1)
@@ -163,7 +163,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
             CalculoDeCopias.MotivoParaNoImprimir(evento.Impresion, hojas, deLaSesion, _sesiones?.HojasImpresas() ?? 0);
         _acciones.EscucharAlExportador();
         _acciones.EscucharLaPose();
-        if (modo != ModoCaptura.AiLive)
+        if (modo != ModoCaptura.AiPhoto)
         {
             ArrancarElCromaEnVivo(evento);
         }
@@ -190,7 +190,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
                 _sonidos.CuentaAtras();
             }
 
-            if (queda == 1 && (modo == ModoCaptura.Normal || modo == ModoCaptura.AiLive))
+            if (queda == 1 && (modo == ModoCaptura.Foto || modo == ModoCaptura.AiPhoto))
             {
                 _camara.AdelantarDisparoAsync(1000);
             }
@@ -223,9 +223,9 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         motor.EstadoCambiado += estado => Dispatcher.Invoke(() =>
         {
             ActualizarAspa(estado);
-            MostrarLaCuenta(estado == EstadoSesion.ContandoAtras);
-            MostrarSayCheese(estado == EstadoSesion.DisparandoCamara && modo != ModoCaptura.Gif);
-            if (estado == EstadoSesion.DisparandoCamara && modo is ModoCaptura.Normal or ModoCaptura.GifMultiple)
+            MostrarLaCuenta(estado == EstadoSesion.CuentaAtras);
+            MostrarSayCheese(estado == EstadoSesion.Capturando && modo != ModoCaptura.Gif);
+            if (estado == EstadoSesion.Capturando && modo is ModoCaptura.Foto or ModoCaptura.Gif)
             {
                 MostrarElTrabajoDeLaFoto(evento.Textos.CapturandoParaElInvitado);
             }
@@ -233,19 +233,19 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
             {
                 CajaAvisoCaptura.Visibility = Visibility.Collapsed;
             }
-            MostrarElSplash(estado == EstadoSesion.Preparando);
-            if (estado == EstadoSesion.Preparando)
+            MostrarElSplash(estado == EstadoSesion.Procesando);
+            if (estado == EstadoSesion.Procesando)
             {
                 _ = PararLaVistaEnVivoAsync();
             }
 
-            MostrarRevision(estado is EstadoSesion.EsperandoAprobacion or EstadoSesion.Preparando or EstadoSesion.MostrandoResultado ? _ultimaFoto : null);
-            AprobarFoto.Visibility = estado == EstadoSesion.EsperandoAprobacion && motor.AwaitsApproval
+            MostrarRevision(estado is EstadoSesion.Revisando or EstadoSesion.Procesando or EstadoSesion.Compartiendo ? _ultimaFoto : null);
+            AprobarFoto.Visibility = estado == EstadoSesion.Revisando && motor.AwaitsApproval
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 
             // Sin aprobación, la barra de revisión avanza durante los segundos de revisión.
-            if (estado == EstadoSesion.EsperandoAprobacion && motor.SegundosDeRevision > 0 && !motor.AwaitsApproval)
+            if (estado == EstadoSesion.Revisando && motor.SegundosDeRevision > 0 && !motor.AwaitsApproval)
             {
                 ArrancarBarraDeRevision(motor.SegundosDeRevision);
             }
@@ -281,7 +281,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         PararElCromaEnVivo();
         await PararLaVistaEnVivoAsync();
 
-        var enElCarrete = motor.Clips.Count > 0 ? motor.Clips[0] : modo == ModoCaptura.GifMultiple ? _acciones?.RutaMp4 ?? _acciones?.RutaGif : null;
+        var enElCarrete = motor.Clips.Count > 0 ? motor.Clips[0] : modo == ModoCaptura.Gif ? _acciones?.RutaMp4 ?? _acciones?.RutaGif : null;
         if (correcta && enElCarrete is not null)
         {
             GuardarSesionDeClip(numero, modo, enElCarrete);
@@ -413,7 +413,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         var (accion, camara) = EleccionDeCamara.QueHacerConLaElegida(elegida, estado, _elegidaVista == elegida);
         switch (accion)
         {
-            case AccionConLaElegida.CambiarALaElegida:
+            case AccionConLaElegida.Seleccionar:
                 if (_ultimaCamaraPedida is { } pedida && pedida.Item1 == camara.Id && Environment.TickCount64 - pedida.Item2 < 15000L)
                 {
                     return;
@@ -422,7 +422,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
                 RegistroEnDisco.Anotar("cabina", "Se cambia a la cámara elegida en este equipo (" + camara.Nombre + ").");
                 servicio.SeleccionarCamaraAsync(camara.Id);
                 return;
-            case AccionConLaElegida.Sustituir:
+            case AccionConLaElegida.Adoptar:
                 _camaraAdoptada = (guardada, camara.Id);
                 _elegidaVista = camara.Id;
                 RegistroEnDisco.Anotar("cabina", "La cámara elegida se desconectó; se sigue con " + camara.Nombre + " hasta que se elija otra.");

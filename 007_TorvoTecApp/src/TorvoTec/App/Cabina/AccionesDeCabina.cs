@@ -379,9 +379,9 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
                 // En el modo de foto con IA la foto no pasa por la pantalla verde ni
                 // por los efectos: de ella se encarga el estilo IA de la sesión.
-                var conFondo = Modo == ModoCaptura.Vision ? girada
+                var conFondo = Modo == ModoCaptura.AiPhoto ? girada
                     : SinTumbarLaSesion(girada, indice, () => AplicarLaPantallaVerde(girada, indice));
-                var ruta2 = Modo == ModoCaptura.Vision ? conFondo
+                var ruta2 = Modo == ModoCaptura.AiPhoto ? conFondo
                     : SinTumbarLaSesion(conFondo, indice, () => AplicarLosEfectos(conFondo, indice));
 
                 RegistroEnDisco.Anotar("cabina",
@@ -407,13 +407,13 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     /// </summary>
     public async Task<string?> GrabarAsync(ModoCaptura modo, int indice, CancellationToken ct)
     {
-        var segundos = modo == ModoCaptura.BoomerangGrabado
+        var segundos = modo == ModoCaptura.Boomerang
             ? Math.Max(1, _evento.Captura.Boomerang.SegundosDeGrabacion)
             : Math.Max(1, _evento.Captura.Video.SegundosPorClip);
 
         // Boomerang graba el mp4 en la carpeta de las animaciones; el resto, en la
         // de los vídeos.
-        var destino = modo == ModoCaptura.BoomerangGrabado
+        var destino = modo == ModoCaptura.Boomerang
             ? _carpetas.RutaAnimacion($"{_nombreDeSesion}_{indice}", "mp4")
             : _carpetas.RutaVideo($"{_nombreDeSesion}_{indice}");
         Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
@@ -476,7 +476,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
                 $"{procesado.Fallidos} fallidos: {ruta}");
 
             // El exportador en tiempo real (G7, 10-REFINACION.md): vídeo sin tratar, como toma.
-            Entregado(ruta, modo == ModoCaptura.BoomerangGrabado
+            Entregado(ruta, modo == ModoCaptura.Boomerang
                 ? TipoDeMaterial.Animation : TipoDeMaterial.Video);
 
             // La portada del clip. Que falle no tumba el vídeo, que ya está en la carpeta.
@@ -1057,7 +1057,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     /// con IA.
     /// </summary>
     private bool AppliesAiEffect(AiEffect effect)
-        => effect.HasFixedStyle && Modo is ModoCaptura.Vision;
+        => effect.HasFixedStyle && Modo is ModoCaptura.AiPhoto;
 
     /// <summary>El plazo que tiene cada foto del efecto IA.</summary>
     private static readonly TimeSpan AiEffectLimit = TimeSpan.FromSeconds(75);
@@ -1255,7 +1255,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         {
             if (fotos.Count == 0) return; // evento sin foto: se queda sin tira
             // El GIF grabado no lleva tira.
-            if (Modo is ModoCaptura.GifGrabado) return;
+            if (Modo is ModoCaptura.Gif) return;
 
             try
             {
@@ -1337,7 +1337,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         // avisa; en el resto basta con el registro.
         if (!Ffmpeg.Disponible)
         {
-            if (Modo == ModoCaptura.GifGrabado)
+            if (Modo == ModoCaptura.Gif)
                 Avisar(Textos.T("Cab_SinFfmpeg"));
             else
                 RegistroEnDisco.Anotar("cabina", $"Sesión {_nombreDeSesion}: sin FFmpeg, no se genera el GIF extra.");

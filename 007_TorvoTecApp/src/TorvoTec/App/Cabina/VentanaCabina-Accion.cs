@@ -136,7 +136,7 @@ public partial class VentanaCabina
     private async Task AlRepetirUnaFoto(int indice)
     {
         if (_evento is null || _acciones is null || _carpetas is null || _sesionEnCurso is not null) return;
-        if (_acciones.Modo != ModoCaptura.FotoUnica || indice < 1 || indice > _acciones.FotosDeLaSesion.Count) return;
+        if (_acciones.Modo != ModoCaptura.Foto || indice < 1 || indice > _acciones.FotosDeLaSesion.Count) return;
 
         PararCuentaAtrasFinal();
         if (!await ConfirmarAsync(Textos.T("Cab_RepetirFoto"), Textos.T("Cab_RepetirFotoPregunta", indice), Textos.T("Cab_RepetirFoto"), confirmoEsPeligro: true))
@@ -158,9 +158,9 @@ public partial class VentanaCabina
         _retomandoFoto = true;
         _sesionEnCurso = new CancellationTokenSource();
         var testigo = _sesionEnCurso.Token;
-        ModoCaptura modo = acciones.Modo == ModoCaptura.MaquinaDeCliqueoInstantanea
-            ? ModoCaptura.MaquinaDeCliqueoInstantanea
-            : ModoCaptura.FotoUnica;
+        ModoCaptura modo = acciones.Modo == ModoCaptura.AiPhoto
+            ? ModoCaptura.AiPhoto
+            : ModoCaptura.Foto;
 
         TextoCuenta.Text = "";
         _sonarAlDisparar = false;
@@ -170,7 +170,7 @@ public partial class VentanaCabina
         _vistaCongelada = false;
         Mostrar(PantallaCaptura);
         await _camara.IniciarVistaEnVivoAsync();
-        if (modo != ModoCaptura.MaquinaDeCliqueoInstantanea) ArrancarElCromaEnVivo(evento);
+        if (modo != ModoCaptura.AiPhoto) ArrancarElCromaEnVivo(evento);
 
         var motor = new MotorDeSesion(evento.Captura, acciones, new RelojDelSistema()) { Modo = modo };
         motor.CuentaAtras += queda => Dispatcher.Invoke(() =>
@@ -183,7 +183,7 @@ public partial class VentanaCabina
         motor.Destello += () => Dispatcher.Invoke(() =>
         {
             _sonarAlDisparar = evento.Captura.Sonidos.Disparo;
-            if (ReglasDelFlash.DebeDestellarLaPantalla(ModoCaptura.FotoUnica, evento.Pantallas.Captura.PantallaFlashBlanca, false)) Destellar();
+            if (ReglasDelFlash.DebeDestellarLaPantalla(ModoCaptura.Foto, evento.Pantallas.Captura.PantallaFlashBlanca, false)) Destellar();
         });
         motor.FotoTomada += (_, ruta) => Dispatcher.Invoke(() => _ultimaFoto = ruta);
         motor.Aviso += texto => Dispatcher.Invoke(() => MostrarAviso(texto));
@@ -191,7 +191,7 @@ public partial class VentanaCabina
         {
             ActualizarAspa(estado);
             MostrarLaCuenta(estado == EstadoSesion.CuentaAtras);
-            MostrarSayCheese(estado == EstadoSesion.EnfriandoObturador);
+            MostrarSayCheese(estado == EstadoSesion.Capturando);
             MostrarRevision(estado == EstadoSesion.Revisando ? _ultimaFoto : null);
             if (estado == EstadoSesion.Revisando && motor.SegundosDeRevision > 0) ArrancarBarraDeRevision(motor.SegundosDeRevision);
             else PararBarraDeRevision();
@@ -254,7 +254,7 @@ public partial class VentanaCabina
     {
         PararCuentaAtrasFinal();
         ModoCaptura? modoARepetir = _acciones?.Modo;
-        string clave = modoARepetir is ModoCaptura.ClipEnGif or ModoCaptura.ClipEnVideo
+        string clave = modoARepetir is ModoCaptura.Boomerang or ModoCaptura.Video
             ? "Cab_BorrarYRepetirPreguntaClip"
             : "Cab_BorrarYRepetirPregunta";
         if (!await ConfirmarAsync(Textos.T("Cab_BorrarYRepetir"), Textos.T(clave), Textos.T("Cab_BorrarYRepetir"), true, null, true))
@@ -380,7 +380,7 @@ public partial class VentanaCabina
             envio = await send(step =>
                 Dispatcher.BeginInvoke(() =>
                 {
-                    bool estabaEnEspera = _printButton.Phase == PrintButtonPhase.Waiting;
+                    bool estabaEnEspera = _printButton.Phase == PrintButtonPhase.Sending;
                     if (!_printButton.ReportStep(ticket, step)) return;
                     PaintPrintButton();
                     if (manual && estabaEnEspera && _printButton.Phase == PrintButtonPhase.Printing)

@@ -101,7 +101,7 @@ public partial class App : System.Windows.Application
 
         if (cual == "cabina:ia:fondo" || cual == "cabina:ia:efecto")
         {
-            await SesionConSecuenciaAsync(ventana, ModoCaptura.EfectoIA, rutaDeSalida, 3d);
+            await SesionConSecuenciaAsync(ventana, ModoCaptura.AiPhoto, rutaDeSalida, 3d);
             Console.WriteLine("Sesión con efecto IA terminada.");
         }
 
@@ -109,7 +109,7 @@ public partial class App : System.Windows.Application
         {
             var reloj = Stopwatch.StartNew();
             _ = PickSampleAiStyleAsync(ventana, rutaDeSalida);
-            await SesionConSecuenciaAsync(ventana, ModoCaptura.EfectoIA, rutaDeSalida, 3d);
+            await SesionConSecuenciaAsync(ventana, ModoCaptura.AiPhoto, rutaDeSalida, 3d);
             Console.WriteLine($"Sesión con efecto IA terminada en {reloj.Elapsed.TotalSeconds:0.0} s.");
         }
 

@@ -580,7 +580,7 @@ public static class PintorDePantalla
 
         path.Visibility = phase == PrintButtonPhase.Idle ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         spinner.Visibility = phase == PrintButtonPhase.Idle ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        spinner.Kind = phase == PrintButtonPhase.Done ? Material.Icons.MaterialIconKind.Check : Material.Icons.MaterialIconKind.Loading;
+        spinner.Kind = phase == PrintButtonPhase.Printing ? Material.Icons.MaterialIconKind.Check : Material.Icons.MaterialIconKind.Loading;
 
         // El giro solo se arranca o se para cuando cambia: gira mientras se imprime.
         var giro = (System.Windows.Media.RotateTransform)spinner.RenderTransform;
@@ -810,7 +810,7 @@ public static class PintorDePantalla
         var pantallas = evento.Pantallas;
         if (pantallas.Compartir.VersionDelDiseno < PintorDePantalla.VersionDelDisenoDeCompartir)
         {
-            pantallas.Compartir.UbicacionIconos = UbicacionIconosCompartir.Lateral;
+            pantallas.Compartir.UbicacionIconos = UbicacionIconosCompartir.PanelLateral;
             pantallas.Compartir.VersionDelDiseno = PintorDePantalla.VersionDelDisenoDeCompartir;
         }
 
@@ -953,7 +953,7 @@ public static class PintorDePantalla
                 };
                 compartir.Capas.Add(boton);
             }
-            else if (compartir.UbicacionIconos != UbicacionIconosCompartir.Libre)
+            else if (compartir.UbicacionIconos != UbicacionIconosCompartir.Personalizado)
             {
                 // Fuera de la ubicación libre la posición la manda el orden, así que se recoloca siempre.
                 boton.X = posiciones[i].X;
@@ -966,11 +966,11 @@ public static class PintorDePantalla
             boton.Alto = boton.MostrarEtiqueta ? boton.Ancho + boton.TamanoTexto * 1.8 : boton.Ancho;
         }
 
-        if (compartir.UbicacionIconos == UbicacionIconosCompartir.Lateral)
+        if (compartir.UbicacionIconos == UbicacionIconosCompartir.PanelLateral)
         {
             ColocarEnPanelLateral(compartir);
         }
-        else if (compartir.UbicacionIconos != UbicacionIconosCompartir.Libre)
+        else if (compartir.UbicacionIconos != UbicacionIconosCompartir.Personalizado)
         {
             QuitarPanelLateral(compartir);
         }
