@@ -99,14 +99,14 @@ public sealed class RepositorioDePlantillas
         GuardadoSeguro.Escribir(Path.Combine(carpeta, NombreDelFichero), JsonTorvoTec.Serializar(paraDisco));
     }
 
-    public Plantilla Crear(string nombre, TamanoPapel tamano = TamanoPapel.TiraDeTres)
+    public Plantilla Crear(string nombre, TamanoPapel tamano = TamanoPapel.DosPorSeis)
     {
         var plantilla = NuevaSinGuardar(nombre, tamano);
         Guardar(plantilla);
         return plantilla;
     }
 
-    public Plantilla NuevaSinGuardar(string nombre, TamanoPapel tamano = TamanoPapel.TiraDeTres)
+    public Plantilla NuevaSinGuardar(string nombre, TamanoPapel tamano = TamanoPapel.DosPorSeis)
     {
         var (ancho, alto) = MedidasPorDefecto(tamano);
         return new Plantilla
@@ -475,13 +475,13 @@ public sealed class RepositorioDePlantillas
     /// <summary>Medidas en píxeles que se usan por defecto según el tamaño de papel.</summary>
     public static (int Ancho, int Alto) MedidasPorDefecto(TamanoPapel tamano) => tamano switch
     {
-        TamanoPapel.TiraDeTres => (600, 1800),
-        TamanoPapel.DobleTira => (1200, 1800),
-        TamanoPapel.Cuartilla10x15 => (1500, 2100),
-        TamanoPapel.Postal15x20 => (1800, 2400),
-        TamanoPapel.Cuadrado15 => (1350, 2400),
-        TamanoPapel.Cuadrado18 => (1800, 1800),
-        TamanoPapel.PaisajeApaisado => (1050, 1500),
+        TamanoPapel.DosPorSeis => (600, 1800),
+        TamanoPapel.CuatroPorSeis => (1200, 1800),
+        TamanoPapel.CincoPorSiete => (1500, 2100),
+        TamanoPapel.SeisPorOcho => (1800, 2400),
+        TamanoPapel.CuatroYMedioPorOcho => (1350, 2400),
+        TamanoPapel.Cuadrado => (1800, 1800),
+        TamanoPapel.ThreeAndHalfByFive => (1050, 1500),
         _ => (1200, 1800),
     };
 }
