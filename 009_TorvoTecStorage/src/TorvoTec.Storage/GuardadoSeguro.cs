@@ -15,6 +15,7 @@ public static class GuardadoSeguro
     public static void Escribir(string ruta, string texto)
     {
         var temporal = ruta + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta))!);
         using (var fichero = new FileStream(temporal, FileMode.Create, FileAccess.Write, FileShare.None))
         {
             fichero.Write(Encoding.UTF8.GetBytes(texto));
