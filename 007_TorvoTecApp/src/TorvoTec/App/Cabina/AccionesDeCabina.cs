@@ -458,7 +458,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             var cronometro = Stopwatch.StartNew();
             var (ruta, motivo) = await grabador.GrabarAsync(
                 TimeSpan.FromSeconds(segundos), destino, modo, _evento.Captura, ct,
-                marca: _marcaDeLosClips);
+                marcaDeAgua: _marcaDeLosClips);
 
             if (ruta is null)
             {
@@ -1386,7 +1386,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
             var modoGifSesion = new GeneradorDeAnimaciones();
 
-            var resultado = await modoGifSesion.GenerarAsync(cuadros, ajustes, rutaGif, rutaMp4, ct, marca: _marcaDeLosClips);
+            var resultado = await modoGifSesion.GenerarAsync(cuadros, ajustes, rutaGif, rutaMp4, ct, marcaDeAgua: _marcaDeLosClips);
 
             if (!resultado.Correcto)
             {
