@@ -21,7 +21,9 @@ public static partial class VideoDelDibujo
             Color = Tinta, IsAntialias = true, Style = SKPaintStyle.Stroke,
             StrokeWidth = Math.Max(2f, ancho / 300f), StrokeCap = SKStrokeCap.Round, StrokeJoin = SKStrokeJoin.Round,
         };
-        using var fundido = new SKPaint { FilterQuality = SKFilterQuality.High };
+        using var fundido = new SKPaint();
+        using var caricatura = SKImage.FromBitmap(enColor);
+        var muestreo = new SKSamplingOptions(SKCubicResampler.Mitchell);
         using var lienzoBitmap = new SKBitmap(ancho, alto, false);
         using var lienzo = new SKCanvas(lienzoBitmap);
         var numero = 0;
@@ -60,7 +62,7 @@ public static partial class VideoDelDibujo
             lienzo.Clear(SKColors.White);
             DibujarHasta(lienzo, trazos, largo, escala, linea);
             fundido.Color = SKColors.White.WithAlpha((byte)Math.Round(255d * i / color));
-            lienzo.DrawBitmap(enColor, caja, fundido);
+            lienzo.DrawImage(caricatura, caja, muestreo, fundido);
             Guardar();
         }
 
@@ -68,7 +70,7 @@ public static partial class VideoDelDibujo
         for (var i = 0; i < Cuadros(Final); i++)
         {
             lienzo.Clear(SKColors.White);
-            lienzo.DrawBitmap(enColor, caja, fundido);
+            lienzo.DrawImage(caricatura, caja, muestreo, fundido);
             Guardar();
         }
     }
