@@ -458,7 +458,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             var cronometro = Stopwatch.StartNew();
             var (ruta, motivo) = await grabador.GrabarAsync(
                 TimeSpan.FromSeconds(segundos), destino, modo, _evento.Captura, ct,
-                marca: _marcaDeLosClips);
+                marcaDeAgua: _marcaDeLosClips);
 
             if (ruta is null)
             {
@@ -1386,7 +1386,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
             var modoGifSesion = new GeneradorDeAnimaciones();
 
-            var resultado = await modoGifSesion.GenerarAsync(cuadros, ajustes, rutaGif, rutaMp4, ct, marca: _marcaDeLosClips);
+            var resultado = await modoGifSesion.GenerarAsync(cuadros, ajustes, rutaGif, rutaMp4, ct, marcaDeAgua: _marcaDeLosClips);
 
             if (!resultado.Correcto)
             {
@@ -1659,12 +1659,12 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             $"Plan: diseño {plan.Diseno.Nombre}, papel {plan.Papel?.Nombre ?? "desconocido"}, " +
             $"{(plan.UsaHoja ? $"{plan.Tiras} tira(s) montadas" : "una por hoja")}.");
 
-        foreach (var aviso in plan.Avisos.Where(a => a.Gravedad != GravedadDelAviso.Ninguna))
+        foreach (var aviso in plan.Avisos.Where(a => a.Gravedad != GravedadDelAviso.Informacion))
             RegistroEnDisco.Anotar("impresora", $"Aviso de papel ({aviso.Gravedad}): {aviso.Clave}");
 
         if (!plan.NoSeImprime)
         {
-            if (plan.Avisos.FirstOrDefault(a => a.Gravedad == GravedadDelAviso.Restringida) is { } bloqueo)
+            if (plan.Avisos.FirstOrDefault(a => a.Gravedad == GravedadDelAviso.Error) is { } bloqueo)
                 Avisar(Core.Idiomas.TextosDelNucleo.T(bloqueo.Clave,
                     FormatosDePapel.EnLaUnidad(bloqueo.Valores)));
         }
