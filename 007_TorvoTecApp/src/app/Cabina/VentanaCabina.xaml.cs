@@ -8,7 +8,7 @@ using TorvoTec.Core.Sesiones;
 using TorvoTec.Printing;
 using TorvoTec.RedLocal;
 using TorvoTec.Storage;
-using TorvoTec.Storage.EventosBorrados;
+using static TorvoTec.Storage.EventosBorrados;
 
 namespace TorvoTec.App.Cabina;
 
