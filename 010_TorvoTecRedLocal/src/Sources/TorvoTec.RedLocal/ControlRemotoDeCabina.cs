@@ -30,6 +30,8 @@ public enum EtapaDeCabina
     Ocupada,
 }
 
+// Copias viejas de los dos registros: las completas están en EstadoDeCabinaRemoto.cs.
+#if COPIAS_VIEJAS_DEL_MANDO
 public sealed record EstadoDeCabinaRemoto(
     bool Activo,
     bool Ocupado,
@@ -41,6 +43,7 @@ public sealed record ResultadoDeOrdenRemota(
     bool Aceptada,
     string Texto,
     EstadoDelPaso Estado);
+#endif
 
 public interface IControlRemotoDeCabina
 {

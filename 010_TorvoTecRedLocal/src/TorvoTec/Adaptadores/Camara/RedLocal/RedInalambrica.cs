@@ -34,6 +34,39 @@ namespace TorvoTec.RedLocal {
 		static extern int WlanEnumInterfaces(nint manejador, nint reservado, out nint lista);
 
 		/*
+		 * El nombre (SSID) de la red a la que está conectado el adaptador, o null si no
+		 * está conectado o no se puede saber.
+		 */
+		public static string? Ssid(Guid interfaz) {
+			try {
+				if (WlanOpenHandle(VersionDelCliente, nint.Zero, out _, out nint manejador) != 0) {
+					return null;
+				}
+				try {
+					if (WlanQueryInterface(manejador, ref interfaz, OpcodeConexionActual, nint.Zero,
+							out _, out nint datos, out _) != 0 || datos == nint.Zero) {
+						return null;
+					}
+					try {
+						if (Marshal.ReadInt32(datos, 0) != EstadoConectado) {
+							return null;
+						}
+						int largo = Math.Min(Marshal.ReadInt32(datos, DesplazamientoDeLaLongitudDelSsid), LargoMaximoDelSsid);
+						var bytes = new byte[largo];
+						Marshal.Copy(datos + DesplazamientoDelSsid, bytes, 0, largo);
+						return largo == 0 ? null : System.Text.Encoding.UTF8.GetString(bytes);
+					} finally {
+						WlanFreeMemory(datos);
+					}
+				} finally {
+					WlanCloseHandle(manejador, nint.Zero);
+				}
+			} catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or SEHException) {
+				return null;
+			}
+		}
+
+		/*
 		 * Cuántos adaptadores inalámbricos tiene el equipo: 0 si no se pueden consultar,
 		 * o null si no hay API y no se sabe.
 		 */
