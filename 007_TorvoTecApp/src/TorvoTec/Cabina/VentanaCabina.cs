@@ -92,9 +92,9 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 		var capturando = _sesionEnCurso is not null;
 		var enInicio = PantallaInicio.Visibility == Visibility.Visible && !capturando;
 
-		var etapa = superponiendo ? EtapaDeCabina.Superponiendo :
-					enConfiguracion ? EtapaDeCabina.Configurando :
-					capturando ? EtapaDeCabina.Sesion :
+		var etapa = superponiendo ? EtapaDeCabina.Ocupada :
+					enConfiguracion ? EtapaDeCabina.Configuracion :
+					capturando ? EtapaDeCabina.Captura :
 					EtapaDeCabina.Inicio;
 
 		var evento = _evento;
@@ -116,7 +116,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 		RegistroEnDisco.Anotar("red-local", $"Orden desde el móvil: {orden}.");
 
 		// Arrancar una sesión sale siempre del inicio.
-		if (orden is OrdenRemota.Arrancar or OrdenRemota.ArrancarFoto or OrdenRemota.ArrancarVideo or OrdenRemota.ArrancarGif or OrdenRemota.ArrancarSlowMo
+		if (orden is OrdenRemota.EmpezarSesion or OrdenRemota.EmpezarFoto or OrdenRemota.EmpezarVideo or OrdenRemota.EmpezarGif or OrdenRemota.EmpezarBoomerang
 			&& PantallaInicio.Visibility != Visibility.Visible)
 		{
 			VolverAInicio();
@@ -124,11 +124,11 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 
 		switch (orden)
 		{
-			case OrdenRemota.Arrancar: _ = ArrancarSesionAsync(); break;
-			case OrdenRemota.ArrancarFoto: _ = ArrancarSesionAsync(ModoCaptura.Foto); break;
-			case OrdenRemota.ArrancarVideo: _ = ArrancarSesionAsync(ModoCaptura.Video); break;
-			case OrdenRemota.ArrancarGif: _ = ArrancarSesionAsync(ModoCaptura.Gif); break;
-			case OrdenRemota.ArrancarSlowMo: _ = ArrancarSesionAsync(ModoCaptura.SlowMo); break;
+			case OrdenRemota.EmpezarSesion: _ = ArrancarSesionAsync(); break;
+			case OrdenRemota.EmpezarFoto: _ = ArrancarSesionAsync(ModoCaptura.Foto); break;
+			case OrdenRemota.EmpezarVideo: _ = ArrancarSesionAsync(ModoCaptura.Video); break;
+			case OrdenRemota.EmpezarGif: _ = ArrancarSesionAsync(ModoCaptura.Gif); break;
+			case OrdenRemota.EmpezarBoomerang: _ = ArrancarSesionAsync(ModoCaptura.Boomerang); break;
 
 			case OrdenRemota.CancelarSesion:
 				if (_motor is null || CanCancelSession(_motor.Estado))
@@ -138,7 +138,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 				}
 				break;
 
-			case OrdenRemota.Volver:
+			case OrdenRemota.VolverAlInicio:
 				if (Configuracion.Visibility == Visibility.Visible) AlVolverDeLaConfiguracion();
 				else VolverAInicio();
 				break;

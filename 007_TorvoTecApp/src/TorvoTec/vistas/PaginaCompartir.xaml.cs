@@ -222,8 +222,8 @@ namespace TorvoTec.App.Vistas
             {
                 var (icono, color) = paso.Estado switch
                 {
-                    EstadoDelPaso.Bien => (MaterialIconKind.CheckCircle, "PincelExito"),
-                    EstadoDelPaso.Avisa => (MaterialIconKind.Alert, "PincelAviso"),
+                    EstadoDelPaso.Correcto => (MaterialIconKind.CheckCircle, "PincelExito"),
+                    EstadoDelPaso.Aviso => (MaterialIconKind.Alert, "PincelAviso"),
                     _ => (MaterialIconKind.CloseCircle, "PincelError"),
                 };
                 var fila = new Grid { Margin = new Thickness(0, 4, 0, 4) };
@@ -271,7 +271,7 @@ namespace TorvoTec.App.Vistas
             {
                 interruptor.IsChecked = false;
                 // El paso que dijo que no, no uno cualquiera: el aviso tiene que decir lo que va mal.
-                var motivo = resultado?.Pasos.FirstOrDefault(p => p.Estado == EstadoDelPaso.NoPuede)?.Detalle
+                var motivo = resultado?.Pasos.FirstOrDefault(p => p.Estado == EstadoDelPaso.Fallo)?.Detalle
                              ?? Textos.T("Qrl_SinRedes");
                 MostrarElAviso(aviso, caja, Textos.T("Qrl_NoSePuede", motivo));
                 return;
