@@ -409,18 +409,14 @@ internal sealed class ServidorDeCamara : IDisposable
 
     /// <summary>
     /// Lo que se mira cada poco: que la cámara siga conectada, que una réflex recién llegada releve a
-    /// la webcam cuando hay calma, que la vista pedida siga puesta, y sin cámara, volver a buscar.
+    /// la webcam cuando hay calma y que la vista pedida siga puesta.
     /// </summary>
     private void VigilarLaCamara()
     {
         Interlocked.Exchange(ref _vigilanciaPendiente, 0);
         if (_disparoEnCurso) return;
 
-        if (_camara is not { } camara)
-        {
-            if (Environment.TickCount64 - _buscadaEn >= BuscarDeNuevoCadaMs) Buscar(avisando: false);
-            return;
-        }
+        if (_camara is not { } camara) return;
 
         if (!EstaConectada(camara))
         {
