@@ -6,14 +6,14 @@ using System.Windows.Media;
 using TorvoTec.App.Controles;
 using TorvoTec.App.Idiomas;
 using TorvoTec.Camera;
-using TorvoTec.Camera.IA;
-using TorvoTec.Core.Cuentas;
+using TorvoTec.Cuenta.AiPhoto;
+using TorvoTec.Cuenta;
 using TorvoTec.Core.Modelo;
 using TorvoTec.Core.Sesiones;
 using TorvoTec.Imaging;
 using TorvoTec.Printing;
 using TorvoTec.Storage;
-using TorvoTec.Storage.Archivos;
+using TorvoTec.Storage;
 using TorvoTec.RedLocal;
 
 namespace TorvoTec.App.Cabina;

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using TorvoTec.App.Aspecto;
+using TorvoTec.App.Temas;
 using TorvoTec.App.Controles;
 using TorvoTec.App.Idiomas;
 using TorvoTec.App.Temas;

@@ -11,7 +11,7 @@ using TorvoTec.App.Vistas;
 using TorvoTec.Core.Modelo;
 using TorvoTec.Printing;
 using TorvoTec.App.Idiomas;
-using TorvoTec.Core.Compartir;
+using TorvoTec.RedLocal;
 
 namespace TorvoTec.App.Cabina
 {

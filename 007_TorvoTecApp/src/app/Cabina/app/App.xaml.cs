@@ -18,7 +18,7 @@ namespace TorvoTec.App;
 public partial class App : System.Windows.Application
 {
     // Prueba automática: elige el recorrido según la clave y, al final, cede al cierre.
-    async Task EjecutarPruebaAutomaticaAsync(string cual, IFuenteDeCamara? fuente, VentanaCabina ventana,
+    async Task EjecutarPruebaAutomaticaAsync(string cual, IFuenteDeCamara? fuente, Cabina.VentanaCabina ventana,
         RepositorioDeEventos repositorio, RepositorioDePlantillas plantillas, string rutaDeSalida,
         DispatcherObject destino, Action alTerminar)
     {
