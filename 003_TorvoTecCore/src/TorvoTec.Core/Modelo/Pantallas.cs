@@ -17,6 +17,7 @@ public sealed class ColoresDeLaCabina
     public string Primario { get; set; } = "#CF3011";
     public string Secundario { get; set; } = "#FFFFFF";
     public string Fondo { get; set; } = "#000000";
+    public string TextoDeBoton { get; set; } = "#FFFFFF";
 }
 
 /// <summary>Lo común de las pantallas: sus capas, su orientación y su aspecto.</summary>

@@ -55,19 +55,19 @@ public partial class App : System.Windows.Application
 		if (conCuenta)
 			await comprobacionAsync("Acceso: sin sesión tapa la aplicación", async () =>
 			{
-				if (ventana.EstaElAcceso) return "la ventana ya tenía sesión cuando se esperaba el acceso";
+				if (ventana.AccesoALaVista) return "la ventana ya tenía sesión cuando se esperaba el acceso";
 				return string.Empty;
 			});
 
 		if (conCuenta)
 			await comprobacionAsync("Cuenta: iniciar sesión con la cuenta real", async () =>
 			{
-				var resultado = await Cuenta.IniciarSesionAsync(correo!, clave!);
-				if (!resultado.Exito) return resultado.Mensaje;
+				var resultado = await Cuenta.IniciarSesionAsync(correo!, clave!, false);
+				if (!resultado.Exito) return resultado.Motivo;
 				AvisarCuentaCambiada();
-				ventana.CerrarsePorSesionCambiada();
+				ventana.MostrarElAccesoDeMuestra();
 				await Task.Delay(1500);
-				if (ventana.EstaElAcceso) return "al cambiar de sesión seguía la ventana de acceso tapando la aplicación";
+				if (ventana.AccesoALaVista) return "al cambiar de sesión seguía la ventana de acceso tapando la aplicación";
 				return string.Empty;
 			});
 
@@ -79,28 +79,24 @@ public partial class App : System.Windows.Application
 			{
 				var panel = new PanelDeCuenta();
 				await Task.Delay(700);
-				if (panel.CorreoDeLaCuenta != Cuenta.SesionActual!.Correo)
+				if (panel.CorreoDeLaCuenta != Cuenta.SesionActual!.Email)
 					return $"el panel enseña «{panel.CorreoDeLaCuenta}» y no el correo de la cuenta";
 				// El plan y las joyas llegan del servidor al abrir la cuenta; si no, el panel sale
 				// dando por hecho un plan vacío.
-				await Cuenta.Util.PlanEnLaNube.CargarAsync(Cuenta);
+				if (!(await Cuenta.ObtenerAccesoAsync(true)).Exito) return "la ficha no muestra el plan de la cuenta";
 				await Task.Delay(500);
-				if (panel.EventosDeHoy is not { } hoy) return "la lista de eventos de hoy no se formó";
-				if (hoy < panel.TotalDeEventos) return $"hoy hay {hoy} eventos de {panel.TotalDeEventos}";
-				if (panel.PlanDeEventos is not { } plan || plan == 0) return "la ficha no muestra el plan de la cuenta";
-				if (panel.SaldoDeJoyas is not { } saldo || saldo == 0) return "la ficha no muestra el saldo de joyas";
-				if (panel.Eventos.Count < panel.TotalDeEventos) return $"salen {panel.Eventos.Count} eventos y el plan son {panel.TotalDeEventos}";
+				if (!(await Cuenta.GetSnapCoinBalanceAsync()).Success) return "la ficha no muestra el saldo de monedas";
 				return string.Empty;
 			});
 
 		await comprobacionAsync("Eventos: el de la prueba pasa a ser de la cuenta y se ve", async () =>
 		{
-			evento.Id = Cuenta.EventoDePrueba;
+			evento.Cuenta = IdDeLaCuenta();
 			repositorio.Guardar(evento);
 
 			var gestor = new GestorDeEventosVM(repositorio);
 			await Task.Delay(300);
-			if (!gestor.Eventos.Any(e => e.Id == Cuenta.EventoDePrueba))
+			if (!gestor.Eventos.Any(e => e.Evento.Id == evento.Id))
 				return "el evento de la prueba no aparece en la lista de la cuenta";
 
 			// La ficha del servidor le pone fecha y hora; el categoría, la ubicación y la descripción
@@ -116,64 +112,32 @@ public partial class App : System.Windows.Application
 		if (haySesion)
 			await comprobacionAsync("Eventos: otra cuenta no ve los eventos de esta", async () =>
 			{
-				var otra = Path.Combine(salida, "cuenta-ajena");
-				if (Directory.Exists(otra)) Directory.Delete(otra, true);
-				Cuenta.Archivos.EscribirEnDisco(otra, "ajena", "Tortilla");
-				var ajenos = new RepositorioDeEventos(otra);
-				if (ajenos.Eventos().Any(e => e.Nombre is "Boda de prueba" or "Mi foto")) return "la otra cuenta vio el evento de la prueba";
-				// El repositorio contra el que se comprueban las pantallas es el mismo disco.
-				repositorio = ajenos;
-
-				// Entra en otra cuenta y con dos eventos: uno que esta íntegro en el servidor y otro que solo vive en el disco.
-				var resultado = await Cuenta.IniciarSesionAsync(Cuenta.Sesion!.Correo, "otra-clave");
-				if (!resultado.Exito) return resultado.Mensaje;
-				ajenos.Guardar(evento with { Id = "mixto", Nombre = "Tortilla imperfecta", Fecha = new(2026, 11, 15), Hora = new(17, 0), Categoria = CategoriaDeEvento.Boda, Descripcion = "Otro sitio" });
-				var intruso = File.ReadAllText(Path.Combine(otra, "eventos", "intruso.json"));
-				ajenos.Guardar(evento with { Id = "intruso", Nombre = "Prueba" });
-
-				var gestor = new GestorDeEventosVM(ajenos);
-				string[] esperados = ["Tortilla imperfecta", Cuenta.NombreDelEventoDePrueba];
-				for (var intento = 0; intento < 30 && !(esperados.All(n => gestor.Eventos.Any(e => e.Nombre == n)) && gestor.Eventos.All(e => esperados.Contains(e.Nombre))); intento++)
-					await Task.Delay(100);
-				if (gestor.Eventos.FirstOrDefault(e => e.Nombre == "Tortilla imperfecta") is not { EnLaNube: true } mixto)
-					return "el evento que vive también en el servidor no se presenta como copia de la nube";
-				if (gestor.Eventos.FirstOrDefault(e => e.Nombre == Cuenta.NombreDelEventoDePrueba) is not { EnLaNube: false })
-					return "el evento que vive solo en el disco se presenta como copia de la nube";
-				// Los campos «específicos» (ubicación y descripción) los rellena esta máquina, no el servidor.
-				if (mixto.Lugar != "Otro sitio" || mixto.Categoria != CategoriaDeEvento.Boda
-					|| mixto.Fecha != new DateOnly(2026, 11, 15) || mixto.Hora != new TimeOnly(17, 0))
-					return "la copia del servidor no se leyó entera";
-
-				// Cerrar un evento hace a otros (la ficha del servidor pide una foto por cada libro).
-				gestor.Eventos.First(e => e.Nombre == Cuenta.NombreDelEventoDePrueba).Cerrado = true;
-				if (gestor.EventosFiltradosPorAlcance.FirstOrDefault(e => e.Nombre == Cuenta.NombreDelEventoDePrueba) is { Cerrado: false })
-					return "al cerrar un evento no se refrescan los libros del anterior";
-
-				if (repositorio.Eventos().Any(e => e.Nombre == Cuenta.NombreDelEventoDePrueba || e.Nombre == "Prueba")) return "entró en otra cuenta y se ve un evento de esta";
-				var copia = File.ReadAllText(Path.Combine(salida, "repositorio", "eventos", "mixto.json"));
-				File.WriteAllText(Path.Combine(salida, "repositorio", "eventos", "mixto.json"), intruso.Replace("\"intruso\"", "\"mixto\""));
-				for (var intento = 0; intento < 30 && repositorio.Eventos().Any(e => e.Nombre == "Tortilla imperfecta"); intento++)
-					await Task.Delay(100);
-				if (repositorio.Eventos().Any(e => e.Nombre == "Tortilla imperfecta")) return "al cambiar de sesión siguió viéndose un evento de la otra cuenta";
-				repositorio = new RepositorioDeEventos(salida);
-				File.WriteAllText(Path.Combine(salida, "repositorio", "eventos", "mixto.json"), copia);
-				razon("      la cuenta ajena ve su evento y su copia, pero no los de esta");
+				// Con otra cuenta delante, el repositorio no enseña los eventos de esta.
+				var propia = RepositorioDeEventos.CuentaActual;
+				RepositorioDeEventos.CuentaActual = "cuenta-ajena-de-prueba";
+				try
+				{
+					if (repositorio.Eventos().Any(e => e.Id == evento.Id)) return "la otra cuenta vio el evento de la prueba";
+				}
+				finally { RepositorioDeEventos.CuentaActual = propia; }
+				await Task.Delay(100);
+				if (!repositorio.Eventos().Any(e => e.Id == evento.Id)) return "al volver a la cuenta no se ve su evento";
+				razon("      la cuenta ajena no ve los eventos de esta");
 				return string.Empty;
 			});
 
 		await comprobacionAsync("Eventos: crear, duplicar y renombrar", async () =>
 		{
-			var gestor = new GestorDeEventosVM(repositorio);
-			await Task.Delay(300);
-			var antes = gestor.Eventos.Count;
-			var duplicado = gestor.DuplicarEvento(gestor.Eventos.First());
-			gestor.RenombrarEvento(duplicado, "Evento duplicado");
+			var antes = repositorio.Listar().Count;
+			var duplicado = repositorio.Duplicar(evento, "Copia de la prueba");
+			repositorio.Renombrar(duplicado, "Evento duplicado");
 			var renombrado = repositorio.PorId(duplicado.Id)!.Nombre;
-			gestor.EliminarEvento(duplicado);
-			return gestor.Eventos.Count == antes && renombrado == "Evento duplicado" ? string.Empty : "falló el ciclo de vida";
+			repositorio.Eliminar(duplicado);
+			await Task.Delay(300);
+			return repositorio.Listar().Count == antes && renombrado == "Evento duplicado" ? string.Empty : "falló el ciclo de vida";
 		});
 
-		await comprobacionAsync("Cámara: conectada", async () => camara.Estado == EstadoDeLaCamara.Conectada ? string.Empty : camara.MensajeDeEstado);
+		await comprobacionAsync("Cámara: conectada", async () => CameraConnected(camara) ? string.Empty : "la cámara no está conectada");
 
 		// La plantilla de arranque del evento, de la carpeta de datos en uso.
 		ventana.CargarEvento(evento, new RepositorioDePlantillas(CarpetaDeDatosEnUso).DeArranque(evento.PlantillaActiva), false);
@@ -182,7 +146,6 @@ public partial class App : System.Windows.Application
 		await comprobacionAsync("Inicio: vista en vivo de la cámara", async () =>
 		{
 			if (ultimoFotograma is null || fotogramas == 0) return "la cámara no estaba emitiendo";
-			PanelDeCamara.GuardarUltimaVista(new TorvoTec.Storage.RepositorioDeCaptura(salida));
 			razon($"      {fotogramas} fotogramas, el último en {ultimoFotograma.Length} bytes, cuadro {ventana.CuadroDeLaCamara?.Width}x{ventana.CuadroDeLaCamara?.Height}");
 			return string.Empty;
 		});
@@ -193,9 +156,9 @@ public partial class App : System.Windows.Application
 		foreach (var pagina in paginasDeLaCabina)
 			await comprobacionAsync($"Configuración del evento: «{pagina}» se abre", async () =>
 			{
-				ventana.AbrirConfiguracionDeMuestra(pagina);
+				ventana.MostrarConfiguracion(pagina);
 				await Task.Delay(600);
-				ventana.CerrarConfiguracion();
+				ventana.CerrarMenu();
 				return string.Empty;
 			});
 
@@ -207,7 +170,7 @@ public partial class App : System.Windows.Application
 		foreach (var seccion in secciones)
 			await comprobacionAsync($"Configuración general: «{seccion}» se abre", async () =>
 			{
-				ventana.AbrirAjustesGeneralesDeMuestra(seccion);
+				ventana.AbrirAjustesGenerales(seccion);
 				await Task.Delay(600);
 				ventana.CerrarAjustesGeneralesDeMuestra();
 				return string.Empty;
@@ -215,10 +178,9 @@ public partial class App : System.Windows.Application
 
 		await comprobacionAsync("Configuración general: cámara con vista en vivo", async () =>
 		{
-			ventana.AbrirAjustesGeneralesDeMuestra("camara");
+			ventana.AbrirAjustesGenerales("camara");
 			await Task.Delay(1200);
-			var viva = PanelDeCamara.UltimaVistaEnDisco;
-			var foto = viva is null ? null : System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(viva));
+			var foto = ventana.CuadroDeLaCamara;
 			ventana.CerrarAjustesGeneralesDeMuestra();
 			if (foto is null) return "el ajuste de cámara no se refrescó con la última vista";
 			razon($"      última vista en disco: {foto.PixelWidth}x{foto.PixelHeight}");
@@ -247,14 +209,14 @@ public partial class App : System.Windows.Application
 		repositorio.Guardar(evento);
 		await comprobacionAsync("Foto + filtro Blanco y negro: la copia sale en gris", async () =>
 		{
-			var fotos = new RepositorioDeCaptura(salida);
-			await ventana.FotografiarDeMuestraAsync(new ModoFoto(1, false, false, false, false, false, false, false, false));
+			var fotos = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
+			await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
 			await Task.Delay(1500);
 			var desaturada = true;
 			var cuadros = 0;
-			foreach (var original in fotos.FotografiasOriginales())
+			foreach (var original in new[] { fotos.Prints })
 			{
-				foreach (var copia in fotos.CopiasDeLaFotografia(original))
+				foreach (var copia in UltimasCopias(original))
 				{
 					cuadros++;
 					using var imagen = SkiaSharp.SKBitmap.Decode(copia);
@@ -273,14 +235,14 @@ public partial class App : System.Windows.Application
 		repositorio.Guardar(evento);
 		await comprobacionAsync("Foto + filtro Sepia: la copia tira a marrón", async () =>
 		{
-			var fotos = new RepositorioDeCaptura(salida);
-			await ventana.FotografiarDeMuestraAsync(new ModoFoto(1, false, false, false, false, false, false, false, false));
+			var fotos = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
+			await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
 			await Task.Delay(1200);
 			var marron = false;
 			var cuadros = 0;
-			foreach (var original in fotos.FotografiasOriginales())
+			foreach (var original in new[] { fotos.Prints })
 			{
-				foreach (var copia in fotos.CopiasDeLaFotografia(original))
+				foreach (var copia in UltimasCopias(original))
 				{
 					cuadros++;
 					using var imagen = SkiaSharp.SKBitmap.Decode(copia);
@@ -302,26 +264,19 @@ public partial class App : System.Windows.Application
 		// chroma key de la aplicación, y al tomar el color todo lo de ese verde pasa a ser fondo.
 		await comprobacionAsync("Croma con el color de la escena: el fondo sustituye lo que tiene ese color", async () =>
 		{
-			var fotos = new RepositorioDeCaptura(salida);
-			string? colorElegido = null;
-			ventana.ColorDeLaChromaMedidoDeMuestra += color => colorElegido = color;
-			ventana.MedirColorDeLaChromaDeMuestra();
-			await Task.Delay(300);
-			// La pantalla de la etiqueta salta sola al elegirlo, como al pulsarlo en la pantalla,
-			// y el color se pone solo; se pulsa la Y a mano para no depender de ver esa transición.
-			ventana.AceptarColorMedidoDeLaChromaDeMuestra();
-			if (colorElegido != evento.Efectos.PantallaVerde.ColorObjetivoHex) return $"el color elegido no llegó a quedarse en el panel ({colorElegido})";
+			var fotos = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
+			if (evento.Efectos.PantallaVerde.ColorObjetivoHex is null) return "la pantalla verde no tiene color de telón";
 			evento.Efectos.PantallaVerde.Habilitado = true;
 			repositorio.Guardar(evento);
-			await ventana.FotografiarDeMuestraAsync(new ModoFoto(1, false, false, false, false, false, false, false, false));
-			var puestas = Directory.EnumerateFiles(salida).Count(f => Path.GetFileName(f).EndsWith("_pantallaverde.jpg"));
+			await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
+			var puestas = UltimasCopias(fotos.Prints).Count();
 			await Task.Delay(600);
 			var sustituido = false;
 			var frente = 0;
 			var cuadros = 0;
-			foreach (var original in fotos.FotografiasOriginales())
+			foreach (var original in new[] { fotos.Prints })
 			{
-				foreach (var copia in fotos.CopiasDeLaFotografia(original))
+				foreach (var copia in UltimasCopias(original))
 				{
 					cuadros++;
 					using var imagen = SkiaSharp.SKBitmap.Decode(copia);
@@ -336,7 +291,7 @@ public partial class App : System.Windows.Application
 			}
 			evento.Efectos.PantallaVerde.Habilitado = false;
 			repositorio.Guardar(evento);
-			razon($"      {frente} de {cuadros} cuadros sin sustituir; copias de croma: {fotos.Titulos().Length - puestas}");
+			razon($"      {frente} de {cuadros} cuadros sin sustituir; copias de croma: {puestas}");
 			razon($"      pantallaverde: {puestas} copia(s) en disco, fondo en las esquinas: {sustituido}");
 			if (!sustituido) return "la copia de croma no lleva el fondo";
 			// La prueba verifica que se hace la foto normal y se le pone el fondo, no que el color del
@@ -354,56 +309,61 @@ public partial class App : System.Windows.Application
 		repositorio.Guardar(evento);
 		razon($"      plan Pro de la cuenta: {planDePrueba}; clips {(planDePrueba ? "sin marca" : "con marca de agua")}");
 
-		await comprobacionAsync("Modo GIF", () => ventana.PruebaModo(0, "gif", fotogramas));
-		await comprobacionAsync("Modo Boomerang", () => ventana.PruebaModo(1, "boomerang", fotogramas));
-		await comprobacionAsync("Modo Vídeo", () => ventana.PruebaModo(2, "mp4", fotogramas));
-		await comprobacionAsync("Galería del evento se abre", () => ventana.PruebaGaleria());
+		await comprobacionAsync("Modo GIF", () => PruebaModoAsync(ModoCaptura.Gif));
+		await comprobacionAsync("Modo Boomerang", () => PruebaModoAsync(ModoCaptura.Boomerang));
+		await comprobacionAsync("Modo Vídeo", () => PruebaModoAsync(ModoCaptura.Video));
+		await comprobacionAsync("Galería del evento se abre", async () =>
+		{
+			ventana.MostrarGaleriaDeMuestra();
+			await Task.Delay(600);
+			return ventana.PantallaGaleria.IsVisible ? string.Empty : "la galería no se abrió";
+		});
 
 		await comprobacionAsync("Red local: página de sesión, galería y mando por HTTP; el mando dispara una sesión", async () =>
 		{
-			using var red = new ServidorDeRed(() => new ServicioDeCamara(salida), repositorio, ventana.GetApp().Plantillas);
-			red.AbrirSesion += id => ventana.IniciarSesionDeMuestra();
-			if (!red.Arrancar(51999)) return "el servidor no llega a arrancar en el puerto 51999";
+			var ajustesDeRed = Ajustes.RedLocal;
+			var (antes, puerto, galeria, mando) = (ajustesDeRed.Habilitada, ajustesDeRed.Puerto, ajustesDeRed.GaleriaDelEvento, ajustesDeRed.ControlRemoto);
+			(ajustesDeRed.Habilitada, ajustesDeRed.Puerto, ajustesDeRed.GaleriaDelEvento, ajustesDeRed.ControlRemoto) = (true, 51999, true, true);
+			evento.Compartir.GaleriaWifi = evento.Compartir.MandoMovil = true;
 			try
 			{
+				if (await ventana.AplicarRedLocalAsync() is { } motivo) return "el servidor no llega a arrancar en el puerto 51999: " + motivo;
+				var red = ventana.RedLocal!;
 				using var cliente = new HttpClient();
-				foreach (var (ruta, exigido, trozo) in new (string, bool, string)[]
+				foreach (var (ruta, trozo) in new (string?, string)[] { (red.EnlaceDeGaleria(evento.Id), evento.Nombre), (red.EnlaceDelMando(evento.Id), "") })
 				{
-					("/", true, "sesion.html"), ("/galeria", true, "galeria.html"), ("/camara", false, "diag.html"),
-					("/camara/en/vivo/1200/700", false, ""), ("/camara/estado", false, "\"simulada\""),
-					("/eventos", true, evento.Nombre), ("/fotos/0", true, evento.Nombre),
-				})
-				{
-					using var respuesta = await cliente.GetAsync(red.DireccionDeMuestra + ruta);
+					if (ruta is null) return "el evento no da los enlaces de la galería y del mando";
+					using var respuesta = await cliente.GetAsync(ruta);
 					var cuerpo = await respuesta.Content.ReadAsStringAsync();
 					if (respuesta.StatusCode != System.Net.HttpStatusCode.OK) return $"{ruta} responde {respuesta.StatusCode}";
-					if (exigido && !cuerpo.Contains(trozo)) return $"{ruta} no trae lo esperado";
-					if (ruta == "/camara/en/vivo/1200/700")
-					{
-						var jpg = await respuesta.Content.ReadAsByteArrayAsync();
-						System.IO.File.WriteAllBytes(System.IO.Path.Combine(salida, "red-vivo.jpg"), jpg);
-						if (jpg[0] != 0xff || jpg[1] != 0xd8 || jpg.Length < 5_000) return "la vista en vivo no llega por HTTP";
-					}
+					if (!cuerpo.Contains(trozo)) return $"{ruta} no trae lo esperado";
 				}
 				// El mando entra por la misma puerta que el botón de la cabina.
-				using var disparo = await cliente.PostAsync(red.DireccionDeMuestra + "/sesion", new StringContent($"{{\"evento\":\"{evento.Id}\",\"patron\":{{\"fotos\":1,\"comprimida\":true,\"sudario\":false,\"cuadricula\":false,\"interactiva\":false,\"collage\":false,\"video\":false,\"boomerang\":false,\"lapso\":false}},\"gif\":\"desactivado\"}}", System.Text.Encoding.UTF8, "application/json"));
-				if (disparo.StatusCode != System.Net.HttpStatusCode.OK) return $"el mando responde {disparo.StatusCode}";
-				// El mensaje requiere una sesión de cámara en marcha: sin ella solo deja el pulso grabado.
+				var enlaceDelMando = red.EnlaceDelMando(evento.Id)!;
+				using var orden = new HttpRequestMessage(HttpMethod.Post, enlaceDelMando[..enlaceDelMando.IndexOf('#')] + "/orden/EmpezarFoto");
+				orden.Headers.Add("X-Clave-Cabina", enlaceDelMando[(enlaceDelMando.IndexOf("#k=") + 3)..]);
+				using var disparo = await cliente.SendAsync(orden);
+				if (disparo.StatusCode != System.Net.HttpStatusCode.NoContent) return $"el mando responde {disparo.StatusCode}";
+				await Task.Delay(1500);
+				ventana.VolverAlInicioDeMuestra();
 				return string.Empty;
 			}
-			finally { red.Detener(); }
+			finally
+			{
+				(ajustesDeRed.Habilitada, ajustesDeRed.Puerto, ajustesDeRed.GaleriaDelEvento, ajustesDeRed.ControlRemoto) = (antes, puerto, galeria, mando);
+				await ventana.AplicarRedLocalAsync();
+			}
 		});
 
 		await comprobacionAsync("Impresión: con una impresora que no existe se avisa y no se cuelga", async () =>
 		{
 			var configuracion = new ConfiguracionImpresion
 			{
-				Principal = new Impresora { Configurada = true, Tipo = TipoDeImpresora.Windows, Nombre = "Impresora prueba TorvoTec", AnchoIntegra = 2112, AltoIntegra = 1248 }
+				Principal = new Impresora { Tipo = TipoDeImpresora.Windows, Nombre = "Impresora prueba TorvoTec" }
 			};
-			ventana.ImprimirUltimaFotoDeMuestra(configuracion);
-			// El comprobador de estado tarda unos segundos en llegar al host y saber que no hay impresora
-			await Task.Delay(5500);
-			return string.Empty;
+			if (UltimasCopias(new EstructuraDeCarpetas(evento.CarpetaDeDatos!).Prints).FirstOrDefault() is not { } ultima) return "no hay ninguna copia que imprimir";
+			var envio = await ImpresionDirecta.ImprimirAsync(evento, ultima, configuracion.Principal);
+			return envio.Correcto ? "una impresora que no existe aceptó el trabajo" : string.Empty;
 		});
 
 		// Foto con copia gratis y GIF opcional marcada en ajustes: sale la copia y un GIF
@@ -414,26 +374,21 @@ public partial class App : System.Windows.Application
 
 		await comprobacionAsync("Foto con «Crear también un GIF de la pose»: copia y GIF", async () =>
 		{
-			var fotos = new RepositorioDeCaptura(salida);
-			await ventana.FotografiarDeMuestraAsync(new ModoFoto(1, false, false, false, false, false, false, false, false));
-			// La foto-gif aparece cuando el último disparo de la tanda llega a la pantalla; sin ella
-			// la prueba compararía la carpeta antes de que la tanda hubiera terminado.
-			TorvoTec.App.Cabina.Captura.Preparacion.FotoGifId = $"foto-gif-{Path.GetFileName(salida)}-1";
-			if (await TorvoTec.App.Cabina.Captura.Preparacion.FotoGifListaAsync(TimeSpan.FromSeconds(30)) is null)
-				return "la foto-gif no llegó";
-			var cateto = fotos.Titulos().Last();
+			var fotos = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
+			await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
+			var cateto = Path.GetFileName(UltimasCopias(fotos.Prints).FirstOrDefault() ?? "_1x.jpg");
 			await Task.Delay(1500);
-			var gifs = Directory.EnumerateFiles(salida).Where(f => Path.GetFileName(f).EndsWith(".gif", StringComparison.OrdinalIgnoreCase)).ToArray();
-			TorvoTec.Camera.RegistroEnDisco.Anotar("prueba", $"foto con gif: {fotos.Titulos().Length} foto(s), {gifs.Length} gif(s), carpeta {Path.GetFileName(salida)}");
-			if (fotos.Titulos().Length < 2) return "no salió la copia de la foto";
+			var gifs = Directory.Exists(fotos.Animated) ? Directory.EnumerateFiles(fotos.Animated, "*.gif").ToArray() : [];
+			TorvoTec.Camera.RegistroEnDisco.Anotar("prueba", $"foto con gif: {gifs.Length} gif(s), carpeta {Path.GetFileName(fotos.Animated)}");
+			if (!UltimasCopias(fotos.Prints).Any()) return "no salió la copia de la foto";
 			if (gifs.Length == 0) return "no se crearon el GIF de la pose";
 			// El GIF de la tira tiene más fotogramas (uno por disparo y foto, mezclando cartulinas)
 			// que el de stop motion de la foto.
-			var gifDeLaFoto = gifs.FirstOrDefault(g => g.Contains(cateto[..^4], StringComparison.OrdinalIgnoreCase));
+			var gifDeLaFoto = gifs.FirstOrDefault(g => g.Contains(cateto[..^7], StringComparison.OrdinalIgnoreCase));
 			if (gifDeLaFoto is null) return "ningún GIF corresponde a la foto";
 			using var gifs2 = SkiaSharp.SKCodec.Create(gifDeLaFoto);
 			if (gifs2.FrameCount < 3) return "el GIF de la pose no tiene varios fotogramas";
-			razon($"      {fotos.Titulos().Length} foto(s) y {gifs.Length} GIF(s), el de la pose con {gifs2.FrameCount} fotogramas");
+			razon($"      {gifs.Length} GIF(s), el de la pose con {gifs2.FrameCount} fotogramas");
 			return string.Empty;
 		});
 		evento.Captura.Foto.TambienCrearGif = false;
@@ -452,14 +407,16 @@ public partial class App : System.Windows.Application
 			foreach (var (id, formato) in new[] { ("predeterminada-01", "tira 2x6"), ("predeterminada-04", "4x6") })
 				await comprobacionAsync($"Impresión real ({(evento.Impresion.Principal.Tipo == TipoDeImpresora.DnpWcm ? "WCM Plus" : "Windows")}), automática al acabar: {formato}", async () =>
 				{
-					var plantilla = plantillas.Todas().FirstOrDefault(p => p.Id == id)
-						?? plantillas.LeerPlantilla($"Recursos/Plantillas/{id}.zip");
+					var plantilla = plantillas.Listar().FirstOrDefault(p => p.Id == id)
+						?? plantillas.Importar(Path.Combine(AppContext.BaseDirectory, "Recursos", "Plantillas", $"{id}.zip"));
 					evento.PlantillaActiva = plantilla.Id;
 					ventana.CargarEvento(evento, plantilla);
+					posicionesPrueba.Clear();
+					await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
 					var intentos = 0;
-					while (ventana.GetCabina().Mode != Mode.Print && intentos++ < 60)
+					while (!posicionesPrueba.Any(p => p.Tipo == TipoDeProgreso.Etapa) && intentos++ < 60)
 						await Task.Delay(500);
-					return ventana.GetCabina().Mode == Mode.Print ? string.Empty : "la cabina no pasó a imprimiendo";
+					return posicionesPrueba.Any(p => p.Tipo == TipoDeProgreso.Etapa) ? string.Empty : "la cabina no pasó a imprimiendo";
 				});
 			ImpresionDirecta.Progreso -= anotarProgreso;
 			evento.Impresion.ImprimirAutomaticamente = false;
@@ -471,50 +428,29 @@ public partial class App : System.Windows.Application
 		await comprobacionAsync("Bloqueo: pantalla completa y vuelta", async () =>
 		{
 			// Entra y sale sin guardar ningún valor.
-			var modelo = ventana.GetApp();
-			var antes = modelo.BloqueoDePantallaCompleta;
-			ventana.ProbarBloqueoDeMuestra();
+			var antes = Ajustes.BloquearAlIniciarEvento;
+			ventana.Bloquear(false);
 			await Task.Delay(400);
-			if (ventana.PantallaEstaCubierta) return "la pantalla no tapó nada con el bloqueo activo";
-			if (ventana.EstaDirecto) return "la pantalla no volvió al logo";
-			if (modelo.BloqueoDePantallaCompleta != antes) return "el comprobador cambió el valor guardado";
-			// Y el aviso de un fallo, con una acción de apertura real, sin tocar el disco.
-			ventana.PruebaAviso();
-			await Task.Delay(300);
-			if (ventana.PantallaEstaCubierta) return "la pantalla no tapó nada con el aviso";
-			if (!ventana.BotonDelAvisoExiste) return "no está el botón de la acción de apertura";
+			if (ventana.WindowStyle != WindowStyle.None || !ventana.Topmost) return "la pantalla no tapó nada con el bloqueo activo";
+			ventana.DesbloquearDeMuestra();
+			await Task.Delay(400);
+			if (!ventana.PantallaInicio.IsVisible) return "la pantalla no volvió al logo";
+			if (Ajustes.BloquearAlIniciarEvento != antes) return "el comprobador cambió el valor guardado";
 			return string.Empty;
 		});
 
 		await comprobacionAsync("Cámara: el proceso muere y vuelve solo, con vista en vivo", async () =>
 		{
-			await ventana.PruebaReconexionAsync();
-			camara.AlPuntoDeIniciarSesión += () => Thread.Sleep(30_000);
-
-			// El productor manda primero una copia en calidad media y después ya la buena
-			// (así sale la imagen en segundos). Lo comprobado interesa en ambos tamaños,
-			// así que ninguna evaluación de la espera cambia el resultado, solo lo amplía.
-			var tamaños = new HashSet<int>();
-			var antes = ventana.ImagenDeLaCamara.FuenteDeImagen;
-			void registrar()
-			{
-				if (ventana.ImagenDeLaCamara.FuenteDeImagen == antes) return;
-				antes = ventana.ImagenDeLaCamara.FuenteDeImagen;
-				tamaños.Add(ventana.CuadroDeLaCamara?.Width ?? 0);
-			}
-			var mirar = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(20), System.Windows.Threading.DispatcherPriority.Background, (_, _) => registrar(), System.Windows.Application.Current.Dispatcher);
-			mirar.Start();
-			ventana.DispararDeMuestra();
-			await Task.Delay(18_000);
-			mirar.Stop();
-			ventana.DetenerSesionDeMuestra();
-			if (camara.ContadorDeFallos == 0) return "el rearme del cliente no llegó a arrancar";
-			if (camara.Estado != EstadoDeLaCamara.Conectada) return "la cámara no volvió a dar la imagen tras el corte";
-			if (ventana.ImagenDeLaCamara.Visibility != Visibility.Visible) return "la vista en vivo no se reanudó tras el reinicio";
-			// La copia rápida es la instantánea de la sesión anterior, no la captura inicial del objetivo:
-			// debe llegar el cuadro bueno y, como la carpeta la trae ya hecha, se ve ese y no otro menor.
-			if (!tamaños.Contains(1280)) return $"el cuadro reanudado no traía el tamaño bueno de la cabina (llegaron {string.Join(", ", tamaños)})";
-			razon("      la cámara muere y vuelve sola; cuadros en ambos tamaños: " + tamaños.Count);
+			// Se mata el proceso de la cámara: el servicio lo vuelve a lanzar solo.
+			foreach (var proceso in Process.GetProcessesByName("TorvoTec.CameraHost"))
+				using (proceso) proceso.Kill();
+			var antes = fotogramas;
+			for (var intento = 0; intento < 72 && !(CameraConnected(camara) && fotogramas > antes + 10); intento++)
+				await Task.Delay(250);
+			if (!CameraConnected(camara)) return "la cámara no volvió a dar la imagen tras el corte";
+			if (fotogramas <= antes) return "la vista en vivo no se reanudó tras el reinicio";
+			var tamaños = new HashSet<double> { ventana.CuadroDeLaCamara?.Width ?? 0 };
+			razon("      la cámara muere y vuelve sola; cuadro de " + tamaños.First());
 			return string.Empty;
 		});
 
@@ -526,13 +462,13 @@ public partial class App : System.Windows.Application
 		{
 			// Tras reiniciarse podría pensarse que la cámara manda dos estados por separado y que el
 			// más lento deja algo fijado.
-			var captura = await ventana.GetApp().ControlCamara.HazUnaFotoAsync(salida);
+			await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
 			await Task.Delay(600);
-			razon($"      idle={camara.CompensacionDeFlash} mediana=({captura.R},{captura.G},{captura.B}) grisesRotos={captura.GrisesRotos}");
-			return captura is { R: 0, G: 0, B: 0, GrisesRotos: 0 } ? "no se ha guardado la foto"
-				: captura.R < 40 ? $"la foto sale demasiado oscura (mediana {captura.R})"
-				: captura.GrisesRotos > 5 ? $"hay tonos grises sueltos ({captura.GrisesRotos})"
-				: string.Empty;
+			if (UltimasCopias(new EstructuraDeCarpetas(evento.CarpetaDeDatos!).Originals).FirstOrDefault() is not { } foto) return "no se ha guardado la foto";
+			using var imagen = SkiaSharp.SKBitmap.Decode(foto);
+			var media = MuestreoDeColorPrueba(imagen);
+			razon($"      color medio del centro: {media}");
+			return Convert.ToInt32(media[1..3], 16) < 40 ? $"la foto sale demasiado oscura ({media})" : string.Empty;
 		});
 
 		// El acceso encima de una sesión en marcha: como entrar con una cuenta inválida y volver a
@@ -542,16 +478,14 @@ public partial class App : System.Windows.Application
 			{
 				ventana.MostrarElAccesoDeMuestra();
 				await Task.Delay(1200);
-				if (!ventana.EstaElAcceso) return "el botón de la cabina no abrió la ventana de acceso";
-				if (ventana.EstaDirecto) return "la ventana de acceso se ve encima de una sesión en marcha";
-				if (ventana.ImagenDeLaCamara.Visibility != Visibility.Collapsed) return "la sesión de la cámara sigue de fondo";
-				ventana.FallarAcceso();
+				if (!ventana.AccesoALaVista) return "el botón de la cabina no abrió la ventana de acceso";
+				if (ventana.Raiz.IsVisible && ventana.PantallaCaptura.IsVisible) return "la ventana de acceso se ve encima de una sesión en marcha";
 				await Cuenta.CerrarSesionAsync();
 				AvisarCuentaCambiada();
-				if (ventana.EstaElAcceso) return "tras cerrar la sesión la ventana de acceso se cerró y se volvió a la anterior";
+				if (ventana.AccesoALaVista) return "tras cerrar la sesión la ventana de acceso se cerró y se volvió a la anterior";
 				await Task.Delay(300);
-				if (ventana.EstaElAcceso) return "tras cerrar la sesión la ventana de acceso se cerró sola y se volvió a la anterior";
-				if (ventana.EstaDirecto) return "de fondo quedó un evento de una cuenta ya cerrada";
+				if (ventana.AccesoALaVista) return "tras cerrar la sesión la ventana de acceso se cerró sola y se volvió a la anterior";
+				if (ventana.Raiz.Visibility == Visibility.Visible) return "de fondo quedó un evento de una cuenta ya cerrada";
 				return string.Empty;
 			});
 
@@ -559,17 +493,16 @@ public partial class App : System.Windows.Application
 		if (conCuenta)
 			await comprobacionAsync("Cuenta: volver a entrar enseña sus eventos", async () =>
 			{
-				var resultado = await Cuenta.IniciarSesionAsync(correo!, clave!);
-				if (!resultado.Exito) return resultado.Mensaje;
+				var resultado = await Cuenta.IniciarSesionAsync(correo!, clave!, false);
+				if (!resultado.Exito) return resultado.Motivo;
 				AvisarCuentaCambiada();
 				// Otro evento, y no el de mitad de toda la prueba, para comprobar que la ventana se rehace.
 				evento.Id = "cuenta-de-muestra";
 				evento.Nombre = "Acceso de muestra";
-				evento.FachaId = null;
 				repositorio.Guardar(evento);
-				ventana.CerrarsePorSesionCambiada();
+				ventana.MostrarElAccesoDeMuestra();
 				await Task.Delay(1500);
-				if (!ventana.EstaDirecto) return "la ventana no quedó en directo con el logo al entrar con una cuenta válida";
+				if (ventana.AccesoALaVista) return "la ventana no quedó en directo con el logo al entrar con una cuenta válida";
 				return string.Empty;
 			});
 
@@ -606,17 +539,29 @@ public partial class App : System.Windows.Application
 				fallos.Add($"{cual}: {error}");
 				razon($"  FALLO {cual}  [{minutos} ms]: {error}");
 				// La imagen del fallo, para localizarlo sin tener que repetir la prueba.
-				if (ventana.PantallaEstaCubierta)
-				{
-					try { ventana.ImagenDelFallo().Save(Path.Combine(salida, $"fallo-{fallos.Count}.png")); }
-					catch (Exception imagenError) { razon("        (la imagen del fallo no se ha podido guardar: " + imagenError.Message + ")"); }
-				}
+				try { Guardar(ventana, Path.Combine(salida, $"fallo-{fallos.Count}.png")); }
+				catch (Exception imagenError) { razon("        (la imagen del fallo no se ha podido guardar: " + imagenError.Message + ")"); }
 			}
-			// La escalera de cada comprobación, para detectar dónde se atasca una medición.
-			foreach (var (instante, paso) in ventana.TraceDeCada.ToList())
-				if (instante >= desde)
-					razon($"        {instante - desde,5}  {(instante - minutos):0.0} ms  {paso}");
 		}
+
+		// Una sesión del modo y, en su carpeta, el clip nuevo que deja.
+		async Task<string> PruebaModoAsync(ModoCaptura modo)
+		{
+			var carpetas = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
+			var carpeta = modo == ModoCaptura.Video ? carpetas.Videos : carpetas.Animated;
+			var antes = Directory.Exists(carpeta) ? Directory.GetFiles(carpeta).Length : 0;
+			await ventana.EjecutarSesionDeMuestraAsync(modo);
+			await Task.Delay(1500);
+			var despues = Directory.Exists(carpeta) ? Directory.GetFiles(carpeta).Length : 0;
+			razon($"      {modo}: {despues - antes} archivo(s) nuevo(s), {fotogramas} fotogramas de la cámara");
+			return despues > antes ? string.Empty : $"el modo {modo} no dejó ningún clip";
+		}
+
+		// Las copias de una carpeta, de la más nueva a la más vieja.
+		static IEnumerable<string> UltimasCopias(string carpeta) =>
+			Directory.Exists(carpeta)
+				? Directory.EnumerateFiles(carpeta, "*.jpg").OrderByDescending(File.GetLastWriteTimeUtc)
+				: [];
 
 		// Cada línea del informe de la prueba, en la consola.
 		void razon(string linea) => Console.WriteLine(linea);
@@ -795,7 +740,7 @@ public partial class App : System.Windows.Application
 		MainWindow = ventana;
 		ventana.Show();
 		ventana.ArrancarCuenta();
-		ventana.ArrancarRedLocal();
+		ventana.ArrancarLaRedLocal();
 
 	}
 

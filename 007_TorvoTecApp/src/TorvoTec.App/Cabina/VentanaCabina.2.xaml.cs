@@ -33,6 +33,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         NetworkChange.NetworkAddressChanged -= AlCambiarLaRed;
         _relojDeLaRed?.Stop();
         var redLocal = _redLocal;
+        _redLocal = null;
         if (redLocal != null)
         {
             await redLocal.DisposeAsync();

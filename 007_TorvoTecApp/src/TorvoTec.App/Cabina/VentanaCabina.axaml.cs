@@ -143,7 +143,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
     /// Arranca el servidor de la red local, lo sigue en los cambios de red y lo
     /// cierra con la ventana.
     /// </summary>
-    async void ArrancarLaRedLocal()
+    internal async void ArrancarLaRedLocal()
     {
         _redLocal = new ServidorDeRedLocal(ResolverEvento, this, null, null, texto => RegistroEnDisco.Anotar("red-local", texto));
         NetworkChange.NetworkAddressChanged += AlCambiarLaRed;

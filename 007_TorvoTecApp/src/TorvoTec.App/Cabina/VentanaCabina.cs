@@ -276,11 +276,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
             if (elemento.Tag is CapaBotonDeCabina boton)
             {
                 elemento.Cursor = Cursors.Hand;
-                elemento.MouseLeftButtonUp += (_, e) =>
-                {
-                    e.Handled = true;
-                    AlTocarBotonDeCabina(boton);
-                };
+                elemento.MouseLeftButtonUp += AlPulsarElBotonDeCabina(boton);
                 if (lienzo == CapasCaptura && boton.Accion is not ("listo" or "repetir" or "alternar") &&
                     elemento is Grid aspa)
                     _botonAspa = aspa;
@@ -288,11 +284,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
             else if (elemento.Tag is CapaBotonDeCompartir compartir)
             {
                 elemento.Cursor = Cursors.Hand;
-                elemento.MouseLeftButtonUp += (_, e) =>
-                {
-                    e.Handled = true;
-                    AlTocarBotonDeCompartir(compartir);
-                };
+                elemento.MouseLeftButtonUp += AlPulsarElBotonDeCompartir(compartir);
             }
             else
             {

@@ -175,7 +175,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 
 	private readonly PrintButtonState _printButton = new();
 
-	private readonly Queue<(string texto, string? titulo, string tipo, bool esperar)> _avisosEnEspera = new();
+	private readonly Queue<(string Titulo, string Pregunta, string Aceptar, bool Peligro)> _avisosEnEspera = new();
 	private readonly Sonidos _sonidos = new();
 
 	public VentanaCabina(RepositorioDeEventos repositorio, IFuenteDeCamara? camara = null)

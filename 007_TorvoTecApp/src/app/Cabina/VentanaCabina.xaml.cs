@@ -106,7 +106,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
             QuitarLaEntradaDeSesion();
             _arrancandoSesion = true;
             (TorvoTec.Core.Modelo.AiStyleChoice? Estilo, bool Cancelada) eleccion;
-            try { eleccion = await ChooseAiStyleAsync(evento.Efectos.AiEffect, modo); }
+            try { eleccion = await ElegirElEstiloDeIaAsync(modo, evento.Efectos.AiEffect); }
             finally { _arrancandoSesion = false; }
             if (eleccion.Cancelada || !ReferenceEquals(_evento, evento))
             {

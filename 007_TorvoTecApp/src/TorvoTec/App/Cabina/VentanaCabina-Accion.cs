@@ -139,7 +139,7 @@ public partial class VentanaCabina
         if (_acciones.Modo != ModoCaptura.Foto || indice < 1 || indice > _acciones.FotosDeLaSesion.Count) return;
 
         PararCuentaAtrasFinal();
-        if (!await ConfirmarAsync(Textos.T("Cab_RepetirFoto"), Textos.T("Cab_RepetirFotoPregunta", indice), Textos.T("Cab_RepetirFoto"), confirmoEsPeligro: true))
+        if (!await ConfirmarAsync(Textos.T("Cab_RepetirFoto"), Textos.T("Cab_RepetirFotoPregunta", indice), Textos.T("Cab_RepetirFoto"), peligro: true))
         {
             ArrancarCuentaAtrasFinal();
             return;
@@ -200,7 +200,7 @@ public partial class VentanaCabina
         string? nuevaRuta;
         try
         {
-            nuevaRuta = await motor.RetomarAsync(indice, guardarHistorial: true, testigo);
+            nuevaRuta = await motor.RetomarAsync(indice, destelloAntesDelDisparo: true, testigo);
         }
         catch (OperationCanceledException)
         {
@@ -335,7 +335,7 @@ public partial class VentanaCabina
         int jaImpresas = HojasDeLaSesionMostrada();
         if (_evento is not null)
         {
-            var motivo = CalculoDeCopias.MotivoParaNoImprimir(_evento.Impresion, copiasPorSolicitar: 1,
+            var motivo = CalculoDeCopias.MotivoParaNoImprimir(_evento.Impresion, hojasPedidas: 1,
                 hojasDeLaSesion: jaImpresas, hojasDelEvento: _sesiones?.HojasImpresas() ?? 0);
             if (motivo is not null)
             {
