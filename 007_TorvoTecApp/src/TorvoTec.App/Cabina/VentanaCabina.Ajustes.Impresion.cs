@@ -21,7 +21,7 @@ public partial class VentanaCabina
 		var plantillas = new RepositorioDePlantillas(App.CarpetaDeDatosEnUso);
 		var pagina = new PaginaImpresion(ajustes.Impresion,
 			plantilla: () => _evento != null ? plantillas.Buscar(_evento.PlantillaActiva) : null,
-			plantillasHermanas: () => _evento != null
+			otras: () => _evento != null
 				? EventTemplatesThatPrint(_evento, plantillas)
 				: Array.Empty<Plantilla>());
 		// Al guardar, los ajustes se aplican también al evento abierto.

@@ -3,6 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using TorvoTec.App.Controles;
+using TorvoTec.App.VistaModelo;
 using TorvoTec.App.Vistas;
 using TorvoTec.Camera;
 using TorvoTec.Core.Modelo;

@@ -35,7 +35,7 @@ public partial class VentanaCabina
 		var repositorio = new RepositorioDePlantillas(App.CarpetaDeDatosEnUso);
 		var evolucion = !forGuest && modo == ModoCaptura.AiPhoto;
 		var selector = new SelectorDePlantilla(
-			evento, repositorio, evolucionActiva: evolucion, forGuest ? modo : null);
+			evento, repositorio, forAiPhoto: evolucion, forGuest ? modo : null);
 		selector.Cerrado += cambio =>
 		{
 			CerrarCapaDeAyuda();
