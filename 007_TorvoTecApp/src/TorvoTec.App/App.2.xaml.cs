@@ -1,12 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 using SkiaSharp;
+using TorvoTec.App.Cabina;
 using TorvoTec.App.Idiomas;
 using TorvoTec.App.Vistas;
+using TorvoTec.Core.Sesiones;
+using TorvoTec.Cuenta;
+using TorvoTec.Cuenta.AiPhoto;
 using TorvoTec.Storage;
 using TorvoTec.Core.Modelo;
 
@@ -35,7 +45,7 @@ public partial class App : System.Windows.Application
 
         internal async Task<string?> SesionDeFoto()
         {
-            if (await LeerSaldo() is not { } antes) return "no se pudo leer el saldo";
+            if (await SaldoYOferta() is not { } antes) return "no se pudo leer el saldo";
 
             int conIaAntes     = FotosConIa().Length;
             int originalesAntes = ContarOriginales();
@@ -47,7 +57,7 @@ public partial class App : System.Windows.Application
             string? tiraDespues = UltimoFichero(evento, "Prints");
 
             await Task.Delay(1500);
-            var saldoFinal = await LeerSaldo();
+            var saldoFinal = await SaldoYOferta();
             Anotar($"      fotos {hechas}; con IA {FotosConIa().Length - conIaAntes}; saldo {antes.Item1} -> {saldoFinal?.Item1}; pruebas gratis {antes.Item2} -> {saldoFinal?.Item2}");
             if (hechas == 0) return "no se hizo ninguna foto";
             if (tiraDespues == null || tiraDespues == tiraAntes) return "no se compuso la tira";
@@ -60,7 +70,7 @@ public partial class App : System.Windows.Application
             if (!File.Exists(Environment.GetEnvironmentVariable("TORVOTEC_FOTO_SIMULADA") ?? ""))
                 return "falta TORVOTEC_FOTO_SIMULADA con una foto en la que salga una persona (el servidor rechaza las fotos sin gente)";
 
-            if (await LeerSaldo() is not { } antes) return "no se pudo leer el saldo";
+            if (await SaldoYOferta() is not { } antes) return "no se pudo leer el saldo";
 
             int conIaAntes      = FotosConIa().Length;
             int originalesAntes = ContarOriginales();
@@ -75,7 +85,7 @@ public partial class App : System.Windows.Application
 
             int conIa = FotosConIa().Length - conIaAntes;
             await Task.Delay(1500);
-            if (await LeerSaldo() is not { } despues) return "no se pudo leer el saldo después";
+            if (await SaldoYOferta() is not { } despues) return "no se pudo leer el saldo después";
 
             int monedas       = antes.Item1 - despues.Item1;
             int pruebasGratis = antes.Item2 - despues.Item2;
@@ -181,26 +191,26 @@ public partial class App : System.Windows.Application
         internal async Task<string?> AbrirPaginaDeCaptura()
         {
             window.MostrarConfiguracion("captura");
-            PaginaCaptura? pagina = await EsperarA<PaginaCaptura>(PaginaDeCaptura, 10);
-            await Renderizar();
+            PaginaCaptura? pagina = await ConLímite(PaginaDeCaptura, 10);
+            await Beat();
             if (pagina is null) return "no se abrió la página";
-            return ModosDeLaVistaPrevia(pagina).Count == 3
-                ? null : $"la vista previa enseña {ModosDeLaVistaPrevia(pagina).Count} iconos";
+            return IconosDelInvitado(pagina).Count == 3
+                ? null : $"la vista previa enseña {IconosDelInvitado(pagina).Count} iconos";
         }
 
         internal async Task<string?> DejarSoloFotoIa()
         {
             PaginaCaptura pagina = PaginaDeCaptura();
-            Pulsar(ModosDeLaVistaPrevia(pagina).First(m => m.Item1 == Textos.ModeName(ModoCaptura.Caricatura)).Item3);
-            Pulsar(ModosDeLaVistaPrevia(pagina).First(m => m.Item1 == Textos.ModeName(ModoCaptura.Foto)).Item3);
-            await Renderizar();
+            Press(IconosDelInvitado(pagina).First(m => m.Item1 == Textos.ModeName(ModoCaptura.Caricatura)).Item3);
+            Press(IconosDelInvitado(pagina).First(m => m.Item1 == Textos.ModeName(ModoCaptura.Foto)).Item3);
+            await Beat();
             Pantallazo("5-solo-foto-ia");
 
-            var modos = ModosDeLaVistaPrevia(pagina);
+            var modos = IconosDelInvitado(pagina);
             if (modos.Count != 1 || modos[0].Item1 != Textos.ModeName(ModoCaptura.AiPhoto))
                 return "la vista previa no se quedó sólo con Foto IA";
             if (modos[0].Item3 is not null) return "la última tiene «×»";
-            if (BotonAnadir(pagina, ModoCaptura.Foto) is null) return "Foto no volvió a «Añadir»";
+            if (ModoDelInvitado(pagina, ModoCaptura.Foto) is null) return "Foto no volvió a «Añadir»";
 
             return EventoGuardado()?.Captura is { Foto.Habilitado: false, Caricatura.Habilitado: false, AiPhoto.Enabled: true }
                 ? null : "evento.json no refleja los cambios";
@@ -210,8 +220,8 @@ public partial class App : System.Windows.Application
         {
             PaginaCaptura pagina = PaginaDeCaptura();
             pagina.ModoFotoIa.IsChecked = false;
-            await Renderizar();
-            return pagina.ModoFotoIa.IsChecked == true && ModosDeLaVistaPrevia(pagina).Count == 1
+            await Beat();
+            return pagina.ModoFotoIa.IsChecked == true && IconosDelInvitado(pagina).Count == 1
                 ? null : "se apagó la última experiencia";
         }
 
@@ -219,8 +229,8 @@ public partial class App : System.Windows.Application
         {
             PaginaCaptura pagina = PaginaDeCaptura();
             pagina.InterruptorSonidoCuenta.IsChecked = false;
-            Pulsar(pagina.InterruptorSonidoCuenta);
-            await Renderizar();
+            Press(pagina.InterruptorSonidoCuenta);
+            await Beat();
             return EventoGuardado()?.Captura?.Sonidos is { CuentaAtras: false }
                 ? null : "el sonido no se guardó apagado";
         }
@@ -228,14 +238,14 @@ public partial class App : System.Windows.Application
         internal async Task<string?> AbrirClaveIa()
         {
             window.MostrarConfiguracion("compartir");
-            await Renderizar();
+            await Beat();
             window.MostrarConfiguracion("ia");
-            PaginaCaptura? pagina = await EsperarA<PaginaCaptura>(PaginaDeCaptura, 10);
-            await Renderizar();
+            PaginaCaptura? pagina = await ConLímite(PaginaDeCaptura, 10);
+            await Beat();
             Pantallazo("6-clave-ia");
             if (pagina is null) return "no se abrió Experiencias";
-            return ExperienciaVisible(pagina) == "FotoIa" && pagina.EstilosDeFotoIa.Content is AiEffectPage
-                ? null : "se ven " + ExperienciaVisible(pagina);
+            return ModosPresentes(pagina) == "FotoIa" && pagina.EstilosDeFotoIa.Content is AiEffectPage
+                ? null : "se ven " + ModosPresentes(pagina);
         }
 
         internal async Task<string?> InicioSoloConFotoIa()
@@ -276,6 +286,221 @@ public partial class App : System.Windows.Application
                 return "modos: " + string.Join(",", leido.ModosActivos);
             if (leido.Captura.AiPhoto.FirstPhotoSeconds != 7) return "Foto IA no heredó los tiempos de Foto";
             return leido.Efectos.AiEffect.Enabled ? "el interruptor antiguo sigue encendido" : null;
+        }
+
+        // Lo que la prueba de experiencias comparte con sus pasos.
+        public VentanaCabina window = null!;
+        public Evento evento = null!;
+        public RepositorioDeEventos repository = null!;
+        public string output = null!;
+        public Stopwatch clock = null!;
+        public List<string> failures = null!;
+
+        /// <summary>El catálogo de estilos que la cuenta lee del servidor, para elegir uno de él.</summary>
+        private IReadOnlyList<AiStylePreset> catalogo = Array.Empty<AiStylePreset>();
+
+        /// <summary>Hace un paso y lo anota; si falla, guarda la ventana para verlo sin repetir la prueba.</summary>
+        internal async Task Paso(string nombre, Func<Task<string?>> paso)
+        {
+            string? fallo;
+            try
+            {
+                fallo = await paso();
+            }
+            catch (Exception ex)
+            {
+                fallo = $"excepción {ex.GetType().Name}: {ex.Message}";
+            }
+            if (fallo is null)
+            {
+                Anotar("OK    " + nombre);
+                return;
+            }
+            failures.Add(nombre + ": " + fallo);
+            Anotar("FALLO " + nombre + ": " + fallo);
+            Pantallazo("fallo-" + failures.Count);
+        }
+
+        internal void Anotar(string texto) => Console.WriteLine($"[{clock.Elapsed.TotalSeconds,6:0.0}] {texto}");
+
+        /// <summary>La ventana tal cual, como exp-NOMBRE.png junto a la captura.</summary>
+        internal void Pantallazo(string nombre) => Guardar(window, Path.Combine(output, "exp-" + nombre + ".png"));
+
+        /// <summary>La página de Experiencias si está abierta en la configuración.</summary>
+        internal PaginaCaptura? PaginaDeCaptura() => Descendientes<PaginaCaptura>(window).FirstOrDefault();
+
+        /// <summary>El evento tal como quedó en su evento.json.</summary>
+        internal Evento? EventoGuardado() => repository.PorId(evento.Id);
+
+        internal int ContarOriginales()
+        {
+            string carpeta = Path.Combine(evento.CarpetaDeDatos, "Originals");
+            return Directory.Exists(carpeta) ? Directory.EnumerateFiles(carpeta, "*.*", SearchOption.AllDirectories).Count() : 0;
+        }
+
+        /// <summary>Las fotos que devolvió la IA (las «_ia» de la carpeta de sueltas).</summary>
+        internal string[] FotosConIa()
+        {
+            string carpeta = new EstructuraDeCarpetas(evento.CarpetaDeDatos).Singles;
+            return Directory.Exists(carpeta)
+                ? Directory.EnumerateFiles(carpeta, "*_ia.*").Where(f => f.EndsWith(".jpg") || f.EndsWith(".png")).ToArray()
+                : Array.Empty<string>();
+        }
+
+        internal Sesion? UltimaSesion() => new RepositorioDeSesiones(evento.CarpetaDeDatos).Listar().LastOrDefault();
+
+        /// <summary>
+        /// Si un toque en ese punto del botón (en fracciones de su ancho y su alto) le llega al botón y no a otra cosa
+        /// que tenga encima.
+        /// </summary>
+        internal bool CaeEnElBoton(Button boton, double x, double y)
+        {
+            Point punto = boton.TranslatePoint(new Point(boton.ActualWidth * x, boton.ActualHeight * y), window);
+            for (DependencyObject? tocado = VisualTreeHelper.HitTest(window, punto)?.VisualHit; tocado != null;
+                 tocado = VisualTreeHelper.GetParent(tocado))
+            {
+                if (ReferenceEquals(tocado, boton)) return true;
+            }
+            return false;
+        }
+
+        internal Task<string?> IniciarSesionConLaCuentaRealAsync() => SignInForTestAsync(window);
+
+        internal async Task<string?> AbrirConSoloFotoAsync()
+        {
+            window.MostrarConfiguracion("captura");
+            PaginaCaptura? pagina = await ConLímite(PaginaDeCaptura, 10);
+            await Beat();
+            Pantallazo("1-solo-foto");
+            if (pagina is null) return "no se abrió la página";
+            var iconos = IconosDelInvitado(pagina);
+            if (iconos.Count != 1 || iconos[0].Nombre != Textos.ModeName(ModoCaptura.Foto))
+                return "la vista previa enseña " + string.Join(", ", iconos.Select(i => i.Nombre));
+            if (iconos[0].Menos is not null) return "la única tiene «×»";
+            var fuera = Enum.GetValues<ModoCaptura>().Where(m => m != ModoCaptura.Foto && ModoDelInvitado(pagina, m) is null).ToList();
+            return fuera.Count == 0 ? null : "no están en «Añadir»: " + string.Join(", ", fuera.Select(Textos.ModeName));
+        }
+
+        internal async Task<string?> ComprobarBloqueoSinProAsync()
+        {
+            PaginaCaptura pagina = PaginaDeCaptura()!;
+            await Beat();
+            Pantallazo("1b-anadir");
+            foreach (var modo in new[] { ModoCaptura.Gif, ModoCaptura.Boomerang, ModoCaptura.Video })
+            {
+                if (ModoDelInvitado(pagina, modo) is not { } boton) return $"{Textos.ModeName(modo)} no está en «Añadir»";
+                if (boton.IsEnabled != ModosPro)
+                    return ModosPro ? $"{Textos.ModeName(modo)} sale bloqueado con Pro" : $"{Textos.ModeName(modo)} se puede añadir sin Pro";
+            }
+            return null;
+        }
+
+        internal async Task<string?> AñadirFotoIaAsync()
+        {
+            PaginaCaptura pagina = PaginaDeCaptura()!;
+            if (ModoDelInvitado(pagina, ModoCaptura.AiPhoto) is not { } anadir) return "Foto IA no está en «Añadir»";
+            Press(anadir);
+            await Beat();
+            Pantallazo("2-foto-ia");
+            if (IconosDelInvitado(pagina).All(i => i.Nombre != Textos.ModeName(ModoCaptura.AiPhoto))) return "no sale en la vista previa";
+            if (ModosPresentes(pagina) != "FotoIa") return "se ven los ajustes de " + ModosPresentes(pagina);
+            return EventoGuardado()?.Captura.AiPhoto.Enabled == true ? null : "no llegó a evento.json";
+        }
+
+        internal async Task<string?> ComprobarEfectosIaAsync()
+        {
+            AiEffectPage? efectos = await ConLímite(() => PaginaDeCaptura()?.EstilosDeFotoIa.Content as AiEffectPage, 10);
+            if (efectos is null) return "la pestaña no trae «Efectos IA»";
+            AiResult<IReadOnlyList<AiStylePreset>> estilos = await Cuenta.GetAiStylesAsync(Ajustes.IdiomaDeLaInterfaz);
+            if (!estilos.Success || estilos.Value is null) return "la cuenta no da el catálogo: " + estilos.Reason;
+            catalogo = estilos.Value;
+            bool pintado = await Hasta(() => catalogo.Any(p => TextoDelBoton(efectos).Contains(p.Name)), 20);
+            Pantallazo("3-efectos-ia");
+            Anotar($"      {catalogo.Count} estilos en el catálogo de la cuenta");
+            return pintado ? null : "no se ve ningún estilo del catálogo";
+        }
+
+        internal async Task<string?> ElegirEstiloDelCatalogoAsync()
+        {
+            if (PaginaDeCaptura()?.EstilosDeFotoIa.Content is not AiEffectPage efectos) return "no está «Efectos IA»";
+            var tarjetas = catalogo
+                .OrderByDescending(p => p.Id == AiTestPreset)
+                .Select(p => (Estilo: p, Tarjeta: Descendientes<ButtonBase>(efectos)
+                    .FirstOrDefault(b => AutomationProperties.GetName(b) == p.Name || TextoDelBoton(b).Contains(p.Name))))
+                .Where(t => t.Tarjeta is not null);
+            if (!tarjetas.Any()) return "ninguna tarjeta del catálogo se puede tocar";
+            var (estilo, tarjeta) = tarjetas.First();
+            Press(tarjeta!);
+            await Beat();
+            Pantallazo("4-estilo-elegido");
+            if (!evento.Efectos.AiEffect.PresetIds.Contains(estilo.Id)) return $"«{estilo.Name}» no quedó elegido";
+            return EventoGuardado()?.Efectos.AiEffect.PresetIds.Contains(estilo.Id) == true ? null : "la elección no llegó a evento.json";
+        }
+
+        internal async Task<string?> ComprobarPestañasAsync()
+        {
+            PaginaCaptura pagina = PaginaDeCaptura()!;
+            object? efectos = pagina.EstilosDeFotoIa.Content;
+            foreach (var (modo, ajustes) in new[] { (ModoCaptura.Foto, "Foto"), (ModoCaptura.AiPhoto, "FotoIa") })
+            {
+                if (ModoDelEncargado(pagina, modo) is not { } pestana) return $"no hay pestaña de {Textos.ModeName(modo)}";
+                Press(pestana);
+                await Beat();
+                if (ModosPresentes(pagina) != ajustes) return $"la pestaña {Textos.ModeName(modo)} enseña {ModosPresentes(pagina)}";
+            }
+            return ReferenceEquals(pagina.EstilosDeFotoIa.Content, efectos) ? null : "«Efectos IA» se rehízo al cambiar de pestaña";
+        }
+
+        internal async Task<string?> TocarIconoDeLaVistaPreviaAsync()
+        {
+            PaginaCaptura pagina = PaginaDeCaptura()!;
+            foreach (var (modo, ajustes) in new[] { (ModoCaptura.Foto, "Foto"), (ModoCaptura.AiPhoto, "FotoIa") })
+            {
+                var icono = IconosDelInvitado(pagina).FirstOrDefault(i => i.Nombre == Textos.ModeName(modo));
+                if (icono.Mas is null) return $"no está el icono de {Textos.ModeName(modo)}";
+                Press(icono.Mas);
+                await Beat();
+                if (ModosPresentes(pagina) != ajustes) return $"el icono {Textos.ModeName(modo)} abre {ModosPresentes(pagina)}";
+            }
+            return null;
+        }
+
+        internal async Task<string?> CambiarDeTemaAsync()
+        {
+            PaginaCaptura pagina = PaginaDeCaptura()!;
+            bool claro = Temas.Tema.EsClaro;
+            Temas.Tema.Aplicar(claro ? TemaDeLaInterfaz.Oscuro : TemaDeLaInterfaz.Claro);
+            try
+            {
+                await Beat();
+                Pantallazo("5-otro-tema");
+                if (!ReferenceEquals(PaginaDeCaptura(), pagina)) return "la página se rehízo";
+                object? tenue = Application.Current.TryFindResource("PincelTextoTenue");
+                var textos = Descendientes<TextBlock>(pagina.GaleriaEstiloCaricatura).ToList();
+                if (textos.Count == 0) return "no están los estilos de Caricatura";
+                return textos.Any(t => ReferenceEquals(t.Foreground, tenue)) ? null : "los estilos de Caricatura no cambian con el tema";
+            }
+            finally
+            {
+                Temas.Tema.Aplicar(claro ? TemaDeLaInterfaz.Claro : TemaDeLaInterfaz.Oscuro);
+            }
+        }
+
+        internal async Task<string?> ComprobarAjustesPorExperienciaAsync()
+        {
+            PaginaCaptura pagina = PaginaDeCaptura()!;
+            if (ModoDelInvitado(pagina, ModoCaptura.Caricatura) is not { } anadir) return "Caricatura no está en «Añadir»";
+            Press(anadir);
+            await Beat();
+            Pantallazo("5b-caricatura");
+            if (pagina.TarjetaMarca.Visibility != Visibility.Visible) return "el logo no sale con Caricatura";
+            if (pagina.FotoFlashPantalla.IsVisible) return "el flash de pantalla sale con Caricatura";
+            if (ModoDelEncargado(pagina, ModoCaptura.Foto) is not { } foto) return "no hay pestaña de Foto";
+            Press(foto);
+            await Beat();
+            if (pagina.TarjetaMarca.Visibility == Visibility.Visible) return "el logo sale con Foto";
+            if (!pagina.FotoFlashPantalla.IsVisible) return "el flash de pantalla no sale con Foto";
+            return EventoGuardado()?.Captura.Caricatura.Habilitado == true ? null : "Caricatura no llegó a evento.json";
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using TorvoTec.App.Cabina;
 using TorvoTec.Camera;
@@ -16,7 +17,7 @@ namespace TorvoTec.App;
 
 public partial class App : System.Windows.Application
 {
-    private sealed partial class be
+    private sealed partial class PruebaGlobal
     {
     internal int contar(string sub, string patron = "*.*")
     {
@@ -35,14 +36,14 @@ public partial class App : System.Windows.Application
         var sesion = ventana!.EjecutarSesionDeMuestraAsync(modo);
         if (await System.Threading.Tasks.Task.WhenAny(sesion, System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(120))) != sesion)
         {
-            auo(nombre + "-atascada");
+            Pantallazo(nombre + "-atascada");
             return $"no terminó en 120 s";
         }
         await System.Threading.Tasks.Task.Delay(2000);
-        auo(nombre + "-final");
+        Pantallazo(nombre + "-final");
         var nuevos = (originales: contar("Originals") - originales, gifs: contar("GIF") - gifs, videos: contar("Videos") - videos,
                       copias: contar("Prints", "*.jpg") - copias);
-        aun(
+        Anotar(
             $"      {nombre}: {tiempo.Elapsed.TotalSeconds:0.0} s; originales +{nuevos.originales}, GIF +{nuevos.gifs}, vídeos +{nuevos.videos}, copias +{nuevos.copias}");
         ventana.VolverAlInicioDeMuestra();
         await System.Threading.Tasks.Task.Delay(1500);
@@ -69,7 +70,7 @@ public partial class App : System.Windows.Application
     {
         ventana!.MostrarElAccesoDeMuestra();
         await System.Threading.Tasks.Task.Delay(800);
-        auo("01-acceso");
+        Pantallazo("01-acceso");
         return ventana.AccesoALaVista ? null : "la pantalla de acceso no salió";
     }
 
@@ -81,7 +82,7 @@ public partial class App : System.Windows.Application
         AvisarCuentaCambiada();
         ventana!.MostrarElAccesoDeMuestra();
         await System.Threading.Tasks.Task.Delay(1500);
-        auo("02-tras-entrar");
+        Pantallazo("02-tras-entrar");
         return ventana.AccesoALaVista ? "el acceso sigue tapando tras entrar" : null;
     }
 
@@ -90,7 +91,7 @@ public partial class App : System.Windows.Application
         var perfil = await Cuenta.ObtenerPerfilAsync();
         var acceso = await Cuenta.ObtenerAccesoAsync(true);
         var planes = await Cuenta.ObtenerPlanesAsync();
-        aun($"      perfil: {(perfil.Exito ? perfil.Valor!.Plan.ToString() : perfil.Motivo)}; Pro: {Cuenta.AccesoActual.EsPro}; planes: {planes.Valor?.Count ?? 0}");
+        Anotar($"      perfil: {(perfil.Exito ? perfil.Valor!.Plan.ToString() : perfil.Motivo)}; Pro: {Cuenta.AccesoActual.EsPro}; planes: {planes.Valor?.Count ?? 0}");
         return perfil.Exito && acceso.Exito ? null : $"perfil {perfil.Motivo} / acceso {acceso.Motivo}";
     }
 
@@ -98,7 +99,7 @@ public partial class App : System.Windows.Application
     {
         var suyos = repositorio!.Listar();
         evento = suyos.FirstOrDefault(e => e.Id == evento!.Id) ?? evento;
-        aun($"      eventos de la cuenta: {suyos.Count}; dueño del de prueba: {(evento!.Cuenta == null ? "ninguno" : "la cuenta")}");
+        Anotar($"      eventos de la cuenta: {suyos.Count}; dueño del de prueba: {(evento!.Cuenta == null ? "ninguno" : "la cuenta")}");
         await System.Threading.Tasks.Task.CompletedTask;
         return evento.Cuenta == Cuenta.SesionActual?.UsuarioId ? null : "el evento no quedó a nombre de la cuenta";
     }
@@ -127,15 +128,15 @@ public partial class App : System.Windows.Application
 
     internal async System.Threading.Tasks.Task<string?> pasoConCamara()
     {
-        var llegada = await yf(() => CameraConnected(camara!), 60);
+        var llegada = await Hasta(() => CameraConnected(camara!), 60);
         return llegada ? null : "sin cámara en 60 s";
     }
 
     internal async System.Threading.Tasks.Task<string?> pasoInicioConCamara()
     {
-        var fps = await aur();
-        auo("03-inicio");
-        aun($"      {fps:0.0} fps");
+        var fps = await MedirFpsAsync();
+        Pantallazo("03-inicio");
+        Anotar($"      {fps:0.0} fps");
         return fps >= 8 ? null : $"solo {fps:0.0} fps";
     }
 
@@ -144,9 +145,9 @@ public partial class App : System.Windows.Application
         ventana!.AbrirAjustesGenerales("camara");
         await System.Threading.Tasks.Task.Delay(1000);
         await camara!.IniciarVistaEnVivoAsync();
-        var fps = await aur();
-        auo("05-general-camara-en-vivo");
-        aun($"      {fps:0.0} fps en la página de cámara");
+        var fps = await MedirFpsAsync();
+        Pantallazo("05-general-camara-en-vivo");
+        Anotar($"      {fps:0.0} fps en la página de cámara");
         return fps >= 8 ? null : $"solo {fps:0.0} fps";
     }
 
@@ -158,8 +159,8 @@ public partial class App : System.Windows.Application
     internal string? comprobarByn()
     {
         // La copia no debe conservar el color más que con una desviación mínima entre los canales
-        var (r, g, b) = yg(ultimaCopia());
-        aun($"      color medio R={r:0} G={g:0} B={b:0}");
+        var (r, g, b) = ColorMedio(ultimaCopia());
+        Anotar($"      color medio R={r:0} G={g:0} B={b:0}");
         return Math.Abs(r - b) < 8 ? null : "la copia no parece en blanco y negro";
     }
 
@@ -170,8 +171,8 @@ public partial class App : System.Windows.Application
 
     internal string? comprobarSepia()
     {
-        var (r, g, b) = yg(ultimaCopia());
-        aun($"      color medio R={r:0} G={g:0} B={b:0}");
+        var (r, g, b) = ColorMedio(ultimaCopia());
+        Anotar($"      color medio R={r:0} G={g:0} B={b:0}");
         return r > b + 10 ? null : "la copia no tira a sepia";
     }
 
@@ -199,12 +200,12 @@ public partial class App : System.Windows.Application
         evento.Efectos.PantallaVerde.ConFlash.Tolerancia = 40;
         evento.Efectos.PantallaVerde.SinFlash = AjustesDeCroma.Copia(evento.Efectos.PantallaVerde.ConFlash);
         repositorio!.Guardar(evento);
-        aun("      color del telón tomado de la escena: " + clave);
+        Anotar("      color del telón tomado de la escena: " + clave);
         return await hacerSesion(ModoCaptura.Foto, "08-croma", () =>
         {
             // El fondo azul tiene que aparecer en la copia en lugar del telón
-            var (r, g, b) = yg(ultimaCopia());
-            aun($"      color medio R={r:0} G={g:0} B={b:0}");
+            var (r, g, b) = ColorMedio(ultimaCopia());
+            Anotar($"      color medio R={r:0} G={g:0} B={b:0}");
             return b > r + 15 ? null : "el fondo azul no aparece en la copia";
         });
     }
@@ -228,7 +229,7 @@ public partial class App : System.Windows.Application
     {
         ventana!.MostrarGaleriaDeMuestra();
         await System.Threading.Tasks.Task.Delay(2500);
-        auo("12-galeria");
+        Pantallazo("12-galeria");
         ventana.VolverAlInicioDeMuestra();
         return null;
     }
@@ -261,14 +262,14 @@ public partial class App : System.Windows.Application
         pedirEstado.Headers.Add("X-Clave-Cabina", claveDelMando);
         var estado = await http.SendAsync(pedirEstado);
         var estadoTexto = await estado.Content.ReadAsStringAsync();
-        aun($"      galería {(int)galeriaResponde}; mando /estado {(int)estado.StatusCode}: {estadoTexto}");
+        Anotar($"      galería {(int)galeriaResponde}; mando /estado {(int)estado.StatusCode}: {estadoTexto}");
 
         var antes = contar("Originals");
         var copiasAntes = contar("Prints", "*.jpg");
         using var orden = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, baseDelMando + "/orden/EmpezarFoto");
         orden.Headers.Add("X-Clave-Cabina", claveDelMando);
         var respuesta = await http.SendAsync(orden);
-        aun($"      orden EmpezarFoto: {(int)respuesta.StatusCode}");
+        Anotar($"      orden EmpezarFoto: {(int)respuesta.StatusCode}");
 
         // Espera a que haya una copia nueva y la cabina vuelva al inicio.
         var espera = Stopwatch.StartNew();
@@ -280,10 +281,10 @@ public partial class App : System.Windows.Application
             var ahora = await (await http.SendAsync(preguntar)).Content.ReadAsStringAsync();
             if (contar("Prints", "*.jpg") > copiasAntes && ahora.Contains("\"etapa\":\"Inicio\"")) break;
         }
-        auo("13-sesion-desde-el-mando");
+        Pantallazo("13-sesion-desde-el-mando");
 
         var fotos = contar("Originals") - antes;
-        aun($"      fotos de la sesión pedida por el mando: {fotos}");
+        Anotar($"      fotos de la sesión pedida por el mando: {fotos}");
         ventana.VolverAlInicioDeMuestra();
 
         if (galeriaResponde != System.Net.HttpStatusCode.OK) return $"la galería devuelve {(int)galeriaResponde}";
@@ -300,7 +301,7 @@ public partial class App : System.Windows.Application
         var impresora = new Impresora { Tipo = TipoDeImpresora.Windows, Nombre = "Impresora inexistente de prueba" };
         var tiempo = Stopwatch.StartNew();
         var resultado = await TorvoTec.App.Cabina.ImpresionDirecta.ImprimirAsync(evento!, copia, impresora, 1);
-        aun($"      resultado: {(resultado.Correcto ? "enviado" : resultado.Error)} en {tiempo.Elapsed.TotalSeconds:0.0} s");
+        Anotar($"      resultado: {(resultado.Correcto ? "enviado" : resultado.Error)} en {tiempo.Elapsed.TotalSeconds:0.0} s");
         return !resultado.Correcto && tiempo.Elapsed < TimeSpan.FromSeconds(15) ? null : "debería fallar al momento";
     }
 
@@ -321,7 +322,7 @@ public partial class App : System.Windows.Application
         // Bloquea la cabina y la desbloquea
         ventana!.Bloquear(false);
         await System.Threading.Tasks.Task.Delay(1500);
-        auo("14-bloqueada");
+        Pantallazo("14-bloqueada");
         ventana.DesbloquearDeMuestra();
         await System.Threading.Tasks.Task.Delay(1000);
         return null;
@@ -330,17 +331,17 @@ public partial class App : System.Windows.Application
     internal async System.Threading.Tasks.Task<string?> pasoCaidaDeCamara()
     {
         // Con la cámara simulada no hay proceso que tumbar
-        if (!(camara is ServicioDeCamara)) { aun("      SALTADO: con la cámara simulada no hay proceso que tumbar"); return null; }
+        if (!(camara is ServicioDeCamara)) { Anotar("      SALTADO: con la cámara simulada no hay proceso que tumbar"); return null; }
         // Tumba el proceso de la cámara y la cabina debe volver sola
         foreach (var proceso in Process.GetProcessesByName("TorvoTec.CameraHost"))
             try { proceso.Kill(); } catch (Exception) { }
         var caida = Stopwatch.StartNew();
         await System.Threading.Tasks.Task.Delay(1500);
-        var vuelta = await yf(() => CameraConnected(camara!), 60);
+        var vuelta = await Hasta(() => CameraConnected(camara!), 60);
         if (!vuelta) return "no volvió en 60 s";
-        aun($"      vuelve en {caida.Elapsed.TotalSeconds:0.0} s");
-        var fps = await aur();
-        aun($"      {fps:0.0} fps tras volver");
+        Anotar($"      vuelve en {caida.Elapsed.TotalSeconds:0.0} s");
+        var fps = await MedirFpsAsync();
+        Anotar($"      {fps:0.0} fps tras volver");
         return fps >= 8 ? null : $"solo {fps:0.0} fps tras volver";
     }
 
@@ -357,7 +358,7 @@ public partial class App : System.Windows.Application
         AvisarCuentaCambiada();
         ventana!.MostrarElAccesoDeMuestra();
         await System.Threading.Tasks.Task.Delay(1500);
-        auo("16-tras-cerrar-sesion");
+        Pantallazo("16-tras-cerrar-sesion");
         if (!ventana.AccesoALaVista) return "no vuelve al acceso";
         if (ventana.EventosEnLaLista != 0) return $"quedan {ventana.EventosEnLaLista} eventos a la vista";
         return null;
@@ -370,35 +371,119 @@ public partial class App : System.Windows.Application
         AvisarCuentaCambiada();
         ventana!.MostrarElAccesoDeMuestra();
         await System.Threading.Tasks.Task.Delay(2000);
-        auo("17-tras-volver-a-entrar");
+        Pantallazo("17-tras-volver-a-entrar");
         return ventana.EventosEnLaLista > 0 ? null : "no se ven sus eventos";
     }
+
+    // Lo que la prueba global comparte con sus pasos.
+    public TorvoTec.App.Cabina.VentanaCabina? ventana;
+    public TorvoTec.Core.Modelo.Evento? evento;
+    public TorvoTec.Storage.RepositorioDeEventos? repositorio;
+    public IFuenteDeCamara? camara;
+    public string correo = "";
+    public string clave = "";
+    public string salida = "";
+    public Stopwatch reloj = Stopwatch.StartNew();
+    public int bien;
+    public List<string> fallos = new();
+
+    /// <summary>El último fotograma de la vista en vivo y cuántos han llegado.</summary>
+    public byte[]? ultimoFotograma;
+    public int fotogramas;
+
+    internal void AlRecibirFotograma(byte[] fotograma)
+    {
+        ultimoFotograma = fotograma;
+        Interlocked.Increment(ref fotogramas);
     }
-    private sealed class PaginaDeEvento { public string pagina; public App.be pruebas;
+
+    /// <summary>Hace un paso y lo anota; si falla, guarda la ventana para verlo sin repetir la prueba.</summary>
+    internal async System.Threading.Tasks.Task Paso(string nombre, System.Func<System.Threading.Tasks.Task<string?>> paso)
+    {
+        var desde = reloj.Elapsed;
+        string? error;
+        try { error = await paso(); }
+        catch (Exception ex) { error = $"excepción {ex.GetType().Name}: {ex.Message}"; }
+        var ms = (long)(reloj.Elapsed - desde).TotalMilliseconds;
+        if (error is null)
+        {
+            bien++;
+            Anotar($"  OK    {nombre}  [{ms} ms]");
+            return;
+        }
+        fallos.Add(nombre + ": " + error);
+        Anotar($"  FALLO {nombre}  [{ms} ms]: {error}");
+        Pantallazo("fallo-" + fallos.Count);
+    }
+
+    internal void Anotar(string linea) => Console.WriteLine(linea);
+
+    /// <summary>La ventana tal cual, como g-NOMBRE.png junto a la captura.</summary>
+    internal void Pantallazo(string nombre) => App.Guardar(ventana!, Path.Combine(salida, "g-" + nombre + ".png"));
+
+    /// <summary>Los fotogramas por segundo de la vista en vivo, contados durante tres segundos.</summary>
+    internal async System.Threading.Tasks.Task<double> MedirFpsAsync()
+    {
+        var antes = fotogramas;
+        var medida = Stopwatch.StartNew();
+        await System.Threading.Tasks.Task.Delay(3000);
+        return (fotogramas - antes) / medida.Elapsed.TotalSeconds;
+    }
+
+    /// <summary>El color medio de una imagen del disco (rojo, verde, azul); sin imagen, negro.</summary>
+    internal (double R, double G, double B) ColorMedio(string? ruta)
+    {
+        using var imagen = ruta is null ? null : SkiaSharp.SKBitmap.Decode(ruta);
+        if (imagen is null) return (0, 0, 0);
+        double r = 0, g = 0, b = 0;
+        int puntos = 0;
+        for (var y = 0; y < imagen.Height; y += 4)
+            for (var x = 0; x < imagen.Width; x += 4)
+            {
+                var color = imagen.GetPixel(x, y);
+                r += color.Red; g += color.Green; b += color.Blue; puntos++;
+            }
+        return puntos == 0 ? (0, 0, 0) : (r / puntos, g / puntos, b / puntos);
+    }
+
+    /// <summary>El color medio del centro de un fotograma, en hexadecimal: el del telón que hay detrás.</summary>
+    internal static string MuestreoDeColorPrueba(SkiaSharp.SKBitmap cuadro)
+    {
+        long rojo = 0, verde = 0, azul = 0, puntos = 0;
+        for (var y = cuadro.Height * 2 / 5; y < cuadro.Height * 3 / 5; y++)
+            for (var x = cuadro.Width * 2 / 5; x < cuadro.Width * 3 / 5; x++)
+            {
+                var color = cuadro.GetPixel(x, y);
+                rojo += color.Red; verde += color.Green; azul += color.Blue; puntos++;
+            }
+        return puntos == 0 ? "#00FF00" : $"#{rojo / puntos:X2}{verde / puntos:X2}{azul / puntos:X2}";
+    }
+    }
+    private sealed class PaginaDeEvento { public string pagina; public App.PruebaGlobal pruebas;
     internal async System.Threading.Tasks.Task<string?> mostrar()
     {
         pruebas.ventana.MostrarConfiguracion(pagina);
         await System.Threading.Tasks.Task.Delay(1500);
-        pruebas.auo("04-evento-" + pagina);
+        pruebas.Pantallazo("04-evento-" + pagina);
         return null;
     }
     }
-    private sealed class SeccionGeneral { public string seccion; public App.be pruebas;
+    private sealed class SeccionGeneral { public string seccion; public App.PruebaGlobal pruebas;
     internal async System.Threading.Tasks.Task<string?> mostrar()
     {
         pruebas.ventana.AbrirAjustesGenerales(seccion);
         await System.Threading.Tasks.Task.Delay(seccion == "cuenta" ? 4000 : 1500);
-        pruebas.auo("05-general-" + seccion);
+        pruebas.Pantallazo("05-general-" + seccion);
         return null;
     }
     }
-    private sealed class SeguimientoDeImpresion { public System.Collections.Generic.List<TorvoTec.App.Cabina.ProgresoDeImpresion> progreso; public TorvoTec.Storage.RepositorioDePlantillas plantillas; public App.be pruebas;
+    private sealed class SeguimientoDeLaPruebaDeImpresion { public System.Collections.Generic.List<TorvoTec.App.Cabina.ProgresoDeImpresion> progreso; public TorvoTec.Storage.RepositorioDePlantillas plantillas; public App.PruebaGlobal pruebas;
     internal void anotar(TorvoTec.App.Cabina.ProgresoDeImpresion p)
     {
         lock (progreso) progreso.Add(p);
     }
     }
-    private sealed class ImpresionDePlantilla { public string id; public App.SeguimientoDeImpresion impresion;
+    private sealed class ImpresionDePlantilla { public string id; public App.SeguimientoDeLaPruebaDeImpresion impresion;
     internal async System.Threading.Tasks.Task<string?> imprimir()
     {
         var plantilla = impresion.plantillas!.Buscar(id);
@@ -413,21 +498,21 @@ public partial class App : System.Windows.Application
         if (error is not null) return error;
         // La impresión es un trabajo de fondo y llega un poco después de cerrarse la sesión.
         ProgresoDeImpresion? ultimo = null;
-        await App.yf(() =>
+        await App.Hasta(() =>
         {
             lock (impresion.progreso) ultimo = impresion.progreso.LastOrDefault();
             return ultimo is { Tipo: TipoDeProgreso.Fallo } or { Incidencia.Length: > 0 } or { Etapa: EtapaDelTrabajo.Listo };
         }, 150);
         string[] etapas;
         lock (impresion.progreso) etapas = impresion.progreso.Select(p => p.Tipo == TipoDeProgreso.Etapa ? p.Etapa.ToString() : p.Tipo.ToString()).ToArray();
-        impresion.pruebas.aun($"      etapas: {string.Join(" → ", etapas)} ({reloj.Elapsed.TotalSeconds:0} s desde el inicio de la sesión)");
+        impresion.pruebas.Anotar($"      etapas: {string.Join(" → ", etapas)} ({reloj.Elapsed.TotalSeconds:0} s desde el inicio de la sesión)");
         if (ultimo is null) return "la impresión no empezó";
         if (ultimo.Incidencia is { Length: > 0 } incidencia) return "la impresora avisa: " + incidencia;
         if (ultimo.Tipo == TipoDeProgreso.Fallo) return "el envío falló (ver registro.log, «impresion»)";
         return ultimo.Etapa == EtapaDelTrabajo.Listo ? null : $"se quedó en «{ultimo.Etapa}» tras 150 s";
     }
     }
-    private sealed partial class bk { public System.Diagnostics.Stopwatch reloj; public TorvoTec.App.Cabina.VentanaCabina ventana; public string salida;
+    private sealed partial class PruebaDeCuenta { public System.Diagnostics.Stopwatch reloj; public TorvoTec.App.Cabina.VentanaCabina ventana; public string salida;
     public int bien; public System.Collections.Generic.List<string> fallos; public TorvoTec.Storage.RepositorioDeEventos repositorio;
     public TorvoTec.Storage.RepositorioDePlantillas plantillas; public string correo; public string clave; public TorvoTec.Core.Modelo.Evento evento; public string fichero;
 
@@ -498,7 +583,7 @@ public partial class App : System.Windows.Application
         await avisarYEsperar();
         escribir("      motivo: " + resultado.Motivo);
         if (resultado.Exito) return "entró con una contraseña equivocada";
-        return ventana.AccesoALaVista && App.xo() == null ? null : "el acceso desapareció";
+        return ventana.AccesoALaVista && App.IdDeLaCuenta() == null ? null : "el acceso desapareció";
     }
     }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
@@ -20,14 +22,14 @@ namespace TorvoTec.App;
 
 public partial class App : Application
 {
-    private sealed partial class at
+    private sealed partial class RecorridoDeMuestra
     {
         internal async Task<string?> ProbarPlantillasDelInvitadoAsync()
         {
             PruebaDePlantillas page = new PruebaDePlantillas();
-            page.page = aqo();
+            page.page = PaginaDeCaptura();
             page.page.SelectExperience(ModoCaptura.AiPhoto);
-            await xr();
+            await Beat();
             if (!(page.page.PlantillasDeFotoIa.Content is StackPanel panel))
             {
                 return "no está la sección de plantilla";
@@ -51,7 +53,7 @@ public partial class App : Application
             }
             checkBox.IsChecked = true;
             checkBox.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await xr();
+            await Beat();
             if (page.WrapDelSelector()?.Children.Count != 2)
             {
                 return $"con el interruptor encendido hay {page.WrapDelSelector()?.Children.Count} tarjetas (la propia y «Añadir»)";
@@ -62,7 +64,7 @@ public partial class App : Application
             {
                 return "no sale el aviso del papel";
             }
-            if (aqp()?.Captura.AiPhoto.GuestTemplates.Enabled != true)
+            if (EventoGuardado()?.Captura.AiPhoto.GuestTemplates.Enabled != true)
             {
                 return "el interruptor no llegó a evento.json";
             }
@@ -71,25 +73,25 @@ public partial class App : Application
             window.Configuracion.Guardar();
             page.mine = repo.Duplicar(Portrait, "Prueba del invitado");
             UIElementCollection children3 = page.WrapDelSelector()!.Children;
-            xq((Button)children3[children3.Count - 1]);
-            await xr();
+            Press((Button)children3[children3.Count - 1]);
+            await Beat();
             if (!(window.CapaDeAyuda.Content is SelectorDePlantilla selectorDePlantilla))
             {
                 return "«Añadir plantillas» no abrió la lista";
             }
             await Task.Delay(600);
-            aqm("2c-plantillas-para-el-invitado");
+            Pantallazo("2c-plantillas-para-el-invitado");
             selectorDePlantilla.MarkForGuestForTest(page.mine.Id);
             selectorDePlantilla.DoneForTest();
-            await xr();
+            await Beat();
             page.page.PlantillasDeFotoIa.BringIntoView();
-            await xr();
-            aqm("2b-foto-ia-plantillas");
+            await Beat();
+            Pantallazo("2b-foto-ia-plantillas");
             if (page.WrapDelSelector()?.Children.Count != 3)
             {
                 return $"tras marcar una hay {page.WrapDelSelector()?.Children.Count} tarjetas";
             }
-            if (aqp()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Contains(page.mine.Id) != true)
+            if (EventoGuardado()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Contains(page.mine.Id) != true)
             {
                 return "la marcada no llegó a evento.json";
             }
@@ -100,20 +102,20 @@ public partial class App : Application
             {
                 foreach (var (x, x2) in new (double, double)[] { (0.12, 0.08), (0.88, 0.92), (0.5, 0.5), (0.1, 0.6) })
                 {
-                    if (!aqz(boton, x, x2))
+                    if (!CaeEnElBoton(boton, x, x2))
                     {
                         return $"el toque en ({x:0.##},{x2:0.##}) de «{nombre}» no cae en la tarjeta";
                     }
                 }
             }
-            xq(cards[0]);
-            await xr();
+            Press(cards[0]);
+            await Beat();
             if (!(window.CapaDeAyuda.Content is SelectorDePlantilla selectorDePlantilla2))
             {
                 return "tocar una plantilla no abrió la lista para cambiarlas";
             }
-            xq(selectorDePlantilla2.BotonCancelar);
-            await xr();
+            Press(selectorDePlantilla2.BotonCancelar);
+            await Beat();
             Button? button = page.WrapDelSelector()!.Children.OfType<Grid>()
                 .SelectMany(g => g.Children.OfType<Button>())
                 .FirstOrDefault(page.EsBotonQuitar);
@@ -121,9 +123,9 @@ public partial class App : Application
             {
                 return "la marcada no tiene «×»";
             }
-            xq(button);
-            await xr();
-            bool result = page.WrapDelSelector()?.Children.Count == 2 && aqp()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Count == 0;
+            Press(button);
+            await Beat();
+            bool result = page.WrapDelSelector()?.Children.Count == 2 && EventoGuardado()?.Captura.AiPhoto.GuestTemplates.TemplateIds.Count == 0;
             evento.Captura.AiPhoto.GuestTemplates.Enabled = false;
             window.Configuracion.Guardar();
             page.page.SelectExperience(ModoCaptura.AiPhoto);
@@ -156,7 +158,7 @@ public partial class App : Application
         }
     }
 
-    private sealed partial class az
+    private sealed partial class PruebaDeFallos
     {
         public Stopwatch reloj;
         public List<string> avisos;
@@ -171,7 +173,7 @@ public partial class App : Application
         public Func<bool> esperaDeCamara;
         public Func<bool> comprobarCamara;
 
-        public az()
+        public PruebaDeFallos()
         {
         }
 
@@ -293,7 +295,7 @@ public partial class App : Application
             App.EsProDeMuestra = false;
             evento.Captura.Gif.Habilitado = evento.Captura.Boomerang.Habilitado = evento.Captura.Video.Habilitado = true;
             GuardarEvento();
-            ventana.CargarEvento(evento, new RepositorioDePlantillas(App.CarpetaDeDatosEnUso).DeArranque(evento.PlantillaActiva), exhibir: false);
+            ventana.CargarEvento(evento, new RepositorioDePlantillas(App.CarpetaDeDatosEnUso).DeArranque(evento.PlantillaActiva), bloquearSiCorresponde: false);
             await Task.Delay(2500);
             string? salida = RegistroEnDisco.UltimasLineas().LastOrDefault((string l) => l.Contains("Inicio preparado"));
             Anotar("      " + salida);
@@ -389,7 +391,7 @@ public partial class App : Application
                 return "la sesión se quedó colgada (120 s)";
             }
             esperaDeCamara = esperaDeCamara ?? (() => CameraConnected(camara));
-            if (!(await xy(esperaDeCamara, 60)))
+            if (!(await Hasta(esperaDeCamara, 60)))
             {
                 return "la cámara no volvió en 60 s";
             }
@@ -409,6 +411,40 @@ public partial class App : Application
                 return "no salió la foto";
             }
             return null;
+        }
+
+        /// <summary>
+        /// Con el puerto de la red local cogido por otro programa, la red del evento no arranca: se avisa al operador
+        /// y la cabina sigue haciendo sesiones.
+        /// </summary>
+        internal async Task<string?> PuertoOcupadoAsync()
+        {
+            using var otroPrograma = new TcpListener(IPAddress.Any, App.Ajustes.RedLocal.Puerto) { ExclusiveAddressUse = true };
+            try
+            {
+                otroPrograma.Start();
+            }
+            catch (SocketException)
+            {
+                Anotar("      el puerto ya lo tenía otro programa");
+            }
+            evento.Compartir.QrLocal = true;
+            GuardarEvento();
+            ventana.ArrancarRedLocal();
+            bool avisado = await Hasta(() => AvisosRecogidos().Length > 0, 15);
+            var (termino, originales, copias, _, _) = await EjecutarSesionAsync("07-puerto-ocupado");
+            otroPrograma.Stop();
+            evento.Compartir.QrLocal = false;
+            GuardarEvento();
+            if (!avisado)
+            {
+                return "no se avisó de que la red no pudo arrancar";
+            }
+            if (!termino)
+            {
+                return "la sesión se quedó colgada";
+            }
+            return originales > 0 && copias > 0 ? null : "no salió la foto";
         }
     }
 }

@@ -37,8 +37,8 @@ public partial class App : Application
                 return "no entra: " + sesion.Motivo;
             }
             await App.Cuenta.ObtenerAccesoAsync(true, CancellationToken.None);
-            await EsperarAsync(1500);
-            Capturar("02-dentro");
+            await avisarYEsperar(1500);
+            pintar("02-dentro");
             if (ventana.AccesoALaVista)
             {
                 return "el acceso sigue tapando";
@@ -47,11 +47,11 @@ public partial class App : Application
             {
                 return "la lista sigue deshabilitada";
             }
-            if (RepositorioDeEventos.CuentaActual != App.IdDeCuenta())
+            if (RepositorioDeEventos.CuentaActual != App.IdDeLaCuenta())
             {
                 return "el repositorio no tiene la cuenta";
             }
-            Anotar($"      Pro: {App.Cuenta.AccesoActual.EsPro}; eventos a la vista: {ventana.EventosEnLaLista}");
+            escribir($"      Pro: {App.Cuenta.AccesoActual.EsPro}; eventos a la vista: {ventana.EventosEnLaLista}");
             return ventana.EventosEnLaLista > 0
                 ? null
                 : "no se ve el evento de la prueba (sin dueño, debía hacerse suyo)";
@@ -61,7 +61,7 @@ public partial class App : Application
         {
             int antes = ventana.EventosEnLaLista;
             Evento nuevo = repositorio.Crear("Prueba cuenta creado");
-            if (nuevo.Cuenta != App.IdDeCuenta())
+            if (nuevo.Cuenta != App.IdDeLaCuenta())
             {
                 return "el evento nuevo no es de la cuenta";
             }
@@ -73,7 +73,7 @@ public partial class App : Application
             {
                 return $"lista con {ventana.EventosEnLaLista}, se esperaban {antes + 2}";
             }
-            if (copia.Cuenta != App.IdDeCuenta())
+            if (copia.Cuenta != App.IdDeLaCuenta())
             {
                 return "la copia no es de la cuenta";
             }
@@ -85,7 +85,7 @@ public partial class App : Application
             repositorio.Eliminar(nuevo);
             ventana.RecargarEventos();
             await Task.Delay(500);
-            Capturar("03-eventos");
+            pintar("03-eventos");
             return ventana.EventosEnLaLista == antes
                 ? null
                 : $"tras borrar quedan {ventana.EventosEnLaLista}, se esperaban {antes}";
@@ -109,7 +109,7 @@ public partial class App : Application
                 Alto = 380
             });
             plantillas.Guardar(nueva);
-            if (nueva.Cuenta != App.IdDeCuenta())
+            if (nueva.Cuenta != App.IdDeLaCuenta())
             {
                 return "la plantilla nueva no es de la cuenta";
             }
@@ -124,7 +124,7 @@ public partial class App : Application
                 return "la edición no se guardó";
             }
             Plantilla copia = plantillas.Duplicar(cargada, "Prueba cuenta plantilla copia");
-            if (copia.Cuenta != App.IdDeCuenta() || plantillas.Listar().All(p => p.Id != copia.Id))
+            if (copia.Cuenta != App.IdDeLaCuenta() || plantillas.Listar().All(p => p.Id != copia.Id))
             {
                 return "la copia no se ve o no es de la cuenta";
             }
@@ -153,7 +153,7 @@ public partial class App : Application
             await Task.Delay(800);
             ventana.AbrirDisenoDeImpresion(null, false);
             await Task.Delay(1500);
-            Capturar("04-disenador");
+            pintar("04-disenador");
             ventana.VolverAlInicioDeMuestra();
             await Task.Delay(800);
             return null;
@@ -197,7 +197,7 @@ public partial class App : Application
         {
             ventana.AbrirAjustesGenerales("cuenta");
             await Task.Delay(5000);
-            Capturar("05-cuenta-y-plan");
+            pintar("05-cuenta-y-plan");
             Grid? listaDePlanes = App.Descendientes<Grid>(ventana)
                 .FirstOrDefault(g => g.Name == "ListaDePlanes");
             ventana.CerrarAjustesGeneralesDeMuestra();
@@ -224,8 +224,8 @@ public partial class App : Application
         internal async Task<string?> SalirAsync()
         {
             await App.Cuenta.CerrarSesionAsync(CancellationToken.None);
-            await EsperarAsync(1500);
-            Capturar("07-tras-salir");
+            await avisarYEsperar(1500);
+            pintar("07-tras-salir");
             if (!ventana.AccesoALaVista)
             {
                 return "no vuelve al acceso";
@@ -251,8 +251,8 @@ public partial class App : Application
             {
                 return "no entra: " + sesion.Motivo;
             }
-            await EsperarAsync(1500);
-            Capturar("08-de-vuelta");
+            await avisarYEsperar(1500);
+            pintar("08-de-vuelta");
             return !ventana.AccesoALaVista && ventana.EventosEnLaLista > 0
                 ? null
                 : "no se ven sus eventos";
@@ -318,7 +318,10 @@ public partial class App : Application
             {
                 return;
             }
-            FrameworkElement paleta = editor.PaletaDeMuestra();
+            if (editor.PaletaDeMuestra() is not FrameworkElement paleta)
+            {
+                return;
+            }
             paleta.HorizontalAlignment = HorizontalAlignment.Center;
             paleta.VerticalAlignment = VerticalAlignment.Center;
             ventana.CapaDeAyuda.Content = paleta;

@@ -28,7 +28,7 @@ public partial class App : Application
             asistente.ContentRendered += async (_, _) =>
             {
                 await Task.Delay(900);
-                CapturarVentana(asistente, rutaDeSalida);
+                Guardar(asistente, rutaDeSalida);
                 Shutdown(0);
             };
             asistente.Show();
@@ -48,6 +48,9 @@ public partial class App : Application
         var ventana = new VentanaCabina(repositorio, fuente)
         { WindowState = WindowState.Normal, WindowStyle = WindowStyle.SingleBorderWindow,
            GuiasAutomaticas = false };
+        var muestra = new CapturaDeMuestra { app = this, rutaDeSalida = rutaDeSalida, ventana = ventana, cual = cual,
+            fuente = fuente, repositorio = repositorio, plantillas = plantillas };
+        muestra.accion = muestra.GuardarYSalir;
 
         string[] plantillasWindow = { "principal", "plantilla", "ficha", "ayuda", "plantilla:predeterminadas", "analiticas", "metricas", "guia", "ajustes",
             "galeria", "cuenta" };
@@ -107,8 +110,9 @@ public partial class App : Application
             if (cual == "galeria") ventana.AbrirGaleriaDeMuestra();
             if (cual == "guia") ventana.ContentRendered += async (_, _) =>
             {
+                muestra.AlPedirGuia(ventana, EventArgs.Empty);
                 await Task.Delay(350);
-                CapturarVentana(ventana, rutaDeSalida);
+                Guardar(ventana, rutaDeSalida);
                 Shutdown(0);
             };
         }
@@ -148,7 +152,7 @@ public partial class App : Application
             {
                 (ventana.Width, ventana.Height) = TamanoDeCaptura;
             }
-            ventana.CargarEvento(evento, plantilla, preferirFotos: true);
+            ventana.CargarEvento(evento, plantilla, bloquearSiCorresponde: false);
             if (cual is "pagina:compartir:activo" or "pagina:compartir:prueba") ventana.ArrancarRedLocal();
 
             switch (cual)
@@ -161,10 +165,9 @@ public partial class App : Application
                     ventana.ContentRendered += async (_, _) =>
                     {
                         await Task.Delay(350);
-                        var angulo = BuscarEnElArbol<Controles.AnguloDeTransicion>(ventana);
-                        angulo?.RaiseEvent(new RoutedEventArgs(Controles.AnguloDeTransicion.AlPulsarEvent, angulo));
+                        muestra.AlMostrarMarcoYTexto(ventana, EventArgs.Empty);
                         await Task.Delay(300);
-                        CapturarVentana(ventana, rutaDeSalida);
+                        Guardar(ventana, rutaDeSalida);
                         Shutdown(0);
                     };
                     break;
@@ -173,10 +176,9 @@ public partial class App : Application
                     ventana.ContentRendered += async (_, _) =>
                     {
                         await Task.Delay(350);
-                        var boton = BuscarEnElArbol<System.Windows.Controls.Button>(ventana);
-                        boton?.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent, boton));
+                        muestra.AlAbrirBiblioteca(ventana, EventArgs.Empty);
                         await Task.Delay(200);
-                        CapturarVentana(ventana, rutaDeSalida);
+                        Guardar(ventana, rutaDeSalida);
                         Shutdown(0);
                     };
                     break;
@@ -185,11 +187,10 @@ public partial class App : Application
                     ventana.ContentRendered += async (_, _) =>
                     {
                         await Task.Delay(350);
-                        var codigo = BuscarEnElArbol<Controles.EditorDeColor>(ventana);
-                        codigo?.MostrarCodigo();
+                        muestra.AlMostrarPaleta(ventana, EventArgs.Empty);
                         await Task.Delay(200);
                         PermitirMasQueLaPantalla(ventana);
-                        CapturarVentana(ventana, rutaDeSalida);
+                        Guardar(ventana, rutaDeSalida);
                         Shutdown(0);
                     };
                     break;
@@ -198,26 +199,11 @@ public partial class App : Application
                     ventana.ContentRendered += async (_, _) =>
                     {
                         await Task.Delay(350);
-                        var guia = BuscarEnElArbol<Controles.GuiaDeMarcos>(ventana);
-                        if (guia is not null)
-                        {
-                            guia.Visibility = Visibility.Visible;
-                            guia.ContentRendered += async (_, _) =>
-                            {
-                                await Task.Delay(450);
-                                PermitirMasQueLaPantalla(guia);
-                                CapturarVentana(guia, rutaDeSalida);
-                                Shutdown(0);
-                            };
-                            guia.MostrarConFoto(
-                                "https://www.faire.com/cdn-cgi/image/format=auto,fit=scale-down,width=900,height=900/app-resources/ad4fc88c-2c80-44f0-98a6-f8eaf0106076/296503_grande.jpg",
-                                "https://disenos.example/a/disenos_prueba/I_ZIG0197.zip");
-                        }
-                        else
-                        {
-                            CapturarVentana(ventana, rutaDeSalida);
-                            Shutdown(0);
-                        }
+                        muestra.AlPedirGuiaDeNuevo(ventana, EventArgs.Empty);
+                        await Task.Delay(450);
+                        PermitirMasQueLaPantalla(ventana);
+                        Guardar(ventana, rutaDeSalida);
+                        Shutdown(0);
                     };
                     break;
                 case "guia:ajustes":
@@ -226,9 +212,9 @@ public partial class App : Application
                     ventana.ContentRendered += async (_, _) =>
                     {
                         await Task.Delay(300);
-                        ventana.MuestraAtrasadaDelAzar();
+                        muestra.AlPedirGuiaOtraVez(ventana, EventArgs.Empty);
                         await Task.Delay(150);
-                        CapturarVentana(ventana, rutaDeSalida);
+                        Guardar(ventana, rutaDeSalida);
                         Shutdown(0);
                     };
                     break;
@@ -246,7 +232,7 @@ public partial class App : Application
                     };
                     break;
                 case var sub when sub.StartsWith("ajustes:"):
-                    ventana.AbrirAjustesGenerales(sub[8..]);
+                    ventana.AbrirAjustesGenerales(sub[8..].Split(':')[0]);
                     break;
                 case "cabina:bloqueada":
                     ventana.Bloquear();
@@ -428,6 +414,47 @@ public partial class App : Application
         }
         ventana.ContentRendered += (_, _) => _ = CapturarCuandoLaVentanaEsperada(ventana, rutaDeSalida);
         ventana.Show();
+
+        // Con la ventana ya pintada y asentada: la prueba o la sesión que pida la clave, si pide una, y al
+        // terminar la captura y la salida.
+        async Task CapturarCuandoLaVentanaEsperada(VentanaCabina ventana, string rutaDeSalida)
+        {
+            await Task.Delay(800);
+            await EjecutarPruebaAutomaticaAsync(cual, fuente, ventana, repositorio, plantillas, rutaDeSalida, ventana, muestra.accion);
+        }
+    }
+
+    /// <summary>
+    /// Guarda como PNG lo que se ve de un elemento, a la escala de captura, con los desplegables que tenga
+    /// abiertos encima (van en su propia ventana y no salen al pintar solo el elemento). Sin elemento, nada.
+    /// </summary>
+    private static void CapturarSuperficie(FrameworkElement? superficie, string rutaDeSalida)
+    {
+        if (superficie is null || superficie.ActualWidth <= 0 || superficie.ActualHeight <= 0) return;
+        var dibujo = new System.Windows.Media.DrawingVisual();
+        using (var lienzo = dibujo.RenderOpen())
+        {
+            lienzo.DrawRectangle(new System.Windows.Media.VisualBrush(superficie), null,
+                new Rect(0, 0, superficie.ActualWidth, superficie.ActualHeight));
+            var origen = superficie.PointToScreen(new Point());
+            var ppp = System.Windows.Media.VisualTreeHelper.GetDpi(superficie);
+            foreach (var desplegable in Descendientes<System.Windows.Controls.Primitives.Popup>(superficie))
+            {
+                if (!desplegable.IsOpen || desplegable.Child is not FrameworkElement hijo || !hijo.IsVisible) continue;
+                var donde = hijo.PointToScreen(new Point()) - origen;
+                lienzo.DrawRectangle(new System.Windows.Media.VisualBrush(hijo), null,
+                    new Rect(donde.X / ppp.DpiScaleX, donde.Y / ppp.DpiScaleY, hijo.ActualWidth, hijo.ActualHeight));
+            }
+        }
+        var imagen = new System.Windows.Media.Imaging.RenderTargetBitmap(
+            (int)Math.Round(superficie.ActualWidth * EscalaDeCaptura), (int)Math.Round(superficie.ActualHeight * EscalaDeCaptura),
+            96 * EscalaDeCaptura, 96 * EscalaDeCaptura, System.Windows.Media.PixelFormats.Pbgra32);
+        imagen.Render(dibujo);
+        var png = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(imagen));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(rutaDeSalida))!);
+        using var salida = File.Create(rutaDeSalida);
+        png.Save(salida);
     }
 
     private static T? BuscarEnElArbol<T>(DependencyObject raiz) where T : DependencyObject
@@ -455,6 +482,24 @@ public partial class App : Application
             }
             return nint.Zero;
         });
+    }
+
+    /// <summary>Las medidas que Windows pide a la ventana al cambiarla de tamaño (WM_GETMINMAXINFO).</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MINMAXINFO
+    {
+        public POINT ptReserved;
+        public POINT ptMaxSize;
+        public POINT ptMaxPosition;
+        public POINT ptMinTrackSize;
+        public POINT ptMaxTrackSize;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct POINT
+        {
+            public int X;
+            public int Y;
+        }
     }
 
     /// <summary>

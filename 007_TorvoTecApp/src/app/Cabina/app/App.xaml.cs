@@ -24,7 +24,7 @@ public partial class App : System.Windows.Application
     {
         if (cual == "cabina:global" && fuente != null)
         {
-            await PruebaGlobalAsync(ventana, fuente, _eventoDeDiagnostico, repositorio, rutaDeSalida);
+            await PruebaGlobalDeLaCabinaAsync(ventana, fuente, _eventoDeDiagnostico, repositorio, rutaDeSalida);
             return;
         }
         if (cual == "cabina:fallos" && fuente != null)
