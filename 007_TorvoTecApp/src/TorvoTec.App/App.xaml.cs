@@ -415,11 +415,11 @@ public partial class App : Application
         ventana.ContentRendered += (_, _) => _ = CapturarCuandoLaVentanaEsperada(ventana, rutaDeSalida);
         ventana.Show();
 
-        // Con la ventana ya pintada y asentada: la prueba o la sesión que pida la clave, si pide una, y al
-        // terminar la captura y la salida.
+        // Con la ventana ya pintada y asentada (y tras las capturas que la clave hace por su cuenta): la prueba o
+        // la sesión que pida la clave, si pide una, y al terminar la captura y la salida.
         async Task CapturarCuandoLaVentanaEsperada(VentanaCabina ventana, string rutaDeSalida)
         {
-            await Task.Delay(800);
+            await Task.Delay(1500);
             await EjecutarPruebaAutomaticaAsync(cual, fuente, ventana, repositorio, plantillas, rutaDeSalida, ventana, muestra.accion);
         }
     }
