@@ -25,7 +25,7 @@ public sealed class GestorDeEventosVM : ObjetoObservable
         _repositorio = repositorio;
         _plantillas = new RepositorioDePlantillas(repositorio.CarpetaDeDatos);
         CrearEvento = new Comando(() => Crear(new FichaDelEvento(Textos.T("Cab_EventoNuevo"),
-            DateOnly.FromDateTime(DateTime.Today))));
+            DateOnly.FromDateTime(DateTime.Today), null, null, null)));
         DuplicarEvento = new Comando(Duplicar, () => Seleccionado != null);
         EliminarEvento = new Comando(Eliminar, () => Seleccionado != null);
         Recargar();

@@ -842,7 +842,7 @@ public partial class PaginaCaptura : UserControl
     /// <summary>La imagen del marco a tamaño de tarjeta, decodificada a la medida que toca.</summary>
     private static Border Preview(Plantilla template, RepositorioDePlantillas templates, double height)
     {
-        var ruta = VistaPreviaDePlantilla.Obtener(template, templates.CarpetaDe(template), size: 300);
+        var ruta = VistaPreviaDePlantilla.Obtener(template, templates.CarpetaDe(template), altoMaximo: 300);
         var image = new Image
         {
             Source = PintorDePantalla.Cargar(ruta, 300),

@@ -58,7 +58,7 @@ public partial class PaginaPantallaVerde : UserControl
         _cromaEnVivo = new CromaEnVivo(
             verde,
             espejo: pantallaCaptura?.CapturaEnEspejo ?? false,
-            rotacion: pantallaCaptura?.RotacionVistaEnVivo ?? 0);
+            grados: pantallaCaptura?.RotacionVistaEnVivo ?? 0);
 
         AplicarTransformacionDeVista();
 
