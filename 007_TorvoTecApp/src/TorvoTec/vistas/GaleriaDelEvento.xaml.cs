@@ -349,7 +349,7 @@ public partial class GaleriaDelEvento : UserControl
             ? Textos.T("Vis_PreguntaBorrarUnaMarcada")
             : Textos.T("Vis_PreguntaBorrarVariasMarcadas", marcadas.Count);
 
-        if (!await DialogoTexto.ConfirmarAsync(this, Textos.T("Vis_BorrarMarcadas"), pregunta, Textos.T("Ui_Eliminar"), null, esPeligro: true))
+        if (!await DialogoTexto.ConfirmarAsync(this, Textos.T("Vis_BorrarMarcadas"), pregunta, Textos.T("Ui_Eliminar"), null, peligro: true))
             return;
 
         _borrando = true;
@@ -421,7 +421,7 @@ public partial class GaleriaDelEvento : UserControl
 
         var descartadas = todas.Count - sesiones.Count;
         if (descartadas > 0)
-            Alertas.Aviso(Textos.T("Vis_ClipsNoSeImprimen", descartadas), owner: null);
+            Alertas.Aviso(Textos.T("Vis_ClipsNoSeImprimen", descartadas), titulo: null);
 
         if (sesiones.Count == 0 || _reprinting) return;
 
