@@ -1982,6 +1982,19 @@ public partial class EditorDePlantillas : UserControl
         });
     }
 
+    private void AlAnadirQr(object sender, RoutedEventArgs e)
+    {
+        if (_plantilla == null) return;
+        // Un QR nuevo es cuadrado, abajo a la derecha; lo que codifica se escribe en sus propiedades.
+        var lado = Math.Round(Math.Min(_plantilla.AnchoPx, _plantilla.AltoPx) * 0.25);
+        Anadir(new CapaCodigoQr
+        {
+            Id = Guid.NewGuid().ToString("N"),
+            X = _plantilla.AnchoPx - lado * 1.2, Y = _plantilla.AltoPx - lado * 1.2,
+            Ancho = lado, Alto = lado
+        });
+    }
+
     // ----- Los botones de orden sobre el lienzo -----
 
     /// <summary>

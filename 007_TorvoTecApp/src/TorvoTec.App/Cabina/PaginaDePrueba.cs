@@ -38,7 +38,7 @@ public static class PaginaDePrueba
             lienzo.Clear(SKColors.White);
             using var trazo = new SKPaint { Color = SKColors.Black, StrokeWidth = 3, IsStroke = true, IsAntialias = true };
             using var tinta = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-            using var numeros = new SKFont(SKTypeface.Default, PuntosPorPulgada / 12f);
+            using var numeros = new SKFont(SKTypeface.Default, PuntosPorPulgada / 16f);
 
             lienzo.DrawRect(1.5f, 1.5f, ancho - 3, alto - 3, trazo);
 
