@@ -421,7 +421,7 @@ public partial class GaleriaDelEvento : UserControl
 
         var descartadas = todas.Count - sesiones.Count;
         if (descartadas > 0)
-            Alertas.Aviso(Textos.T("Vis_ClipsNoSeImprimen", descartadas));
+            Alertas.Aviso(Textos.T("Vis_ClipsNoSeImprimen", descartadas), titulo: null);
 
         if (sesiones.Count == 0 || _reprinting) return;
 
