@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using SkiaSharp;
 using TorvoTec.App.Cabina;
@@ -411,30 +412,41 @@ public partial class App : System.Windows.Application
         {
             AiEffectPage? efectos = await ConLímite(() => PaginaDeCaptura()?.EstilosDeFotoIa.Content as AiEffectPage, 10);
             if (efectos is null) return "la pestaña no trae «Efectos IA»";
-            AiResult<IReadOnlyList<AiStylePreset>> estilos = await Cuenta.GetAiStylesAsync(Ajustes.IdiomaDeLaInterfaz);
+            AiResult<IReadOnlyList<AiStylePreset>> estilos = await Cuenta.GetAiStylesAsync(IdiomaDeLosEstilos);
             if (!estilos.Success || estilos.Value is null) return "la cuenta no da el catálogo: " + estilos.Reason;
             catalogo = estilos.Value;
-            bool pintado = await Hasta(() => catalogo.Any(p => TextoDelBoton(efectos).Contains(p.Name)), 20);
+            bool pintado = await Hasta(() => catalogo.Count > 0 && catalogo.All(p => TarjetaDelEstilo(efectos, p) is not null), 20);
             Pantallazo("3-efectos-ia");
             Anotar($"      {catalogo.Count} estilos en el catálogo de la cuenta");
-            return pintado ? null : "no se ve ningún estilo del catálogo";
+            return pintado ? null : "no salen todos los estilos del catálogo de la cuenta";
         }
 
         internal async Task<string?> ElegirEstiloDelCatalogoAsync()
         {
             if (PaginaDeCaptura()?.EstilosDeFotoIa.Content is not AiEffectPage efectos) return "no está «Efectos IA»";
-            var tarjetas = catalogo
-                .OrderByDescending(p => p.Id == AiTestPreset)
-                .Select(p => (Estilo: p, Tarjeta: Descendientes<ButtonBase>(efectos)
-                    .FirstOrDefault(b => AutomationProperties.GetName(b) == p.Name || TextoDelBoton(b).Contains(p.Name))))
-                .Where(t => t.Tarjeta is not null);
-            if (!tarjetas.Any()) return "ninguna tarjeta del catálogo se puede tocar";
-            var (estilo, tarjeta) = tarjetas.First();
-            Press(tarjeta!);
+            AiStylePreset? estilo = catalogo.FirstOrDefault(p => p.Id == AiTestPreset && evento.Efectos.AiEffect.StyleRef != p.Id)
+                ?? catalogo.FirstOrDefault(p => evento.Efectos.AiEffect.StyleRef != p.Id);
+            if (estilo is null || TarjetaDelEstilo(efectos, estilo) is not { } tarjeta) return "no hay una tarjeta del catálogo que tocar";
+            tarjeta.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left)
+            {
+                RoutedEvent = UIElement.MouseLeftButtonUpEvent,
+            });
             await Beat();
             Pantallazo("4-estilo-elegido");
-            if (!evento.Efectos.AiEffect.PresetIds.Contains(estilo.Id)) return $"«{estilo.Name}» no quedó elegido";
-            return EventoGuardado()?.Efectos.AiEffect.PresetIds.Contains(estilo.Id) == true ? null : "la elección no llegó a evento.json";
+            if (evento.Efectos.AiEffect.StyleRef != estilo.Id) return $"«{estilo.Name}» no quedó elegido";
+            return EventoGuardado()?.Efectos.AiEffect.StyleRef == estilo.Id ? null : "la elección no llegó a evento.json";
+        }
+
+        /// <summary>El idioma en que la página pide y nombra los estilos: el de la interfaz.</summary>
+        private static string IdiomaDeLosEstilos => AiPresetNames.LanguageCode(CultureInfo.CurrentUICulture);
+
+        /// <summary>La tarjeta de «Efectos IA» que lleva el nombre de ese estilo del catálogo.</summary>
+        private static Border? TarjetaDelEstilo(AiEffectPage efectos, AiStylePreset estilo)
+        {
+            string nombre = new AiStyleChoice { Ref = estilo.Id, Name = estilo.Name, PresetIds = [estilo.Id] }
+                .DisplayName(IdiomaDeLosEstilos);
+            return Descendientes<Border>(efectos).FirstOrDefault(b => b.Child is StackPanel contenido
+                && contenido.Children.OfType<TextBlock>().Any(t => t.Text == nombre));
         }
 
         internal async Task<string?> ComprobarPestañasAsync()
