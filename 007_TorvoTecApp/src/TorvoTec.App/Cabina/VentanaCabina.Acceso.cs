@@ -43,13 +43,16 @@ public partial class VentanaCabina
 
         var cuenta = App.IdDeLaCuenta();
         var cambioDeCuenta = RepositorioDeEventos.CuentaActual is { } anterior && anterior != cuenta;
-        // El evento abierto es de la cuenta de antes: se cierra mientras aún se puede guardar con ella.
-        if ((cuenta is null || cambioDeCuenta) && _evento is not null)
+        // Lo abierto es de la cuenta de antes: se cierra mientras aún se puede guardar con ella.
+        if (cuenta is null || cambioDeCuenta)
         {
             CerrarCapasDelOperador();
-            Configuracion.Visibility = Visibility.Collapsed;
-            MostrarEventos();
-            _evento = null;
+            if (_evento is not null)
+            {
+                Configuracion.Visibility = Visibility.Collapsed;
+                MostrarEventos();
+                _evento = null;
+            }
         }
         RepositorioDeEventos.CuentaActual = cuenta;
 
