@@ -241,7 +241,7 @@ public partial class App : System.Windows.Application
         var compartir = evento!.Compartir;
         compartir.GaleriaWifi = compartir.MandoMovil = compartir.QrLocal = true;
         repositorio!.Guardar(evento);
-        ventana!.ArrancarRedLocal();
+        ventana!.ArrancarLaRedLocal();
         await System.Threading.Tasks.Task.Delay(4000);
         var servidor = ventana.RedLocal;
         if (servidor is null || !servidor.Activo) return "el servidor no arrancó";

@@ -430,7 +430,7 @@ public partial class App : Application
             }
             evento.Compartir.QrLocal = true;
             GuardarEvento();
-            ventana.ArrancarRedLocal();
+            ventana.ArrancarLaRedLocal();
             bool avisado = await Hasta(() => AvisosRecogidos().Length > 0, 15);
             var (termino, originales, copias, _, _) = await EjecutarSesionAsync("07-puerto-ocupado");
             otroPrograma.Stop();

@@ -153,7 +153,7 @@ public partial class App : Application
                 (ventana.Width, ventana.Height) = TamanoDeCaptura;
             }
             ventana.CargarEvento(evento, plantilla, bloquearSiCorresponde: false);
-            if (cual is "pagina:compartir:activo" or "pagina:compartir:prueba") ventana.ArrancarRedLocal();
+            if (cual is "pagina:compartir:activo" or "pagina:compartir:prueba") ventana.ArrancarLaRedLocal();
 
             switch (cual)
             {
@@ -264,7 +264,7 @@ public partial class App : Application
                 case "cuenta:e2e":
                 {
                     ventana.CerrarMenu();
-                    ventana.ArrancarRedLocal();
+                    ventana.ArrancarLaRedLocal();
                     break;
                 }
                 case "experiencias:e2e":
