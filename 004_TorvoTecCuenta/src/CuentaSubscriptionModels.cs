@@ -31,6 +31,7 @@ internal sealed record BackendProfileSnapshot(
     string? SubscriptionPriceCurrency = null,
     bool SubscriptionRenewalCancelled = false);
 
+#if COPIA_REPETIDA // la que vale está junto a WindowsSubscriptionAccessService
 internal sealed record WindowsSubscriptionAccessSnapshot(
     string Product,
     bool Active,
@@ -41,3 +42,4 @@ internal sealed record WindowsSubscriptionAccessSnapshot(
 {
     public string PlanId => Active ? "paid" : "free";
 }
+#endif
