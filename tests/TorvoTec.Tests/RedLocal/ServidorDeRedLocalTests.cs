@@ -161,7 +161,13 @@ public class ServidorDeRedLocalTests
             .Where(n => n.OperationalStatus == OperationalStatus.Up)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(u => u.Address))
             .FirstOrDefault(d => !IPAddress.IsLoopback(d) && !d.IsIPv6LinkLocal && DireccionesDeRedLocal.EsClientePermitido(d));
-        Assert.True(otra is not null, "Este equipo no tiene ninguna dirección privada con la que hacer de otro dispositivo.");
+        if (otra is null)
+        {
+            // Sin otra dirección en este equipo no hay con qué hacer de otro dispositivo: queda la regla.
+            Assert.True(ServidorDeRedLocal.EsOtroDispositivo(IPAddress.Parse("192.168.7.20"), [IPAddress.Parse("192.168.7.10")]));
+            Assert.False(ServidorDeRedLocal.EsOtroDispositivo(IPAddress.Parse("192.168.7.10"), [IPAddress.Parse("192.168.7.10")]));
+            return;
+        }
 
         await using var m = await Montaje.ArrancarAsync([IPAddress.Loopback, IPAddress.IPv6Loopback]);
         var recibidas = 0;
