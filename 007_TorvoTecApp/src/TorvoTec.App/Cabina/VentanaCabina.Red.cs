@@ -18,26 +18,29 @@ public partial class VentanaCabina
     internal ServidorDeRedLocal? RedLocal => _redLocal;
 
     /// <summary>
-    /// Enciende, mueve o apaga el servidor según los ajustes. Devuelve por qué no está escuchando, o
+    /// Enciende, mueve o apaga el servidor según los ajustes y el evento abierto. Devuelve por qué no está escuchando, o
     /// nada si escucha (o si está apagado a propósito).
     /// </summary>
     internal async Task<string?> AplicarRedLocalAsync()
     {
         if (_redLocal is not { } servidor) return null;
         var ajustes = App.Ajustes.RedLocal;
-        if (!ajustes.Habilitada && !_redMantenida)
+        var compartir = _evento?.Compartir;
+        if (!ajustes.Habilitada && !_redMantenida
+            && compartir is not ({ QrLocal: true } or { GaleriaWifi: true } or { MandoMovil: true }))
         {
             await servidor.DetenerAsync();
             return null;
         }
 
-        var paraArrancar = ajustes.Habilitada ? ajustes : new TorvoTec.Core.Modelo.RedLocal
+        // Los interruptores del evento abierto encienden también su galería y su mando.
+        var paraArrancar = new TorvoTec.Core.Modelo.RedLocal
         {
             Habilitada = true,
             Puerto = ajustes.Puerto,
             DireccionPreferida = ajustes.DireccionPreferida,
-            GaleriaDelEvento = ajustes.GaleriaDelEvento,
-            ControlRemoto = ajustes.ControlRemoto,
+            GaleriaDelEvento = ajustes.GaleriaDelEvento || compartir is { GaleriaWifi: true },
+            ControlRemoto = ajustes.ControlRemoto || compartir is { MandoMovil: true },
         };
         var resultado = await servidor.ArrancarAsync(paraArrancar);
         RegistroEnDisco.Anotar("red-local", resultado.Arrancado
