@@ -195,6 +195,17 @@ public sealed class ServicioDeCuenta : IDisposable
         return Convertir(await autenticacion.RequestPasswordResetAsync(email, cancelacion).ConfigureAwait(false));
     }
 
+    /// <summary>Con el código que llegó por correo, lo comprueba y pone la contraseña nueva.</summary>
+    public async Task<ResultadoDeCuenta> RestablecerContrasenaAsync(string codigo, string contrasenaNueva, CancellationToken cancelacion = default)
+    {
+        ResultadoDeCuenta verificado = Convertir(await autenticacion.VerifyPasswordResetAsync(codigo, cancelacion).ConfigureAwait(false));
+        if (!verificado.Exito)
+        {
+            return verificado;
+        }
+        return Convertir(await autenticacion.ResetPasswordAsync(codigo, contrasenaNueva, cancelacion).ConfigureAwait(false));
+    }
+
     public async Task<ResultadoDeCuenta> CerrarSesionAsync(CancellationToken cancelacion = default)
     {
         await cambioDeSesion.WaitAsync(cancelacion).ConfigureAwait(false);

@@ -69,15 +69,23 @@ public sealed class TrabajosDeCuentaTests(ServidorDePrueba servidor) : PruebasDe
     }
 
     [Fact]
-    public async Task PedirUnCodigoDeRecuperacionLoEnviaAlCorreoDeLaCuenta()
+    public async Task ElCodigoDeRecuperacionDelCorreoPoneUnaContrasenaNueva()
     {
         (ServicioDeCuenta cuenta, string correo) = await ConSesionAsync();
         using (cuenta)
         {
             Assert.True((await cuenta.PedirCodigoDeRecuperacionAsync(correo)).Exito);
-            Assert.NotNull(servidor.Almacen.CodigoDeRecuperacion(correo));
+            string codigo = servidor.Almacen.CodigoDeRecuperacion(correo)!;
             Assert.Equal(TextosDelNucleo.T("Cta_Err_CorreoRecuperacionNoValido"),
                 (await cuenta.PedirCodigoDeRecuperacionAsync(CorreoNuevo())).Motivo);
+
+            Assert.Equal(TextosDelNucleo.T("Cta_Err_CodigoNoValido"),
+                (await cuenta.RestablecerContrasenaAsync("ABC123", "nueva-clave")).Motivo);
+            ResultadoDeCuenta cambiada = await cuenta.RestablecerContrasenaAsync(codigo, "nueva-clave");
+            Assert.True(cambiada.Exito, cambiada.Motivo);
+            await cuenta.CerrarSesionAsync();
+            Assert.False((await cuenta.IniciarSesionAsync(correo, Clave, recordar: false)).Exito);
+            Assert.True((await cuenta.IniciarSesionAsync(correo, "nueva-clave", recordar: false)).Exito);
         }
     }
 

@@ -113,7 +113,26 @@ public sealed class PanelDeCuenta : UserControl
         {
             var resultado = await App.Cuenta.PedirCodigoDeRecuperacionAsync(correo.Text.Trim());
             if (!resultado.Exito) { Avisar(resultado.Motivo); return; }
+            PintarContrasenaNueva();
             Avisar(Textos.T("Cue_Recuperar_Enviado", correo.Text.Trim()), bien: true);
+        });
+        Enlace(Textos.T("Cue_YaTengoCuenta"), PintarEntrada);
+        _contenido.Children.Add(_mensaje);
+    }
+
+    /// <summary>Con el código del correo se pone la contraseña nueva; hecho, se entra con ella.</summary>
+    private void PintarContrasenaNueva()
+    {
+        Empezar(Textos.T("Cue_Recuperar_Titulo"), string.Empty);
+        var codigo = Campo(Textos.T("Cue_Recuperar_Codigo"));
+        var clave = Clave(Textos.T("Cue_Recuperar_ContrasenaNueva"));
+        Principal(Textos.T("Cue_Recuperar_Cambiar"), async () =>
+        {
+            var resultado = await App.Cuenta.RestablecerContrasenaAsync(codigo.Text.Trim(), clave.Password);
+            if (!resultado.Exito) { Avisar(resultado.Motivo); return; }
+            RegistroEnDisco.Anotar("cuenta", "Contraseña cambiada con el código de recuperación.");
+            PintarEntrada();
+            Avisar(Textos.T("Cue_Recuperar_Hecho"), bien: true);
         });
         Enlace(Textos.T("Cue_YaTengoCuenta"), PintarEntrada);
         _contenido.Children.Add(_mensaje);
