@@ -103,15 +103,16 @@ public sealed class GeneradorDeAnimaciones
         string porSegundo = fps.ToString(CultureInfo.InvariantCulture);
         string escala = $"scale={ancho}:{alto}:force_original_aspect_ratio=increase,crop={ancho}:{alto}";
 
-        // Dos pasadas: primero se calcula la paleta y luego se arma el GIF con ella.
+        // Dos pasadas: primero se calcula la paleta y luego se arma el GIF con ella. Los cuadros pueden
+        // venir de dos tamaños (vista en vivo y foto): el grafo no se rehace, el escalado los iguala.
         ResultadoDeFfmpeg paletaCalculada = await _ffmpeg.EjecutarAsync(
-            $"-y -framerate {porSegundo} -i \"{entrada}\"{Entradas(capas)} " +
+            $"-y -framerate {porSegundo} -reinit_filter 0 -i \"{entrada}\"{Entradas(capas)} " +
             $"-filter_complex \"{Superponer(escala, ancho, alto, capas.Count, 1)};" +
             $"[c{capas.Count}]palettegen=stats_mode=full\" \"{paleta}\"", ct);
         if (!paletaCalculada.Correcto) return paletaCalculada;
 
         return await _ffmpeg.EjecutarAsync(
-            $"-y -framerate {porSegundo} -i \"{entrada}\" -i \"{paleta}\"{Entradas(capas)} " +
+            $"-y -framerate {porSegundo} -reinit_filter 0 -i \"{entrada}\" -i \"{paleta}\"{Entradas(capas)} " +
             $"-filter_complex \"{Superponer(escala, ancho, alto, capas.Count, 2)};" +
             $"[c{capas.Count}][1:v]paletteuse=dither=bayer:bayer_scale=3\" " +
             $"-loop 0 \"{destino}\"", ct);

@@ -153,6 +153,7 @@ public class MotorDeSesionTests
     [InlineData(ModoCaptura.Gif, 3, 4)]
     [InlineData(ModoCaptura.Video, 3, 1)]
     [InlineData(ModoCaptura.AiPhoto, 3, 1)]
+    [InlineData(ModoCaptura.Sticker, 3, 1)]
     public void FotosNecesariasSegunModoYPlantilla(ModoCaptura modo, int huecos, int esperadas)
     {
         var plantilla = new Plantilla();

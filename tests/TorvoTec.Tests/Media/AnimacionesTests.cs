@@ -7,11 +7,12 @@ namespace TorvoTec.Tests.Media;
 public class AnimacionesTests
 {
     [Fact]
-    public async Task LasFotosDeLaSesionDanGifYMp4ConLaMarcaDeAgua()
+    public async Task LasFotosDeLaSesionDeDosTamanosDanGifYMp4ConLaMarcaDeAgua()
     {
         using var muestras = new Muestras();
+        // Como en la pose: cuadros de la vista en vivo y, al final, la foto, de otro tamaño.
         var fotos = new[] { SKColors.SkyBlue, SKColors.Orange, SKColors.LightGreen }
-            .Select((c, i) => muestras.Imagen($"foto{i}.jpg", c)).ToList();
+            .Select((c, i) => i < 2 ? muestras.Imagen($"foto{i}.jpg", c) : muestras.Imagen($"foto{i}.jpg", c, 400, 266)).ToList();
         var ajustes = new ModoGif { Tamano = TamanoAnimacion.Pequeno, RetardoEntreCuadrosMs = 200, Reverso = true };
 
         var resultado = await new GeneradorDeAnimaciones().GenerarAsync(fotos, ajustes,

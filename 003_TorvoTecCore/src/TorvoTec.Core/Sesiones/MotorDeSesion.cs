@@ -258,7 +258,7 @@ public sealed class MotorDeSesion
     public static int FotosNecesarias(Plantilla? plantilla, ConfiguracionCaptura captura, ModoCaptura modo)
     {
         if (modo is ModoCaptura.Boomerang or ModoCaptura.Video) return 1;
-        if (modo is ModoCaptura.Caricatura or ModoCaptura.AiPhoto) return 1;
+        if (modo is ModoCaptura.Caricatura or ModoCaptura.AiPhoto or ModoCaptura.Sticker) return 1;
         if (modo == ModoCaptura.Gif) return Math.Max(1, captura.Gif.NumeroDeFotos);
         int numero = plantilla?.NumeroDeFotos ?? 0;
         return numero > 0 ? numero : Math.Max(1, captura.Gif.NumeroDeFotos);
