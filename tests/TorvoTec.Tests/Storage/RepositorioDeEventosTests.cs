@@ -45,6 +45,30 @@ public class RepositorioDeEventosTests
     }
 
     [Fact]
+    public void UnEventoRenombradoEncuentraLosFicherosDeSusSesionesPorElIndice()
+    {
+        using var datos = new CarpetaTemporal();
+        var repositorio = new RepositorioDeEventos(datos.Ruta);
+        var evento = repositorio.Crear("Boda Iñigo & Ana");
+        var carpetas = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
+        carpetas.Crear();
+        const string id = "20260601_180000_001";
+        File.WriteAllBytes(carpetas.RutaImpresion1x(id), [1]);
+        File.WriteAllBytes(carpetas.RutaOriginalLibre(id, 1), [2]);
+        new RepositorioDeSesiones(carpetas.Raiz).Guardar(new Sesion
+        {
+            Id = id, IdEvento = evento.Id, RutaImpresion1x = carpetas.RutaImpresion1x(id), Originales = [carpetas.RutaOriginalLibre(id, 1)],
+        });
+
+        repositorio.Renombrar(evento, "Boda de Iñigo & Ana");
+
+        Assert.Equal(datos["Boda de Iñigo & Ana"], evento.CarpetaDeDatos);
+        var sesion = Assert.Single(new RepositorioDeSesiones(evento.CarpetaDeDatos!).Listar());
+        Assert.Equal([1], File.ReadAllBytes(sesion.RutaImpresion1x!));
+        Assert.Equal([2], File.ReadAllBytes(Assert.Single(sesion.Originales)));
+    }
+
+    [Fact]
     public void CadaCuentaVeSusEventosYLosSinDuenoPasanASerSuyos()
     {
         using var datos = new CarpetaTemporal();

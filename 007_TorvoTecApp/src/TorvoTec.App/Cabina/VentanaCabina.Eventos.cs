@@ -140,13 +140,14 @@ public partial class VentanaCabina
     // así el evento conserva TODAS sus imágenes para consultarlas después.
     private void GuardarSesionDeClip(int numero, ModoCaptura modo, string clip)
     {
-        if (_acciones is null || _evento is null || _sesiones is null) return;
+        if (_acciones is null || _evento is null || _carpetas is null || _sesiones is null) return;
         _sesiones.Guardar(new Sesion
         {
             Id = _acciones.NombreDeSesion,
             IdEvento = _evento.Id,
             Inicio = _acciones.Inicio,
             Modo = modo,
+            Originales = Directory.EnumerateFiles(_carpetas.Originals, _acciones.NombreDeSesion + "_*.jpg").ToList(),
             HojasImpresas = 0,
             RutaAnimacion = clip,
             Fin = DateTimeOffset.Now
