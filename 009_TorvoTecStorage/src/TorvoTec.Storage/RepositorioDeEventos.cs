@@ -110,12 +110,7 @@ public sealed class RepositorioDeEventos
             {
                 Directory.Move(actual, nueva);
                 evento.CarpetaDeDatos = nueva;
-                // El índice de sesiones guarda rutas completas: pasan a la carpeta nueva.
-                var indice = Path.Combine(nueva, RepositorioDeSesiones.Fichero);
-                if (File.Exists(indice))
-                    GuardadoSeguro.Escribir(indice, File.ReadAllText(indice).Replace(
-                        JsonTorvoTec.Serializar(actual + Path.DirectorySeparatorChar)[1..^1],
-                        JsonTorvoTec.Serializar(nueva + Path.DirectorySeparatorChar)[1..^1]));
+                new RepositorioDeSesiones(nueva).Mudar(actual, nueva);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

@@ -86,6 +86,17 @@ public sealed class RepositorioDeSesiones
         }
     }
 
+    /// <summary>La carpeta del evento se ha movido: las rutas completas del índice pasan a la nueva.</summary>
+    internal void Mudar(string vieja, string nueva)
+    {
+        static string EnJson(string carpeta) => JsonTorvoTec.Serializar(carpeta + Path.DirectorySeparatorChar)[1..^1];
+        lock (Candado)
+        {
+            if (File.Exists(_fichero))
+                GuardadoSeguro.Escribir(_fichero, File.ReadAllText(_fichero).Replace(EnJson(vieja), EnJson(nueva)));
+        }
+    }
+
     private void Anadir(Sesion sesion)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_fichero)!);
