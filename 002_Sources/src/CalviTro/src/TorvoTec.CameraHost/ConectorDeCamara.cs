@@ -34,7 +34,9 @@ internal static class ConectorDeCamara
     /// <returns><c>null</c> si ninguna vía ha dado cámara.</returns>
     public static CameraDeviceManager? Conectar(Action<string>? registrar = null)
     {
-        return ConectarOEsperar(registrar).Gestor;
+        var (gestor, descartado, _) = ConectarOEsperar(registrar);
+        if (gestor is null && descartado is not null) CerrarSiEstaLibre(descartado);
+        return gestor;
     }
 
     /// <summary>
