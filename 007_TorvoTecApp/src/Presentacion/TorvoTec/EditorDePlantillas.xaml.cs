@@ -297,8 +297,8 @@ public partial class EditorDePlantillas : UserControl
     private void AlTeclearElNombre(object sender, KeyEventArgs e)
     {
         if (e.Key is not (Key.Enter or Key.Escape)) return;
-        // Con Enter se pinta de nuevo el nombre del modelo y se devuelve el foco al editor.
-        if (e.Key == Key.Enter && _plantilla != null)
+        // Con Escape se pinta de nuevo el nombre del modelo; con las dos se devuelve el foco al editor.
+        if (e.Key == Key.Escape && _plantilla != null)
             CampoNombrePlantilla.Text = _plantilla.Nombre;
         Keyboard.ClearFocus();      // el LostFocus vuelca lo que se hubiera escrito al modelo
         Focus();
