@@ -55,7 +55,7 @@ public partial class App : System.Windows.Application
 		if (conCuenta)
 			await comprobacionAsync("Acceso: sin sesión tapa la aplicación", async () =>
 			{
-				if (ventana.AccesoALaVista) return "la ventana ya tenía sesión cuando se esperaba el acceso";
+				if (!ventana.AccesoALaVista) return "la ventana ya tenía sesión cuando se esperaba el acceso";
 				return string.Empty;
 			});
 
@@ -482,9 +482,9 @@ public partial class App : System.Windows.Application
 				if (ventana.Raiz.IsVisible && ventana.PantallaCaptura.IsVisible) return "la ventana de acceso se ve encima de una sesión en marcha";
 				await Cuenta.CerrarSesionAsync();
 				AvisarCuentaCambiada();
-				if (ventana.AccesoALaVista) return "tras cerrar la sesión la ventana de acceso se cerró y se volvió a la anterior";
+				if (!ventana.AccesoALaVista) return "tras cerrar la sesión la ventana de acceso se cerró y se volvió a la anterior";
 				await Task.Delay(300);
-				if (ventana.AccesoALaVista) return "tras cerrar la sesión la ventana de acceso se cerró sola y se volvió a la anterior";
+				if (!ventana.AccesoALaVista) return "tras cerrar la sesión la ventana de acceso se cerró sola y se volvió a la anterior";
 				if (ventana.Raiz.Visibility == Visibility.Visible) return "de fondo quedó un evento de una cuenta ya cerrada";
 				return string.Empty;
 			});
@@ -707,7 +707,7 @@ public partial class App : System.Windows.Application
 		if (e.Args.Contains("--comprobar-pantallas"))
 		{
 			Environment.ExitCode = ComprobarPantallas();
-			Shutdown();
+			Shutdown(Environment.ExitCode);
 			return;
 		}
 
