@@ -308,12 +308,15 @@ public partial class App : System.Windows.Application
     internal System.Threading.Tasks.Task<string?> pasoFotoConGif()
     {
         // Una foto con el GIF generado a la vez
+        gifsAntesDelEnganche = contar("GIF");
         return hacerSesion(ModoCaptura.Foto, "13b-foto-con-gif", comprobarEnganche);
     }
 
+    private int gifsAntesDelEnganche;
+
     internal string? comprobarEnganche()
     {
-        if (contar("GIF") <= 0) return "no se generó el GIF de la pose";
+        if (contar("GIF") <= gifsAntesDelEnganche) return "no se generó el GIF de la pose";
         return null;
     }
 
