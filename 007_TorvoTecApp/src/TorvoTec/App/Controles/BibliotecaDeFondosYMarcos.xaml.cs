@@ -65,7 +65,11 @@ public partial class BibliotecaDeFondosYMarcos : UserControl
     public BibliotecaDeFondosYMarcos()
     {
         InitializeComponent();
-        Loaded += (_, _) => EngancharDesplazador();
+        Loaded += (_, _) =>
+        {
+            EngancharDesplazador();
+            if (Rejilla.Children.Count > 0) Pintar(); // las miniaturas soltadas al descargarse
+        };
         Unloaded += (_, _) =>
         {
             _generacion++;
