@@ -222,6 +222,7 @@ public partial class SelectorDeColor : UserControl
     {
         if (!Color.TryLeer(texto, out Color color)) { Campo.Text = Valor; return; }
         Fijar(color.Hex);
+        Refrescar();
     }
 
     /// <summary>Fija el color en Valor, el campo y la muestra, y avisa del cambio.</summary>
