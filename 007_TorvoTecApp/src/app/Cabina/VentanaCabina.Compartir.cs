@@ -306,6 +306,12 @@ namespace TorvoTec.App.Cabina
             {
                 VolverAInicio();
             }
+            else if (_pantallaAntesDelPin is not null)
+            {
+                var destino = _pantallaAntesDelPin;
+                _pantallaAntesDelPin = null;
+                Mostrar(destino);
+            }
         }
 
         private void AlPulsarTecla(object sender, KeyEventArgs e)
