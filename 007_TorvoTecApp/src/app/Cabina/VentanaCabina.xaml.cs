@@ -122,188 +122,194 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         }
 
         _sesionEnCurso = new CancellationTokenSource();
-        var testigo = _sesionEnCurso.Token;
-        MiniaturasCaptura.Items.Clear();
-        _sonarAlDisparar = false;
-        await AplicarElFlashDeLaCamaraAsync(evento.Captura, modo);
-
-        TextoCuenta.Text = string.Empty;
-        _ultimaFoto = null;
-        MostrarRevision(null);
-        PararBarraDeRevision();
-        // Cada sesión arranca con la vista en vivo.
-        _vistaCongelada = false;
-        Mostrar(PantallaCaptura);
-        await _camara.IniciarVistaEnVivoAsync();
-        await QuitarLaEntradaDeSesionAsync(entrada);
-
-        var numero = _sesiones.SiguienteNumero();
-        _acciones?.DejarDeEscucharLaPose();
-        _acciones = new AccionesDeCabina(evento, plantilla, _camara, _carpetas, numero, App.Ajustes.Exportacion)
-        {
-            Modo = modo,
-            NombreDelInvitado = nombreDelInvitado,
-            MensajeDelInvitado = mensajeDelInvitado,
-            AiStyle = styleAi,
-        };
-        _acciones.Problema += MostrarProblema;
-        var accionesDeLaSesion = _acciones;
-        _acciones.HojasSumadas += hojas => Dispatcher.Invoke(() => _sesiones?.SumarHojas(accionesDeLaSesion.NombreDeSesion, hojas));
-        _acciones.GrabacionEmpezada += EnsenarLaGrabacion;
-        _acciones.GrabacionTerminada += QuitarLaGrabacion;
-        _acciones.FotoRecibida += () => Dispatcher.Invoke(() => MostrarElSplashDeLaFoto(evento.Textos.Procesando));
-        _acciones.AvanceDeLaIa += paso => Dispatcher.Invoke(() => MostrarElSplash(true, paso));
-        _acciones.AiEffectStarted += () => Dispatcher.Invoke(() =>
-        {
-            MostrarElSplash(true, Textos.T("Cab_Splash_Ia"));
-            ShowAiMagicInSplash(true);
-        });
-        _acciones.TrackPrint = send => TrackAutomaticPrint(accionesDeLaSesion.NombreDeSesion, send);
-        _acciones.MotivoParaNoImprimir = (hojas, deLaSesion) =>
-            CalculoDeCopias.MotivoParaNoImprimir(evento.Impresion, hojas, deLaSesion, _sesiones?.HojasImpresas() ?? 0);
-        _acciones.EscucharAlExportador();
-        _acciones.EscucharLaPose();
-        if (modo != ModoCaptura.AiPhoto)
-        {
-            ArrancarElCromaEnVivo(evento);
-        }
-
-        var motor = new MotorDeSesion(evento.Captura, _acciones, new RelojDelSistema()) { Modo = modo };
-        _motor = motor;
-        RegistroEnDisco.Anotar("cabina", $"Sesión {numero} del evento {evento.Id}, modo {modo}.");
-
-        motor.AlFallarLaFoto = (indice, fallosSeguidos) =>
-            Dispatcher.Invoke(() => AvisarQueLaFotoFallo(indice, fallosSeguidos));
-        motor.Aviso += texto => Dispatcher.Invoke(() => MostrarAviso(texto));
-        motor.EstadoCambiado += estado => RegistroEnDisco.Anotar("cabina", $"Estado: {estado}");
-        motor.FotoTomada += (indice, ruta) => RegistroEnDisco.Anotar("cabina", $"Foto {indice} guardada: {System.IO.Path.GetFileName(ruta)}");
-        motor.FotoDescartada += indice => RegistroEnDisco.Anotar("cabina", $"Foto {indice} descartada por el invitado.");
-        var sonidos = evento.Captura.Sonidos;
-
-        // La pantalla y el sonido de la cuenta atrás.
-        motor.CuentaAtras += queda => Dispatcher.Invoke(() =>
-        {
-            TextoCuenta.Text = queda > 0 ? queda.ToString() : string.Empty;
-            AnimarLaCuenta(queda);
-            if (queda > 0 && sonidos.CuentaAtras)
-            {
-                _sonidos.CuentaAtras();
-            }
-
-            if (queda == 1 && (modo == ModoCaptura.Foto || modo == ModoCaptura.AiPhoto))
-            {
-                _camara.AdelantarDisparoAsync(1000);
-            }
-        });
-
-        // Estos llegan desde el hilo de la cámara: cualquier toque a la pantalla va por el hilo
-        // de la interfaz.
-        motor.Destello += () => Dispatcher.Invoke(() =>
-        {
-            _sonarAlDisparar = sonidos.Disparo && modo is not ModoCaptura.Gif and not ModoCaptura.Boomerang;
-            if (ReglasDelFlash.DebeDestellarLaPantalla(
-                modo, evento.Pantallas.Captura.PantallaFlashBlanca, evento.Captura.Boomerang.FlashDePantalla))
-            {
-                Destellar();
-            }
-        });
-        // Y cada foto tomada deja su miniatura en el marco de al lado de la cámara.
-        motor.FotoTomada += (indice, ruta) => Dispatcher.Invoke(() =>
-        {
-            _ultimaFoto = ruta;
-            AnadirMiniatura(indice, ruta);
-        });
-        motor.FotoDescartada += indice => Dispatcher.Invoke(() =>
-        {
-            _ultimaFoto = null;
-            VaciarMiniatura(indice);
-            MostrarRevision(null);
-        });
-
-        motor.EstadoCambiado += estado => Dispatcher.Invoke(() =>
-        {
-            ActualizarAspa(estado);
-            MostrarLaCuenta(estado == EstadoSesion.CuentaAtras);
-            MostrarSayCheese(estado == EstadoSesion.Capturando && modo != ModoCaptura.Gif);
-            if (estado == EstadoSesion.Capturando && modo is ModoCaptura.Foto or ModoCaptura.Gif)
-            {
-                MostrarElTrabajoDeLaFoto(evento.Textos.CapturandoParaElInvitado);
-            }
-            else
-            {
-                CajaAvisoCaptura.Visibility = Visibility.Collapsed;
-            }
-            MostrarElSplash(estado == EstadoSesion.Procesando);
-            if (estado == EstadoSesion.Procesando)
-            {
-                _ = PararLaVistaEnVivoAsync();
-            }
-
-            MostrarRevision(estado is EstadoSesion.Revisando or EstadoSesion.Procesando or EstadoSesion.Compartiendo ? _ultimaFoto : null);
-            AprobarFoto.Visibility = estado == EstadoSesion.Revisando && motor.AwaitsApproval
-                ? Visibility.Visible
-                : Visibility.Collapsed;
-
-            // Sin aprobación, la barra de revisión avanza durante los segundos de revisión.
-            if (estado == EstadoSesion.Revisando && motor.SegundosDeRevision > 0 && !motor.AwaitsApproval)
-            {
-                ArrancarBarraDeRevision(motor.SegundosDeRevision);
-            }
-            else
-            {
-                PararBarraDeRevision();
-            }
-
-        });
-
-        motor.WaitForApproval = WaitForPhotoApprovalAsync;
-
-        var fotos = MotorDeSesion.FotosNecesarias(plantilla, evento.Captura, modo);
-        RegistroEnDisco.Anotar("cabina", modo is ModoCaptura.Gif or ModoCaptura.Boomerang ? $"Modo {modo}: {fotos} clip(s)." : $"Modo {modo}: la plantilla «{plantilla.Nombre}» pide {fotos} foto(s).");
-        CrearMiniaturas(modo is ModoCaptura.Gif or ModoCaptura.Boomerang ? 0 : fotos);
-        bool correcta;
         try
         {
-            correcta = await motor.EjecutarAsync(fotos, true, testigo);
-        }
-        catch (OperationCanceledException)
-        {
-            correcta = false;
-        }
-        catch (Exception ex)
-        {
-            MostrarProblema(Textos.T("Cab_SesionInterrumpida", ex.Message));
-            correcta = false;
-        }
+            var testigo = _sesionEnCurso.Token;
+            MiniaturasCaptura.Items.Clear();
+            _sonarAlDisparar = false;
+            await AplicarElFlashDeLaCamaraAsync(evento.Captura, modo);
 
-        _motor = null;
-        MostrarSayCheese(false);
-        PararElCromaEnVivo();
-        await PararLaVistaEnVivoAsync();
+            TextoCuenta.Text = string.Empty;
+            _ultimaFoto = null;
+            MostrarRevision(null);
+            PararBarraDeRevision();
+            // Cada sesión arranca con la vista en vivo.
+            _vistaCongelada = false;
+            Mostrar(PantallaCaptura);
+            await _camara.IniciarVistaEnVivoAsync();
+            await QuitarLaEntradaDeSesionAsync(entrada);
 
-        var enElCarrete = motor.Clips.Count > 0 ? motor.Clips[0] : modo == ModoCaptura.Gif ? _acciones?.RutaMp4 ?? _acciones?.RutaGif : null;
-        if (correcta && enElCarrete is not null)
-        {
-            GuardarSesionDeClip(numero, modo, enElCarrete);
-            MostrarClip(enElCarrete);
-        }
-        else if (correcta && _acciones?.Resultado is { } resultado)
-        {
-            GuardarSesion(resultado);
-            MostrarResultado(resultado);
-            if (modo == ModoCaptura.Caricatura && _acciones?.TrazosDeLaCaricatura is { } trazos)
+            var numero = _sesiones.SiguienteNumero();
+            _acciones?.DejarDeEscucharLaPose();
+            _acciones = new AccionesDeCabina(evento, plantilla, _camara, _carpetas, numero, App.Ajustes.Exportacion)
             {
-                DibujarLaCaricatura(trazos);
+                Modo = modo,
+                NombreDelInvitado = nombreDelInvitado,
+                MensajeDelInvitado = mensajeDelInvitado,
+                AiStyle = styleAi,
+            };
+            _acciones.Problema += MostrarProblema;
+            var accionesDeLaSesion = _acciones;
+            _acciones.HojasSumadas += hojas => Dispatcher.Invoke(() => _sesiones?.SumarHojas(accionesDeLaSesion.NombreDeSesion, hojas));
+            _acciones.GrabacionEmpezada += EnsenarLaGrabacion;
+            _acciones.GrabacionTerminada += QuitarLaGrabacion;
+            _acciones.FotoRecibida += () => Dispatcher.Invoke(() => MostrarElSplashDeLaFoto(evento.Textos.Procesando));
+            _acciones.AvanceDeLaIa += paso => Dispatcher.Invoke(() => MostrarElSplash(true, paso));
+            _acciones.AiEffectStarted += () => Dispatcher.Invoke(() =>
+            {
+                MostrarElSplash(true, Textos.T("Cab_Splash_Ia"));
+                ShowAiMagicInSplash(true);
+            });
+            _acciones.TrackPrint = send => TrackAutomaticPrint(accionesDeLaSesion.NombreDeSesion, send);
+            _acciones.MotivoParaNoImprimir = (hojas, deLaSesion) =>
+                CalculoDeCopias.MotivoParaNoImprimir(evento.Impresion, hojas, deLaSesion, _sesiones?.HojasImpresas() ?? 0);
+            _acciones.EscucharAlExportador();
+            _acciones.EscucharLaPose();
+            if (modo != ModoCaptura.AiPhoto)
+            {
+                ArrancarElCromaEnVivo(evento);
             }
-        }
-        else if (Raiz.Visibility == Visibility.Visible && !EstaBloqueada)
-        {
-            VolverAInicio();
-        }
 
-        _acciones?.DejarDeEscucharLaPose();
-        _sesionEnCurso?.Dispose();
-        _sesionEnCurso = null;
+            var motor = new MotorDeSesion(evento.Captura, _acciones, new RelojDelSistema()) { Modo = modo };
+            _motor = motor;
+            RegistroEnDisco.Anotar("cabina", $"Sesión {numero} del evento {evento.Id}, modo {modo}.");
+
+            motor.AlFallarLaFoto = (indice, fallosSeguidos) =>
+                Dispatcher.Invoke(() => AvisarQueLaFotoFallo(indice, fallosSeguidos));
+            motor.Aviso += texto => Dispatcher.Invoke(() => MostrarAviso(texto));
+            motor.EstadoCambiado += estado => RegistroEnDisco.Anotar("cabina", $"Estado: {estado}");
+            motor.FotoTomada += (indice, ruta) => RegistroEnDisco.Anotar("cabina", $"Foto {indice} guardada: {System.IO.Path.GetFileName(ruta)}");
+            motor.FotoDescartada += indice => RegistroEnDisco.Anotar("cabina", $"Foto {indice} descartada por el invitado.");
+            var sonidos = evento.Captura.Sonidos;
+
+            // La pantalla y el sonido de la cuenta atrás.
+            motor.CuentaAtras += queda => Dispatcher.Invoke(() =>
+            {
+                TextoCuenta.Text = queda > 0 ? queda.ToString() : string.Empty;
+                AnimarLaCuenta(queda);
+                if (queda > 0 && sonidos.CuentaAtras)
+                {
+                    _sonidos.CuentaAtras();
+                }
+
+                if (queda == 1 && (modo == ModoCaptura.Foto || modo == ModoCaptura.AiPhoto))
+                {
+                    _camara.AdelantarDisparoAsync(1000);
+                }
+            });
+
+            // Estos llegan desde el hilo de la cámara: cualquier toque a la pantalla va por el hilo
+            // de la interfaz.
+            motor.Destello += () => Dispatcher.Invoke(() =>
+            {
+                _sonarAlDisparar = sonidos.Disparo && modo is not ModoCaptura.Gif and not ModoCaptura.Boomerang;
+                if (ReglasDelFlash.DebeDestellarLaPantalla(
+                    modo, evento.Pantallas.Captura.PantallaFlashBlanca, evento.Captura.Boomerang.FlashDePantalla))
+                {
+                    Destellar();
+                }
+            });
+            // Y cada foto tomada deja su miniatura en el marco de al lado de la cámara.
+            motor.FotoTomada += (indice, ruta) => Dispatcher.Invoke(() =>
+            {
+                _ultimaFoto = ruta;
+                AnadirMiniatura(indice, ruta);
+            });
+            motor.FotoDescartada += indice => Dispatcher.Invoke(() =>
+            {
+                _ultimaFoto = null;
+                VaciarMiniatura(indice);
+                MostrarRevision(null);
+            });
+
+            motor.EstadoCambiado += estado => Dispatcher.Invoke(() =>
+            {
+                ActualizarAspa(estado);
+                MostrarLaCuenta(estado == EstadoSesion.CuentaAtras);
+                MostrarSayCheese(estado == EstadoSesion.Capturando && modo != ModoCaptura.Gif);
+                if (estado == EstadoSesion.Capturando && modo is ModoCaptura.Foto or ModoCaptura.Gif)
+                {
+                    MostrarElTrabajoDeLaFoto(evento.Textos.CapturandoParaElInvitado);
+                }
+                else
+                {
+                    CajaAvisoCaptura.Visibility = Visibility.Collapsed;
+                }
+                MostrarElSplash(estado == EstadoSesion.Procesando);
+                if (estado == EstadoSesion.Procesando)
+                {
+                    _ = PararLaVistaEnVivoAsync();
+                }
+
+                MostrarRevision(estado is EstadoSesion.Revisando or EstadoSesion.Procesando or EstadoSesion.Compartiendo ? _ultimaFoto : null);
+                AprobarFoto.Visibility = estado == EstadoSesion.Revisando && motor.AwaitsApproval
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+
+                // Sin aprobación, la barra de revisión avanza durante los segundos de revisión.
+                if (estado == EstadoSesion.Revisando && motor.SegundosDeRevision > 0 && !motor.AwaitsApproval)
+                {
+                    ArrancarBarraDeRevision(motor.SegundosDeRevision);
+                }
+                else
+                {
+                    PararBarraDeRevision();
+                }
+
+            });
+
+            motor.WaitForApproval = WaitForPhotoApprovalAsync;
+
+            var fotos = MotorDeSesion.FotosNecesarias(plantilla, evento.Captura, modo);
+            RegistroEnDisco.Anotar("cabina", modo is ModoCaptura.Gif or ModoCaptura.Boomerang ? $"Modo {modo}: {fotos} clip(s)." : $"Modo {modo}: la plantilla «{plantilla.Nombre}» pide {fotos} foto(s).");
+            CrearMiniaturas(modo is ModoCaptura.Gif or ModoCaptura.Boomerang ? 0 : fotos);
+            bool correcta;
+            try
+            {
+                correcta = await motor.EjecutarAsync(fotos, true, testigo);
+            }
+            catch (OperationCanceledException)
+            {
+                correcta = false;
+            }
+            catch (Exception ex)
+            {
+                MostrarProblema(Textos.T("Cab_SesionInterrumpida", ex.Message));
+                correcta = false;
+            }
+
+            _motor = null;
+            MostrarSayCheese(false);
+            PararElCromaEnVivo();
+            await PararLaVistaEnVivoAsync();
+
+            var enElCarrete = motor.Clips.Count > 0 ? motor.Clips[0] : modo == ModoCaptura.Gif ? _acciones?.RutaMp4 ?? _acciones?.RutaGif : null;
+            if (correcta && enElCarrete is not null)
+            {
+                GuardarSesionDeClip(numero, modo, enElCarrete);
+                MostrarClip(enElCarrete);
+            }
+            else if (correcta && _acciones?.Resultado is { } resultado)
+            {
+                GuardarSesion(resultado);
+                MostrarResultado(resultado);
+                if (modo == ModoCaptura.Caricatura && _acciones?.TrazosDeLaCaricatura is { } trazos)
+                {
+                    DibujarLaCaricatura(trazos);
+                }
+            }
+            else if (Raiz.Visibility == Visibility.Visible && !EstaBloqueada)
+            {
+                VolverAInicio();
+            }
+
+            _acciones?.DejarDeEscucharLaPose();
+        }
+        finally
+        {
+            _sesionEnCurso?.Dispose();
+            _sesionEnCurso = null;
+        }
     }
 
     /// <summary>
