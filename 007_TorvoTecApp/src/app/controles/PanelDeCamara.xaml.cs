@@ -261,7 +261,7 @@ public partial class PanelDeCamara : UserControl
       _visor = null;
 
       // La espera de la foto de prueba en marcha se deja caer.
-      _finDeLaFoto?.Stop();
+      TomandoFoto(false);
       var estabaEnVivo = _vistaEnVivoActiva;
       try
       {
