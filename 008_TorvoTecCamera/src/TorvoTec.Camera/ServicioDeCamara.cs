@@ -130,7 +130,9 @@ public sealed class ServicioDeCamara : IFuenteDeCamara, IAsyncDisposable
         var arranque = _proceso.WaitForExitAsync(_testigo.Token);
         try
         {
-            if (await Task.WhenAny(conexion, arranque) != conexion || !_tuberia.IsConnected)
+            var primera = await Task.WhenAny(conexion, arranque);
+            if (primera.IsCanceled) await primera; // arranque cancelado: no es que el proceso se cerrara
+            if (primera != conexion || !_tuberia.IsConnected)
             {
                 // El proceso se cerró antes de llegar a conectar (por ejemplo la dll de cámara que
                 // no se pudo cargar): no se espera a que conecte, que no pasará.

@@ -114,4 +114,24 @@ public class ServicioDeCamaraTests
         Assert.Contains("runtime de .NET 10 de 32 bits", estado.Mensaje);
         Assert.False(servicio.Conectado);
     }
+
+    [Fact]
+    public async Task CancelarElArranqueNoLoTomaPorUnProcesoCaido()
+    {
+        PonerAnfitrion("printf '%s\\n' \"$@\" > \"$0.args\"\nwhile [ ! -e \"$0.fin\" ]; do sleep 0.05; done");
+        using var carpeta = new Carpeta();
+        var servicio = new ServicioDeCamara(carpeta.Ruta);
+        var estados = new List<EstadoDeCamara>();
+        servicio.EstadoCambiado += estados.Add;
+        using var cancelar = new CancellationTokenSource();
+
+        var arranque = servicio.IniciarAsync(cancelar.Token);
+        await Argumentos();
+        cancelar.Cancel();
+        await arranque;
+        File.Create(Anfitrion + ".fin").Dispose();
+        await servicio.DisposeAsync();
+
+        Assert.Empty(estados);
+    }
 }
