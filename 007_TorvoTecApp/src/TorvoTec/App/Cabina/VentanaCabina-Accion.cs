@@ -157,68 +157,74 @@ public partial class VentanaCabina
 
         _retomandoFoto = true;
         _sesionEnCurso = new CancellationTokenSource();
-        var testigo = _sesionEnCurso.Token;
-        ModoCaptura modo = acciones.Modo == ModoCaptura.AiPhoto
-            ? ModoCaptura.AiPhoto
-            : ModoCaptura.Foto;
-
-        TextoCuenta.Text = "";
-        _sonarAlDisparar = false;
-        await AplicarElFlashDeLaCamaraAsync(evento.Captura, modo);
-        _ultimaFoto = null;
-        MostrarRevision(null);
-        _vistaCongelada = false;
-        Mostrar(PantallaCaptura);
-        await _camara.IniciarVistaEnVivoAsync();
-        if (modo != ModoCaptura.AiPhoto) ArrancarElCromaEnVivo(evento);
-
-        var motor = new MotorDeSesion(evento.Captura, acciones, new RelojDelSistema()) { Modo = modo };
-        motor.CuentaAtras += queda => Dispatcher.Invoke(() =>
-        {
-            TextoCuenta.Text = queda > 0 ? queda.ToString() : "";
-            AnimarLaCuenta(queda);
-            if (queda > 0 && evento.Captura.Sonidos.CuentaAtras) _sonidos.CuentaAtras();
-            if (queda == 1) _camara.AdelantarDisparoAsync(1000);
-        });
-        motor.Destello += () => Dispatcher.Invoke(() =>
-        {
-            _sonarAlDisparar = evento.Captura.Sonidos.Disparo;
-            if (ReglasDelFlash.DebeDestellarLaPantalla(ModoCaptura.Foto, evento.Pantallas.Captura.PantallaFlashBlanca, false)) Destellar();
-        });
-        motor.FotoTomada += (_, ruta) => Dispatcher.Invoke(() => _ultimaFoto = ruta);
-        motor.Aviso += texto => Dispatcher.Invoke(() => MostrarAviso(texto));
-        motor.EstadoCambiado += estado => Dispatcher.Invoke(() =>
-        {
-            ActualizarAspa(estado);
-            MostrarLaCuenta(estado == EstadoSesion.CuentaAtras);
-            MostrarSayCheese(estado == EstadoSesion.Capturando);
-            MostrarRevision(estado == EstadoSesion.Revisando ? _ultimaFoto : null);
-            if (estado == EstadoSesion.Revisando && motor.SegundosDeRevision > 0) ArrancarBarraDeRevision(motor.SegundosDeRevision);
-            else PararBarraDeRevision();
-        });
-
         string? nuevaRuta;
         try
         {
-            nuevaRuta = await motor.RetomarAsync(indice, destelloAntesDelDisparo: true, testigo);
-        }
-        catch (OperationCanceledException)
-        {
-            nuevaRuta = null;
-        }
-        catch (Exception ex)
-        {
-            MostrarProblema(Textos.T("Cab_SesionInterrumpida", ex.Message));
-            nuevaRuta = null;
-        }
+            var testigo = _sesionEnCurso.Token;
+            ModoCaptura modo = acciones.Modo == ModoCaptura.AiPhoto
+                ? ModoCaptura.AiPhoto
+                : ModoCaptura.Foto;
 
-        MostrarSayCheese(false);
-        PararBarraDeRevision();
-        PararElCromaEnVivo();
-        await PararLaVistaEnVivoAsync();
-        _sesionEnCurso?.Dispose();
-        _sesionEnCurso = null;
-        _retomandoFoto = false;
+            TextoCuenta.Text = "";
+            _sonarAlDisparar = false;
+            await AplicarElFlashDeLaCamaraAsync(evento.Captura, modo);
+            _ultimaFoto = null;
+            MostrarRevision(null);
+            _vistaCongelada = false;
+            Mostrar(PantallaCaptura);
+            await _camara.IniciarVistaEnVivoAsync();
+            if (modo != ModoCaptura.AiPhoto) ArrancarElCromaEnVivo(evento);
+
+            var motor = new MotorDeSesion(evento.Captura, acciones, new RelojDelSistema()) { Modo = modo };
+            motor.CuentaAtras += queda => Dispatcher.Invoke(() =>
+            {
+                TextoCuenta.Text = queda > 0 ? queda.ToString() : "";
+                AnimarLaCuenta(queda);
+                if (queda > 0 && evento.Captura.Sonidos.CuentaAtras) _sonidos.CuentaAtras();
+                if (queda == 1) _camara.AdelantarDisparoAsync(1000);
+            });
+            motor.Destello += () => Dispatcher.Invoke(() =>
+            {
+                _sonarAlDisparar = evento.Captura.Sonidos.Disparo;
+                if (ReglasDelFlash.DebeDestellarLaPantalla(ModoCaptura.Foto, evento.Pantallas.Captura.PantallaFlashBlanca, false)) Destellar();
+            });
+            motor.FotoTomada += (_, ruta) => Dispatcher.Invoke(() => _ultimaFoto = ruta);
+            motor.Aviso += texto => Dispatcher.Invoke(() => MostrarAviso(texto));
+            motor.EstadoCambiado += estado => Dispatcher.Invoke(() =>
+            {
+                ActualizarAspa(estado);
+                MostrarLaCuenta(estado == EstadoSesion.CuentaAtras);
+                MostrarSayCheese(estado == EstadoSesion.Capturando);
+                MostrarRevision(estado == EstadoSesion.Revisando ? _ultimaFoto : null);
+                if (estado == EstadoSesion.Revisando && motor.SegundosDeRevision > 0) ArrancarBarraDeRevision(motor.SegundosDeRevision);
+                else PararBarraDeRevision();
+            });
+
+            try
+            {
+                nuevaRuta = await motor.RetomarAsync(indice, destelloAntesDelDisparo: true, testigo);
+            }
+            catch (OperationCanceledException)
+            {
+                nuevaRuta = null;
+            }
+            catch (Exception ex)
+            {
+                MostrarProblema(Textos.T("Cab_SesionInterrumpida", ex.Message));
+                nuevaRuta = null;
+            }
+
+            MostrarSayCheese(false);
+            PararBarraDeRevision();
+            PararElCromaEnVivo();
+            await PararLaVistaEnVivoAsync();
+        }
+        finally
+        {
+            _sesionEnCurso?.Dispose();
+            _sesionEnCurso = null;
+            _retomandoFoto = false;
+        }
 
         bool puedeVolverACompartir = Raiz.Visibility == Visibility.Visible && !EstaBloqueada;
         if (nuevaRuta is null)
