@@ -492,7 +492,7 @@ public sealed class ServicioDeCamara : IFuenteDeCamara, IAsyncDisposable
         // En desarrollo: se sube por las carpetas buscando el proyecto del proceso de cámara.
         for (var carpeta = new DirectoryInfo(aqui); carpeta is not null; carpeta = carpeta.Parent)
         {
-            foreach (var relativa in new[] { "TorvoTec.CameraHost", Path.Combine("src", "TorvoTec.CameraHost"), "002_Sources" })
+            foreach (var relativa in new[] { "TorvoTec.CameraHost", Path.Combine("src", "TorvoTec.CameraHost") })
             {
                 var proyecto = Path.Combine(carpeta.FullName, relativa);
                 if (!Directory.Exists(proyecto)) continue;
