@@ -1,5 +1,0 @@
-namespace TorvoTec.App;
-
-public partial class App : System.Windows.Application
-{
-}
