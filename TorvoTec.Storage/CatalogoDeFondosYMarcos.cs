@@ -9,16 +9,16 @@ using TorvoTec.Core;
 namespace TorvoTec.Storage;
 
 /// <summary>
-/// El catálogo de fondos y marcos: la pared y el marco de las fotos (§9.4).
+/// El catálogo de fondos y marcos: la pared y el marco de las fotos.
 ///
-/// §8, mapa de datos: las imágenes nacen en el repositorio (las del ejecutable, con
+/// Mapa de datos: las imágenes nacen en el repositorio (las del ejecutable, con
 /// <c>catalogo.json</c> al lado) y en <c>datos/biblioteca/</c> del operador (para añadir las suyas sin
 /// tocar el ejecutable). Se listan las de las dos sedes juntas.
 ///
-/// Biblioteca *abierta* (§8.3): los operadores añaden fondos y marcos poniéndolos en
+/// Biblioteca *abierta*: los operadores añaden fondos y marcos poniéndolos en
 /// <c>Recursos/Biblioteca/{Fondos,Marcos}/</c> o copiándolos a su propio catálogo. Las categorías son de
 /// <i>datos</i>, declaradas en el <c>catalogo.json</c>: añadir o nombrar una categoría nueva no pide compilar.
-/// Sólo el conjunto cerrado de <i>dimensiones</i> —las relaciones de encaje del §9.4— vive aquí en código.
+/// Sólo el conjunto cerrado de <i>dimensiones</i> —las relaciones de encaje— vive aquí en código.
 ///
 /// La *proporción* de un recurso de fábrica sale del catálogo; si un fichero de imagen no aparece en él, la
 /// proporción se deduce del propio nombre (el reglamento dice
@@ -41,7 +41,7 @@ public sealed partial class CatalogoDeFondosYMarcos
 
     /// <summary>
     /// Las dimensiones de papel y su proporción (ancho/alto). Son las que el reglamento de nombres usa y
-    /// que el catálogo del repositorio ya rotula. No revelan el tamaño de salida (§6.3, §8.3).
+    /// que el catálogo del repositorio ya rotula. No revelan el tamaño de salida.
     /// </summary>
     public static readonly IReadOnlyDictionary<string, double> Dimensiones =
         new Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase)
@@ -71,7 +71,7 @@ public sealed partial class CatalogoDeFondosYMarcos
     /// <summary>La sede de fábrica: <c>Recursos/Biblioteca/</c>, lo que traería el propio ejecutable.</summary>
     public string CarpetaDeFabrica { get; }
 
-    /// <summary>La sede del operador: <c>datos/biblioteca/</c>, lo que él añade (§8, mapa de datos).</summary>
+    /// <summary>La sede del operador: <c>datos/biblioteca/</c>, lo que él añade.</summary>
     public string CarpetaDelOperador { get; }
 
     /// <summary>El <c>catalogo.json</c> que la sede de fábrica declara en su raíz.</summary>
@@ -121,7 +121,7 @@ public sealed partial class CatalogoDeFondosYMarcos
     }
 
     /// <summary>
-    /// Copia una imagen elegida por el operador a su propia sede (§8.3), sin tocar lo de fábrica. El nombre
+    /// Copia una imagen elegida por el operador a su propia sede, sin tocar lo de fábrica. El nombre
     /// se conserva, con <c>-2</c>, <c>-3</c>… si ya existe uno igual.
     /// </summary>
     public ResultadoDeImportacion Importar(string rutaOrigen, string tipo, int anchoPx, int altoPx)
@@ -171,7 +171,7 @@ public sealed partial class CatalogoDeFondosYMarcos
 
     /// <summary>
     /// Las dimensiones del fichero —en píxeles reales— leyendo sólo su cabecera: no hace falta descodificar
-    /// una imagen de muchos megapíxeles para saberlo (§2.5). PNG, JPEG y WEBP, que son las extensiones que
+    /// una imagen de muchos megapíxeles para saberlo. PNG, JPEG y WEBP, que son las extensiones que
     /// el catálogo acepta.
     /// </summary>
     public static (int Ancho, int Alto)? LeerTamano(string ruta)
@@ -307,7 +307,7 @@ public sealed partial class CatalogoDeFondosYMarcos
 
     /// <summary>
     /// Un nombre libre en la carpeta: el que se propone, y si ya existe, con <c>-2</c>, <c>-3</c>… delante de la
-    /// extensión, para no pisar lo que el operador ya tiene (§8.3).
+    /// extensión, para no pisar lo que el operador ya tiene.
     /// </summary>
     private static string NombreLibre(string carpeta, string nombre, string extension)
     {
@@ -367,7 +367,7 @@ public sealed partial class CatalogoDeFondosYMarcos
     private static IReadOnlyList<string> LeerCategorias(string ruta) => LeerFichero(ruta)?.Categorias ?? [];
 
     // El reglamento de nombres `{rol}-{dimensión}-{N}.extensión`. Deducir la dimensión del nombre es lo
-    // que permite añadir un marco de fábrica y NO tocar el catálogo para que aparezca (§8.3).
+    // que permite añadir un marco de fábrica y NO tocar el catálogo para que aparezca.
     [GeneratedRegex(@"^(?<categoria>.+?)-(?<dimension>2x6|4x6|6x4|5x7|4-5x8|6x8|1x1)-\d+\.[a-z]+$",
         RegexOptions.IgnoreCase)]
     private static partial Regex PatronDeNombre();
@@ -381,7 +381,7 @@ public sealed partial class CatalogoDeFondosYMarcos
 
     /// <summary>
     /// El catálogo que usa el editor: los fondos y marcos de fábrica, junto al ejecutable, y los que el
-    /// operador añade en sus datos (§8.3, §8).
+    /// operador añade en sus datos.
     /// </summary>
     public static CatalogoDeFondosYMarcos PorDefecto { get; } =
         new(Path.Combine(AppContext.BaseDirectory, "Recursos", "Biblioteca"), RutasDeDatos.Biblioteca);

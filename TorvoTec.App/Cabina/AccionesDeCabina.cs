@@ -101,7 +101,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// El último aviso EXPLICADO de la sesión. La portada lo enseña en su bombilla al
-    /// abrirse (G8): la foto se voltea y se perdona, y el aviso ya no caía en el
+    /// abrirse: la foto se voltea y se perdona, y el aviso ya no caía en el
     /// visor que el cliente mira. Es el mismo texto del registro, que es la fuente.
     /// </summary>
     public string? UltimoProblema { get; private set; }
@@ -137,7 +137,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// Hace de la original la copia que se TRATA —la del tamaño que hay que imprimir—
-    /// y devuelve su ruta (G1, planes/13-TAMANOS-FOTO.md).
+    /// y devuelve su ruta.
     /// <para>
     /// Para TRATAR la foto sola: el GIF, la pose y lo del exportador se nutren de la
     /// original, entera y sin tocar.
@@ -191,9 +191,9 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// Voltea la foto para que salga como se vio, si la configuración lo pide
-    /// ("Voltear la foto igual que la vista en vivo en espejo", G13).
+    /// ("Voltear la foto igual que la vista en vivo en espejo").
     ///
-    /// Si el volteo falla, la sesión sigue con la original y queda anotado (G8).
+    /// Si el volteo falla, la sesión sigue con la original y queda anotado.
     /// </summary>
     private string AplicarElEspejo(string ruta, int indice)
     {
@@ -211,7 +211,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     /// <summary>
     /// Gira la foto lo que pide el montaje de la cámara, el mismo giro que lleva la
     /// vista en vivo, para que la foto del impreso coincida con lo que se vio en
-    /// cabina (G13). Sólo se aplican cuartos de vuelta (90/180/270); otro valor deja
+    /// cabina. Sólo se aplican cuartos de vuelta (90/180/270); otro valor deja
     /// la foto intacta y se anota.
     /// </summary>
     private string AplicarLaRotacionDeMontaje(string ruta, int indice)
@@ -255,12 +255,12 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         var destino = _carpetas.RutaConFondo(_nombreDeSesion, indice);
         Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
 
-        // Si la foto sale intacta y la clave ya explicó por qué, no se avisa dos veces (G8).
+        // Si la foto sale intacta y la clave ya explicó por qué, no se avisa dos veces.
         var falto = false;
         var resultado = ClaveDeColor.AplicarAFichero(ruta, rutaDelFondo, destino,
             fondo.Ajustes, fondo.Encaje, fondo.Superposicion,
             // Cada aviso de la clave lo guarda la cabina para dárselo al cliente.
-            // `Avisar` los anota en el registro (G8).
+            // `Avisar` los anota en el registro.
             aviso => { falto = true; Avisar(aviso); });
 
         if (resultado == ruta)
@@ -339,7 +339,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         RegistroEnDisco.Anotar("cabina", $"Pidiendo la foto {indice} a la cámara...");
 
         // Carpeta propia: un rollo con parches lleva dos `IMG_`, y que uno pise al
-        // otro borraría una foto de otra de las que están en la vía (L15, G17).
+        // otro borraría una foto de otra de las que están en la vía.
         var destino = _carpetas.RutaOriginalLibre(_nombreDeSesion, indice);
         Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
 
@@ -366,7 +366,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
                 var cronometro = Stopwatch.StartNew();
 
-                // Cada extra va con su red: uno que lanza NO tumba la sesión (G8).
+                // Cada extra va con su red: uno que lanza NO tumba la sesión.
                 var deTrabajo = SinTumbarLaSesion(ruta, indice,
                     () => ReducirParaTratar(ruta, indice));
 
@@ -401,8 +401,8 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     /// Graba un clip desde la vista en vivo: el grabador une los fotogramas que
     /// llegan mientras dura el vídeo.
     /// <para>
-    /// El vídeo se entrega al exportador en tiempo real tal como sale del grabador
-    /// (G7, 10-REFINACION.md); el tratamiento de fotos no le aplica.
+    /// El vídeo se entrega al exportador en tiempo real tal como sale del grabador;
+    /// el tratamiento de fotos no le aplica.
     /// </para>
     /// </summary>
     public async Task<string?> GrabarAsync(ModoCaptura modo, int indice, CancellationToken ct)
@@ -423,7 +423,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         await _camara.IniciarVistaEnVivoAsync();
 
         // Grabar antes de que llegue el primer fotograma cogía una ventana sin
-        // fotogramas y el clip salía vacío (G2).
+        // fotogramas y el clip salía vacío.
         if (!await HayFotogramaDeVistaEnVivoAsync(ct))
         {
             Avisar(Textos.T("Cab_NoGraba", Textos.T("Cab_SinCamara")));
@@ -431,7 +431,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         }
 
         // El clip sale como la foto: la pantalla verde y los efectos se aplican a
-        // cada fotograma (20-NATIVO-VIDEO.md).
+        // cada fotograma.
         var pantallaVerde = _evento.Efectos.PantallaVerde;
         var fondoDeLaSesion = pantallaVerde.Configurado ? pantallaVerde.Fondo : null;
         using var procesado = new ProcesadoDeGrabacion(_evento,
@@ -442,7 +442,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
         // Por aquí van los fotogramas y no por `CapturarVistaEnVivoAsync`: eso captura
         // de uno en uno —sondea, PIDE y ESPERA— y ataba el cartel a ~5 fps y la
-        // pantalla verde a su ritmo (vídeo con huecos, IMPLEMENTACION L13). El
+        // pantalla verde a su ritmo (vídeo con huecos). El
         // grabador une sólo lo que llega y sigue al ritmo de la cámara.
         void AlFotograma(byte[] jpeg) => procesado.Encolar(grabador!, jpeg);
 
@@ -475,7 +475,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
                 $"procesado {procesado.Procesados}/{procesado.Descartados} descartados/" +
                 $"{procesado.Fallidos} fallidos: {ruta}");
 
-            // El exportador en tiempo real (G7, 10-REFINACION.md): vídeo sin tratar, como toma.
+            // El exportador en tiempo real: vídeo sin tratar, como toma.
             Entregado(ruta, modo == ModoCaptura.Boomerang
                 ? TipoDeMaterial.Animation : TipoDeMaterial.Video);
 
@@ -502,8 +502,8 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     }
 
     /// <summary>
-    /// Si en un plazo corto llega un fotograma de la vista en vivo. El reporte R5
-    /// vio que la lista puede acabar vacía aun con todo el cable puesto; grabar de
+    /// Si en un plazo corto llega un fotograma de la vista en vivo. La lista puede
+    /// acabar vacía aun con todo el cable puesto; grabar de
     /// verdad es darle tiempo antes de empezar el reloj.
     /// </summary>
     private async Task<bool> HayFotogramaDeVistaEnVivoAsync(CancellationToken ct)
@@ -555,7 +555,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     /// <summary>
     /// Los trazos del dibujo de esta caricatura, los que recorre el stage del cliente.
     /// <see langword="null"/> si no se sacaron (o el modo no dibuja): entonces el cliente
-    /// enseña la foto entera y el visitante no se entera de nada (G8).
+    /// enseña la foto entera y el visitante no se entera de nada.
     /// </summary>
     public DibujoEnTrazos? TrazosDeLaCaricatura { get; private set; }
 
@@ -570,7 +570,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         if (fotos.Count == 0) return;
 
         // Sólo de esta sesión: dentro de la carpeta del MODO van varias sesiones
-        // seguidas, y un recuento de ficheros contaba las anteriores también (G8).
+        // seguidas, y un recuento de ficheros contaba las anteriores también.
         var carpeta = Path.Combine(_carpetas.Prints, "Caricatures", _nombreDeSesion);
         Directory.CreateDirectory(carpeta);
 
@@ -578,7 +578,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         AvanceDeLaIa?.Invoke(Textos.T("Cab_Caricatura_Dibujando"));
 
         var cronometro = Stopwatch.StartNew();
-        // El arranque del ayudante va en paralelo con la generación de la IA (G18).
+        // El arranque del ayudante va en paralelo con la generación de la IA.
         var warmedUp = new AyudanteDeStickers().WarmUpAsync(ct);
 
         var (caricaturaAI, porque) = await GenerateWithAiAsync(
@@ -607,8 +607,8 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             caricatura = conPie;
 
         AvanceDeLaIa?.Invoke(Textos.T("Cab_Caricatura_Preparando"));
-        // El dibujo por trazos (07-GENERACION-CARICATURA.md). Si no sale, el cliente
-        // enseña la foto entera y el visitante no se entera de nada (G8).
+        // El dibujo por trazos. Si no sale, el cliente
+        // enseña la foto entera y el visitante no se entera de nada.
         TrazosDeLaCaricatura = await new AyudanteDeStickers().TrazarAsync(caricatura,
             Path.Combine(carpeta, "trazos.json"), ct,
             motivo => RegistroEnDisco.Anotar("caricatura", "Sin trazos para dibujarla: " + motivo)).ConfigureAwait(false);
@@ -634,7 +634,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             RegistroEnDisco.Anotar("caricatura",
                 $"Lista en {cronometro.Elapsed.TotalSeconds:0.0} s, {TrazosDeLaCaricatura?.Trazos.Count ?? 0} trazos: {ruta1x}");
 
-            // El vídeo del dibujo de esta sesión (planes/26-VIDEO-DEL-DIBUJO.md): se
+            // El vídeo del dibujo de esta sesión: se
             // pinta aparte, en segundo plano, porque lleva sus veinte segundos y hay una
             // impresión esperando al otro lado de la pantalla.
             if (TrazosDeLaCaricatura is { } trazos)
@@ -649,7 +649,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     }
 
     /// <summary>
-    /// El vídeo del dibujo, el que se ve al abrir el sobre (planes/26-VIDEO-DEL-DIBUJO.md).
+    /// El vídeo del dibujo, el que se ve al abrir el sobre.
     /// Va en segundo plano: veinte segundos de máquina que no tiene por qué atrasarle a
     /// la impresión, y un fallo suyo deja sin vídeo el sobre y nada más — la caricatura
     /// se imprime igual.
@@ -777,7 +777,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         {
             await Task.Run(() =>
             {
-                // El papel real de la impresora (B3 n.º 7).
+                // El papel real de la impresora.
                 var (anchoPx, altoPx) = PaginaDePrueba.Medidas(ImpresionDirecta.PaperOf(printer), false);
                 Directory.CreateDirectory(Path.GetDirectoryName(sheet)!);
                 MountCaricatureSheet(caricature, sheet, evento.Captura.LogoVigente,
@@ -804,7 +804,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         if (fotos.Count == 0) return;
 
         // Carpeta propia: la caricatura y los stickers tienen cada uno la suya
-        // bajo Prints (RUTAS-Y-CARPETAS.md §2.5).
+        // bajo Prints.
         var carpeta = Path.Combine(_carpetas.Prints, "Stickers", _nombreDeSesion);
         Directory.CreateDirectory(carpeta);
 
@@ -812,10 +812,10 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         AvanceDeLaIa?.Invoke(Textos.T("Cab_Sticker_Dibujando"));
 
         var cronometro = Stopwatch.StartNew();
-        // El arranque va en paralelo con la foto de la IA (G18).
+        // El arranque va en paralelo con la foto de la IA.
         var warmedUp = new AyudanteDeStickers().WarmUpAsync(ct);
 
-        // La hoja de la IA (03-GENERACION-IA.md). La foto original de la que parte
+        // La hoja de la IA. La foto original de la que parte
         // se queda intacta.
         var (imagenDeLaIa, porque) = await GenerateWithAiAsync(
             fotos[0], AiGenerations.Stickers(sticker), "ai_torvotec_stickers", ct).ConfigureAwait(false);
@@ -830,7 +830,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
         await warmedUp.ConfigureAwait(false);
 
-        // El JPEG y el PNG llevan su extensión (G12).
+        // El JPEG y el PNG llevan su extensión.
         var imagenDeLaIaPath = Path.Combine(carpeta, EsJpeg(imagenDeLaIa) ? "ia.jpg" : "ia.png");
         await File.WriteAllBytesAsync(imagenDeLaIaPath, imagenDeLaIa, ct).ConfigureAwait(false);
 
@@ -889,8 +889,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             return new ResultadoDeEnvio(false, 0, motivo);
         }
 
-        // Dos stickers que piden la misma hoja irían uno detrás del otro por la PixCut
-        // (G14, 25-STICKERS-POSTURAS.md).
+        // Dos stickers que piden la misma hoja irían uno detrás del otro por la PixCut.
         await PixcutLibre.WaitAsync().ConfigureAwait(false);
         try
         {
@@ -932,16 +931,14 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         => Path.Combine(folders.Prints, "Stickers", session);
 
     /// <summary>
-    /// La hoja en disco de una caricatura, aunque su copia del guardado se haya borrado
-    /// (B7 n.º 12).
+    /// La hoja en disco de una caricatura, aunque su copia del guardado se haya borrado.
     /// </summary>
     public static string CaricatureSheet(EstructuraDeCarpetas folders, string session)
         => Path.Combine(folders.Prints, "Caricatures", session, "hoja-10x15.jpg");
 
     /// <summary>
     /// Reimprime una caricatura del guardado: con la copia, se monta su hoja a la
-    /// medida de cada impresora; sin ella se imprime la hoja de 10×15 del disco
-    /// (B7 n.º 12).
+    /// medida de cada impresora; sin ella se imprime la hoja de 10×15 del disco.
     /// </summary>
     public static async Task<ResultadoDeEnvio> ReprintCaricatureAsync(Evento evento,
         EstructuraDeCarpetas folders, string session, string? caricatureCopy)
@@ -953,8 +950,8 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         if (!RepartoDeImpresion.HayImpresora(evento.Impresion))
             return new ResultadoDeEnvio(false, 0, Textos.T("Imp_SinImpresora"));
 
-        // A toda impresora apta hasta que una la acepte (L10), como en la toma
-        // original, y el papel del reimpreso sale de la propia impresora (P6).
+        // A toda impresora apta hasta que una la acepte, como en la toma
+        // original, y el papel del reimpreso sale de la propia impresora.
         ResultadoDeEnvio? last = null;
         foreach (var printer in await Task.Run(() => ImpresionDirecta.ImpresorasPara(evento)).ConfigureAwait(false))
         {
@@ -971,7 +968,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// Reimprime una hoja de stickers del guardado sin montarla otra vez: la carpeta
-    /// de la sesión vuelve a pasar por la PixCut (09-BUENROLLOS.md §4).
+    /// de la sesión vuelve a pasar por la PixCut.
     /// </summary>
     public static async Task<ResultadoDeEnvio> ReprintStickerSheetAsync(string sheetFolder)
     {
@@ -1012,7 +1009,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     private static void GuardarMiniatura(string origen, string destino)
     {
         using var bitmap = SKBitmap.Decode(origen) ?? throw new InvalidDataException("La hoja no es una imagen.");
-        // Ambos lados: una hoja en sentido vertical tiene el alto mayor (G16).
+        // Ambos lados: una hoja en sentido vertical tiene el alto mayor.
         var escala = 600d / Math.Max(bitmap.Width, bitmap.Height);
 
         using var pequeño = bitmap.Resize(
@@ -1071,7 +1068,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
             return photos;
 
         // El generador nunca rompe el flujo: si algo falla de forma que no previmos,
-        // la sesión sigue con lo que hay y queda anotado (15-EFECTO-IA-ERRORES.md).
+        // la sesión sigue con lo que hay y queda anotado.
         try
         {
             return await RunAiEffectAsync(effect, photos, ct);
@@ -1131,8 +1128,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     }
 
     /// <summary>
-    /// Manda una foto a generar y devuelve los bytes, o null con el motivo
-    /// (06-IMAGEN-IA).
+    /// Manda una foto a generar y devuelve los bytes, o null con el motivo.
     /// </summary>
     private async Task<(byte[]? Bytes, string? Reason)> GenerateWithAiAsync(
         string photo, AiEdit edit, string productId, CancellationToken ct)
@@ -1144,8 +1140,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
         try
         {
-            // El saldo y la oferta se miran antes de pedir la generación
-            // (22-AI-PREFLIGHT A5).
+            // El saldo y la oferta se miran antes de pedir la generación.
             var anuncio = await TorvoTec.Cuenta.AiPhoto.AiPreflight.CheckWithinAsync(
                 t => _cuenta!.GetSnapCoinBalanceAsync(t),
                 t => _cuenta!.GetAiOfferAsync(productId, t),
@@ -1163,12 +1158,12 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         {
             RegistroEnDisco.Anotar("cabina", $"La generación con IA falló de forma inesperada: {ex.GetType().Name}");
             // La misma redacción que el aviso del preflight: no se le expone al
-            // pagador el error crudo del servidor (B8).
+            // pagador el error crudo del servidor.
             return (null, ServicioDeCuenta.AiReason(AiFailure.EngineFailure));
         }
     }
 
-    /// <summary>Saldo y oferta justos, para saber si alcanzan las fotos pendientes (06 §7, A3).</summary>
+    /// <summary>Saldo y oferta justos, para saber si alcanzan las fotos pendientes.</summary>
     private async Task<string?> CheckCoinsAsync(
         AiEffect effect, int pending, CancellationToken ct)
     {
@@ -1190,7 +1185,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         int number, string photo, AiEdit edit, string idempotencyKey, CancellationToken ct)
     {
         // Una foto que no abre falla sin salir de la PC y se apunta, en vez de pagar
-        // el viaje y el adeudo (T2 n.º 8).
+        // el viaje y el adeudo.
         var jpeg = AiPhotoInput.Prepare(photo);
         if (jpeg is null)
             return AiPhotoStep.Failed(Textos.T("Cab_IaFotoIlegible"));
@@ -1225,7 +1220,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     }
 
     /// <summary>
-    /// Mete una foto repuesta en su sitio y recompone los productos de la sesión (B7 n.º 12).
+    /// Mete una foto repuesta en su sitio y recompone los productos de la sesión.
     /// Un índice fuera de las fotos de la sesión no hace nada.
     /// </summary>
     public Task ReponerFotoYRecomponerAsync(int indice, string ruta, CancellationToken ct)
@@ -1333,7 +1328,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         if (!_evento.Captura.DebeCrearGif(_modosPro))
             return;
 
-        // Sin FFmpeg no hay animación que hacer (B7 n.º 16). En el GIF grabado se
+        // Sin FFmpeg no hay animación que hacer. En el GIF grabado se
         // avisa; en el resto basta con el registro.
         if (!Ffmpeg.Disponible)
         {
@@ -1349,7 +1344,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         var rutaMp4 = _carpetas.RutaAnimacion(_nombreDeSesion, "mp4");
         Directory.CreateDirectory(_carpetas.Animated);
 
-        // La carpeta temporal de los fotogramas de la pose (planes/18-GIF-DE-LA-POSE.md);
+        // La carpeta temporal de los fotogramas de la pose;
         // se borra al terminar, salga o no el gif.
         string? carpetaDeLaPose = null;
         try
@@ -1421,8 +1416,8 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     private readonly Dictionary<int, IReadOnlyList<byte[]>> _posesPorFoto;
 
     /// <summary>
-    /// Empieza a guardar los fotogramas de la vista en vivo para el gif de la pose
-    /// (planes/18-GIF-DE-LA-POSE.md), sólo en el modo de foto, si la sesión crea gif
+    /// Empieza a guardar los fotogramas de la vista en vivo para el gif de la pose,
+    /// sólo en el modo de foto, si la sesión crea gif
     /// y hay FFmpeg.
     /// </summary>
     public void EscucharLaPose()
@@ -1451,8 +1446,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// Recorta la pose de la foto que se va a hacer y la guarda, y vacía el tramo
-    /// para el disparo de después. Se llama antes de pedir la foto
-    /// (planes/18-GIF-DE-LA-POSE.md).
+    /// para el disparo de después. Se llama antes de pedir la foto.
     /// </summary>
     private void GuardarLaPoseDeLaFoto(int indice)
     {
@@ -1487,7 +1481,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         var carpetaDestino = carpeta;
         var listos = await Task.Run<IReadOnlyList<string>>(() =>
         {
-            // El mismo procesado que el vídeo ([05-CABINA-VIDEO] L13).
+            // El mismo procesado que el vídeo.
             using var procesado = new ProcesadoDeGrabacion(_evento,
                 _evento.Efectos, verde, verde.Configurado ? verde.Fondo : null, verde.Superposicion);
             var fotogramas = new List<string>();
@@ -1497,8 +1491,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
                 if (!_posesPorFoto.TryGetValue(f, out var de))
                     continue;
 
-                // Seguidos: que el gif avance de la primera foto a la última
-                // (IMPLEMENTACION L11).
+                // Seguidos: que el gif avance de la primera foto a la última.
                 foreach (var fotograma in de)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -1568,7 +1561,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// Borra la carpeta temporal de los fotogramas: no se dejan colgados hasta el
-    /// vaciado del inicio, que en los despliegues es tarde o no llega (L19).
+    /// vaciado del inicio, que en los despliegues es tarde o no llega.
     /// </summary>
     private static void BorrarLaCarpeta(string? carpeta)
     {
@@ -1592,14 +1585,14 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     public event Action<int>? HojasSumadas;
 
     /// <summary>
-    /// Dueña de la cola de impresión de la cabina (09-COLA-DE-IMPRESION.md). Si
+    /// Dueña de la cola de impresión de la cabina. Si
     /// devuelve un motivo, el trabajo no se manda: la cabina avisa con ese motivo.
     /// </summary>
     public Func<int, int, string?>? MotivoParaNoImprimir { get; set; }
 
     /// <summary>
     /// El envoltorio del motor (<c>CabinaActiva</c>) que sigue cada envío a la
-    /// impresora (42-GESTION-HARDWARE §1); recibe el envío y le pasa, si quiere,
+    /// impresora; recibe el envío y le pasa, si quiere,
     /// quién escucha los pasos de la impresora.
     /// </summary>
     public Func<Func<Action<string>?, Task<ResultadoDeEnvio>>, Task<ResultadoDeEnvio>>? TrackPrint { get; set; }
@@ -1644,7 +1637,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
 
     /// <summary>
     /// El plan de papel de esta impresión: el de la plantilla en la impresora que
-    /// le toca al evento (11-PAPEL-Y-DISE-O.md §3).
+    /// le toca al evento.
     /// </summary>
     private PlanDeImpresion PlanDeLaImpresion()
         => ImpresionDirecta.PlanPara(_plantilla, ImpresionDirecta.ImpresoraPara(_evento));
@@ -1711,7 +1704,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     // _______________________________________________________________________________
 
     /// <summary>
-    /// Una PixCut, una hoja a la vez (25-STICKERS-POSTURAS.md, G14): dos stickers que
+    /// Una PixCut, una hoja a la vez: dos stickers que
     /// salen casi a la vez —un repique del botón, o una reimpresión mientras una hoja
     /// imprime— se mandan uno detrás del otro. Va delante del ayudante.
     /// </summary>

@@ -1056,7 +1056,7 @@ public partial class PaginaCaptura : UserControl
         }
     }
 
-    /// <summary>La licencia de la instalación decide qué modos se muestran y cuáles están (LdP4.md).</summary>
+    /// <summary>La licencia de la instalación decide qué modos se muestran y cuáles están.</summary>
     private void AplicarElPlan()
     {
         var esPro = App.ModosPro;
@@ -1189,18 +1189,18 @@ public partial class PaginaCaptura : UserControl
         _captura.AiPhoto.CameraFlash = FotoIaFlashCamara.IsChecked == true;
 
         _captura.Foto.SegundosAntesPrimeraFoto = (int)Math.Round(FotoCuenta.Valor);
-        _captura.Foto.SegundosAntesOtrasFotos = (int)Math.Round(FotoCuenta.Valor);     // El evento trae ambas (LdP4.md §5)
+        _captura.Foto.SegundosAntesOtrasFotos = (int)Math.Round(FotoCuenta.Valor);     // El evento trae ambas
         _captura.Foto.SegundosRevision = (int)Math.Round(FotoRevision.Valor);
         _captura.Foto.TambienCrearGif = FotoTambienGif.IsChecked == true;
         _pantalla.PantallaFlashBlanca = FotoFlashPantalla.IsChecked == true;          // En el registro del operador, no
-                                                                                      // en el evento (LdP14.md §6.3).
+                                                                                      // en el evento.
         _captura.Foto.FlashDeCamara = FotoFlashCamara.IsChecked == true;
         _captura.Gif.FlashDeCamara = GifFlashCamara.IsChecked == true;
 
         _captura.Boomerang.FlashDePantalla = BoomerangFlashPantalla.IsChecked == true;
 
         _captura.Gif.SegundosAntesPrimeraFoto = (int)Math.Round(GifCuenta.Valor);
-        _captura.Gif.SegundosAntesOtrasFotos = (int)Math.Round(GifCuenta.Valor);       // El evento trae ambas (LdP4.md §5)
+        _captura.Gif.SegundosAntesOtrasFotos = (int)Math.Round(GifCuenta.Valor);       // El evento trae ambas
         _captura.Gif.SegundosRevision = (int)Math.Round(GifRevision.Valor);
         _captura.Gif.RetardoEntreCuadrosMs = (int)Math.Round(GifRetardo.Valor);
         _captura.Gif.NumeroDeFotos = (int)Math.Round(GifNumeroDeFotos.Valor);
@@ -1211,7 +1211,7 @@ public partial class PaginaCaptura : UserControl
 
         _captura.Video.Tipo = TipoGrabacion.Video;
         _captura.Video.SegundosAntesPrimerClip = (int)Math.Round(VideoCuenta.Valor);
-        _captura.Video.SegundosAntesOtrosClips = (int)Math.Round(VideoCuenta.Valor);   // El evento trae ambas (LdP4.md §5)
+        _captura.Video.SegundosAntesOtrosClips = (int)Math.Round(VideoCuenta.Valor);   // El evento trae ambas
         _captura.Video.SegundosPorClip = (int)Math.Round(VideoDuracion.Valor);
         _captura.Video.Calidad = (int)Math.Round(VideoCalidad.Valor);
 
