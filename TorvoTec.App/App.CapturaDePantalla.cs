@@ -14,8 +14,7 @@ public partial class App : Application
 {
     private void CapturarPantalla(string cual, string rutaDeSalida)
     {
-        var parametros = Environment.GetCommandLineArgs();
-        LeerOpcionesDeCaptura(parametros);
+        LeerOpcionesDeCaptura(Environment.GetCommandLineArgs());
         var fabrica = cual.StartsWith("fabrica:", StringComparison.Ordinal);
         if (fabrica) cual = cual[8..];
         var positivos = Path.Combine(Path.GetTempPath(), "TorvoTec", "captura");

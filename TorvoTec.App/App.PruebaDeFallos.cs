@@ -257,20 +257,16 @@ public partial class App : Application
 
         internal async Task<(bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5)> EjecutarSesionAsync(string nombre, ModoCaptura modo = ModoCaptura.Foto, Func<Task>? durante = null)
         {
-            int num = ContarArchivos("Originals");
-            int num2 = ContarArchivos("Prints");
-            int num3 = ContarArchivos("GIF") + ContarArchivos("Videos");
-            int clips = num3;
-            int copias = num2;
-            int originales = num;
+            int originales = ContarArchivos("Originals");
+            int copias = ContarArchivos("Prints");
+            int clips = ContarArchivos("GIF") + ContarArchivos("Videos");
             Stopwatch tiempo = Stopwatch.StartNew();
             Task tarea = ventana.EjecutarSesionDeMuestraAsync(modo);
             if (durante != null)
             {
                 await durante();
             }
-            Task whenAny = await Task.WhenAny(tarea, Task.Delay(TimeSpan.FromSeconds(120.0)));
-            bool termino = whenAny == tarea;
+            bool termino = await Task.WhenAny(tarea, Task.Delay(TimeSpan.FromSeconds(120.0))) == tarea;
             await Task.Delay(1500);
             App.Guardar(ventana, Path.Combine(salida, "f-" + nombre + ".png"));
             ventana.VolverAlInicioDeMuestra();

@@ -605,7 +605,7 @@ public partial class EditorDePlantillas : UserControl
             caja.Measure(new Size(w, h));
             caja.Arrange(new Rect(0, 0, w, h));
             caja.UpdateLayout();
-            var escala = Math.Min((double)LadoDeMiniatura / w, (double)LadoDeMiniatura / h);
+            var escala = Math.Min(LadoDeMiniatura / w, LadoDeMiniatura / h);
             var (ancho, alto) = ((int)Math.Max(1, Math.Round(w * escala)), (int)Math.Max(1, Math.Round(h * escala)));
             var dibujo = new DrawingVisual();
             using (var dc = dibujo.RenderOpen())
@@ -1720,7 +1720,7 @@ public partial class EditorDePlantillas : UserControl
         foreach (var (valor, texto) in opciones)
             lista.Items.Add(new ComboBoxItem { Content = texto, Tag = valor });
         lista.SelectedItem = lista.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, actual))
-                                   ?? (object)lista.Items[0];
+                                   ?? lista.Items[0];
         lista.SelectionChanged += (_, _) =>
         {
             if (lista.SelectedItem is ComboBoxItem { Tag: string valor }) alCambiar(valor);

@@ -46,7 +46,6 @@ public static class ImpedimentosDeLaCamara
     /// </summary>
     public static string Mensaje(string? operacion, string? impedimento)
     {
-        var explicacion = Explicar(impedimento);
-        return explicacion ?? $"La cámara no permite «{operacion}» ahora mismo y dice: {impedimento}.";
+        return Explicar(impedimento) ?? $"La cámara no permite «{operacion}» ahora mismo y dice: {impedimento}.";
     }
 }

@@ -594,8 +594,7 @@ namespace TorvoTec.App.Cabina
         private void EnsenarLaEntradaDeSesion(ModoCaptura modo)
         {
             _entrandoEnSesion = true;
-            var entrada = IconoDeEntrada;
-            entrada.Kind = modo switch
+            IconoDeEntrada.Kind = modo switch
             {
                 ModoCaptura.Gif => Material.Icons.MaterialIconKind.Infinity,
                 ModoCaptura.Boomerang => Material.Icons.MaterialIconKind.AllInclusive,

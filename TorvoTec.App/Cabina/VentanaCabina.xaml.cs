@@ -451,8 +451,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 	private void RecargarPlantilla()
 	{
 		if (_evento is null) return;
-		var repositorio = new RepositorioDePlantillas(App.CarpetaDeDatosEnUso);
-		_plantilla = repositorio.Buscar(_evento.PlantillaActiva) ?? _plantilla;
+		_plantilla = new RepositorioDePlantillas(App.CarpetaDeDatosEnUso).Buscar(_evento.PlantillaActiva) ?? _plantilla;
 	}
 
 	internal void MostrarConfiguracion(string pagina = "captura")

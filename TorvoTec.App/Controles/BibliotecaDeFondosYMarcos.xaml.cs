@@ -180,7 +180,7 @@ public partial class BibliotecaDeFondosYMarcos : UserControl
         Rejilla.Children.Clear();
         var categoria = (Categorias.SelectedItem as ComboBoxItem)?.Tag as string ?? BibliotecaDeFondosYMarcos.TodasLasCategorias;
         var recursos = categoria.Length == 0
-            ? (IReadOnlyList<RecursoDeBiblioteca>)_recursos
+            ? _recursos
             : _recursos.Where(r => r.Categoria.Equals(categoria, StringComparison.OrdinalIgnoreCase)).ToList();
         var elegido = RutaActual;
 

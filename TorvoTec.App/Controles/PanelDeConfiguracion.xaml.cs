@@ -124,8 +124,7 @@ public partial class PanelDeConfiguracion
     private string? IpDeLaImpresoraDelEvento()
     {
         var lista = new[] { _evento!.Impresion.Principal, _evento.Impresion.Secundaria };
-        var dnp = lista.FirstOrDefault(i => i.Tipo == TipoDeImpresora.DnpWcm && i.DnpWcm.Configurada);
-        return dnp?.DnpWcm.Servidor;
+        return lista.FirstOrDefault(i => i.Tipo == TipoDeImpresora.DnpWcm && i.DnpWcm.Configurada)?.DnpWcm.Servidor;
     }
 
     /// <summary>El id de la última sesión del evento.</summary>
@@ -328,8 +327,7 @@ public partial class PanelDeConfiguracion
         var carpeta = _evento!.CarpetaDeDatos;
         if (carpeta is null || !Directory.Exists(carpeta))
         {
-            var error = Textos.T("Edi_No_Se_Pudo_Exportar_Evento", _evento.CarpetaDeDatos ?? string.Empty);
-            Alertas.Error(error, Textos.T("Ui_Exportar_Evento"));
+            Alertas.Error(Textos.T("Edi_No_Se_Pudo_Exportar_Evento", _evento.CarpetaDeDatos ?? string.Empty), Textos.T("Ui_Exportar_Evento"));
             return;
         }
 
@@ -365,8 +363,7 @@ public partial class PanelDeConfiguracion
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            var error = Textos.T("Edi_No_Se_Pudo_Exportar_Evento", ex.Message);
-            Alertas.Error(error, Textos.T("Ui_Exportar_Evento"));
+            Alertas.Error(Textos.T("Edi_No_Se_Pudo_Exportar_Evento", ex.Message), Textos.T("Ui_Exportar_Evento"));
         }
     }
 }

@@ -21,7 +21,7 @@ public sealed class TExtension(string clave) : MarkupExtension
     {
         var objetivo = serviceProvider.GetService(typeof(IProvideValueTarget)) as IProvideValueTarget;
         if (objetivo?.TargetProperty is DependencyProperty)
-            return ((MarkupExtension)(Binding)Textos.CrearEnlace(Clave)).ProvideValue(serviceProvider);
+            return ((Binding)Textos.CrearEnlace(Clave)).ProvideValue(serviceProvider);
 
         return Textos.T(Clave);
     }

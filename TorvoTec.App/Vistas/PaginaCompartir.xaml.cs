@@ -288,7 +288,7 @@ namespace TorvoTec.App.Vistas
             PintarLosEnlaces();
             var quedaALaVista = interruptor == InterruptorGaleria ? EnlaceGaleria
                               : interruptor == InterruptorMando ? EnlaceMando
-                              : (System.Windows.FrameworkElement)EnlaceSesion;
+                              : EnlaceSesion;
             quedaALaVista?.BringIntoView();
         }
 
