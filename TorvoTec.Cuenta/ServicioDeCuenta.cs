@@ -483,8 +483,8 @@ public sealed class ServicioDeCuenta : IDisposable
     public async Task<AiResult<AiCustomStyle>> SaveAiCustomStyleAsync(string? id, long cloudEventId, string name, string prompt, CancellationToken cancellationToken = default)
     {
         if (!EstaIniciada) return NotSignedIn<AiCustomStyle>();
-        if (CheckText(name, 40) is { } invalidoNombre) return AiResult<AiCustomStyle>.Fail(invalidoNombre, AiReason(invalidoNombre));
-        if (CheckText(prompt, 500) is { } invalidoPrompt) return AiResult<AiCustomStyle>.Fail(invalidoPrompt, AiReason(invalidoPrompt));
+        if (CheckText(name, AiPhotoService.MaxNameLength) is { } invalidoNombre) return AiResult<AiCustomStyle>.Fail(invalidoNombre, AiReason(invalidoNombre));
+        if (CheckText(prompt, AiPhotoService.MaxPromptLength) is { } invalidoPrompt) return AiResult<AiCustomStyle>.Fail(invalidoPrompt, AiReason(invalidoPrompt));
         return ToAi(await aiPhoto.SaveCustomStyleAsync(id, cloudEventId, name, prompt, cancellationToken).ConfigureAwait(false));
     }
 
@@ -531,9 +531,9 @@ public sealed class ServicioDeCuenta : IDisposable
     public async Task<AiResult<AiEditedImage>> ApplyAiEditAsync(byte[] jpeg, AiEdit edit, CancellationToken cancellationToken = default, string? idempotencyKey = null)
     {
         if (!EstaIniciada) return NotSignedIn<AiEditedImage>();
-        if (edit is AiEdit.Caricature { Theme: { Length: > 160 } })
+        if (edit is AiEdit.Caricature { Theme: { Length: > AiEdit.MaxThemeLength } })
             return AiResult<AiEditedImage>.Fail(AiFailure.TextTooLong, AiReason(AiFailure.TextTooLong));
-        if (edit is AiEdit.Prompt p && CheckText(p.Text, 500) is { } invalido)
+        if (edit is AiEdit.Prompt p && CheckText(p.Text, AiPhotoService.MaxPromptLength) is { } invalido)
             return AiResult<AiEditedImage>.Fail(invalido, AiReason(invalido));
         AiResult<AiEditedImage> ai = ToAi(await aiPhoto.EditAsync(jpeg, edit, cancellationToken, idempotencyKey).ConfigureAwait(false));
         RefreshBalanceQuietlyAsync();

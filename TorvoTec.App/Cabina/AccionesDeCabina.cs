@@ -602,8 +602,8 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
         var conPie = Path.Combine(carpeta, "caricatura-con-pie.png");
         if (PieDeLaCaricatura.Componer(caricatura, conPie,
             modo.TituloDelPie,
-            ModoCaricatura.Recortar(NombreDelInvitado, 30),
-            ModoCaricatura.Recortar(MensajeDelInvitado, 80)))
+            ModoCaricatura.Recortar(NombreDelInvitado, ModoCaricatura.LargoDelNombre),
+            ModoCaricatura.Recortar(MensajeDelInvitado, ModoCaricatura.LargoDelMensaje)))
             caricatura = conPie;
 
         AvanceDeLaIa?.Invoke(Textos.T("Cab_Caricatura_Preparando"));
@@ -1010,7 +1010,7 @@ public sealed class AccionesDeCabina : IAccionesDeSesion
     {
         using var bitmap = SKBitmap.Decode(origen) ?? throw new InvalidDataException("La hoja no es una imagen.");
         // Ambos lados: una hoja en sentido vertical tiene el alto mayor.
-        var escala = 600d / Math.Max(bitmap.Width, bitmap.Height);
+        var escala = (double)GeneradorDeImpresion.LadoDeLaMiniatura / Math.Max(bitmap.Width, bitmap.Height);
 
         using var pequeño = bitmap.Resize(
             new SKImageInfo((int)(bitmap.Width * escala), (int)(bitmap.Height * escala)),

@@ -820,8 +820,8 @@ public static class PintorDePantalla
             Nombre = "Botón cancelar",
             Accion = "cancelar",
             ColorTrazo = "#FFFFFFFF",
-            X = 56,
-            Y = 56,
+            X = MargenDeBotones,
+            Y = MargenDeBotones,
             Ancho = 96,
             Alto = 96,
         });
@@ -829,8 +829,8 @@ public static class PintorDePantalla
         // Los botones de cancelar ya puestos se llevan a su sitio y a su medida.
         foreach (var cancelar in pantallas.Captura.Capas.OfType<CapaBotonDeCabina>().Where(b => b.Accion == "cancelar"))
         {
-            cancelar.X = 56;
-            cancelar.Y = 56;
+            cancelar.X = MargenDeBotones;
+            cancelar.Y = MargenDeBotones;
             cancelar.Ancho = 88;
             cancelar.Alto = 88;
         }

@@ -190,8 +190,8 @@ public partial class EditorDeEvento : UserControl
     /// que hay algo por completar.</summary>
     private void AlCambiarTexto(object? sender, TextChangedEventArgs? e)
     {
-        ContadorNombre.Text = $"{CampoNombre.Text.Length}/{60}";
-        ContadorDescripcion.Text = $"{CampoDescripcion.Text.Length}/{300}";
+        ContadorNombre.Text = $"{CampoNombre.Text.Length}/{ReglasDelEvento.LargoMaximoDelNombre}";
+        ContadorDescripcion.Text = $"{CampoDescripcion.Text.Length}/{ReglasDelEvento.LargoMaximoDeLaDescripcion}";
         CajaError.Visibility = Visibility.Collapsed;
         // Al cambiar el nombre se retira el aviso que hubiera sobre él.
         if (e is not null && e.Source == CampoNombre)

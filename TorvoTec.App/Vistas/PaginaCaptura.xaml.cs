@@ -641,7 +641,7 @@ public partial class PaginaCaptura : UserControl
             var choices = ExperienceTemplates.GuestChoices(evento, mode, templates.Buscar, own);
             var count = new System.Windows.Controls.TextBlock
             {
-                Text = Textos.T("Cap_InvitadoPlantillas_Cuenta", choices.Count, 4),
+                Text = Textos.T("Cap_InvitadoPlantillas_Cuenta", choices.Count, GuestTemplatePick.Max),
                 Margin = new System.Windows.Thickness(0, 8, 0, 8),
             };
             count.SetResourceReference(FrameworkElement.StyleProperty, "Explicacion");
@@ -650,7 +650,7 @@ public partial class PaginaCaptura : UserControl
             var grid = new WrapPanel();
             foreach (var template in choices)
                 grid.Children.Add(GuestTile(mode, template, template.Id == own.Id, pick, templates));
-            grid.Children.Add(AddTemplatesTile(mode, choices.Count < 4));
+            grid.Children.Add(AddTemplatesTile(mode, choices.Count < GuestTemplatePick.Max));
             host.Children.Add(grid);
             host.Children.Add(LineaDeEstado.Crear(
                 MaterialIconKind.InformationOutline, "PincelTextoTenue", Textos.T("Cap_PapelCoincide")));
@@ -831,7 +831,7 @@ public partial class PaginaCaptura : UserControl
             // Con los cuatro, deshabilitado y con un globo que lo explica.
             ToolTip = canAdd
                 ? null
-                : Textos.T("Cap_InvitadoPlantillas_Maximo", 4),
+                : Textos.T("Cap_InvitadoPlantillas_Maximo", GuestTemplatePick.Max),
         };
         System.Windows.Controls.ToolTipService.SetShowOnDisabled(control, true);
         AutomationProperties.SetName(control, Textos.T("Cap_InvitadoPlantillas_Anadir"));
@@ -1230,8 +1230,8 @@ public partial class PaginaCaptura : UserControl
             { 0 => CalidadSticker.Baja, 2 => CalidadSticker.Alta, _ => CalidadSticker.Media };
         _captura.Caricatura.ImprimirAlMomento = CaricaturaImprimirAlMomento.IsChecked == true;
         // Recortados a su tope.
-        _captura.Caricatura.TextoDeLaCopia = TorvoTec.Core.Modelo.ModoCaricatura.Recortar(CaricaturaTextoDeLaCopia.Text, 60);
-        _captura.Caricatura.Tematica = TorvoTec.Core.Modelo.ModoCaricatura.Recortar(CaricaturaTematica.Text, 160);
+        _captura.Caricatura.TextoDeLaCopia = TorvoTec.Core.Modelo.ModoCaricatura.Recortar(CaricaturaTextoDeLaCopia.Text, TorvoTec.Core.Modelo.ModoCaricatura.LargoDelTexto);
+        _captura.Caricatura.Tematica = TorvoTec.Core.Modelo.ModoCaricatura.Recortar(CaricaturaTematica.Text, TorvoTec.Core.Modelo.ModoCaricatura.LargoDeLaTematica);
         _captura.Caricatura.PedirNombre = CaricaturaPedirNombre.IsChecked == true;
         _captura.Caricatura.Rapido = CaricaturaRapida.IsChecked == true;
         ListaCalidadCaricatura.IsEnabled = !_captura.Caricatura.Rapido;

@@ -173,7 +173,7 @@ public partial class SelectorDePlantilla : UserControl
 	// máximo, las que no están marcadas se apagan con un aviso.
 	private void PintarLasDelInvitado()
 	{
-		var lleno = _guestMarked.Count >= 4;
+		var lleno = _guestMarked.Count >= GuestTemplatePick.Max;
 
 		foreach (var (plantilla, tarjeta) in _tarjetas)
 		{
@@ -182,7 +182,7 @@ public partial class SelectorDePlantilla : UserControl
 
 			var porQue = plantilla.Id == _guestOwnId ? Textos.T("Cap_InvitadoPlantillas_LaPropia")
 				: !ExperienceTemplates.Usable(plantilla) ? Textos.T("Pla_SinFotosParaUsar")
-				: !marcada && lleno ? Textos.T("Cap_InvitadoPlantillas_Maximo", 4)
+				: !marcada && lleno ? Textos.T("Cap_InvitadoPlantillas_Maximo", GuestTemplatePick.Max)
 				: null;
 
 			tarjeta.IsEnabled = porQue is null;
@@ -194,7 +194,7 @@ public partial class SelectorDePlantilla : UserControl
 			= BotonSalirDeSeleccion.Visibility = BotonSeleccionar.Visibility = Visibility.Collapsed;
 		BotonCancelar.Visibility = BotonUsar.Visibility = Visibility.Visible;
 		BotonUsar.IsEnabled = true;
-		TextoUsar.Text = Textos.T("Pla_Listo", _guestMarked.Count, 4);
+		TextoUsar.Text = Textos.T("Pla_Listo", _guestMarked.Count, GuestTemplatePick.Max);
 
 		TextoSinResultados.Text = Textos.T(
 			_mias && _tarjetas.Count == 0 ? "Pla_MiasVacia" : "Ui_Ninguna_Plantilla_Coincide_Con_La_Busqueda");

@@ -61,7 +61,7 @@ public static class ExperienceTemplates
         own ??= DefaultId(evento, mode, find) is { } id ? find(id) : null;
         foreach (var template in new[] { own }.Concat(pick.TemplateIds.Select(find)))
         {
-            if (chosen.Count == 4)
+            if (chosen.Count == GuestTemplatePick.Max)
             {
                 break;
             }

@@ -343,8 +343,7 @@ internal sealed class AiPhotoService {
     private static byte[]? TryDecode(string base64) {
         try {
             byte[] bytes = Convert.FromBase64String(base64);
-            int max = 25 * 1024 * 1024;
-            return bytes is { Length: > 0 } && bytes.Length <= max ? bytes : null;
+            return bytes is { Length: > 0 } && bytes.Length <= MaxResultBytes ? bytes : null;
         } catch (FormatException) {
             return null;
         }
