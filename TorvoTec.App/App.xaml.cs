@@ -50,7 +50,7 @@ public partial class App : System.Windows.Application
 		}
 
 		if (!conCuenta)
-			razon("      SALTADO entrar y salir de la cuenta: sin variables; sesión recordada: " + (Cuenta.SesionActual == null ? "no" : "sí"));
+			informar("      SALTADO entrar y salir de la cuenta: sin variables; sesión recordada: " + (Cuenta.SesionActual == null ? "no" : "sí"));
 
 		if (conCuenta)
 			await comprobacionAsync("Acceso: sin sesión tapa la aplicación", async () =>
@@ -122,7 +122,7 @@ public partial class App : System.Windows.Application
 				finally { RepositorioDeEventos.CuentaActual = propia; }
 				await Task.Delay(100);
 				if (!repositorio.Eventos().Any(e => e.Id == evento.Id)) return "al volver a la cuenta no se ve su evento";
-				razon("      la cuenta ajena no ve los eventos de esta");
+				informar("      la cuenta ajena no ve los eventos de esta");
 				return string.Empty;
 			});
 
@@ -146,7 +146,7 @@ public partial class App : System.Windows.Application
 		await comprobacionAsync("Inicio: vista en vivo de la cámara", async () =>
 		{
 			if (ultimoFotograma is null || fotogramas == 0) return "la cámara no estaba emitiendo";
-			razon($"      {fotogramas} fotogramas, el último en {ultimoFotograma.Length} bytes, cuadro {ventana.CuadroDeLaCamara?.Width}x{ventana.CuadroDeLaCamara?.Height}");
+			informar($"      {fotogramas} fotogramas, el último en {ultimoFotograma.Length} bytes, cuadro {ventana.CuadroDeLaCamara?.Width}x{ventana.CuadroDeLaCamara?.Height}");
 			return string.Empty;
 		});
 
@@ -183,7 +183,7 @@ public partial class App : System.Windows.Application
 			var foto = ventana.CuadroDeLaCamara;
 			ventana.CerrarAjustesGeneralesDeMuestra();
 			if (foto is null) return "el ajuste de cámara no se refrescó con la última vista";
-			razon($"      última vista en disco: {foto.PixelWidth}x{foto.PixelHeight}");
+			informar($"      última vista en disco: {foto.PixelWidth}x{foto.PixelHeight}");
 			return string.Empty;
 		});
 		ventana.CerrarAjustesGeneralesDeMuestra();
@@ -227,7 +227,7 @@ public partial class App : System.Windows.Application
 					}
 				}
 			}
-			razon($"      copias en gris: {desaturada} de {cuadros} cuadros");
+			informar($"      copias en gris: {desaturada} de {cuadros} cuadros");
 			return desaturada ? string.Empty : "la copia no está en blanco y negro";
 		});
 
@@ -254,7 +254,7 @@ public partial class App : System.Windows.Application
 					}
 				}
 			}
-			razon($"      copias con tono sepia: {marron}; original intacto");
+			informar($"      copias con tono sepia: {marron}; original intacto");
 			return marron ? string.Empty : "la copia no tiene el tono sepia";
 		});
 		evento.Efectos.Filtros.Habilitado = false;
@@ -291,8 +291,8 @@ public partial class App : System.Windows.Application
 			}
 			evento.Efectos.PantallaVerde.Habilitado = false;
 			repositorio.Guardar(evento);
-			razon($"      {frente} de {cuadros} cuadros sin sustituir; copias de croma: {puestas}");
-			razon($"      pantallaverde: {puestas} copia(s) en disco, fondo en las esquinas: {sustituido}");
+			informar($"      {frente} de {cuadros} cuadros sin sustituir; copias de croma: {puestas}");
+			informar($"      pantallaverde: {puestas} copia(s) en disco, fondo en las esquinas: {sustituido}");
 			if (!sustituido) return "la copia de croma no lleva el fondo";
 			// La prueba verifica que se hace la foto normal y se le pone el fondo, no que el color del
 			// aire acierte en cada resultado (hay resultados, como el plano contrapicado, que no casan).
@@ -307,7 +307,7 @@ public partial class App : System.Windows.Application
 		evento.Captura.Boomerang.Habilitado = true;
 		evento.Captura.Video.Habilitado = true;
 		repositorio.Guardar(evento);
-		razon($"      plan Pro de la cuenta: {planDePrueba}; clips {(planDePrueba ? "sin marca" : "con marca de agua")}");
+		informar($"      plan Pro de la cuenta: {planDePrueba}; clips {(planDePrueba ? "sin marca" : "con marca de agua")}");
 
 		await comprobacionAsync("Modo GIF", () => PruebaModoAsync(ModoCaptura.Gif));
 		await comprobacionAsync("Modo Boomerang", () => PruebaModoAsync(ModoCaptura.Boomerang));
@@ -376,7 +376,7 @@ public partial class App : System.Windows.Application
 		{
 			var fotos = new EstructuraDeCarpetas(evento.CarpetaDeDatos!);
 			await ventana.EjecutarSesionDeMuestraAsync(ModoCaptura.Foto);
-			var cateto = Path.GetFileName(UltimasCopias(fotos.Prints).FirstOrDefault() ?? "_1x.jpg");
+			var nombreDeLaCopia = Path.GetFileName(UltimasCopias(fotos.Prints).FirstOrDefault() ?? "_1x.jpg");
 			await Task.Delay(1500);
 			var gifs = Directory.Exists(fotos.Animated) ? Directory.EnumerateFiles(fotos.Animated, "*.gif").ToArray() : [];
 			TorvoTec.Camera.RegistroEnDisco.Anotar("prueba", $"foto con gif: {gifs.Length} gif(s), carpeta {Path.GetFileName(fotos.Animated)}");
@@ -384,11 +384,11 @@ public partial class App : System.Windows.Application
 			if (gifs.Length == 0) return "no se crearon el GIF de la pose";
 			// El GIF de la tira tiene más fotogramas (uno por disparo y foto, mezclando cartulinas)
 			// que el de stop motion de la foto.
-			var gifDeLaFoto = gifs.FirstOrDefault(g => g.Contains(cateto[..^7], StringComparison.OrdinalIgnoreCase));
+			var gifDeLaFoto = gifs.FirstOrDefault(g => g.Contains(nombreDeLaCopia[..^7], StringComparison.OrdinalIgnoreCase));
 			if (gifDeLaFoto is null) return "ningún GIF corresponde a la foto";
-			using var gifs2 = SkiaSharp.SKCodec.Create(gifDeLaFoto);
-			if (gifs2.FrameCount < 3) return "el GIF de la pose no tiene varios fotogramas";
-			razon($"      {gifs.Length} GIF(s), el de la pose con {gifs2.FrameCount} fotogramas");
+			using var codecDelGif = SkiaSharp.SKCodec.Create(gifDeLaFoto);
+			if (codecDelGif.FrameCount < 3) return "el GIF de la pose no tiene varios fotogramas";
+			informar($"      {gifs.Length} GIF(s), el de la pose con {codecDelGif.FrameCount} fotogramas");
 			return string.Empty;
 		});
 		evento.Captura.Foto.TambienCrearGif = false;
@@ -423,7 +423,7 @@ public partial class App : System.Windows.Application
 			repositorio.Guardar(evento);
 		}
 		else
-			razon("      SALTADO impresión real: este equipo no tiene impresora configurada.");
+			informar("      SALTADO impresión real: este equipo no tiene impresora configurada.");
 
 		await comprobacionAsync("Bloqueo: pantalla completa y vuelta", async () =>
 		{
@@ -450,7 +450,7 @@ public partial class App : System.Windows.Application
 			if (!CameraConnected(camara)) return "la cámara no volvió a dar la imagen tras el corte";
 			if (fotogramas <= antes) return "la vista en vivo no se reanudó tras el reinicio";
 			var tamaños = new HashSet<double> { ventana.CuadroDeLaCamara?.Width ?? 0 };
-			razon("      la cámara muere y vuelve sola; cuadro de " + tamaños.First());
+			informar("      la cámara muere y vuelve sola; cuadro de " + tamaños.First());
 			return string.Empty;
 		});
 
@@ -467,7 +467,7 @@ public partial class App : System.Windows.Application
 			if (UltimasCopias(new EstructuraDeCarpetas(evento.CarpetaDeDatos!).Originals).FirstOrDefault() is not { } foto) return "no se ha guardado la foto";
 			using var imagen = SkiaSharp.SKBitmap.Decode(foto);
 			var media = MuestreoDeColorPrueba(imagen);
-			razon($"      color medio del centro: {media}");
+			informar($"      color medio del centro: {media}");
 			return Convert.ToInt32(media[1..3], 16) < 40 ? $"la foto sale demasiado oscura ({media})" : string.Empty;
 		});
 
@@ -507,8 +507,8 @@ public partial class App : System.Windows.Application
 			});
 
 		// El resultado de todos los conjuntos de una vez, sin depender del último.
-		razon($"RESULTADO GLOBAL: {bien} bien, {fallos.Count} fallo(s).");
-		foreach (var f in fallos) razon("  - " + f);
+		informar($"RESULTADO GLOBAL: {bien} bien, {fallos.Count} fallo(s).");
+		foreach (var f in fallos) informar("  - " + f);
 
 		if (conCuenta) await Cuenta.CerrarSesionAsync();
 		Current.Shutdown(fallos.Count == 0 ? 0 : 1);
@@ -532,15 +532,15 @@ public partial class App : System.Windows.Application
 			if (error.Length == 0)
 			{
 				bien++;
-				razon($"  OK    {cual}  [{minutos} ms]");
+				informar($"  OK    {cual}  [{minutos} ms]");
 			}
 			else
 			{
 				fallos.Add($"{cual}: {error}");
-				razon($"  FALLO {cual}  [{minutos} ms]: {error}");
+				informar($"  FALLO {cual}  [{minutos} ms]: {error}");
 				// La imagen del fallo, para localizarlo sin tener que repetir la prueba.
 				try { Guardar(ventana, Path.Combine(salida, $"fallo-{fallos.Count}.png")); }
-				catch (Exception imagenError) { razon("        (la imagen del fallo no se ha podido guardar: " + imagenError.Message + ")"); }
+				catch (Exception imagenError) { informar("        (la imagen del fallo no se ha podido guardar: " + imagenError.Message + ")"); }
 			}
 		}
 
@@ -553,7 +553,7 @@ public partial class App : System.Windows.Application
 			await ventana.EjecutarSesionDeMuestraAsync(modo);
 			await Task.Delay(1500);
 			var despues = Directory.Exists(carpeta) ? Directory.GetFiles(carpeta).Length : 0;
-			razon($"      {modo}: {despues - antes} archivo(s) nuevo(s), {fotogramas} fotogramas de la cámara");
+			informar($"      {modo}: {despues - antes} archivo(s) nuevo(s), {fotogramas} fotogramas de la cámara");
 			return despues > antes ? string.Empty : $"el modo {modo} no dejó ningún clip";
 		}
 
@@ -564,7 +564,7 @@ public partial class App : System.Windows.Application
 				: [];
 
 		// Cada línea del informe de la prueba, en la consola.
-		void razon(string linea) => Console.WriteLine(linea);
+		void informar(string linea) => Console.WriteLine(linea);
 
 		// El color medio del centro del fotograma de prueba, en hexadecimal.
 		static string MuestreoDeColorPrueba(SkiaSharp.SKBitmap cuadro)
@@ -636,9 +636,9 @@ public partial class App : System.Windows.Application
 			var ejecutable = Environment.ProcessPath;
 			if (!string.IsNullOrEmpty(ejecutable) && File.Exists(ejecutable))
 			{
-				var mesPlegado = new[] { "ene", "feb", "mar", "abr", "may", "jun", "jul", "ago", "sep", "oct", "nov", "dic" };
+				var mesesAbreviados = new[] { "ene", "feb", "mar", "abr", "may", "jun", "jul", "ago", "sep", "oct", "nov", "dic" };
 				var compilado = File.GetLastWriteTime(ejecutable);
-				return $"v{sello} · {Plataforma()} · {compilado.Day}-{mesPlegado[compilado.Month - 1]} {compilado:HH:mm}";
+				return $"v{sello} · {Plataforma()} · {compilado.Day}-{mesesAbreviados[compilado.Month - 1]} {compilado:HH:mm}";
 			}
 		}
 		catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }

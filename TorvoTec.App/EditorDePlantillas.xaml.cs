@@ -447,7 +447,7 @@ public partial class EditorDePlantillas : UserControl
     {
         CampoColorFondo.ValorCambiado += _ => GuardarDiseno();
         Lienzo.LostMouseCapture += (_, _) => TerminarArrastre();
-        foreach (var campo in new[] { CampoX, CampoY, CampoAn, CampoAl, CampoRotar })
+        foreach (var campo in new[] { CampoX, CampoY, CampoAncho, CampoAlto, CampoRotar })
             campo.TextChanged += (_, _) => GuardarPropiedades();
     }
 
@@ -1390,12 +1390,12 @@ public partial class EditorDePlantillas : UserControl
                 FilaDePropiedades.Height = new GridLength(3, GridUnitType.Star);
             CampoX.Text = ((int)_seleccionada.X).ToString();
             CampoY.Text = ((int)_seleccionada.Y).ToString();
-            CampoAn.Text = ((int)_seleccionada.Ancho).ToString();
-            CampoAl.Text = ((int)_seleccionada.Alto).ToString();
+            CampoAncho.Text = ((int)_seleccionada.Ancho).ToString();
+            CampoAlto.Text = ((int)_seleccionada.Alto).ToString();
             CampoRotar.Text = ((int)_seleccionada.RotacionGrados).ToString();
             CasillaBloqueada.IsChecked = _seleccionada.Bloqueada;
             // una capa bloqueada muestra su sitio y su tamaño, pero no deja cambiarlos
-            foreach (var campo in new[] { CampoX, CampoY, CampoAn, CampoAl, CampoRotar })
+            foreach (var campo in new[] { CampoX, CampoY, CampoAncho, CampoAlto, CampoRotar })
                 campo.IsEnabled = !_seleccionada.Bloqueada;
             ConstruirPanelEspecifico();
         }
@@ -1417,9 +1417,9 @@ public partial class EditorDePlantillas : UserControl
         // el tamaño, el sitio y el giro de una capa bloqueada no se cambian
         if (_seleccionada.Bloqueada) return;
 
-        if (Numero(CampoAn.Text, out var ancho) && ancho >= 1)
+        if (Numero(CampoAncho.Text, out var ancho) && ancho >= 1)
             _seleccionada.Ancho = Math.Max(TamanoMinimo, ancho);
-        if (Numero(CampoAl.Text, out var alto) && alto >= 1)
+        if (Numero(CampoAlto.Text, out var alto) && alto >= 1)
             _seleccionada.Alto = Math.Max(TamanoMinimo, alto);
         if (Numero(CampoX.Text, out var x)) _seleccionada.X = x;
         if (Numero(CampoY.Text, out var y)) _seleccionada.Y = y;

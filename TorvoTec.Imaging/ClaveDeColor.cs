@@ -70,8 +70,8 @@ public static class ClaveDeColor
         var ancho = foto.Width;
         var alto = foto.Height;
 
-        var mundo = new SKBitmap(ancho, alto, SKColorType.Rgba8888, SKAlphaType.Premul);
-        using (var lienzo = new SKCanvas(mundo))
+        var compuesta = new SKBitmap(ancho, alto, SKColorType.Rgba8888, SKAlphaType.Premul);
+        using (var lienzo = new SKCanvas(compuesta))
         {
             lienzo.Clear(SKColors.Black);
             DibujarEncajado(lienzo, fondo, ancho, alto, encaje);
@@ -79,14 +79,14 @@ public static class ClaveDeColor
 
         var fuera = Recortar(foto, cbTelon, crTelon, dentro, ajustes.Tolerancia, telon);
 
-        using (var lienzo = new SKCanvas(mundo))
+        using (var lienzo = new SKCanvas(compuesta))
         {
             lienzo.DrawBitmap(fuera, 0, 0);
             if (superposicion is not null)
                 DibujarEncajado(lienzo, superposicion, ancho, alto, AjusteDeImagen.Rellenar);
         }
         fuera.Dispose();
-        return mundo;
+        return compuesta;
     }
 
     private static SKBitmap Recortar(SKBitmap foto, double cbTelon, double crTelon,
@@ -217,12 +217,12 @@ public static class ClaveDeColor
         // Rellenar puede cortar; el otro modo siempre deja la imagen entera.
         var escala = encaje == AjusteDeImagen.Rellenar ? Math.Max(escalaX, escalaY) : Math.Min(escalaX, escalaY);
 
-        var acho = imagen.Width * escala;
-        var alto2 = imagen.Height * escala;
-        var izq = (ancho - acho) / 2;
-        var arriba = (alto - alto2) / 2;
+        var anchoDibujado = imagen.Width * escala;
+        var altoDibujado = imagen.Height * escala;
+        var izq = (ancho - anchoDibujado) / 2;
+        var arriba = (alto - altoDibujado) / 2;
 
-        lienzo.DrawBitmap(imagen, new SKRect(izq, arriba, izq + acho, arriba + alto2), pintura);
+        lienzo.DrawBitmap(imagen, new SKRect(izq, arriba, izq + anchoDibujado, arriba + altoDibujado), pintura);
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public static class ClaveDeColor
         AjustesDeCroma ajustes, AjusteDeImagen encaje, string? rutaSuperposicion = null,
         Action<string>? avisar = null)
     {
-        SKBitmap? foto = null, fondo = null, capa = null, mundo = null;
+        SKBitmap? foto = null, fondo = null, capa = null, compuesta = null;
         try
         {
             foto = Imagenes.Abrir(rutaFoto);
@@ -245,15 +245,14 @@ public static class ClaveDeColor
             if (!string.IsNullOrWhiteSpace(rutaSuperposicion) && File.Exists(rutaSuperposicion))
                 capa = Imagenes.Abrir(rutaSuperposicion);
 
-            var mundoOBien = Componer(foto, fondo, ajustes, encaje, capa, out var motivo);
-            mundo = mundoOBien;
-            if (mundo is null)
+            compuesta = Componer(foto, fondo, ajustes, encaje, capa, out var motivo);
+            if (compuesta is null)
             {
                 if (motivo is not null && avisar is not null) avisar($"Pantalla verde: {motivo}.");
                 return rutaFoto;
             }
 
-            using var imagen = SKImage.FromBitmap(mundo);
+            using var imagen = SKImage.FromBitmap(compuesta);
             using var jpeg = imagen.Encode(SKEncodedImageFormat.Jpeg, 95);
             using var salida = File.Create(destino);
             jpeg.SaveTo(salida);
@@ -268,7 +267,7 @@ public static class ClaveDeColor
             foto?.Dispose();
             fondo?.Dispose();
             capa?.Dispose();
-            mundo?.Dispose();
+            compuesta?.Dispose();
         }
     }
 }

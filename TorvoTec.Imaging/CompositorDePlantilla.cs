@@ -42,19 +42,19 @@ public sealed class CompositorDePlantilla
     {
         if (!hoja.Montada) return Clonar(copia);
 
-        var (ancho, alto, ternasVertical) = MedidasDeLaHoja(copia.Width, copia.Height, hoja);
-        var hojas = Math.Max(1, hoja.Tiras);
+        var (ancho, alto, tirasEnVertical) = MedidasDeLaHoja(copia.Width, copia.Height, hoja);
+        var tiras = Math.Max(1, hoja.Tiras);
 
         var salida = new SKBitmap(ancho, alto, SKColorType.Rgba8888, SKAlphaType.Premul);
         using var pincel = new SKCanvas(salida);
 
         pincel.Clear(SKColors.White);
-        var x = ternasVertical ? (ancho - copia.Width) / 2 : (ancho - copia.Width * hojas) / 2;
-        var y = ternasVertical ? (alto - copia.Height * hojas) / 2 : (alto - copia.Height) / 2;
-        for (var i = 0; i < hojas; i++)
+        var x = tirasEnVertical ? (ancho - copia.Width) / 2 : (ancho - copia.Width * tiras) / 2;
+        var y = tirasEnVertical ? (alto - copia.Height * tiras) / 2 : (alto - copia.Height) / 2;
+        for (var i = 0; i < tiras; i++)
         {
-            pincel.DrawBitmap(copia, x + (ternasVertical ? 0 : i * copia.Width),
-                y + (ternasVertical ? i * copia.Height : 0));
+            pincel.DrawBitmap(copia, x + (tirasEnVertical ? 0 : i * copia.Width),
+                y + (tirasEnVertical ? i * copia.Height : 0));
         }
         return salida;
     }
@@ -64,30 +64,30 @@ public sealed class CompositorDePlantilla
     /// mayor; entonces se toma el del papel. Si las tiras juntas ya casi miden el papel, se quedan
     /// con sus medidas.
     /// </summary>
-    public static (int ancho, int alto, bool ternasVertical) MedidasDeLaHoja(int anchoTira, int altoTira, HojaDeImpresion hoja)
+    public static (int ancho, int alto, bool tirasEnVertical) MedidasDeLaHoja(int anchoTira, int altoTira, HojaDeImpresion hoja)
     {
-        var ternasEnVertical = anchoTira > altoTira;
-        var hojas = Math.Max(1, hoja.Tiras);
+        var tirasEnVertical = anchoTira > altoTira;
+        var tiras = Math.Max(1, hoja.Tiras);
 
-        var anchoTrasBordes = ternasEnVertical ? anchoTira : anchoTira * hojas;
-        var altoTrasBordes = ternasEnVertical ? altoTira * hojas : altoTira;
+        var anchoDeLasTiras = tirasEnVertical ? anchoTira : anchoTira * tiras;
+        var altoDeLasTiras = tirasEnVertical ? altoTira * tiras : altoTira;
 
-        if (hoja.Papel is not { } papel) return (anchoTrasBordes, altoTrasBordes, ternasEnVertical);
+        if (hoja.Papel is not { } papel) return (anchoDeLasTiras, altoDeLasTiras, tirasEnVertical);
 
         var pxPorMm = Math.Min(anchoTira, altoTira) / hoja.DesignShortSide;
-        var trasBordePapel = (int)Math.Round((ternasEnVertical ? papel.Largo : papel.Corto) * pxPorMm);
-        var trasBordePapelLargo = (int)Math.Round((ternasEnVertical ? papel.Corto : papel.Largo) * pxPorMm);
+        var anchoDelPapel = (int)Math.Round((tirasEnVertical ? papel.Largo : papel.Corto) * pxPorMm);
+        var altoDelPapel = (int)Math.Round((tirasEnVertical ? papel.Corto : papel.Largo) * pxPorMm);
 
-        if (anchoTrasBordes > trasBordePapel * 1.04 || altoTrasBordes > trasBordePapelLargo * 1.04)
-            (trasBordePapel, trasBordePapelLargo) = (trasBordePapelLargo, trasBordePapel);
+        if (anchoDeLasTiras > anchoDelPapel * 1.04 || altoDeLasTiras > altoDelPapel * 1.04)
+            (anchoDelPapel, altoDelPapel) = (altoDelPapel, anchoDelPapel);
 
-        if (Math.Abs(anchoTrasBordes - trasBordePapel) <= trasBordePapel * LlenaElPapel
-            && Math.Abs(altoTrasBordes - trasBordePapelLargo) <= trasBordePapelLargo * LlenaElPapel)
+        if (Math.Abs(anchoDeLasTiras - anchoDelPapel) <= anchoDelPapel * LlenaElPapel
+            && Math.Abs(altoDeLasTiras - altoDelPapel) <= altoDelPapel * LlenaElPapel)
         {
-            return (anchoTrasBordes, altoTrasBordes, ternasEnVertical);
+            return (anchoDeLasTiras, altoDeLasTiras, tirasEnVertical);
         }
 
-        return (Math.Max(trasBordePapel, anchoTrasBordes), Math.Max(trasBordePapelLargo, altoTrasBordes), ternasEnVertical);
+        return (Math.Max(anchoDelPapel, anchoDeLasTiras), Math.Max(altoDelPapel, altoDeLasTiras), tirasEnVertical);
     }
 
     private static void Pintar(SKCanvas pincel, Capa capa, Plantilla plantilla, IReadOnlyList<string> fotos,

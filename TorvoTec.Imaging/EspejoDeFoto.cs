@@ -11,21 +11,21 @@ public static class EspejoDeFoto
 {
     public static string AplicarAFichero(string rutaFoto, string destino, Action<string>? avisar = null)
     {
-        SKBitmap? foto = null, mundo = null;
+        SKBitmap? foto = null, espejada = null;
         try
         {
             foto = Imagenes.Abrir(rutaFoto);
             if (foto is null) return rutaFoto;
 
-            mundo = new SKBitmap(foto.Width, foto.Height, foto.ColorType, foto.AlphaType);
-            using (var pincel = new SKCanvas(mundo))
+            espejada = new SKBitmap(foto.Width, foto.Height, foto.ColorType, foto.AlphaType);
+            using (var pincel = new SKCanvas(espejada))
             {
                 pincel.Translate(foto.Width, 0);
                 pincel.Scale(-1, 1);
                 pincel.DrawBitmap(foto, 0, 0);
             }
 
-            using var imagen = SKImage.FromBitmap(mundo);
+            using var imagen = SKImage.FromBitmap(espejada);
             using var jpeg = imagen.Encode(SKEncodedImageFormat.Jpeg, 95);
             Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
             using var salida = File.Create(destino);
@@ -41,7 +41,7 @@ public static class EspejoDeFoto
         finally
         {
             foto?.Dispose();
-            mundo?.Dispose();
+            espejada?.Dispose();
         }
     }
 }

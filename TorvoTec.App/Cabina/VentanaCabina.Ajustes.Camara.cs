@@ -20,7 +20,7 @@ public partial class VentanaCabina
 			{
 				Text = Textos.T("Edi_La_Camara_No_Esta_Disponible"),
 				HorizontalAlignment = HorizontalAlignment.Center,
-				Margin = new Thickness(0, EsquinaDelBorde, 0, 0)
+				Margin = new Thickness(0, HuecoDeArriba, 0, 0)
 			};
 
 		var ajustes = App.Ajustes;

@@ -41,7 +41,7 @@ public partial class VentanaCabina
         EsperaDelArtista.Visibility = Visibility.Visible;
 
         _relojDelArtista?.Parar();
-        _relojDelArtista = new DispatcherTimerLigero(TimeSpan.FromSeconds(GrosorDelTrazo), () =>
+        _relojDelArtista = new DispatcherTimerLigero(TimeSpan.FromSeconds(SegundosPorPaso), () =>
         {
             if (_pasoDelArtista < PasosDelArtista.Length - 1) _pasoDelArtista++;
             PasoDelArtista.Text = Textos.T(PasosDelArtista[_pasoDelArtista]);

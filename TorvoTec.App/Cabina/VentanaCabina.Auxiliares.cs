@@ -32,7 +32,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
                 return;
             }
 
-            TimeSpan duracion = TimeSpan.FromSeconds(GrosorDelTrazo);
+            TimeSpan duracion = TimeSpan.FromSeconds(SegundosPorPaso);
             CubicEase suavizado = new CubicEase { EasingMode = EasingMode.EaseOut };
             DoubleAnimation crecer = new DoubleAnimation(1, 1.45, duracion) { EasingFunction = suavizado, RepeatBehavior = RepeatBehavior.Forever };
             escala.BeginAnimation(ScaleTransform.ScaleXProperty, crecer);

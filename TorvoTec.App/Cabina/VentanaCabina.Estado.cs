@@ -32,11 +32,11 @@ public partial class VentanaCabina
     /// <summary>Por debajo de este ancho de ventana el panel del operador va compacto.</summary>
     private const double AnchoParaElPanelCompleto = 1280;
 
-    /// <summary>El radio de las esquinas del borde de la cuenta atrás y el hueco de arriba del inicio.</summary>
-    private const double EsquinaDelBorde = 37;
+    /// <summary>El hueco de arriba del inicio y de la sección de la cámara.</summary>
+    private const double HuecoDeArriba = 37;
 
-    /// <summary>El grosor del trazo del borde de la cuenta; también los segundos de cada paso del splash.</summary>
-    private const double GrosorDelTrazo = 6;
+    /// <summary>Los segundos de cada paso del splash y del artista, y de cada latido de la llamada a empezar.</summary>
+    private const double SegundosPorPaso = 6;
 
     /// <summary>El lado de cada ficha de la galería.</summary>
     private const double LadoDeFicha = 240;
@@ -44,9 +44,14 @@ public partial class VentanaCabina
     /// <summary>El lado de la llamada a empezar del inicio.</summary>
     private const double LadoDeLlamadaAEmpezar = 180;
 
-    /// <summary>Lo que se ve el candado; también la parte de la pantalla a partir de la cual una capa
-    /// del inicio cuenta como grande, y los segundos del latido del icono del splash.</summary>
+    /// <summary>Lo que se ve el candado.</summary>
     private const double OpacidadDelCandado = 0.6;
+
+    /// <summary>La parte de la pantalla a partir de la cual una capa del inicio cuenta como grande.</summary>
+    private const double ParteDeUnaCapaGrande = 0.6;
+
+    /// <summary>Los segundos del latido del icono del splash.</summary>
+    private const double SegundosDelLatidoDelSplash = 0.6;
 
     /// <summary>Lo que se deja el teclado del PIN abierto sin que nadie lo toque.</summary>
     private static readonly TimeSpan EsperaDelPin = TimeSpan.FromSeconds(30);

@@ -65,7 +65,7 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         // Con los iconos de modo a la vista el título se queda pegado arriba y el subtítulo se
         // arrima a él, para dejar el resto de la pantalla a los iconos.
         TextosInicio.VerticalAlignment = proEnVivo ? VerticalAlignment.Top : VerticalAlignment.Center;
-        TextosInicio.Margin = new Thickness(60, proEnVivo ? EsquinaDelBorde : 0, 60, 0);
+        TextosInicio.Margin = new Thickness(60, proEnVivo ? HuecoDeArriba : 0, 60, 0);
         SubtituloInicio.Margin = new Thickness(0, proEnVivo ? 24 : 56, 0, 0);
         BordeDeCuentaDerecho.Stroke = BordeDeCuentaIzquierdo.Stroke = Pincel(colores.Primario, Brushes.White);
         TextoCuenta.Foreground = Pincel(_evento.Pantallas.Captura.ColorCuentaAtras, Brushes.White);
@@ -114,8 +114,8 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
         if (llamada.Children.Count == 0 ||
             llamada.Children[0] is not FrameworkElement halo ||
             halo.RenderTransform is not ScaleTransform escala) return;
-        llamada.IsVisibleChanged += delegate { WatermarkBeating.Latir(escala, llamada.IsVisible); };
-        WatermarkBeating.Latir(escala, llamada.IsVisible);
+        llamada.IsVisibleChanged += delegate { AnimacionDeLatido.Latir(escala, llamada.IsVisible); };
+        AnimacionDeLatido.Latir(escala, llamada.IsVisible);
     }
 
     // ------------------------------------------------------------ cuenta atrás

@@ -98,10 +98,10 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
 
         // Si el evento ofrece varios estilos de IA, el invitado elige uno; si solo hay uno, se usa ese.
         TorvoTec.Core.Modelo.AiStyleChoice? styleAi = null;
-        var cuates = modo == ModoCaptura.AiPhoto
+        var estilosDelInvitado = modo == ModoCaptura.AiPhoto
             ? evento.Efectos.AiEffect.GuestChoices
             : Array.Empty<TorvoTec.Core.Modelo.AiStyleChoice>();
-        if (cuates.Count > 1)
+        if (estilosDelInvitado.Count > 1)
         {
             QuitarLaEntradaDeSesion();
             _arrancandoSesion = true;
@@ -116,9 +116,9 @@ public partial class VentanaCabina : Window, IControlRemotoDeCabina
             EnsenarLaEntradaDeSesion(modo);
             entrada.Restart();
         }
-        else if (cuates.Count == 1)
+        else if (estilosDelInvitado.Count == 1)
         {
-            styleAi = cuates[0];
+            styleAi = estilosDelInvitado[0];
         }
 
         _sesionEnCurso = new CancellationTokenSource();

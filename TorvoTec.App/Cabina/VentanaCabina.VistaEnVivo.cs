@@ -222,8 +222,8 @@ public partial class VentanaCabina : Window, TorvoTec.RedLocal.IControlRemotoDeC
         foreach (var capa in CapasInicio.Children.OfType<System.Windows.FrameworkElement>())
         {
             if (capa.Tag is not Core.Modelo.Capa meta) continue;
-            if (meta.Ancho < w * OpacidadDelCandado
-                || meta.Alto < h * OpacidadDelCandado) continue;
+            if (meta.Ancho < w * ParteDeUnaCapaGrande
+                || meta.Alto < h * ParteDeUnaCapaGrande) continue;
             capa.Opacity = conVistaEnVivo ? 0.2 : 1;
         }
     }
@@ -427,7 +427,7 @@ public partial class VentanaCabina : Window, TorvoTec.RedLocal.IControlRemotoDeC
                 },
             });
         IconoDelSplash.BeginAnimation(OpacityProperty,
-            new System.Windows.Media.Animation.DoubleAnimation(1, 0.5, TimeSpan.FromSeconds(OpacidadDelCandado))
+            new System.Windows.Media.Animation.DoubleAnimation(1, 0.5, TimeSpan.FromSeconds(SegundosDelLatidoDelSplash))
             {
                 AutoReverse = true,
                 RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever,
@@ -437,7 +437,7 @@ public partial class VentanaCabina : Window, TorvoTec.RedLocal.IControlRemotoDeC
                 },
             });
 
-        _relojDelSplash = new DispatcherTimerLigero(TimeSpan.FromSeconds(GrosorDelTrazo), () =>
+        _relojDelSplash = new DispatcherTimerLigero(TimeSpan.FromSeconds(SegundosPorPaso), () =>
         {
             if (_pasoDelSplash < PasosDelSplash.Length - 1) _pasoDelSplash++;
             MensajeDelSplash.Text = Textos.T(PasosDelSplash[_pasoDelSplash]);

@@ -7,12 +7,12 @@ namespace TorvoTec.App.Controles;
 
 public sealed partial class SpinningCoin
 {
-    /// <summary>La GIF della moneta, tra le risorse del programma.</summary>
-    static readonly Uri Risorsa = new("pack://application:,,,/Recursos/moneda.gif");
+    /// <summary>El GIF de la moneda, entre los recursos del programa.</summary>
+    static readonly Uri Recurso = new("pack://application:,,,/Recursos/moneda.gif");
 
     /// <summary>
-    ///     I fotogrammi della GIF, ridotti a <see cref="FrameSide"/> e congelati, con la durata di ognuno
-    ///     (quella scritta nella GIF, in centesimi; 100 ms se manca). Senza risorsa leggibile, nessuno.
+    ///     Los fotogramas del GIF, reducidos a <see cref="FrameSide"/> y congelados, con la duración de cada uno
+    ///     (la escrita en el GIF, en centésimas; 100 ms si falta). Sin recurso legible, ninguno.
     /// </summary>
     static (IReadOnlyList<BitmapSource> Frames, IReadOnlyList<TimeSpan> Durations) Decode()
     {
@@ -20,21 +20,21 @@ public sealed partial class SpinningCoin
         var durations = new List<TimeSpan>();
         try
         {
-            using var flusso = Application.GetResourceStream(Risorsa)?.Stream;
-            if (flusso is null) return (frames, durations);
-            var decoder = new GifBitmapDecoder(flusso, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-            foreach (var fotogramma in decoder.Frames)
+            using var flujo = Application.GetResourceStream(Recurso)?.Stream;
+            if (flujo is null) return (frames, durations);
+            var decoder = new GifBitmapDecoder(flujo, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+            foreach (var fotograma in decoder.Frames)
             {
-                BitmapSource immagine = fotogramma;
-                if (immagine.PixelWidth > FrameSide)
+                BitmapSource imagen = fotograma;
+                if (imagen.PixelWidth > FrameSide)
                 {
-                    var scala = (double)FrameSide / immagine.PixelWidth;
-                    immagine = new TransformedBitmap(immagine, new ScaleTransform(scala, scala));
+                    var escala = (double)FrameSide / imagen.PixelWidth;
+                    imagen = new TransformedBitmap(imagen, new ScaleTransform(escala, escala));
                 }
-                immagine.Freeze();
-                frames.Add(immagine);
-                var centesimi = (fotogramma.Metadata as BitmapMetadata)?.GetQuery("/grctlext/Delay") is ushort d && d > 0 ? d : 10;
-                durations.Add(TimeSpan.FromMilliseconds(centesimi * 10));
+                imagen.Freeze();
+                frames.Add(imagen);
+                var centesimas = (fotograma.Metadata as BitmapMetadata)?.GetQuery("/grctlext/Delay") is ushort d && d > 0 ? d : 10;
+                durations.Add(TimeSpan.FromMilliseconds(centesimas * 10));
             }
         }
         catch (Exception e) when (e is IOException or NotSupportedException or InvalidOperationException or FileFormatException)

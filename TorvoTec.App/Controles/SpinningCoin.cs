@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 
 namespace TorvoTec.App.Controles;
 
-/// <summary>Una moneta che gira — ma solo mentre si vede: nascosta o scaricata, si ferma.</summary>
+/// <summary>Una moneda que gira, pero solo mientras se ve: oculta o descargada, se para.</summary>
 public sealed partial class SpinningCoin : Image
 {
     static readonly Lazy<(IReadOnlyList<BitmapSource> Frames, IReadOnlyList<TimeSpan> Durations)> Animation =
@@ -30,19 +30,19 @@ public sealed partial class SpinningCoin : Image
     {
         var (frames, durations) = Animation.Value;
         if (frames.Count == 0) return;
-        // Così si vede una moneta già subito, prima ancora di cominciare l'animazione.
+        // Así se ve una moneda enseguida, antes incluso de empezar la animación.
         Source = frames[0];
         if (!SystemParameters.ClientAreaAnimation || frames.Count == 1) return;
 
-        var animazione = new ObjectAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
-        var tempo = TimeSpan.Zero;
+        var animacion = new ObjectAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
+        var tiempo = TimeSpan.Zero;
         for (var i = 0; i < frames.Count; i++)
         {
-            animazione.KeyFrames.Add(new DiscreteObjectKeyFrame(frames[i], KeyTime.FromTimeSpan(tempo)));
-            tempo += durations[i];
+            animacion.KeyFrames.Add(new DiscreteObjectKeyFrame(frames[i], KeyTime.FromTimeSpan(tiempo)));
+            tiempo += durations[i];
         }
-        animazione.Duration = tempo;
-        animazione.Freeze();
-        BeginAnimation(SourceProperty, animazione);
+        animacion.Duration = tiempo;
+        animacion.Freeze();
+        BeginAnimation(SourceProperty, animacion);
     }
 }

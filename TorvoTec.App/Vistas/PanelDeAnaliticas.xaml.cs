@@ -218,12 +218,12 @@ public partial class PanelDeAnaliticas : UserControl
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Background = (Brush)recursos.FindResource("PincelAcento"),
             };
-            var vallas = new Grid { VerticalAlignment = VerticalAlignment.Center };
-            vallas.Children.Add(carril);
-            vallas.Children.Add(relleno);
-            vallas.SizeChanged += (_, e) => relleno.Width = e.NewSize.Width * cuantas / maximo;
-            Grid.SetColumn(vallas, 2);
-            fila.Children.Add(vallas);
+            var barra = new Grid { VerticalAlignment = VerticalAlignment.Center };
+            barra.Children.Add(carril);
+            barra.Children.Add(relleno);
+            barra.SizeChanged += (_, e) => relleno.Width = e.NewSize.Width * cuantas / maximo;
+            Grid.SetColumn(barra, 2);
+            fila.Children.Add(barra);
 
             var numero = new TextBlock
             {
