@@ -255,7 +255,7 @@ public partial class App : Application
             }
         }
 
-        internal async Task<(bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5)> EjecutarSesionAsync(string nombre, ModoCaptura modo = ModoCaptura.Foto, Func<Task>? durante = null)
+        internal async Task<(bool Termino, int Originales, int Copias, int Clips, TimeSpan Tiempo)> EjecutarSesionAsync(string nombre, ModoCaptura modo = ModoCaptura.Foto, Func<Task>? durante = null)
         {
             int originales = ContarArchivos("Originals");
             int copias = ContarArchivos("Prints");
@@ -271,8 +271,8 @@ public partial class App : Application
             App.Guardar(ventana, Path.Combine(salida, "f-" + nombre + ".png"));
             ventana.VolverAlInicioDeMuestra();
             await Task.Delay(1500);
-            (bool Item1, int Item2, int Item3, int Item4, TimeSpan Item5) result = (Item1: termino, Item2: ContarArchivos("Originals") - originales, Item3: ContarArchivos("Prints") - copias, Item4: ContarArchivos("GIF") + ContarArchivos("Videos") - clips, Item5: tiempo.Elapsed);
-            Anotar($"      {nombre}: {(termino ? "terminó" : "NO terminó")} en {result.Item5.TotalSeconds:0} s; originales +{result.Item2}, copias +{result.Item3}, clips +{result.Item4}");
+            (bool Termino, int Originales, int Copias, int Clips, TimeSpan Tiempo) result = (termino, ContarArchivos("Originals") - originales, ContarArchivos("Prints") - copias, ContarArchivos("GIF") + ContarArchivos("Videos") - clips, tiempo.Elapsed);
+            Anotar($"      {nombre}: {(termino ? "terminó" : "NO terminó")} en {result.Tiempo.TotalSeconds:0} s; originales +{result.Originales}, copias +{result.Copias}, clips +{result.Clips}");
             return result;
         }
 
@@ -301,12 +301,12 @@ public partial class App : Application
 
         internal async Task<string?> GifSinProAsync()
         {
-            var (termino, _, _, value3, _) = await EjecutarSesionAsync("02-gif-sin-pro", ModoCaptura.Gif);
+            var (termino, _, _, clips, _) = await EjecutarSesionAsync("02-gif-sin-pro", ModoCaptura.Gif);
             if (!termino)
             {
                 return "la sesión se quedó colgada";
             }
-            if (value3 > 0)
+            if (clips > 0)
             {
                 return "grabó un clip sin plan Pro";
             }
@@ -321,14 +321,14 @@ public partial class App : Application
             Path.Combine(Path.GetTempPath(), "TorvoTec", "fondo-que-no-existe.png")
         };
             GuardarEvento();
-            var (termino, value, intento, _, _) = await EjecutarSesionAsync("03-croma-sin-fondo");
+            var (termino, originales, copias, _, _) = await EjecutarSesionAsync("03-croma-sin-fondo");
             evento.Efectos.PantallaVerde.Habilitado = false;
             GuardarEvento();
             if (!termino)
             {
                 return "la sesión se quedó colgada";
             }
-            if (value <= 0 || intento <= 0)
+            if (originales <= 0 || copias <= 0)
             {
                 return "no salió la foto";
             }
@@ -340,14 +340,14 @@ public partial class App : Application
             evento.Efectos.Filtros.Habilitado = true;
             evento.Efectos.Filtros.FiltroPorDefecto = "Filtro que no existe";
             GuardarEvento();
-            var (termino, value, intento, _, _) = await EjecutarSesionAsync("04-filtro-desconocido");
+            var (termino, originales, copias, _, _) = await EjecutarSesionAsync("04-filtro-desconocido");
             evento.Efectos.Filtros.Habilitado = false;
             GuardarEvento();
             if (!termino)
             {
                 return "la sesión se quedó colgada";
             }
-            if (value <= 0 || intento <= 0)
+            if (originales <= 0 || copias <= 0)
             {
                 return "no salió la foto";
             }
@@ -382,7 +382,7 @@ public partial class App : Application
                     Anotar("      proceso de cámara tumbado en la cuenta atrás");
                 });
             }
-            if (!(await EjecutarSesionAsync(nombre, modo, func)).Item1)
+            if (!(await EjecutarSesionAsync(nombre, modo, func)).Termino)
             {
                 return "la sesión se quedó colgada (120 s)";
             }
@@ -397,12 +397,12 @@ public partial class App : Application
         internal async Task<string?> SesionTrasCaidaAsync()
         {
             await Task.Delay(3000);
-            var (termino, value, intento, _, _) = await EjecutarSesionAsync("06-sesion-tras-caida");
+            var (termino, originales, copias, _, _) = await EjecutarSesionAsync("06-sesion-tras-caida");
             if (!termino)
             {
                 return "la sesión se quedó colgada";
             }
-            if (value <= 0 || intento <= 0)
+            if (originales <= 0 || copias <= 0)
             {
                 return "no salió la foto";
             }

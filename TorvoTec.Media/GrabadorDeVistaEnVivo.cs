@@ -170,7 +170,7 @@ public sealed partial class GrabadorDeVistaEnVivo
                 if (modo == ModoCaptura.Boomerang)
                     AnadirLaVueltaDelBoomerang(toma, modo);
 
-                var segundos = FotogramasPorSegundo(toma.Cantidad, Grabado);
+                var fotogramasPorSegundo = FotogramasPorSegundo(toma.Cantidad, Grabado);
 
                 // En vídeo las imágenes van a su tamaño; si no, se reescalan al tamaño de salida elegido.
                 var nativo = modo == ModoCaptura.Video;
@@ -189,7 +189,7 @@ public sealed partial class GrabadorDeVistaEnVivo
                 var entrada = $"-i \"{Path.Combine(carpeta, "%05d.jpg")}\"";
 
                 // yuv420p pide medidas pares.
-                var porSegundoTexto = segundos.ToString("0.##", CultureInfo.InvariantCulture);
+                var porSegundoTexto = fotogramasPorSegundo.ToString("0.##", CultureInfo.InvariantCulture);
                 var escalaBase = nativo
                     ? "scale=trunc(iw/2)*2:trunc(ih/2)*2"
                     : $"scale={ancho}:{alto}:force_original_aspect_ratio=increase,crop={ancho}:{alto}";
