@@ -22,6 +22,9 @@ public sealed class AlmacenDeClaveLocal : IAlmacenDeClave
         _ruta = ruta ?? Path.Combine(RutasDeDatos.Raiz, "red-local.clave");
     }
 
+    /// <summary>Donde se guardan, junto a la clave, las llaves de rotacion de los enlaces de cada evento.</summary>
+    public string RutaDeRotaciones => Path.ChangeExtension(_ruta, ".rotaciones");
+
     /// <summary>La clave guardada, o una nueva si no la hay; <c>null</c> si no se puede leer ni guardar.</summary>
     public byte[]? LeerOCrear()
     {

@@ -71,7 +71,7 @@ public sealed partial class ServidorDeRedLocal : IAsyncDisposable
         _resolverEvento = resolverEvento;
         _mando = mando;
         _almacen = almacen ?? new AlmacenDeClaveLocal(_anotar);
-        _tokens = new TokensDeRedLocal(_almacen, null);
+        _tokens = new TokensDeRedLocal(_almacen, null, (_almacen as AlmacenDeClaveLocal)?.RutaDeRotaciones);
         _direcciones = direcciones
             ?? (() => DireccionesDeRedLocal.Elegir(DireccionesDeRedLocal.LeerDelSistema()));
     }

@@ -33,20 +33,48 @@ public sealed class TokensDeRedLocal
     private readonly Func<DateTimeOffset> _ahora;
 
     // La llave de rotacion del evento entra en el mensaje firmado: al rotar,
-    // los tokens de galeria y mando de ese evento dejan de verificar.
+    // los tokens de galeria y mando de ese evento dejan de verificar. Si hay
+    // ruta, las llaves se guardan en ella y siguen valiendo tras reiniciar.
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _rotaciones;
+    private readonly string? _rutaDeRotaciones;
 
-    public TokensDeRedLocal(IAlmacenDeClave almacen, Func<DateTimeOffset>? reloj = null)
+    public TokensDeRedLocal(IAlmacenDeClave almacen, Func<DateTimeOffset>? reloj = null, string? rutaDeRotaciones = null)
     {
         _almacen = almacen;
         _ahora = reloj ?? (() => DateTimeOffset.UtcNow);
+        _rutaDeRotaciones = rutaDeRotaciones;
         _rotaciones = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(
-            StringComparer.Ordinal);
+            LeerRotaciones(), StringComparer.Ordinal);
     }
 
     public void Rotar(string evento)
     {
         _rotaciones[evento] = Guid.NewGuid().ToString("N");
+        if (_rutaDeRotaciones is null) return;
+
+        // Si no se pueden guardar, la rotacion vale hasta cerrar la aplicacion.
+        try
+        {
+            var temporal = _rutaDeRotaciones + ".tmp";
+            File.WriteAllText(temporal, System.Text.Json.JsonSerializer.Serialize(_rotaciones));
+            File.Move(temporal, _rutaDeRotaciones, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
+    private Dictionary<string, string> LeerRotaciones()
+    {
+        try
+        {
+            if (_rutaDeRotaciones is not null && File.Exists(_rutaDeRotaciones))
+                return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_rutaDeRotaciones)) ?? [];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+        }
+        return [];
     }
 
     // El token es el dia de caducidad seguido de la firma truncada.

@@ -215,6 +215,19 @@ public class ServidorDeRedLocalTests
     }
 
     [Fact]
+    public async Task Rotar_los_enlaces_del_evento_los_anula_tambien_tras_reiniciar()
+    {
+        await using var m = await Montaje.ArrancarAsync();
+        var galeria = m.Servidor.EnlaceDeGaleria(Montaje.Evento)!;
+        var token = galeria[(galeria.IndexOf("?k=") + 3)..];
+
+        m.Servidor.RotarEnlacesDelEvento(Montaje.Evento);
+
+        Assert.False(new TokensDeRedLocal(new AlmacenDeClaveLocal(_ => { }, m.RutaDeLaClave), null, m.Almacen.RutaDeRotaciones)
+            .EsValido(AmbitoDeAcceso.Galeria, Montaje.Evento, null, token));
+    }
+
+    [Fact]
     public async Task La_comprobacion_de_la_red_repasa_los_pasos_en_este_equipo()
     {
         await using var m = new Montaje();
