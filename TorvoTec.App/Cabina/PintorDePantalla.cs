@@ -582,9 +582,9 @@ public static class PintorDePantalla
         spinner.Visibility = phase == PrintButtonPhase.Idle ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         spinner.Kind = phase == PrintButtonPhase.Printing ? Material.Icons.MaterialIconKind.Check : Material.Icons.MaterialIconKind.Loading;
 
-        // El giro solo se arranca o se para cuando cambia: gira mientras se imprime.
+        // El giro solo se arranca o se para cuando cambia: gira mientras se envía a la impresora.
         var giro = (System.Windows.Media.RotateTransform)spinner.RenderTransform;
-        var gira = phase == PrintButtonPhase.Printing;
+        var gira = phase == PrintButtonPhase.Sending;
         if (gira != giro.HasAnimatedProperties)
         {
             giro.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty, gira
