@@ -1267,7 +1267,7 @@ public static class PintorDePantalla
             imagen.Freeze();
             return imagen;
         }
-        catch (Exception error) when (error is System.IO.IOException or NotSupportedException or UriFormatException)
+        catch (Exception error) when (error is System.IO.IOException or NotSupportedException or UriFormatException or UnauthorizedAccessException or System.IO.FileFormatException)
         {
             return null;
         }

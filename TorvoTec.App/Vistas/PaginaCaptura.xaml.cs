@@ -578,7 +578,7 @@ public partial class PaginaCaptura : UserControl
             logo.Freeze();
             return logo;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or NotSupportedException or UriFormatException or ArgumentException)
+        catch (Exception ex) when (ex is System.IO.IOException or NotSupportedException or UriFormatException or ArgumentException or UnauthorizedAccessException or System.IO.FileFormatException)
         {
             return null;
         }

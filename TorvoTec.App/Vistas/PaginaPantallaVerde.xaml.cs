@@ -302,7 +302,7 @@ public partial class PaginaPantallaVerde : UserControl
 
             return imagen;
         }
-        catch (Exception e) when (e is IOException or NotSupportedException or UriFormatException or ArgumentException)
+        catch (Exception e) when (e is IOException or NotSupportedException or UriFormatException or ArgumentException or UnauthorizedAccessException or FileFormatException)
         {
             return null;
         }
