@@ -1157,7 +1157,7 @@ public partial class PaginaCaptura : UserControl
         TarjetaBoomerang.IsEnabled = App.ModosPro;
         TarjetaVideo.IsEnabled = App.ModosPro;
 
-        var conGif = ModoGif.IsChecked == true;
+        var conGif = ModoGif.IsChecked == true || FotoTambienGif.IsChecked == true;   // La pestaña sale también por el GIF de la Foto.
         foreach (var control in new[] { GifCuenta, GifRevision, GifRetardo, GifNumeroDeFotos, (System.Windows.UIElement)GifReverso.Parent!, (System.Windows.UIElement)GifFlashCamara.Parent! })
             control.Visibility = conGif ? Visibility.Visible : Visibility.Collapsed;
         PintarElFlashDeLaCamara();   // El globo del Gif depende de que esté encendido.
