@@ -55,27 +55,16 @@ public sealed class TokensDeRedLocal
         // Si no se pueden guardar, la rotacion vale hasta cerrar la aplicacion.
         try
         {
-            var temporal = _rutaDeRotaciones + ".tmp";
-            File.WriteAllText(temporal, System.Text.Json.JsonSerializer.Serialize(_rotaciones));
-            File.Move(temporal, _rutaDeRotaciones, overwrite: true);
+            TorvoTec.Storage.GuardadoSeguro.Escribir(_rutaDeRotaciones, System.Text.Json.JsonSerializer.Serialize(_rotaciones));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
     }
 
-    private Dictionary<string, string> LeerRotaciones()
-    {
-        try
-        {
-            if (_rutaDeRotaciones is not null && File.Exists(_rutaDeRotaciones))
-                return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_rutaDeRotaciones)) ?? [];
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
-        {
-        }
-        return [];
-    }
+    private Dictionary<string, string> LeerRotaciones() => _rutaDeRotaciones is null ? [] :
+        TorvoTec.Storage.GuardadoSeguro.LeerConvertido(_rutaDeRotaciones,
+            texto => System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(texto)) ?? [];
 
     // El token es el dia de caducidad seguido de la firma truncada.
     public string? Crear(AmbitoDeAcceso ambito, string evento, string? sesion = null)
